@@ -38,7 +38,7 @@ namespace CydaDor
             UiParts.Place(panel, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(W, H));
             UiParts.Panel(panel);
             RoundBackdrop.Add(panel);
-            UiParts.Title(panel, "Add Server", top: 32f, clear: 36f);
+            UiParts.Title(panel, "Add Server", top: 32f, pad: 36f);
 
             var hint = UiParts.Label(panel, "IP or address with port, or a 6-digit invite code", 15, Theme.Muted, TextAnchor.MiddleLeft);
             UiParts.Place(hint.rectTransform, new Vector2(0f, 1f), new Vector2(36f, -78f), new Vector2(W - 72f, 22f));

@@ -7,14 +7,8 @@ namespace CydaDor {
     /// numeric value, so reordering members changes the meaning of any serialized Part.
     /// </summary>
     public enum UiPart {
-        HotbarBackdrop, Hotbar, HotbarStatus, FoodBar, StaminaBar, HealthBar, CornerMenu, CornerIcons,
-        SaveInfoBackdrop, ItemCount, BossHealth, CrosshairFlags,
-        InventoryPanel, InventoryTitle, HintBar, DisplaySlots, CookingBoard, BuildPiecesBackdrop, BuildRecipes,
-        MapPanel, ChatPanel, ChatPanelHeader, ChatItemTotals,
-        KeyHints, CraftingPanel, RecipeRequirements, BuildCompass, EventBar, DragItemHud, ItemStand, QuickSlots, ToolbarButtons,
-        LeftMenu, LeftMenuTabs, LeftMenuPage, CharacterPanel, CharacterMods, SkillsPanel, SinPanel, ActiveEffects,
-        TopBar, DeathScreen, Toast, SettingsPanel, SettingsBackdrop, ContainerPanel, HealPanel,
-        LoginScreen, LoadingScreen, ProgressBar, LoadingTips, LoginControls, MenuControls, CharacterActions
+        None = -1, Global, Inventory, Crafting, IconHotbar, Hotbar, StatusEffects, Map, Vitals, EnemyBars, Tooltips,
+        Windows, Souls, EquipHud, Chat, MenuTabs
     }
 
     /// <summary>

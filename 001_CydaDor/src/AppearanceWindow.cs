@@ -998,7 +998,7 @@ public class AppearanceWindow : MonoBehaviour
       _ => "Hidden"
     });
     f(HudFormats.Day, "Minimap", "Day", "The day count under the minimap.", v => v switch {
-      HudFormats.DayFmt.Day => "Day 5",
+      HudFormats.DayFmt.Shown => "Day 5",
       _ => "Hidden"
     });
     f(HudFormats.Place, "Health, stamina and eitr", "Number placement", "Where the health, stamina and eitr numbers sit.", v => v switch {
@@ -1008,7 +1008,7 @@ public class AppearanceWindow : MonoBehaviour
       HudFormats.VitalsPlace.LeftOfIcons => "Left of the icons",
       _ => "Above each bar"
     });
-    f(HudFormats.Shield, "Health, stamina and eitr", "Rune shield", "As glass over the health bar (a shield bigger than your health reaches past it), or as its own bar above health.", v => v == HudFormats.ShieldLook.OverHealth ? "Over health" : "Own bar");
+    f(HudFormats.Shield, "Health, stamina and eitr", "Rune shield", "As glass over the health bar (a shield bigger than your health reaches past it), or as its own bar above health.", v => v == HudFormats.ShieldLook.GlassOverHealth ? "Over health" : "Own bar");
 
     // The longest bar is a number, so it gets a slider row.
     if (HudFormats.MaxBar != null)

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using RuneheimCore;
-using CydaDor.Ui;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

@@ -237,8 +237,9 @@ namespace CydaDor
         }
 
         // Top-left anchored placement, y growing downward.
-        protected static void Place(RectTransform r, float x, float y, float w, float h)
+        protected static void Place(Transform t, float x, float y, float w, float h)
         {
+            var r = (RectTransform)t;
             r.anchorMin = r.anchorMax = new Vector2(0f, 1f);
             r.pivot = new Vector2(0f, 1f);
             r.sizeDelta = new Vector2(w, h);

@@ -6,7 +6,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using RuneheimCore;
-using RuneheimGui;
 namespace CydaDor
 {
     /// <summary>
@@ -15,7 +14,7 @@ namespace CydaDor
     /// </summary>
     public class CompareTip : MonoBehaviour
     {
-        struct Stat
+        public struct Stat
         {
             public string  Name;
             public float   Have;
@@ -285,7 +284,7 @@ namespace CydaDor
 
             // Rows contributed by the PathOfValheiman bridge.
             if (PovBridge.Present)
-                foreach (PovCompareRow r in PovCompare.Rows(eq, it))
+                foreach (Stat r in PovCompare.Rows(eq, it))
                     list.Add(new Stat{ Name = r.Name, Have = r.Have, Got = r.Got,
                         LowerIsBetter = r.LowerIsBetter, Fmt = r.Fmt, HaveText = r.HaveText,
                         GotText = r.GotText, Better = r.Better, Wraps = true });

@@ -187,7 +187,7 @@ namespace CydaDor
                 bool soulsOnly = SoulsBool("Systems", "Souls Combat Only", false);
                 // The extra Guard combos below only appear when Souls Combat Only is on and that
                 // other plugin is loaded.
-                bool oath = soulsOnly && Installed("prirazo.pathofvalheiman");
+                bool oath = soulsOnly && Installed("treextr.pathofvalheiman");
                 sb.Append(Note("Runeheim Souls' Elden Ring layout, while the Elden Ring combat runs (switch it off in its settings for Valheim's own). " +
                     "Buttons are named for your " + Pad.KindName + " controller (Runeheim Core's settings: Controller type) and follow your layout (Runeheim Souls: Controller layout page)."));
                 sb.Append(R("{@LightAttack} / {@HeavyAttack}", "Light attack / heavy attack (hold {@HeavyAttack} to charge)"));

@@ -311,7 +311,7 @@ namespace CydaDor
         }
 
         // Buckets a crafted item (and a resource) into the filter chips.
-        internal static string Group(ItemDrop.ItemData it)
+        public static string Group(ItemDrop.ItemData it)
         {
             // Items with no data go under Materials, as do all types not listed below.
             if (it == null)
@@ -348,7 +348,7 @@ namespace CydaDor
             }
         }
 
-        internal static TMP_InputField SearchBox(RectTransform parent, float x, float y, float w, float h)
+        public static TMP_InputField SearchBox(RectTransform parent, float x, float y, float w, float h)
         {
             RectTransform root = UiUtil.NewRect("rhui_search", parent);
             Place(root, x, y, w, h);

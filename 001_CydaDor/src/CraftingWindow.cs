@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using KitDraw;
+using static CydaDor.KitDraw;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -488,7 +488,7 @@ namespace CydaDor
                     // colour.
                     var col = c.name.Contains("slow") ? Lag : c.name.Contains("friendly") ? Green
                         : name == "Stamina" ? Stamina : Red;
-                    var dressed = ThemedBar.Dress(c as RectTransform, col, fill, keepColor: false, fader: false, img);
+                    var dressed = ThemedBar.Dress(c as RectTransform, col, fill, followAnchor: false, track: false, img);
                     if (c.name.Contains("slow")) // the lag sweep trails the other fills of the box
                     {
                         var bars = new List<RectTransform>();

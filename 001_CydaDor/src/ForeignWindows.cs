@@ -238,7 +238,7 @@ public class ForeignWindows : MonoBehaviour
 
     private static bool IsGamePart(string sprite)
     {
-        if (GameParts.OfSprite(sprite) != GamePart.None) return true;
+        if (GameParts.OfSprite(sprite) != GamePart.Unknown) return true;
         var s = sprite.ToLowerInvariant();
         // Plain lowercase substring tests, so broad fragments like "tab" or "mask" match many
         // sprite names.

@@ -17,7 +17,7 @@ namespace CydaDor
         private static readonly Dictionary<int, Sprite> goldRims = new();
         private static readonly Dictionary<int, Sprite> glows = new();
 
-        public static Sprite Get(float size, bool rim)
+        public static Sprite Get(float size, bool rim = false)
         {
             // The texture is twice the requested size, e.g. size 24 gives a 48 px square.
             int s = Mathf.RoundToInt(size * 2);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using RhSafe = RuneheimCore.Safe;
 using BepInEx;
 using TMPro;
 using UnityEngine;
@@ -312,7 +311,7 @@ namespace CydaDor
                     Build();
                 }
 
-                StaggerIn.On(page).Play(cellsAsTransforms(), snap: true);
+                StaggerIn.On(page).Play(cellsAsTransforms(), popScale: true);
             }
             Crossfade(talismans);
 

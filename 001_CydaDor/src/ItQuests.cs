@@ -152,7 +152,7 @@ namespace CydaDor
         }
 
         /// <summary>Reward rows as prefab names with amounts.</summary>
-        public static List<(string prefab, int amount)> Rewards(object q)
+        public static List<(string prefab, int qty)> Rewards(object q)
         {
             var list = new List<(string, int)>();
             if (F<System.Collections.IEnumerable>(q, "Rewards") is System.Collections.IEnumerable rs)
@@ -221,7 +221,7 @@ namespace CydaDor
         /// One trader's standing, for the reputation band: the player's raw value,
         /// their level and its name, and what IT reports as the next level's start.
         /// </summary>
-        public static (int raw, int level, string name, int nextAt) Reputation(string id)
+        public static (int current, int rank, string next, int need) Reputation(string id)
         {
             var player = Player.m_localPlayer;
             // The signature is spelled out here because Player.m_localPlayer can be null, and Call

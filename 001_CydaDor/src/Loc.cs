@@ -11,12 +11,12 @@ namespace CydaDor
         /// </summary>
         public static bool Active
         {
-            get { return BravilorCore.RhLoc.Active; }
+            get { return RuneheimCore.RhLoc.Active; }
         }
 
         public static string T(string en)
         {
-            return BravilorCore.RhLoc.T(en);
+            return RuneheimCore.RhLoc.T(en);
         }
 
         /// Shrinks a non-wrapping or clipped text to fit when the language is not English;
@@ -24,7 +24,7 @@ namespace CydaDor
         public static void FitAny(TMP_Text t)
         {
             // English and auto-sizing texts need no shrinking.
-            if (t == null || t.enableAutoSizing || BravilorCore.RhLoc.Language == "English")
+            if (t == null || t.enableAutoSizing || RuneheimCore.RhLoc.Language == "English")
             {
                 return;
             }
@@ -34,7 +34,7 @@ namespace CydaDor
                 || t.overflowMode == TextOverflowModes.Ellipsis
                 || t.overflowMode == TextOverflowModes.Truncate)
             {
-                BravilorCore.RhLoc.Fit(t, t.fontSize);
+                RuneheimCore.RhLoc.Fit(t, t.fontSize);
             }
         }
     }

@@ -57,7 +57,7 @@ namespace CydaDor
             UiParts.Panel(frame);
             UiParts.Crest(frame);
             RoundBackdrop.Add(frame);
-            UiParts.Title(frame, "Manage saves", marginX: 32f, padTop: 36f);
+            UiParts.Title(frame, "Manage saves", pad: 32f, top: 36f);
 
             const float pad = 36f;
 

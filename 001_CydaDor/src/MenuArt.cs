@@ -11,7 +11,7 @@ namespace CydaDor
     {
         private const float Size = 48f;
         private static readonly Dictionary<string, Sprite> cache = new Dictionary<string, Sprite>();
-        private static readonly Dictionary<Image, (Sprite icon, Color tint, Vector2 frame, Material mat, Selectable.Transition transition, Vector2 anchorMin, Vector2 anchorMax, (Vector2 pivot, Vector2 pos) Rest)> originals = new Dictionary<Image, (Sprite, Color, Vector2, Material, Selectable.Transition, Vector2, Vector2, (Vector2, Vector2))>();
+        private static readonly Dictionary<Image, (Sprite icon, Color tint, Vector2 frame, Material mat, Selectable.Transition transition, Vector2 anchorMin, Vector2 anchorMax, (Vector2 pivot, Vector2 pos) Pose)> originals = new Dictionary<Image, (Sprite, Color, Vector2, Material, Selectable.Transition, Vector2, Vector2, (Vector2, Vector2))>();
 
         /// <summary>
         /// Theme art wins; the mod's own PNG is only a fallback.
@@ -58,7 +58,7 @@ namespace CydaDor
             rt.SetAsFirstSibling();
         }
 
-        public static float IconScale => UiLook.Current == UiLookKind.Smithing ? 1.2f : 1f;
+        public static float IconScale => UiLook.Current == UiLook.Pov ? 1.2f : 1f;
         /// <summary>
         /// Worked example: Smithing gives 48 × 1.2 = 57.6 for most tabs and 57.6 × 0.88 ≈ 50.7 for
         /// Skills. Otherwise the sizes are 48 and 42.24.
@@ -244,13 +244,13 @@ namespace CydaDor
             {
                 var rt = icon.rectTransform;
                 rt.anchorMin = saved.anchorMin; rt.anchorMax = saved.anchorMax;
-                rt.pivot = saved.Rest.pivot; rt.anchoredPosition = saved.Rest.pos;
+                rt.pivot = saved.Pose.pivot; rt.anchoredPosition = saved.Pose.pos;
                 icon.sprite = saved.icon;
                 icon.color = saved.tint;
                 rt.sizeDelta = saved.frame;
                 icon.material = saved.mat;
-                var button = t.GetComponent<Button>();
-                if (button != null && button.targetGraphic == icon) button.transition = saved.transition;
+                var button_ui = t.GetComponent<Button>();
+                if (button_ui != null && button_ui.targetGraphic == icon) button_ui.transition = saved.transition;
                 originals.Remove(icon);
             }
         }

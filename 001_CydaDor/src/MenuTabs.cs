@@ -520,7 +520,7 @@ namespace CydaDor {
         /// <summary>True while the menu room belongs to this bar outside the PoV look.</summary>
         public static bool RoomNeeded => !Pov && BarShown;
 
-        private RectTransform mark;
+        private Image mark;
         private Image band, ruleTop, ruleBottom;
         private RectTransform shifted;                      // the strip the page has been moved down
         private Vector2 shiftHome, shiftSet;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using RuneheimCore;
-using RuneheimCore.Modding;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -127,7 +127,7 @@ public class PopupSkins : MonoBehaviour
 
 	/// Is the message window (or the raven's) up? Judged by its own animator's
 	/// visible bool.
-	public static bool TextUp(bool raven)
+	public static bool TextUp(bool raven = false)
 	{
 		var tv = TextViewer.instance;
 		if (tv == null) return false;
@@ -355,7 +355,7 @@ public class PopupSkins : MonoBehaviour
 		plate.SetAsFirstSibling();
 		// ignoreLayout keeps any layout group on the frame from positioning or sizing the plate.
 		plate.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
-		WindowB.Build(plate, size, indicators: false);
+		WindowB.Build(plate, size, tip: false);
 		// Plate images take no raycasts, so clicks reach the window below.
 		foreach (var img in plate.GetComponentsInChildren<Image>()) img.raycastTarget = false;
 	}
@@ -463,7 +463,7 @@ public class PopupSkins : MonoBehaviour
 		win.anchoredPosition = panel.rect.center;
 		win.SetAsFirstSibling();
 		win.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
-		WindowB.Build(win, outer, indicators: false);
+		WindowB.Build(win, outer, tip: false);
 	}
 
 	// --- map node picker: the colored medallions ARE the buttons ------------

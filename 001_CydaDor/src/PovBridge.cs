@@ -14,7 +14,7 @@ namespace CydaDor
   // quick stack, and its loot filter page.
   public static class PovBridge
   {
-    public const string PovGuid = "prirazo.pathofvalheiman";
+    public const string PovGuid = "treextr.pathofvalheiman";
 
     // the inventory rows Path of Valheiman's slots occupy
     public const int FirstRow = 10;

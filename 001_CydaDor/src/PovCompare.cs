@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using static ItemDrop;
+using PovCompareRow = CydaDor.CompareTip.Stat;   // the compare card's own row
 
 namespace CydaDor
 {

@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.Text;
 using BepInEx;
 using HarmonyLib;
-using RuneheimCore.Debugging;
-using RuneheimCore.UI;
-using RuneheimReforgedCore;
 using Jotunn.Managers;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using CydaDor.PathOfValheiman.Systems;
 
 namespace CydaDor
 {
@@ -527,7 +523,7 @@ namespace CydaDor
         private int listCount = -1;
         private readonly Dictionary<(int, bool), (bool Skip, float Y, Transform Root)> skipCache = new Dictionary<(int, bool), (bool, float, Transform)>();
         private readonly Dictionary<long, (bool Active, int Appearance, Component Keep)> leave = new Dictionary<long, (bool, int, Component)>();
-        private readonly Dictionary<int, (Color Base, int Appearance)> tints = new Dictionary<int, (Color, int)>();
+        private readonly Dictionary<int, (Color w, int n)> tints = new Dictionary<int, (Color, int)>();
         private readonly Dictionary<RectTransform, Vector2> stripHome = new Dictionary<RectTransform, Vector2>();
         private readonly List<Graphic> stripHidden = new List<Graphic>();
         private readonly List<GameObject> stripOurs = new List<GameObject>(); // self-cloned hover overlays
@@ -552,7 +548,7 @@ namespace CydaDor
         private readonly HashSet<TMP_Text> rowNames = new HashSet<TMP_Text>();
         private readonly Dictionary<Transform, RowHome> rowHomes = new Dictionary<Transform, RowHome>();
         private int rowsCount = -1;
-        private readonly Dictionary<RectTransform, (Vector2, Vector2)> amountHome = new Dictionary<RectTransform, (Vector2, Vector2)>();
+        private readonly Dictionary<RectTransform, (Vector2 Pos, Vector2 Size)> amountHome = new Dictionary<RectTransform, (Vector2, Vector2)>();
         private readonly Dictionary<RectTransform, (Vector2 Min, Vector2 Max, Vector2 Pivot, Vector2 Pos, Vector2 Size, TextAlignmentOptions Alignment)> bindingHome = new Dictionary<RectTransform, (Vector2, Vector2, Vector2, Vector2, Vector2, TextAlignmentOptions)>();
         private readonly HashSet<Transform> qualityMoved = new HashSet<Transform>();
         private readonly Dictionary<RectTransform, (Vector2 Min, Vector2 Max, Vector2 Pivot, Vector2 Pos, Vector2 Size, TextAlignmentOptions Alignment, bool Auto, float Size1)> qualityHome = new Dictionary<RectTransform, (Vector2, Vector2, Vector2, Vector2, Vector2, TextAlignmentOptions, bool, float)>();

@@ -135,7 +135,7 @@ namespace CydaDor
     [HarmonyPatch(typeof(InventoryGui), "UpdateRecipeList")]
     private static class RowsNowHook
     {
-      [HarmonyPostfix, HarmonyAfter("prirazo.pathofvalheiman"), HarmonyPriority(Priority.Last)]
+      [HarmonyPostfix, HarmonyAfter("treextr.pathofvalheiman"), HarmonyPriority(Priority.Last)]
       private static void Postfix(InventoryGui __instance)
       {
         try

@@ -420,7 +420,7 @@ namespace CydaDor
             {
                 var state = ItQuests.StateOf(q);
                 // A hidden quest still takes a row, dim and not clickable.
-                if (state == ItQuests.State.Hidden)
+                if (state == ItQuests.State.Locked)
                 {
                     RowButton(questList, y, QRow, "? ? ?", "Not yet revealed", false, true, null);
                     y += QRow;

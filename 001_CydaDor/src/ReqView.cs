@@ -1,4 +1,4 @@
-using KitDraw;
+using static CydaDor.KitDraw;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

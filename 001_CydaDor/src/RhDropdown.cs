@@ -40,7 +40,7 @@ public class RhDropdown : MonoBehaviour
     public static void CloseAny() { if (open != null) open.Close(); }
 
     public static RhDropdown Create(RectTransform parent, Vector2 size,
-        Func<string[]> choices, Func<int> get, Action<int> set, RectTransform overlay,
+        Func<string[]> choices, Func<int> get, Action<int> set, RectTransform overlay = null,
         Func<int, Color?> swatch = null)
     {
         // The lambda reads d when the button is clicked, not now, so assigning d on the next line

@@ -98,8 +98,8 @@ namespace CydaDor
             Image[] ticks = rt.GetComponentsInChildren<Image>();
             ThemeSwap.AddLook(rt.gameObject, look =>
             {
-                bool round = look == UiLook.RoundTable;
-                bool elden = look == UiLook.EldenTheme;
+                bool round = look == UiLook.Pov;
+                bool elden = look == UiLook.Elden;
                 Sprite trackNew = round ? PovTheme.BarFill(width, ThemeH)
                                   : elden ? EldenTheme.BarFill(width, ChannelH, Color.white) : null;
                 bool themed = trackNew != null;

@@ -6,6 +6,8 @@ using UnityEngine.UI;
 
 namespace CydaDor
 {
+    /// Something other than a slot that takes the item being dragged when it is dropped on it.
+    public interface IItemDropTarget { void TakeDragged(); }
     /// Persistent grid slot — glowing frame, icon, stack count, durability pip.
     public class RuneSlot : MonoBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler
     {

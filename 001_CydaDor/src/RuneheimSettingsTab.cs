@@ -204,7 +204,7 @@ namespace CydaDor
             }
 
             // Just right of the last tab, as tall as it and at least 140 wide.
-            last.transform.GetWorldCorners(c);
+            ((RectTransform)last.transform).GetWorldCorners(c);
             Vector2 lo = parent.InverseTransformPoint(c[0]), hi = parent.InverseTransformPoint(c[2]);
             float height = Mathf.Abs(hi.y - lo.y);
             // A 40-high tab gives a gap of 16; anything 30 or less high gets the 12 floor.

@@ -54,13 +54,13 @@ public static class ShapeArt
     /// <summary>A cached sprite of arbitrary size, drawn by a caller-supplied
     /// pixel function that also receives the pixel dimensions.</summary>
     internal static Sprite Custom(string key, float w, float h,
-        System.Func<float, float, int, int, Color> px, bool fullRect = true)
+        System.Func<float, float, int, int, Color> px, bool fullRect = true, bool trilinear = false)
     {
         // Sizes round to at least one pixel, and the key gains the pixel size so one key prefix
         // serves several sizes. No recipe is noted, so PreDraw never prepares these.
         int pw = Mathf.Max(1, Mathf.RoundToInt(w * Ppu));
         int ph = Mathf.Max(1, Mathf.RoundToInt(h * Ppu));
-        return Make(key + "_" + pw + "x" + ph, pw, ph, (x, y) => px(x, y, pw, ph), fullRect);
+        return Make(key + "_" + pw + "x" + ph, pw, ph, (x, y) => px(x, y, pw, ph), fullRect, mips: trilinear);
     }
 
     // ---------- Background builds ----------
@@ -171,7 +171,7 @@ public static class ShapeArt
     /// returns the first sprite, whatever its px function draws.
     /// </summary>
     static Sprite Make(string key, int w, int h, System.Func<float, float, Color> px,
-        bool fullRect = false, int flat = 0, bool xFree = false)
+        bool fullRect = false, int flat = 0, bool xFree = false, bool mips = false)
     {
         // The recipe is taken and cleared before any early return, so a recipe noted for one call
         // is never credited to a later Make on this thread, even when this call hits the cache.
@@ -199,7 +199,7 @@ public static class ShapeArt
             // Taking a prepared entry removes it, so UploadOne cannot upload the same key again.
             // Its pixels stand in for a fresh Pixels call because the key encodes the pixel size.
             return Create(key, w, h, ready.TryRemove(key, out var r)
-                ? r.Data : Pixels(w, h, px, flat, xFree), fullRect);
+                ? r.Data : Pixels(w, h, px, flat, xFree), fullRect, mips);
         }
     }
 
@@ -235,16 +235,16 @@ public static class ShapeArt
         return a;
     }
 
-    static Sprite Create(string key, int w, int h, Color32[] data, bool fullRect)
+    static Sprite Create(string key, int w, int h, Color32[] data, bool fullRect, bool mips = false)
     {
-        var tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
-        tex.filterMode = FilterMode.Bilinear;
+        var tex = new Texture2D(w, h, TextureFormat.RGBA32, mips);
+        tex.filterMode = mips ? FilterMode.Trilinear : FilterMode.Bilinear;
         tex.wrapMode = TextureWrapMode.Clamp;
         tex.name = "rhui_" + key;
         tex.SetPixels32(data);
         // No mipmaps. The second argument makes the texture unreadable, so its pixels cannot be
         // read back on the CPU afterwards.
-        tex.Apply(false, true); // uploaded; the CPU copy is released
+        tex.Apply(mips, true); // uploaded; the CPU copy is released
         // Tight meshes for glyphs: a full-rect sprite draws its whole rectangle,
         // transparent corners included.
         bool tight = !fullRect && (long)w * h <= 65536;
@@ -447,7 +447,7 @@ public static class ShapeArt
     }
 
     /// <summary>Horizontal rule: transparent far horizontally, peaking in the middle.</summary>
-    public static Sprite HRule(float w, float h)
+    public static Sprite HRule(float w, float h = 1f)
     {
         var gt = GoldTop; var gb = GoldBottom; // gold rule takes the current gradient
         // The theme check comes before Note, so a theme-supplied rule leaves no recipe pending.

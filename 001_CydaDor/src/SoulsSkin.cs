@@ -351,7 +351,7 @@ namespace CydaDor
             KeepOnScreen();
             if (wood != null && wood.enabled) wood.enabled = false;
 
-            PopupSkins.Plate(panel, 0f, die: false);
+            PopupSkins.Plate(panel, 0f, keepOnScreen: false);
             WordDividers.Ensure(panel);
 
             // The well is the page, so it is sized to the page that is open and redone when the page changes size.
@@ -472,7 +472,7 @@ namespace CydaDor
             applied = true;
             KeepOnScreen(classScreen, classPanel);
             if (classWood != null && classWood.enabled) classWood.enabled = false;
-            PopupSkins.Plate(classPanel, 0f, die: false);
+            PopupSkins.Plate(classPanel, 0f, keepOnScreen: false);
             WordDividers.Ensure(classPanel);
             if (UiRoot.Instance != null && UiRoot.Instance.transform.parent == classScreen.parent
                 && UiRoot.Instance.transform.GetSiblingIndex() < classScreen.GetSiblingIndex())

@@ -357,7 +357,7 @@ namespace CydaDor
             foreach (var se in all)
                 if (se != null && Accept(se)) shown.Add(se);
             // FindAll keeps list order, so each group keeps the game's own order inside it.
-            if (Plugin.StatusOrder.Value != Plugin.StatusOrderKind.Vanilla)
+            if (Plugin.StatusOrder.Value != Plugin.StatusOrderKind.Game)
             {                                              // one side for timed, the other for permanents
                 bool timedFirst = Plugin.StatusOrder.Value == Plugin.StatusOrderKind.TimedFirst;
                 var timed = shown.FindAll(StatusRow.Timed);

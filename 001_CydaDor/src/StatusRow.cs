@@ -69,7 +69,7 @@ public class StatusRow : StatusIcons {
                 if (wb < lastUnderMap.y) lastUnderMap.y = wb;
                 // In the Bravilor look with the clean HUD, the strip's right edge lines up with the
                 // compass's right edge.
-                if (UiElement.BravilorLook && UiStyle.CleanHud) {
+                if (UiElement.RuneheimLook && UiStyle.CleanHud) {
                     var wr = UiUtil.ScreenToLocal(parent, wMax).x - parent.rect.max.x;
                     lastUnderMap.x = wr;
                 }
@@ -163,7 +163,7 @@ public class StatusRow : StatusIcons {
         // A null icon text becomes "".
         string text = se.GetIconText() ?? "";
         // With the Always style, or the formats off, the raw icon text is shown.
-        if (!HudFormats.On || HudFormats.Timers == null || HudFormats.Timers.Value == HudFormats.TimerStyle.Always) return text;
+        if (!HudFormats.On || HudFormats.Timers == null || HudFormats.Timers.Value == HudFormats.TimerFmt.AsBefore) return text;
         // The remaining time is m_ttl minus GetDuration(). For example, 600 - 150 gives 450.
         if (se.m_ttl > 0f) return HudFormats.Timer(se.m_ttl - se.GetDuration(), text);
         return HudFormats.RingOnly && LooksLikeTime(text) ? "" : text;

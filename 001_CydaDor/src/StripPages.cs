@@ -8,6 +8,7 @@ using UnityEngine;
 
 namespace CydaDor
 {
+    public enum StripPage { None, Character, Compendium, Trophies, Achievements, LootFilter }
     public static class StripPages
     {
         public static StripPage Current { get; private set; }
@@ -73,10 +74,10 @@ namespace CydaDor
             {
                 // As a postfix, this runs after PassiveTree's Toggle has already opened its
                 // window. That window is hidden here and ours is toggled instead.
-                if (!PovLook.On || !Takes(StripPage.Loot))
+                if (!PovLook.On || !Takes(StripPage.LootFilter))
                 { return; }
                 povLootHide.Invoke(null, null);
-                Toggle(StripPage.Loot);
+                Toggle(StripPage.LootFilter);
             }
             catch (Exception e) { Plugin.Log.LogWarning("PoV loot filter page: " + e.Message); }
         }

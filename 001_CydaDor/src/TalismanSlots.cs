@@ -350,7 +350,7 @@ namespace CydaDor
                     }
                 }
             }
-            catch (Exception e) { RuneheimCore.RhSafe.Swallowed(e, "CydaDor\\Inventory\\TalismanSlots.cs", 170, "LearnedOrder"); }
+            catch (Exception e) { RhSafe.Swallowed(e, "CydaDor\\Inventory\\TalismanSlots.cs", 170, "LearnedOrder"); }
             return ord;
         }
 
@@ -1191,7 +1191,7 @@ namespace CydaDor
             }
             catch (Exception e)
             {
-                RuneheimCore.RhSafe.Swallowed(e, "CydaDor\\Inventory\\TalismanSlots.cs", 526, "RefreshSouls");
+                RhSafe.Swallowed(e, "CydaDor\\Inventory\\TalismanSlots.cs", 526, "RefreshSouls");
             }
         }
 
@@ -1706,7 +1706,7 @@ namespace CydaDor
                 {
                     icon.sprite = item.GetIcon();
                 }
-                catch (Exception e) { RuneheimCore.RhSafe.Swallowed(e, "CydaDor\\Inventory\\TalismanSlots.cs", 762, "Weapons"); }
+                catch (Exception e) { RhSafe.Swallowed(e, "CydaDor\\Inventory\\TalismanSlots.cs", 762, "Weapons"); }
                 var iRt = icon.rectTransform;
                 iRt.pivot = new Vector2(0f, 0.5f);
                 iRt.anchorMin = iRt.anchorMax = new Vector2(0f, 0.5f);

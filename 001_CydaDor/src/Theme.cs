@@ -585,8 +585,6 @@ namespace CydaDor
             return Sprite.Create(NewTex(S, S, px, crisp: true), new Rect(0, 0, S, S), new Vector2(0.5f, 0.5f), 100);
         }
 
-        public static Sprite RuneSprite, RuneGlowSprite, CircleSprite;
-
         public static TMP_FontAsset RuneFont
         {
             get

@@ -388,7 +388,7 @@ namespace CydaDor
             }
             // With keepArt, art that is not a known game part and not a generic
             // sprite is left as it is.
-            if (keepOwnArt && img.sprite != null && GameParts.OfSprite(img.sprite.name) == GameParts.None && !GenericSprite(img.sprite.name)) return true;
+            if (keepOwnArt && img.sprite != null && GameParts.OfSprite(img.sprite.name) == GamePart.Unknown && !GenericSprite(img.sprite.name)) return true;
             // Large backers are restamped as dark wells.
             if (sel == null && r.width >= 80f && r.height >= 40f
                 && !n.Contains("icon") && !n.Contains("standing") && !n.Contains("frame")

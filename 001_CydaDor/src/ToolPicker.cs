@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Jotunn.Managers;
-using BravilorCore;
+using RuneheimCore;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -30,7 +30,7 @@ internal static class ToolPicker {
     static bool blocked;
 
     public static void Init () {
-        try { Hook(); } catch (Exception e) { BravilorCore.RhSafe.Swallowed(e); }
+        try { Hook(); } catch (Exception e) { RhSafe.Swallowed(e); }
     }
 
     // This is kept in its own frame, so a failure to bind here is swallowed by Init.

@@ -253,7 +253,7 @@ namespace CydaDor
                     // gets equipped; anything sitting in an equipment slot moves
                     // to a free cell of the main grid.
                     if (!InventorySlots.Enabled) return true;        // pockets off: vanilla
-                    if (InventorySlots.EquipKindFor(item) != EquipSlotKind.None && !p.IsItemEquiped(item))
+                    if (InventorySlots.EquipKindFor(item) != InventorySlots.Kind.None && !p.IsItemEquiped(item))
                     {
                         p.EquipItem(item);
                         __instance.m_moveItemEffects.Create(__instance.transform.position, Quaternion.identity);

@@ -112,7 +112,7 @@ public static class UiParts
     /// <summary>
     /// A single, non-wrapping line of text; what does not fit is cut off with an ellipsis.
     /// </summary>
-    public static TMP_Text Label(RectTransform parent, string text, int size, Color color, TextAnchor align)
+    public static TMP_Text Label(RectTransform parent, string text, int size, Color color, TextAnchor align = TextAnchor.MiddleLeft)
     {
         TMP_Text t = UiUtil.NewText("Label", parent, size, color, align, Vector2.zero, true);
         t.text = text;
@@ -124,8 +124,9 @@ public static class UiParts
     }
 
     /// <summary>One anchored element: top-left is (0,1), top-right (1,1), centre (0.5,0.5).</summary>
-    public static void Place(RectTransform rt, Vector2 anchor, Vector2 pos, Vector2 size)
+    public static void Place(Transform t, Vector2 anchor, Vector2 pos, Vector2 size)
     {
+        var rt = (RectTransform)t;
         // Anchor and pivot share one point, so pos is measured from that corner. Anchor (1,1) with
         // pos (-10,-10) puts the top-right corner 10 px in from the parent's.
         rt.anchorMin = rt.anchorMax = rt.pivot = anchor;

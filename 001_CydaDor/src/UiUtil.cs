@@ -1,5 +1,4 @@
 using System;
-using RuneheimAssets;
 using RuneheimCore;
 using TMPro;
 using UnityEngine;
@@ -130,15 +129,15 @@ namespace CydaDor
 
         // Text: the heading or body font when loaded, else the game's font, and an explicit colour.
         public static TMP_Text NewText(string name, Transform parent, int size,
-                                       Color color, TextAnchor align,
-                                       Vector2 sizeDelta, bool heading = true)
+                                       Color color, TextAnchor align = TextAnchor.UpperLeft,
+                                       Vector2 sizeDelta = default, bool bold = true)
         {
             var rt = NewRect(name, parent);
             rt.sizeDelta = sizeDelta;
             // Body text uses only the body font. Headings prefer the heading font, then the body
             // font. Neither is used before Fonts.Ready, and anything unresolved falls back to the
             // game's font.
-            TMP_FontAsset font = !heading ? (Fonts.Ready ? Fonts.Body : null)
+            TMP_FontAsset font = !bold ? (Fonts.Ready ? Fonts.Body : null)
                        : !Fonts.Ready ? null : Fonts.Heading ?? Fonts.Body;
             if (font == null) font = AnyFont();
             bool wasActive = rt.gameObject.activeSelf;
@@ -215,7 +214,7 @@ namespace CydaDor
 
         // Give an image a kit look: the kit's art when it is loaded, else the fallback
         // sprite, sliced.
-        public static void Look(Image img, KitDraw.Look look, Sprite fallback)
+        public static void Look(Image img, KitDraw.Look look, Sprite fallback = null)
         {
             if (img == null) return;
             // Clean mode: no art at all.

@@ -5,6 +5,7 @@ namespace CydaDor {
 // --- Classify existing game parts by their sprite / image name -------------
 // Targets are matched by NAME so this works no matter whose UI is being
 // restyled (vanilla, BravilorCrafter, BravilorForge...). Unknown = untouched.
+public enum GamePart { Unknown, SunkenSlot, SlotEquipped, SlotQueued, SelectedMark, Panel, PanelMask, Slot, ButtonGlow, TabButton, Button, Field, Braid, Knot, Separator, Darken }
 public static class GameParts {
   // Match the object's name first, then fall back to the sprite's name.
   public static GamePart Of(Image img, Sprite sprite) {

@@ -29,7 +29,9 @@ public static class KitDraw {
   static readonly Dictionary<long, Sprite> cache = new Dictionary<long, Sprite>();
   static int cacheVersion = -1;
 
-  public enum Look { Window, Slot, SlotSel, Button, ButtonHover, Tab, Divider, Well }
+  public enum Look { Window, Slot, SlotSel, Button, ButtonHover, Tab, Divider, Well,
+    // names other callers use for the same plates
+    SlotHot = SlotSel, SlotHover = SlotSel, Selected = SlotSel, Lit = SlotSel, Plain = Slot, Panel = Slot, Bar = Button, BarHover = ButtonHover }
 
   public static Sprite Get(int wU, int hU, Look look) {
     using (Perf.Scope scope = Perf.Time("kitdraw")) {
