@@ -102,10 +102,10 @@ namespace CydaDor
             {
                 sb.Append(H("Runeheim QOL"));
                 sb.Append(Row("Shift + " + Game("Use", "E"), "On a smelter, kiln or other machine: its automation window. On a chest: rename it"));
-                sb.Append(Row(ModKey(QolGuid, "Freecam", "Key", "B"), "Freecam building, near a crafting station"));
+                sb.Append(Row(ModKey(Plugin.Guid, "Freecam", "Key", "B"), "Freecam building, near a crafting station"));
                 // "unbound" doubles as both the fallback and the skip marker. A missing entry and
                 // a cleared key both hide the row.
-                var ag = ModKey(QolGuid, "Logistics", "Toggle key", "unbound");
+                var ag = ModKey(Plugin.Guid, "Logistics", "Toggle key", "unbound");
                 if (ag != "unbound") sb.Append(Row(ag, "Crafting and building from nearby chests on / off"));
                 foreach (var (a, what) in new[] { ("Sort key", "Sort your bag"), ("Pull key", "Pull: top up materials from nearby chests"),
                     ("Store key", "Store: put items into nearby chests that hold them") })

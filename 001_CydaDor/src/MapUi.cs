@@ -56,8 +56,7 @@ namespace CydaDor
 
         private static ConfigEntry<bool> QolDiscoveries()
         {
-            if (!Chainloader.PluginInfos.TryGetValue("welnelix.runeheimqol", out var q) || q.Instance == null) return null;
-            return q.Instance.Config.TryGetEntry("Discoveries", "Show on the map", out ConfigEntry<bool> e) ? e : null;
+            return Discoveries.ShowOnMap;
         }
 
         public static void Init(ConfigFile c)

@@ -145,6 +145,7 @@ namespace CydaDor
             gameObject.AddComponent<PovTreePad>();
             gameObject.AddComponent<VneiTabFix>();
             gameObject.AddComponent<MenuTabs>();
+            gameObject.AddComponent<Discoveries>();
             ModDir = System.IO.Path.GetDirectoryName(Info.Location);
 
             // PoV is a soft dependency, so when installed it has already loaded and shows up here.
@@ -223,6 +224,7 @@ namespace CydaDor
             RuneheimCore.RhServer.Watch(Config);
             RhLoc.AddFolder(Path.Combine(Path.GetDirectoryName(Info.Location), "translations"));
             Pieces.Init(Config);
+            Logistics.Init(Config); LootRule.Init(Config); Discoveries.Init(Config);
             // Wrapped so a failing bind only logs and the rest of Awake, including Harmony
             // patching, still runs.
             try { Appearance.Bind(Config); }
@@ -279,6 +281,7 @@ namespace CydaDor
             // Chat and console text must not trigger the settings key or pad shortcuts below.
             bool typing = (Console.instance != null && Console.IsVisible()) ||
                           (Chat.instance != null && Chat.instance.HasFocus());
+            Logistics.Tick(typing); Machines.Tick();
             MenuEscape.Tick();
             // While editing, Escape or the settings key ends the session.
             if (LayoutEditor.Editing && (RhKeys.Fired(SettingsKey) || Input.GetKeyDown(KeyCode.Escape))) { LayoutEditor.Toggle(); return; }

@@ -63,7 +63,7 @@ public static class UiStyle {
             // Any error while reading the dialogs counts as no vanilla popup.
             try {
                 return !PovBridge.LootFilterOpen && !PovBridge.ScreenOpen &&
-                    !((g.m_textsDialog != null && g.m_textsDialog.gameObject.activeInHierarchy) ||
+                    ((g.m_textsDialog != null && g.m_textsDialog.gameObject.activeInHierarchy) ||
                       (g.m_trophiesPanel != null && g.m_trophiesPanel.activeInHierarchy) ||
                       (g.m_achievementsPanel != null && g.m_achievementsPanel.gameObject.activeInHierarchy) ||
                       (g.m_skillsDialog != null && g.m_skillsDialog.gameObject.activeInHierarchy) ||

@@ -11,7 +11,7 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
+        static GameObject ManagerObject;
         static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx"), UnityLog = Logger.CreateLogSource("Unity Log");
         static void OnUnityLog(string message, string stack, LogType type) => UnityLog.Log(type == LogType.Log ? LogLevel.Info : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error,
             type == LogType.Exception && !string.IsNullOrEmpty(stack)

@@ -16,7 +16,6 @@ namespace BepInEx.Configuration
         public BepInPlugin OwnerMetadata { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
@@ -80,7 +79,6 @@ namespace BepInEx.Configuration
                 }
             }
             finally { SaveOnConfigSet = save; }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()

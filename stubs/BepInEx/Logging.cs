@@ -10,13 +10,10 @@ namespace BepInEx.Logging
     public static class Logger
     {
         public static List<string> Lines { get; } = new List<string>();
-        public static event Action<string> LineWritten;
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
         internal static void Write(LogLevel level, string source, object data)
         {
-            var line = $"[{level,-7}:{source,10}] {data}";
-            lock (Lines) Lines.Add(line);
-            LineWritten?.Invoke(line);
+            lock (Lines) Lines.Add($"[{level,-7}:{source,10}] {data}");
         }
     }
 

@@ -56,7 +56,7 @@ namespace Host
             GUIManager.Reset();
             SynchronizationManager.Instance.Reset();
             lock (BepInEx.Logging.Logger.Lines) BepInEx.Logging.Logger.Lines.Clear();
-            GameType?.GetMethod("Reset", BindingFlags.Public | BindingFlags.Static, Type.EmptyTypes)?.Invoke(null, null);
+            try { GameType?.GetMethod("Reset", BindingFlags.Public | BindingFlags.Static, Type.EmptyTypes)?.Invoke(null, null); } catch (Exception) { }
         }
 
         public void Exec(string line)
@@ -102,14 +102,14 @@ namespace Host
                 case "rclick": Click(Find(rest), PointerEventData.InputButton.Right); break;
                 case "hover": Hover(Find(rest)); break;
                 case "type": TypeText(rest); break;
-                case "give": Game("Give", a[0], a.Length > 1 ? int.Parse(a[1], Inv) : 1); Frames(1); break;
-                case "equip": Game("Equip", a[0]); Frames(1); break;
+                case "give": Game("Give", NameAndCount(a, out var n), n); Frames(1); break;
+                case "equip": Game("Equip", rest); Frames(1); break;
                 case "damage": Game("Damage", F(a[0])); Frames(1); break;
-                case "eat": Game("Eat", a[0]); Frames(1); break;
+                case "eat": Game("Eat", rest); Frames(1); break;
                 case "status": Game("Status", a[0], a.Length > 1 ? F(a[1]) : 0f); Frames(1); break;
                 case "open": Game("Open", a[0], a.Length > 1 ? string.Join(" ", a.Skip(1)) : null); Frames(2); break;
                 case "close": Game("Close"); Frames(2); break;
-                case "enemy": Game("Enemy", a[0], a.Length > 1 ? int.Parse(a[1], Inv) : 1); Frames(1); break;
+                case "enemy": Game("Enemy", NameAndCount(a, out var lv), lv); Frames(1); break;
                 case "pin": Game("Pin", a[0], F(a[1]), F(a[2])); Frames(1); break;
                 case "look": Game("Look", a[0], string.Join(" ", a.Skip(1))); Frames(1); break;
                 case "set": Set(rest); Frames(1); break;
@@ -182,10 +182,12 @@ namespace Host
             {
                 try
                 {
-                    var file = Path.Combine(AppContext.BaseDirectory, m + ".dll");
-                    list.AddRange(Plugins(File.Exists(file) ? Assembly.LoadFrom(file) : Assembly.Load(m)));
+                    Assembly asm;
+                    try { asm = Assembly.Load(m); }
+                    catch (FileNotFoundException) { asm = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, m + ".dll")); }
+                    list.AddRange(Plugins(asm));
                 }
-                catch (Exception e) { Print($"! no plug-in assembly {m}: {e.Message}"); }
+                catch (Exception e) { Print($"! no plug-in assembly {m}: {e.Message.Trim()}"); }
             }
             var cyda = Type.GetType("CydaDor.Plugin, CydaDor");
             if (cyda != null) list.Add(cyda);
@@ -228,6 +230,13 @@ namespace Host
         }
 
         static float F(string s) => float.Parse(s, Inv);
+        static string NameAndCount(string[] a, out int n)
+        {
+            n = 1;
+            bool last = a.Length > 1 && int.TryParse(a[a.Length - 1], NumberStyles.Integer, Inv, out n);
+            if (!last) n = 1;
+            return string.Join(" ", last ? a.Take(a.Length - 1) : a);
+        }
 
         static KeyCode Key(string s)
         {
@@ -352,9 +361,11 @@ namespace Host
             string s = tmp != null ? tmp.text : txt != null ? txt.text : null;
             if (s != null) sb.Append(" \"").Append(s.Replace("\n", "\\n")).Append('"');
             var img = t.GetComponent<Image>();
-            if (img != null && img.sprite != null) sb.Append(" sprite=").Append(img.sprite.name);
+            if (img != null && img.sprite != null) sb.Append(" sprite=").Append(string.IsNullOrEmpty(img.sprite.name) ? "(unnamed)" : img.sprite.name);
             var g = t.GetComponent<Graphic>();
-            if (g != null) sb.Append(" #").Append(ColorUtility.ToHtmlStringRGBA(g.color));
+            if (g != null) sb.Append(" #").Append(ColorUtility.ToHtmlStringRGBA(g.color)).Append(g.enabled ? "" : " (disabled)");
+            var cg = t.GetComponent<CanvasGroup>();
+            if (cg != null && cg.alpha < 1f) sb.Append(" alpha=").Append(cg.alpha.ToString("0.##", Inv));
             Print(sb.ToString());
             if (level < depth)
                 for (int i = 0; i < t.childCount; i++) Dump(t.GetChild(i), depth, level + 1);

@@ -20,7 +20,8 @@ namespace RuneheimCore
             public Func<GameObject> First;
             public Func<IEnumerable<RectTransform>> More;
             public Func<RectTransform> Box;
-            public bool Above;
+            public bool Above, WasOpen;
+            public int OpenedAt;
             public string SubName, TabName, Extra, Hint;
             public readonly List<PadAct> Acts = new List<PadAct>();
             public bool IsOpen => Root != null && Root.gameObject.activeInHierarchy && (Open == null || Open());
@@ -123,11 +124,16 @@ namespace RuneheimCore
             Group top = null;
             for (int i = Groups.Count - 1; i >= 0; i--)
             {
-                if (Groups[i].Root == null) { Groups.RemoveAt(i); continue; }
-                if (top == null && Groups[i].IsOpen) top = Groups[i];
+                var g = Groups[i];
+                if (g.Root == null) { Groups.RemoveAt(i); continue; }
+                bool open = g.IsOpen;
+                if (open && !g.WasOpen) g.OpenedAt = Time.frameCount;
+                g.WasOpen = open;
+                if (open && (top == null || g.OpenedAt > top.OpenedAt)) top = g;
             }
             if (top != shownGroup) { shownGroup = top; if (top != null && Using && top.First != null) Focus(top.First()); }
-            if (top == null) { if (Down(Button.View)) ToolPicker?.Invoke(); return; }
+            if (Down(Button.View) && Player.m_localPlayer != null && !InventoryGui.IsVisible() && !Menu.IsVisible()) { ToolPicker?.Invoke(); return; }
+            if (top == null) return;
             foreach (Button b in Enum.GetValues(typeof(Button)))
             {
                 if (!Down(b)) continue;

@@ -1,4 +1,4 @@
-// Stand-in for the game engine (UnityEngine.Events): UnityEvent and UnityAction.
+// Stand-in for the game engine (UnityEngine): UnityEvent and UnityAction (namespace UnityEngine.Events).
 using System;
 using System.Collections.Generic;
 using System.Reflection;

@@ -1,4 +1,4 @@
-// Stand-in for the game engine (UnityEngine): Debug, Application, Resources, attributes, scenes, Matrix4x4 and small engine services.
+// Stand-in for the game engine (UnityEngine): Debug, Application, Resources, attributes, ScriptableObject, LayerMask, scenes.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -55,6 +55,8 @@ namespace VNEI.UI
         {
             gameObject.SetActive(on);
             tab.interactable = !on;
+            var gui = InventoryGui.instance;
+            if (on && gui != null) gui.m_tabCraft.interactable = gui.m_tabUpgrade.interactable = true;
             if (on && ObjectDB.instance != null)
                 list.text = string.Join("\n", ObjectDB.instance.m_items.Where(i => i != null).Select(i => i.name).OrderBy(n => n));
         }

@@ -164,7 +164,7 @@ public static partial class GameHost
         var piece = go.AddComponent<Piece>(); piece.m_name = name; piece.SetCreator(p.GetPlayerID());
         switch (kind)
         {
-            case "chest": var c = go.AddComponent<Container>(); c.m_name = name; break;
+            case "chest": var c = go.AddComponent<Container>(); c.m_name = name; Chest = c; break;
             case "station": var s = go.AddComponent<CraftingStation>(); s.m_name = Stations.TryGetValue(name, out var st) ? st.m_name : name; break;
             default: Machine(go, name); break;
         }
@@ -182,6 +182,24 @@ public static partial class GameHost
             case "sapcollector": go.AddComponent<ResourceRoot>(); var sc = go.AddComponent<SapCollector>(); sc.m_name = "$piece_sapcollector"; sc.m_spawnItem = I("Resin"); break;
             default: var k = go.AddComponent<CookingStation>(); k.m_name = "$piece_cookingstation"; k.m_overCookedItem = I("Coal"); k.m_conversion.Add(new CookingStation.ItemConversion { m_from = I("RawMeat"), m_to = I("CookedMeat"), m_cookTime = 25f }); break;
         }
+    }
+    public static Container Chest;
+    public static void Stock(string item, int n = 1) => Chest.GetInventory().AddItem(item, n, 1, 0, 0, "");
+    public static void Kill(string by = "")
+    {
+        var c = Player.m_localPlayer.m_hoveringCreature;
+        var hit = new HitData(); hit.m_damage.m_damage = c.GetHealth() + 1f; hit.m_point = c.transform.position;
+        if (by == "player") hit.SetAttacker(Player.m_localPlayer);
+        c.Damage(hit);
+    }
+    public static MineRock Hit(string rock)
+    {
+        var p = Player.m_localPlayer;
+        var go = new GameObject(rock); go.transform.position = p.transform.position + p.transform.forward * 2f;
+        var r = go.AddComponent<MineRock>();
+        var hit = new HitData(); hit.m_damage.m_pickaxe = 10f; hit.m_point = go.transform.position; hit.SetAttacker(p);
+        r.Damage(hit);
+        return r;
     }
     public static void Tick() { }
 }

@@ -77,7 +77,7 @@ public class Player : Humanoid
         UpdateStats(dt);
         UpdateHover();
         if (this != m_localPlayer || !TakeInput()) return;
-        if (m_hovering != null && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
+        if (m_hovering != null && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         UpdatePlacement(true, dt);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -87,6 +87,19 @@ public static partial class GameHost
                     inv?.Show(null);
                     break;
                 }
+            case "store":
+            case "trader":
+                {
+                    var t = UnityEngine.Object.FindObjectsOfType<Trader>().FirstOrDefault(x => name == null || x.name == name || x.m_name == name);
+                    if (t == null && ObjectDB.instance != null)
+                    {
+                        t = new GameObject(name ?? "Trader").AddComponent<Trader>();
+                        t.m_name = name ?? "Trader";
+                        foreach (var p in ObjectDB.instance.m_items.Take(4)) t.m_items.Add(new Trader.TradeItem { m_prefab = p.GetComponent<ItemDrop>(), m_stack = 1, m_price = 10 });
+                    }
+                    if (t != null) StoreGui.instance?.Show(t);
+                    break;
+                }
             case "map": Minimap.instance?.SetMapMode(Minimap.MapMode.Large); break;
             case "pause": Menu.instance?.Show(); break;
             case "settings":

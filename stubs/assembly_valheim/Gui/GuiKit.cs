@@ -103,5 +103,5 @@ public static class GuiKit
         s_escapeFrame = Time.frameCount;
         return true;
     }
-    public static void Safe(Action a) { try { a(); } catch (Exception e) { Debug.LogWarning(e.ToString()); } }
+    public static T Size<T>(T c, float w, float h) where T : Component { ((RectTransform)c.transform).sizeDelta = new Vector2(w, h); return c; }
 }

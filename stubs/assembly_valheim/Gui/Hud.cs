@@ -22,7 +22,7 @@ public class Hud : MonoBehaviour
     private readonly List<RectTransform> m_statusEffects = new List<RectTransform>();
     private readonly List<StatusEffect> m_tempStatusEffects = new List<StatusEffect>();
     private bool m_userHidden;
-    private float m_staminaFlash, m_eitrFlash;
+    private float m_staminaFlash, m_eitrFlash, m_lastStamina = -1f, m_lastEitr = -1f;
     private void Awake() => GuiKit.Build(BuildGui);
     private void BuildGui()
     {
@@ -80,7 +80,6 @@ public class Hud : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildHud.activeSelf && instance.m_buildUi.IsOpen;
-    public static bool InRadial() => false;
     public void TogglePieceSelection() { if (m_buildUi.IsOpen) m_buildUi.Hide(); else m_buildUi.Show(Player.m_localPlayer); }
     public void HidePieceSelection() => m_buildUi.Hide();
     public void SetUserHidden(bool hidden) { m_userHidden = hidden; m_rootObject.SetActive(!hidden); }
@@ -114,6 +113,8 @@ public class Hud : MonoBehaviour
         m_staminaBar2Fast.SetMaxValue(max); m_staminaBar2Fast.SetValue(v);
         m_staminaBar2Slow.SetMaxValue(max); m_staminaBar2Slow.SetValue(v);
         m_staminaText.text = Mathf.CeilToInt(v).ToString();
+        if (v <= 0f && m_lastStamina > 0f) StaminaBarEmptyFlash();
+        m_lastStamina = v;
         if (m_staminaFlash > 0f) m_staminaFlash -= dt;
     }
     private void UpdateEitr(Player player, float dt)
@@ -123,6 +124,8 @@ public class Hud : MonoBehaviour
         m_eitrBarFast.SetMaxValue(max); m_eitrBarFast.SetValue(v);
         m_eitrBarSlow.SetMaxValue(max); m_eitrBarSlow.SetValue(v);
         m_eitrText.text = Mathf.CeilToInt(v).ToString();
+        if (max > 0f && v <= 0f && m_lastEitr > 0f) EitrBarEmptyFlash();
+        m_lastEitr = v;
         if (m_eitrFlash > 0f) m_eitrFlash -= dt;
     }
     public void StaminaBarEmptyFlash() { m_staminaFlash = 0.5f; }
@@ -254,7 +257,7 @@ public class BuildUi : MonoBehaviour
         foreach (int cat in cats)
         {
             int c = cat;
-            var b = GuiKit.Button(m_tagRoot, "TagButton", () => { m_currentTagId = c; Refresh(); });
+            var b = GuiKit.Size(GuiKit.Button(m_tagRoot, "TagButton", () => { m_currentTagId = c; Refresh(); }), 120f, 40f);
             var tag = b.gameObject.AddComponent<BuildUiTagButton>();
             tag.m_tagId = cat;
             tag.m_label = GuiKit.Text(b.transform, "Label", ((Piece.PieceCategory)cat).ToString());
@@ -262,7 +265,7 @@ public class BuildUi : MonoBehaviour
         foreach (var p in pieces.Where(p => (int)p.m_category == m_currentTagId))
         {
             var piece = p;
-            var b = GuiKit.Button(m_pieceRoot, "PieceButton", () => OnPieceClicked(piece));
+            var b = GuiKit.Size(GuiKit.Button(m_pieceRoot, "PieceButton", () => OnPieceClicked(piece)), 64f, 64f);
             var pb = b.gameObject.AddComponent<BuildUiPieceButton>();
             pb.Piece = piece;
             pb.m_icon = GuiKit.Img(b.transform, "Piece Icon");
@@ -303,6 +306,7 @@ public class HotkeyBar : MonoBehaviour
     private void BuildGui()
     {
         m_elementPrefab = GuiKit.Go(transform, "HotKeyElement", false);
+        ((RectTransform)m_elementPrefab.transform).sizeDelta = new Vector2(64f, 64f);
         var t = m_elementPrefab.transform;
         GuiKit.Img(t, "sunken"); GuiKit.Img(t, "selected", false); GuiKit.Img(t, "icon"); GuiKit.Text(t, "binding");
         GuiKit.Text(t, "amount"); GuiKit.Add<GuiBar>(t, "durability", false); GuiKit.Img(t, "equiped", false); GuiKit.Img(t, "queued", false);
@@ -470,7 +474,6 @@ public class EnemyHud : MonoBehaviour
                 m_huds.Remove(c);
             }
     }
-    public int HudCount() => m_huds.Count;
 }
 public class MessageHud : MonoBehaviour
 {

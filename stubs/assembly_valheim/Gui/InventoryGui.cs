@@ -59,12 +59,12 @@ public class InventoryGui : MonoBehaviour
         var t = transform;
         m_inventoryRoot = GuiKit.Rt(t, "root", false);
         var r = m_inventoryRoot;
-        m_player = GuiKit.Rt(r, "Player");
+        m_player = GuiKit.Size(GuiKit.Rt(r, "Player"), 600f, 420f);
         GuiKit.Img(m_player, "Bkg");
         m_playerGrid = GuiKit.Add<InventoryGrid>(m_player, "PlayerGrid");
         var armor = GuiKit.Rt(m_player, "Armor"); GuiKit.Img(armor, "armor_icon"); m_armor = GuiKit.Text(armor, "ac_text");
         var weight = GuiKit.Rt(m_player, "Weight"); GuiKit.Img(weight, "weight_icon"); m_weight = GuiKit.Text(weight, "weight_text");
-        m_container = GuiKit.Rt(r, "Container", false);
+        m_container = GuiKit.Size(GuiKit.Rt(r, "Container", false), 600f, 320f);
         GuiKit.Img(m_container, "Bkg");
         m_containerName = GuiKit.Text(m_container, "container_name");
         m_containerGrid = GuiKit.Add<InventoryGrid>(m_container, "ContainerGrid");
@@ -78,7 +78,7 @@ public class InventoryGui : MonoBehaviour
         m_textsButton = GuiKit.Button(m_infoPanel, "Texts", OnOpenTexts); GuiKit.Img(m_textsButton.transform, "Icon");
         m_achievementsButton = GuiKit.Button(m_infoPanel, "Achievements", OnOpenAchievements); GuiKit.Img(m_achievementsButton.transform, "Background"); GuiKit.Img(m_achievementsButton.transform, "Image");
         m_pvp = GuiKit.Toggle(m_infoPanel, "PVP"); m_pvpText = GuiKit.Text(m_pvp.transform, "Label", "$inventory_pvp");
-        m_crafting = GuiKit.Rt(r, "Crafting");
+        m_crafting = GuiKit.Size(GuiKit.Rt(r, "Crafting"), 720f, 600f);
         var c = m_crafting;
         GuiKit.Img(c, "Bkg"); GuiKit.Img(c, "Darken", false); GuiKit.Text(c, "topic", "$inventory_crafting");
         var tabs = GuiKit.Rt(c, "TabsButtons");
@@ -142,6 +142,7 @@ public class InventoryGui : MonoBehaviour
     private static GameObject RecipeElementPrefab()
     {
         var go = GuiKit.Go(null, "RecipeElement");
+        ((RectTransform)go.transform).sizeDelta = new Vector2(300f, 28f);
         DontDestroyOnLoad(go);
         GuiKit.Img(go.transform, "bkg"); GuiKit.Img(go.transform, "selected", false); GuiKit.Img(go.transform, "icon");
         GuiKit.Text(go.transform, "name"); GuiKit.Add<GuiBar>(go.transform, "Durability", false); GuiKit.Text(go.transform, "QualityLevel", "", false);

@@ -147,6 +147,7 @@ public class InventoryGrid : MonoBehaviour
     {
         if (s_prefab != null) return s_prefab;
         var go = s_prefab = GuiKit.Go(null, "InventoryElement");
+        ((RectTransform)go.transform).sizeDelta = new Vector2(64f, 64f);
         DontDestroyOnLoad(go);
         var t = go.transform;
         GuiKit.Img(t, "sunken"); GuiKit.Img(t, "dropFocus", false);
@@ -198,6 +199,7 @@ public class InventoryGrid : MonoBehaviour
         if (m_elements.Count != w * h || m_width != w)
         {
             m_width = w; m_height = h;
+            m_gridRoot.sizeDelta = new Vector2(w * m_elementSpace, h * m_elementSpace);
             foreach (var old in m_elements) if (old != null) { old.transform.SetParent(null, false); Destroy(old.gameObject); }
             m_elements.Clear();
             for (int y = 0; y < h; y++)
@@ -277,7 +279,6 @@ public class InventoryGrid : MonoBehaviour
         if (pos.x < 0 || m_inventory == null) return;
         m_onRightClick?.Invoke(this, m_inventory.GetItemAt(pos.x, pos.y), pos);
     }
-    public ItemDrop.ItemData GetGamepadSelectedItem() => m_inventory?.GetItemAt(m_selected.x, m_selected.y);
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {
         var at = m_inventory.GetItemAt(pos.x, pos.y);

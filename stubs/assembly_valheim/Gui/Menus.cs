@@ -161,7 +161,6 @@ public class UnifiedPopup : MonoBehaviour
     private Button buttonLeft, buttonCenter, buttonRight, buttonConfirm;
     private TMP_Text headerText, bodyText;
     private readonly Stack<PopupBase> popupStack = new Stack<PopupBase>();
-    public static UnifiedPopup Instance => instance;
     private void Awake() => GuiKit.Build(BuildGui);
     private void BuildGui()
     {
@@ -414,8 +413,8 @@ public class Terminal : MonoBehaviour
     private void Awake() => GuiKit.Build(BuildGui);
     protected virtual void BuildGui()
     {
-        m_chatWindow = GuiKit.Rt(transform, "Window", false);
-        GuiKit.Img(m_chatWindow, "Bkg");
+        m_chatWindow = GuiKit.Size(GuiKit.Rt(transform, "Window", false), 600f, 400f);
+        GuiKit.Size(GuiKit.Img(m_chatWindow, "Bkg"), 440f, 300f);
         m_output = GuiKit.Text(m_chatWindow, "Output");
         m_input = GuiKit.Go(m_chatWindow, "Input").AddComponent<GuiInputField>();
         m_input.textComponent = GuiKit.Text(m_input.transform, "Text");

@@ -105,7 +105,6 @@ public class Minimap : MonoBehaviour
     }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsOpen() => instance != null && (instance.m_largeRoot.activeSelf || instance.m_mode == MapMode.Large);
-    public static bool InTextInput() => false;
     public void SetMapMode(MapMode mode)
     {
         if (mode == m_mode) return;

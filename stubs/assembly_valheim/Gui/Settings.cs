@@ -107,10 +107,11 @@ public class Settings : MonoBehaviour
     private void BuildGui()
     {
         instance = this;
-        m_panel = GuiKit.Rt(transform, "Panel");
+        m_panel = GuiKit.Size(GuiKit.Rt(transform, "Panel"), 900f, 700f);
         GuiKit.Img(m_panel, "Bkg");
         GuiKit.Text(m_panel, "Topic", "$settings_topic");
-        var tabs = GuiKit.Rt(m_panel, "TabButtons");
+        var tabs = GuiKit.Size(GuiKit.Rt(m_panel, "TabButtons"), 700f, 40f);
+        tabs.gameObject.AddComponent<HorizontalLayoutGroup>().spacing = 8f;
         m_tabContent = GuiKit.Rt(m_panel, "TabContent");
         m_tabHandler = tabs.gameObject.AddComponent<TabHandler>();
         m_tabHandler.m_gamepadNavigateLeft = "JoyLBumper"; m_tabHandler.m_gamepadNavigateRight = "JoyRBumper";
@@ -124,7 +125,7 @@ public class Settings : MonoBehaviour
     }
     private void AddPage<T>(Transform tabs, string name, string hint) where T : SettingsBase
     {
-        var b = GuiKit.Button(tabs, name, null, "$settings_" + name.ToLowerInvariant());
+        var b = GuiKit.Size(GuiKit.Button(tabs, name, null, "$settings_" + name.ToLowerInvariant()), 160f, 40f);
         if (hint != null) GuiKit.Text(b.transform, "KeyHint", hint);
         var page = GuiKit.Add<T>(m_tabContent, name);
         m_pages.Add(page);

@@ -114,10 +114,10 @@ public class FejdStartup : MonoBehaviour
         m_openServerToggle.onValueChanged.AddListener(_ => UpdatePasswordError());
         m_serverPassword.onValueChanged.AddListener(_ => UpdatePasswordError());
         var wb = GuiKit.Rt(wp, "Buttons");
-        m_worldBack = GuiKit.Button(wb, "Back", OnStartGameBack, "$menu_back");
         m_worldRemove = GuiKit.Button(wb, "Remove", OnWorldRemove, "$menu_remove");
         GuiKit.Button(wb, "New", OnWorldNew, "$menu_new");
         m_serverOptionsButton = GuiKit.Button(wb, "WorldModifiers", OnServerOptions, "$menu_worldmodifiers");
+        m_worldBack = GuiKit.Button(wb, "Back", OnStartGameBack, "$menu_back");
         m_worldStart = GuiKit.Button(wb, "Start", OnWorldStart, "$menu_start");
         m_serverOptions = GuiKit.Add<ServerOptionsGUI>(sg, "ServerOptions", false);
         m_serverListPanel = GuiKit.Go(tabs, "JoinPanel", false);
