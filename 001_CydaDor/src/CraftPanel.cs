@@ -310,6 +310,8 @@ namespace CydaDor
             }
         }
 
+        static ItemDrop.ItemData RowItem(InvBridge.RecipeRow r) => r.Item ?? (r.Recipe != null && r.Recipe.m_item != null ? r.Recipe.m_item.m_itemData : null);
+
         // Buckets a crafted item (and a resource) into the filter chips.
         public static string Group(ItemDrop.ItemData it)
         {
@@ -464,9 +466,14 @@ namespace CydaDor
 
             int shown = 0;
             float y = 6f;
-            for (int i = 0; i < data.Count; i++)
+            string lastGroup = null;
+            var order = new List<int>();
+            for (int i = 0; i < data.Count; i++) order.Add(i);
+            if (Plugin.GroupRecipes.Value) order.Sort((a, b) => Array.IndexOf(Filters, Group(RowItem(data[a]))).CompareTo(Array.IndexOf(Filters, Group(RowItem(data[b])))) is int c && c != 0 ? c : a.CompareTo(b));
+            foreach (int i in order)
             {
                 InvBridge.RecipeRow row = data[i];
+                if (!Plugin.ShowUncraftable.Value && !row.CanCraft) continue;
                 // Rows match on both recipe and item, because upgrade rows share a recipe and
                 // differ by item.
                 bool isSel = row.Recipe == sel.Recipe && row.Item == sel.Item;
@@ -486,6 +493,7 @@ namespace CydaDor
                     continue;
                 }
 
+                if (Plugin.GroupRecipes.Value && Group(it) != lastGroup) { lastGroup = Group(it); Line(shown++).Header(lastGroup, y); y += LineH; }
                 // The row's index in data is passed, not its position in the filtered list.
                 Line(shown++).Recipe(row, it, i, isSel, y);
                 y += LineH;

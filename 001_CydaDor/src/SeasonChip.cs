@@ -209,6 +209,7 @@ namespace CydaDor {
 
         protected override void HideVanilla(bool on) {
             // Nothing vanilla is hidden for the season.
+            if (!on && !(Plugin.Enabled.Value && Enabled.Value)) TakesSeasons = false;
         }
     }
 }

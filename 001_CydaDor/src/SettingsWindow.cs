@@ -114,7 +114,8 @@ public class SettingsWindow : MonoBehaviour
     Destroy(e.gameObject);
   }
 
-  void OnDestroy() { if (emb == this) { emb = null; VanillaHider.Restore("Vanilla settings page (Runeheim tab)"); } }
+  // A window that goes with its scene lets go of the input it held.
+  void OnDestroy() { if (win == this) InputHold.Set("settings", false); if (emb == this) { emb = null; VanillaHider.Restore("Vanilla settings page (Runeheim tab)"); } }
 
   void Update()
   {

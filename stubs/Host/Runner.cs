@@ -57,6 +57,47 @@ namespace Host
             SynchronizationManager.Instance.Reset();
             lock (BepInEx.Logging.Logger.Lines) BepInEx.Logging.Logger.Lines.Clear();
             try { GameType?.GetMethod("Reset", BindingFlags.Public | BindingFlags.Static, Type.EmptyTypes)?.Invoke(null, null); } catch (Exception) { }
+            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies()) if (IsMod(asm)) Restart(asm);
+        }
+
+        // Plug-ins load once a process: the next run is a new process for them (CydaDor and the other mods' stand-ins; Jotunn resets itself).
+        static bool IsMod(Assembly asm)
+        {
+            var n = asm.GetName().Name;
+            if (n == "CydaDor" || n == "CydaDor.Pov") return true;
+            if (n == "Jotunn" || n == "Host" || n == "BepInEx" || asm.IsDynamic || !asm.GetReferencedAssemblies().Any(r => r.Name == "BepInEx")) return false;
+            return TypesOf(asm).Any(t => t.IsDefined(typeof(BepInPlugin), false));
+        }
+
+        // Reflection runs a type initializer once only: call it again through a small method.
+        static void Rerun(ConstructorInfo cctor)
+        {
+            var dm = new System.Reflection.Emit.DynamicMethod("rerun", typeof(void), Type.EmptyTypes, cctor.DeclaringType.Module, true);
+            var il = dm.GetILGenerator();
+            il.Emit(System.Reflection.Emit.OpCodes.Call, cctor);
+            il.Emit(System.Reflection.Emit.OpCodes.Ret);
+            ((Action)dm.CreateDelegate(typeof(Action)))();
+        }
+
+        static Type[] TypesOf(Assembly asm) { try { return asm.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } }
+
+        // Static fields start again from their initial values: zeroed, then each type initializer runs again (explicit static constructors last).
+        static void Restart(Assembly asm)
+        {
+            const BindingFlags S = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            var inits = new List<ConstructorInfo>();
+            foreach (var t in TypesOf(asm))
+            {
+                if (t.ContainsGenericParameters || t.IsEnum || t.Name.StartsWith("<PrivateImplementationDetails>")) continue;
+                try
+                {
+                    foreach (var f in t.GetFields(S)) if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+                    if (t.TypeInitializer != null) inits.Add(t.TypeInitializer);
+                }
+                catch (Exception) { }
+            }
+            foreach (var c in inits.OrderBy(c => (c.DeclaringType.Attributes & TypeAttributes.BeforeFieldInit) != 0 ? 0 : 1))
+                try { Rerun(c); } catch (Exception) { }
         }
 
         public void Exec(string line)
@@ -78,10 +119,11 @@ namespace Host
         {
             switch (verb)
             {
-                case "start": Start(); break;
+                case "start": Start(); Settle(); break;
                 case "world":
-                    if (!started) Start();
+                    if (!started) { Start(); Settle(); }
                     World(rest.Length > 0 ? rest : "TestWorld");
+                    Settle();
                     break;
                 case "frames": Frames(a.Length > 0 ? int.Parse(a[0], Inv) : 1); break;
                 case "key":
@@ -96,8 +138,11 @@ namespace Host
                 case "hold": EngineLoop.KeyDown(Key(a[0])); Frames(1); break;
                 case "release": EngineLoop.KeyUp(Key(a[0])); Frames(1); break;
                 case "pad": Pad(a[0]); break;
+                case "focus": System.Type.GetType("RuneheimCore.RhPad, RuneheimCore").GetMethod("Focus").Invoke(null, new object[] { Find(rest) }); Frames(1); break;
                 case "mouse": EngineLoop.Mouse(new Vector3(F(a[0]), F(a[1]), 0f)); Frames(1); break;
-                case "scroll": EngineLoop.Scroll(F(a[0])); Frames(1); break;
+                case "scroll": EngineLoop.Scroll(F(a[0])); if (a.Length > 1) Wheel(Find(string.Join(" ", a.Skip(1))), F(a[0])); Frames(1); break;
+                case "drag": Drag(Find(string.Join(" ", a.Take(a.Length - 2))), F(a[a.Length - 2]), F(a[a.Length - 1])); break;
+                case "dragto": { var ft = rest.Split(" => "); Drag(Find(ft[0]), 0f, 0f, Find(ft[1])); break; }   // dragto FROM => TO: drag that enters TO and drops there
                 case "click": Click(Find(rest), PointerEventData.InputButton.Left); break;
                 case "rclick": Click(Find(rest), PointerEventData.InputButton.Right); break;
                 case "hover": Hover(Find(rest)); break;
@@ -111,8 +156,34 @@ namespace Host
                 case "close": Game("Close"); Frames(2); break;
                 case "enemy": Game("Enemy", NameAndCount(a, out var lv), lv); Frames(1); break;
                 case "pin": Game("Pin", a[0], F(a[1]), F(a[2])); Frames(1); break;
+                case "ping": Game("Ping", F(a[0]), F(a[1])); Frames(1); break;
+                case "server": Game("Server", a[0], a.Length > 1 ? a[1] : ""); Frames(1); break;
                 case "look": Game("Look", a[0], string.Join(" ", a.Skip(1))); Frames(1); break;
+                case "stock": Game("Stock", NameAndCount(a, out var sn), sn); Frames(1); break;
+                case "kill": Game("Kill", a.Length > 0 ? a[0] : ""); Frames(1); break;
+                case "hit": Game("Hit", rest); Frames(1); break;
+                case "alert": Game("Alert", a.Length > 0 ? a[0] : "alerted"); Frames(1); break;
+                case "hurt":
+                    {
+                        var c = Player.m_localPlayer.m_hoveringCreature;
+                        var hit = new HitData { m_point = c.transform.position }; hit.m_damage.m_damage = F(a[0]); hit.SetAttacker(Player.m_localPlayer);
+                        c.Damage(hit); Frames(1);
+                        break;
+                    }
+                case "ship": Ship.s_currentShip = a.Length > 0 && a[0] == "off" ? null : new GameObject("Ship").AddComponent<Ship>(); Frames(1); break;
+                case "item":
+                    {
+                        var it = Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab != null && i.m_dropPrefab.name == a[0]);
+                        if (a[1] == "quality") it.m_quality = int.Parse(a[2], Inv); else it.m_customData[a[1]] = a[2];
+                        Frames(1);
+                        break;
+                    }
                 case "set": Set(rest); Frames(1); break;
+                case "souls":   // souls runes N | souls Talismans|Keepsakes|Spirits ID (Runeheim Souls gives it)
+                    var st = System.Type.GetType("RuneheimSouls." + (a[0] == "runes" ? "SoulsData" : a[0]) + ", RuneheimSouls");
+                    if (a[0] == "runes") st.GetProperty("Runes").SetValue(null, long.Parse(a[1], Inv)); else st.GetMethod("Give").Invoke(null, new object[] { a[1] });
+                    Frames(1);
+                    break;
                 case "admin":
                     bool admin = a.Length == 0 || a[0] != "off";
                     SynchronizationManager.Instance.IsAdmin = admin;
@@ -162,6 +233,13 @@ namespace Host
             Game("WorldGui");
             GUIManager.HostSceneReady();
             Frames(3);
+        }
+
+        // A player waits while the game shows a loading step (the plug-in's preload after the start screen and after each world).
+        static void Settle()
+        {
+            var steps = Type.GetType("RuneheimCore.RhLoading, RuneheimCore")?.GetField("Steps")?.GetValue(null) as System.Collections.IList;
+            for (int i = 0, seen = 0; steps != null && i < 900 && (steps.Count > 0 || seen == 0 && i < 5); i++) { seen += steps.Count; Frames(1); }
         }
 
         static void StartScreen()
@@ -274,10 +352,14 @@ namespace Host
         static Transform Descend(Transform t, string[] parts, int i)
         {
             if (i == parts.Length) return t;
+            string name = parts[i];
+            int lb = name.LastIndexOf('['), nth = -1, seen = 0;
+            if (lb > 0 && name.EndsWith("]") && int.TryParse(name.Substring(lb + 1, name.Length - lb - 2), out nth)) name = name.Substring(0, lb); else nth = -1;
             for (int c = 0; c < t.childCount; c++)
             {
                 var ch = t.GetChild(c);
-                if (ch.name == parts[i] && Descend(ch, parts, i + 1) is Transform hit) return hit;
+                if (ch.name != name || nth >= 0 && seen++ != nth) continue;
+                if (Descend(ch, parts, i + 1) is Transform hit) return hit;
             }
             return null;
         }
@@ -311,6 +393,40 @@ namespace Host
             Frames(1);
         }
 
+        void Wheel(GameObject go, float y)
+        {
+            Hover(go, false);
+            var ped = Pointer(go, PointerEventData.InputButton.Left);
+            ped.scrollDelta = new Vector2(0f, y);
+            ExecuteEvents.ExecuteHierarchy(go, ped, ExecuteEvents.scrollHandler);
+        }
+
+        void Drag(GameObject go, float dx, float dy, GameObject to = null)
+        {
+            Hover(go, false);
+            var ped = Pointer(go, PointerEventData.InputButton.Left);
+            Vector2 start = Input.mousePosition;
+            ped.position = start;
+            EngineLoop.MouseButton(0, true);
+            ExecuteEvents.ExecuteHierarchy(go, ped, ExecuteEvents.pointerDownHandler);
+            ped.dragging = true;
+            ExecuteEvents.ExecuteHierarchy(go, ped, ExecuteEvents.beginDragHandler);
+            Frames(1);
+            for (int i = 1; i <= 4; i++)
+            {
+                var p = start + new Vector2(dx, dy) * (i / 4f);
+                ped.delta = p - ped.position; ped.position = p;
+                EngineLoop.Mouse(p);
+                ExecuteEvents.ExecuteHierarchy(go, ped, ExecuteEvents.dragHandler);
+                Frames(1);
+            }
+            if (to != null) { ped.pointerEnter = to; ExecuteEvents.ExecuteHierarchy(to, ped, ExecuteEvents.pointerEnterHandler); ExecuteEvents.ExecuteHierarchy(to, ped, ExecuteEvents.dropHandler); }
+            ExecuteEvents.ExecuteHierarchy(go, ped, ExecuteEvents.endDragHandler);
+            EngineLoop.MouseButton(0, false);
+            ExecuteEvents.ExecuteHierarchy(go, ped, ExecuteEvents.pointerUpHandler);
+            Frames(1);
+        }
+
         void Hover(GameObject go, bool frame = true)
         {
             PointAt(go);
@@ -326,13 +442,20 @@ namespace Host
             if (frame) Frames(1);
         }
 
+        static bool Has(string path) { try { Find(path); return true; } catch (ArgumentException) { return false; } }
+
         void TypeText(string rest)
         {
             int sp = rest.IndexOf(' ');
+            // A path with spaces in it: the shortest leading part that names an object is the path.
+            while (sp > 0 && !Has(rest.Substring(0, sp))) sp = rest.IndexOf(' ', sp + 1);
             var go = Find(sp < 0 ? rest : rest.Substring(0, sp));
             var text = sp < 0 ? "" : rest.Substring(sp + 1);
+            // A closing \n presses Enter in the field once the text is in.
+            bool enter = text.EndsWith("\\n");
+            if (enter) text = text.Substring(0, text.Length - 2);
             var tmp = go.GetComponentInChildren<TMP_InputField>(true);
-            if (tmp != null) { tmp.ActivateInputField(); Frames(1); tmp.text = text; Frames(1); return; }
+            if (tmp != null) { tmp.ActivateInputField(); Frames(1); tmp.text = text; Frames(1); if (enter) { EngineLoop.TypeText("\n"); Frames(1); } return; }
             var field = go.GetComponentInChildren<InputField>(true) ?? throw new ArgumentException("no input field at " + rest);
             field.text = text; Frames(1);
         }

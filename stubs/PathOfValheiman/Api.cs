@@ -229,7 +229,7 @@ namespace Valheiman.Api
         }
         public static List<ItemDrop.ItemData> Choices(ItemDrop.ItemData it) =>
             it == null ? new List<ItemDrop.ItemData>() : All().Where(x => x.m_shared.m_itemType == it.m_shared.m_itemType && NameOf(x) != NameOf(it)).ToList();
-        public static bool IsOpen(ItemDrop.ItemData look) => ReferenceEquals(look, HiddenLook) || look != null && Unlocked.Contains(NameOf(look));
+        public static bool IsOpen(ItemDrop.ItemData look) => ReferenceEquals(look, HiddenLook) || look != null && (Unlocked.Contains(NameOf(look)) || Player.m_localPlayer != null && Player.m_localPlayer.m_knownMaterial.Contains(look.m_shared.m_name));
         public static int Runes(Player p) => p == null ? 0 : p.GetInventory().GetAllItems().Where(i => NameOf(i) == RuneItem).Sum(i => i.m_stack);
         public static string WhyNot(Player p, ItemDrop.ItemData item, ItemDrop.ItemData look, bool canHide)
         {

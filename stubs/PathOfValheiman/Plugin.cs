@@ -19,6 +19,7 @@ namespace PathOfValheiman.Core
         private void Awake()
         {
             Instance = this;
+            TreeWindow.Instance = null; Progression.TreeOpen = false;
             VanillaProgressionOff = Config.Bind("1. General", "Disable vanilla progression", true, "Skills come from the passive tree only.");
             EnemyAilmentBar = Config.Bind("5. Controls", "Enemy ailment bar", true, "Shows ailments under enemy bars.");
             CustomMapIcons = Config.Bind("5. Controls", "Custom map icons", true, "Its own map pins.");
@@ -27,6 +28,7 @@ namespace PathOfValheiman.Core
 
         private void Update()
         {
+            if (ObjectDB.instance != null && ObjectDB.instance.GetItemPrefab(Looks.RuneItem) == null) GameHost.AddItem(Looks.RuneItem, "Rune of Guise", ItemDrop.ItemData.ItemType.Material, 50, 0.1f);
             var gui = InventoryGui.instance;
             if (gui != null) Inventory(gui);
             var hud = Hud.instance;

@@ -87,7 +87,7 @@ namespace PassiveTree.UI
         public float settledAt;
         public GameObject root;
         public bool Building { get; private set; }
-        public static void Ensure() { if (Instance == null) Instance = new TreeWindow(); }
+        public static void Ensure() { if (Instance == null || Instance.built && Instance.root == null) Instance = new TreeWindow(); }
         public void BeginBuild()
         {
             if (built || Time.unscaledTime - settledAt < 1f) return;

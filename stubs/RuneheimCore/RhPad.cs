@@ -43,8 +43,10 @@ namespace RuneheimCore
         static Group shownGroup;
 
         static readonly string[] xbox = { "A", "B", "X", "Y", "LB", "RB", "View", "Start" };
+        static readonly string[] game = { "JoyButtonA", "JoyButtonB", "JoyButtonX", "JoyButtonY", "JoyLBumper", "JoyRBumper", "JoyBack", "JoyStart" };
         static readonly string[] ps = { "Cross", "Circle", "Square", "Triangle", "L1", "R1", "Share", "Options" };
 
+        internal static void Reset() { Groups.Clear(); pressed.Clear(); used = false; Selected = null; shownGroup = null; }
         public static void Press(Button b) => pressed[b] = Time.frameCount;
         public static bool Down(Button b) => Input.GetKeyDown(KeyCode.JoystickButton0 + (int)b) || pressed.TryGetValue(b, out int f) && Time.frameCount == f + 1;
 
@@ -119,14 +121,16 @@ namespace RuneheimCore
             FocusArt(frame, Selected);
         }
 
+        static void Click() => UnityEngine.EventSystems.ExecuteEvents.Execute(Selected, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
         internal static void Tick()
         {
+            _ = Using;
             Group top = null;
             for (int i = Groups.Count - 1; i >= 0; i--)
             {
                 var g = Groups[i];
                 if (g.Root == null) { Groups.RemoveAt(i); continue; }
-                bool open = g.IsOpen;
+                bool open; try { open = g.IsOpen; } catch { open = false; }
                 if (open && !g.WasOpen) g.OpenedAt = Time.frameCount;
                 g.WasOpen = open;
                 if (open && (top == null || g.OpenedAt > top.OpenedAt)) top = g;
@@ -138,12 +142,14 @@ namespace RuneheimCore
             {
                 if (!Down(b)) continue;
                 var act = top.Acts.Find(a => a.Button == b && (a.When == null || a.When()));
-                if (act != null) { act.Run?.Invoke(); continue; }
-                if (b == Button.B) top.Back?.Invoke();
-                else if (b == Button.LB) top.Tab?.Invoke(-1);
-                else if (b == Button.RB) top.Tab?.Invoke(1);
-                else if (b == Button.A && Selected != null) Selected.GetComponent<UnityEngine.UI.Button>()?.onClick.Invoke();
+                Action run = act != null ? act.Run : b == Button.B ? top.Back : b == Button.LB && (top.Tab ?? top.SubStep) is Action<int> l ? () => l(-1) : b == Button.RB && (top.Tab ?? top.SubStep) is Action<int> r ? () => r(1)
+                    : b == Button.A && Selected != null && Selected.GetComponent<UnityEngine.EventSystems.IPointerClickHandler>() != null ? Click : null;
+                if (run == null) continue;
+                ZInput.ResetButtonStatus(game[(int)b]);
+                run();
             }
+            if (top.SubStep != null && ZInput.GetButtonDown("JoyLTrigger")) top.SubStep(-1);
+            if (top.SubStep != null && ZInput.GetButtonDown("JoyRTrigger")) top.SubStep(1);
         }
     }
 }

@@ -14,6 +14,7 @@ namespace RuneheimCore
     [BepInPlugin("welnelix.runeheimcore", "Runeheim Core", "1.3.5")]
     public class RuneheimCorePlugin : BaseUnityPlugin
     {
+        private void Awake() { RhPad.Reset(); RhServer.Watched.Clear(); RhServer.IsAdmin = true; }
         private void Update() => RhPad.Tick();
     }
 
@@ -45,10 +46,11 @@ namespace RuneheimCore
     {
         static readonly Dictionary<string, Dictionary<string, string>> tables = new Dictionary<string, Dictionary<string, string>>();
         public static readonly List<string> Folders = new List<string>();
-        static string language = "English";
-        public static int Version { get; private set; }
-        public static string Language { get => language; set { language = value ?? "English"; Version++; } }
-        public static bool Active => language != "English" && tables.TryGetValue(language, out var t) && t.Count > 0;
+        static string chosen, last;
+        static int version;
+        public static int Version { get { var l = Language; if (l != last) { last = l; version++; } return version; } }
+        public static string Language { get => chosen ?? Localization.instance.GetSelectedLanguage() ?? "English"; set { chosen = value; version++; } }
+        public static bool Active => Language != "English" && tables.TryGetValue(Language, out var t) && t.Count > 0;
         public static void AddFolder(string dir)
         {
             if (string.IsNullOrEmpty(dir) || Folders.Contains(dir)) return;
@@ -60,12 +62,12 @@ namespace RuneheimCore
                 if (!tables.TryGetValue(lang, out var t)) tables[lang] = t = new Dictionary<string, string>();
                 foreach (var kv in JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(f))) t[kv.Key] = kv.Value;
             }
-            Version++;
+            version++;
         }
         public static string T(string key)
         {
             if (string.IsNullOrEmpty(key)) return key;
-            return tables.TryGetValue(language, out var t) && t.TryGetValue(key, out var s) ? s : key;
+            return tables.TryGetValue(Language, out var t) && t.TryGetValue(key, out var s) ? s : key;
         }
         public static void Fit(TMP_Text t, float size)
         {

@@ -27,15 +27,20 @@ namespace RuneheimSouls
             Config.Bind("Death", "Permadeath", false, "The character is deleted on death.");
             Config.Bind("Dungeons", "Respawning dungeons", true, "Dungeons fill again.");
             LevelKey = Config.Bind("Interface", "Level screen key", new KeyboardShortcut(KeyCode.J), "Opens the level screen.");
+            var fork = EldenheimCompat.Config = new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath ?? "", "welnelix.runeheimsouls.eldenheim.cfg"), false);
+            EldenheimCompat.Fork = true;
+            foreach (var (k, v) in new[] { ("LightAttack", "<Mouse>/leftButton"), ("Guard", "Valheim:Block"), ("Dodge", "<Keyboard>/leftAlt"), ("Jump", "Valheim:Jump") })
+                fork.Bind("3 - Keyboard & Mouse", k, v, k + " (Elden Ring combat).");
         }
+        private void OnDestroy() => EldenheimCompat.Fork = false;
         private void Update()
         {
+            ErBuild.Tick();
             if (Player.m_localPlayer == null) return;
             Screens.Ensure();
             if (HealthFlaskKey.Value.IsDown()) Flask.Drink(false);
             if (EitrFlaskKey.Value.IsDown()) Flask.Drink(true);
             if (LevelKey.Value.IsDown()) LevelScreen.Toggle();
-            ErBuild.Tick();
             var p = Player.m_localPlayer;
             if (p.IsDead() && SoulsData.Runes > 0) { GraveGlow.Create(p.transform.position, (int)SoulsData.Runes); SoulsData.Runes = 0; }
         }
@@ -102,7 +107,7 @@ namespace RuneheimSouls
                 new Entry { Id = "troll_hide", Name = "Troll Hide Talisman", ColoredName = "<color=#6fa8dc>Troll Hide Talisman</color>", Works = "level 5", Effect = "+15 armor", Tier = "Rare", Pool = "BlackForest", Level = 5, Er = true },
                 new Entry { Id = "serpent_scale", Name = "Serpent Scale Talisman", ColoredName = "<color=#e6b422>Serpent Scale Talisman</color>", Works = "level 10", Effect = "Swim faster", Tier = "Legendary", Pool = "Ocean", Level = 10 } }, 3) { }
         }
-        public static Entry[] All => Book.all;
+        public static readonly Entry[] All = Book.all;
         public static int Slots { get; set; } = 3;
         public static string InSlot(int i) => i < Slots ? Book.InSlot(i) : "";
         public static Entry Find(string id) => Book.Find(id);
@@ -128,7 +133,7 @@ namespace RuneheimSouls
                 new Entry { Id = "smith_hammer", Name = "Smith's Hammer Keepsake", Works = "Crafting 10", Effect = "Repairs cost less", Tier = "Uncommon", Pool = "Crafting", Level = 1 },
                 new Entry { Id = "hunter_horn", Name = "Hunter's Horn Keepsake", Works = "Hunting 20", Effect = "Tracks show longer", Tier = "Epic", Pool = "Hunting", Level = 2 } }, 2) { }
         }
-        public static Entry[] All => Book.all;
+        public static readonly Entry[] All = Book.all;
         public static int Slots { get; set; } = 2;
         public static string InSlot(int i) => i < Slots ? Book.InSlot(i) : "";
         public static Entry Find(string id) => Book.Find(id);
@@ -145,7 +150,7 @@ namespace RuneheimSouls
             new Entry { Id = "raven", Name = "Raven Spirit", Blurb = "A raven scouts ahead.", Eitr = 15f, Life = 40f, Cooldown = 45f } };
         static readonly HashSet<string> owned = new HashSet<string>();
         public static string Worn { get; private set; } = "";
-        public static bool On { get; set; }
+        public static bool On { get; set; } = true;
         public static Entry Find(string id) => All.FirstOrDefault(e => e.Id == id);
         public static bool Owns(string id) => owned.Contains(id);
         public static List<string> Owned() => owned.ToList();
@@ -202,7 +207,7 @@ namespace RuneheimSouls
         internal static void Tick()
         {
             if (!Busy) return;
-            Progress = Mathf.Min(1f, Progress + 0.1f);
+            Progress = Mathf.Min(1f, Progress + Time.deltaTime * 0.5f);
             if (Progress >= 1f) { Busy = false; NeedsBuild = false; }
         }
         public static string MenuLine() => Busy ? "Building Elden Ring data " + Mathf.RoundToInt(Progress * 100f) + "%" : NeedsBuild ? "Elden Ring data needs a build" : "Elden Ring data ready";
@@ -220,11 +225,11 @@ namespace RuneheimSouls
         public static List<string[]> Rows()
         {
             var p = Player.m_localPlayer;
-            var rows = new List<string[]> { new[] { "Souls", "Runes", SoulsData.Runes.ToString(), "Held, lost on death", "" },
+            var rows = new List<string[]> { new[] { "Souls", "Runes", SoulsData.Runes.ToString(), "Held, lost on death" },
                 new[] { "Souls", "Flasks", Flask.Left + " / " + Flask.MaxCharges, "Health flask charges", (Flask.MaxCharges > 0 ? (float)Flask.Left / Flask.MaxCharges : 0f).ToString(System.Globalization.CultureInfo.InvariantCulture) } };
             for (int i = 0; i < Talismans.Slots; i++)
-                rows.Add(new[] { "Talismans", "Slot " + (i + 1), Talismans.Find(Talismans.InSlot(i))?.Name ?? "Empty", Talismans.Find(Talismans.InSlot(i))?.Effect ?? "", "" });
-            if (Spirits.Worn != "") rows.Add(new[] { "Spirits", "Worn", Spirits.Find(Spirits.Worn).Name, Spirits.Find(Spirits.Worn).Blurb, "" });
+                rows.Add(new[] { "Talismans", "Slot " + (i + 1), Talismans.Find(Talismans.InSlot(i))?.Name ?? "Empty", Talismans.Find(Talismans.InSlot(i))?.Effect ?? "" });
+            if (Spirits.Worn != "") rows.Add(new[] { "Spirits", "Worn", Spirits.Find(Spirits.Worn).Name, Spirits.Find(Spirits.Worn).Blurb });
             if (p != null) rows.Add(new[] { "Vitals", "Health", Mathf.CeilToInt(p.GetHealth()) + " / " + Mathf.CeilToInt(p.GetMaxHealth()), "", (p.GetHealth() / Mathf.Max(1f, p.GetMaxHealth())).ToString(System.Globalization.CultureInfo.InvariantCulture) });
             return rows;
         }

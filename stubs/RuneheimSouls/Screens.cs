@@ -42,7 +42,7 @@ namespace RuneheimSouls
                 runes = Text("Runes", hud, "");
                 flasks = Text("Flasks", Rect("RuneheimSouls_StatusHud", front.transform), "");
                 EquipHud.Root = Rect("RuneheimSouls_EquipHud", front.transform).gameObject;
-                Img("Slot 1", EquipHud.Root.transform);
+                var es = Img("Slot 1", EquipHud.Root.transform).transform; Img("Back", es); Img("Edge", es);
                 var pop = Rect("RuneheimSouls_TalismanPopup", front.transform);
                 Img("backing", pop); Text("Title", pop, "");
                 pop.gameObject.SetActive(false);
@@ -81,46 +81,61 @@ namespace RuneheimSouls
         public static string OpenPage { get; private set; } = "";
         public static string ShownSpirit { get; private set; } = "";
         static readonly Dictionary<int, string> shownTal = new Dictionary<int, string>(), shownKs = new Dictionary<int, string>();
-        Transform page;
-        TMP_Text title;
+        Transform panel, page;
+        Text title;
+        static Text Legacy(string name, Transform parent, string text, int size)
+        {
+            var t = Screens.Rect(name, parent).gameObject.AddComponent<Text>();
+            t.text = text; t.fontSize = size;
+            return t;
+        }
         internal static void Build(Transform front)
         {
             var root = Screens.Rect("RuneheimSouls_LevelScreen", front);
             instance = root.gameObject.AddComponent<LevelScreen>();
-            instance.page = Screens.Img("Page", root).transform;
-            instance.title = Screens.Text("Title", instance.page, "");
-            for (int i = 1; i <= 3; i++) { var s = Screens.Img("Slot " + i, instance.page).transform; Screens.Img("Back", s); Screens.Img("Edge", s); }
-            Screens.Button("Talismans", root, () => Open("Talisman"));
-            Screens.Button("Spirits", root, () => Open("Spirit"));
-            Screens.Button("Confirm", root, Confirm);
-            Screens.Button("Close", root, () => root.gameObject.SetActive(false));
-            root.gameObject.SetActive(false);
+            var panel = instance.panel = Screens.Img("Panel", root).transform;
+            ((RectTransform)panel).sizeDelta = new Vector2(820f, 720f);
+            instance.page = Screens.Rect("Page", panel);
+            instance.title = Legacy("Title", instance.page, "", 22);
+            for (int i = 1; i <= 3; i++) Legacy("Slot " + i, instance.page, "", 16);
+            string[] names = { "Talismans", "Keepsakes", "Spirits", "Confirm", "Close" };
+            System.Action[] acts = { () => Open("Talisman"), () => Open("Keepsake"), () => Open("Spirit"), Confirm, () => panel.gameObject.SetActive(false) };
+            for (int i = 0; i < names.Length; i++)
+            {
+                var b = Screens.Img(names[i], panel).gameObject.AddComponent<Button>();
+                Legacy("Text", b.transform, names[i], 16);
+                var act = acts[i]; b.onClick.AddListener(() => act());
+                ((RectTransform)b.transform).anchoredPosition = new Vector2(i * 100f - 200f, i < 3 ? 280f : -320f);
+            }
+            panel.gameObject.SetActive(false);
         }
         public static void Toggle()
         {
             if (instance == null) return;
-            var go = instance.gameObject;
+            var go = instance.panel.gameObject;
             go.SetActive(!go.activeSelf);
             if (go.activeSelf) Open(""); else OpenPage = "";
         }
-        static void Open(string page) { OpenPage = page; if (instance != null) { instance.gameObject.SetActive(true); instance.Refresh(); } }
+        static void Open(string page) { OpenPage = page; if (instance != null) { instance.panel.gameObject.SetActive(true); instance.Refresh(); } }
         void Refresh()
         {
             title.text = OpenPage == "" ? "Level up" : OpenPage;
             for (int i = 0; i < 3; i++)
             {
-                var slot = page.Find("Slot " + (i + 1));
+                var slot = page.Find("Slot " + (i + 1)).GetComponent<Text>();
                 string id = OpenPage == "Keepsake" ? ShownInKeepsakeSlot(i) : OpenPage == "Talisman" ? ShownInSlot(i) : "";
-                slot.GetComponent<Image>().sprite = OpenPage == "Keepsake" ? Keepsakes.Icon(id) : Talismans.Icon(id);
-                slot.gameObject.SetActive(OpenPage != "Spirit" && (OpenPage == "Keepsake" ? i < Keepsakes.Slots : i < Talismans.Slots));
+                bool on = OpenPage == "Spirit" ? i == 0 : (OpenPage == "Keepsake" ? i < Keepsakes.Slots : OpenPage == "Talisman" && i < Talismans.Slots);
+                slot.text = !on ? "" : OpenPage == "Spirit" ? "Spirit: " + (Spirits.Find(ShownSpirit == "" ? Spirits.Worn : ShownSpirit)?.Name ?? "none")
+                    : "Slot " + (i + 1) + ": " + ((OpenPage == "Keepsake" ? Keepsakes.Find(id)?.Name : Talismans.Find(id)?.Name) ?? "empty");
+                slot.gameObject.SetActive(on);
             }
         }
-        static bool Shown => instance != null && instance.gameObject.activeInHierarchy;
+        static bool Shown => instance != null && instance.panel.gameObject.activeInHierarchy;
         public static string ShownInSlot(int i) => Shown && shownTal.TryGetValue(i, out var id) ? id : Talismans.InSlot(i);
         public static string ShownInKeepsakeSlot(int i) => Shown && shownKs.TryGetValue(i, out var id) ? id : Keepsakes.InSlot(i);
         public static void Choose(Player p, int slot, string id) { if (Shown) shownTal[slot] = id; else Talismans.Equip(p, slot, id); instance?.Refresh(); }
         public static void ChooseKeepsake(Player p, int slot, string id) { if (Shown) shownKs[slot] = id; else Keepsakes.Equip(p, slot, id); instance?.Refresh(); }
-        public static void ChooseSpirit(string id) { ShownSpirit = id; if (!Shown) Spirits.Wear(id); }
+        public static void ChooseSpirit(string id) { ShownSpirit = id; if (!Shown) Spirits.Wear(id); instance?.Refresh(); }
         static void Confirm()
         {
             var p = Player.m_localPlayer;

@@ -38,6 +38,7 @@ namespace UnityEngine
         public static CameraCallback onPreCull, onPreRender, onPostRender;
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         public static Camera current { get; internal set; }
+        internal static void ResetAll() { onPreCull = onPreRender = onPostRender = null; current = null; RenderTexture.active = null; }
         public static Camera[] allCameras => Object.FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
         public float fieldOfView { get; set; } = 60f;
         public bool orthographic { get; set; }

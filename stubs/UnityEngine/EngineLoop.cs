@@ -308,7 +308,7 @@ namespace UnityEngine
             s_Later.Clear(); PlayerPrefs.ResetAll(); s_Roots.Clear(); s_Behaviours.Clear(); s_Coroutines.Clear(); s_Destroy.Clear(); s_Invokes.Clear();
             foreach (var o in s_Assets) o.m_Destroyed = true;
             s_Assets.Clear(); LogLines.Clear(); ActiveScene = "start"; SceneLoaded = null;
-            s_FixedAcc = 0; Time.ResetAll(); Input.ResetAll(); Screen.ResetAll(); SceneManager.ResetAll(); Canvas.ResetAll(); Application.ResetAll(); Shader.ResetAll(); Cursor.ResetAll();
+            s_FixedAcc = 0; Time.ResetAll(); Input.ResetAll(); Screen.ResetAll(); SceneManager.ResetAll(); Canvas.ResetAll(); Camera.ResetAll(); AudioListener.volume = 1f; Application.ResetAll(); Shader.ResetAll(); Cursor.ResetAll();
         }
     }
 }

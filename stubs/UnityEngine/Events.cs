@@ -1,20 +1,16 @@
 // Stand-in for the game engine (UnityEngine): UnityEvent and UnityAction (namespace UnityEngine.Events).
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     [Serializable]
     public abstract class UnityEventBase
     {
         internal readonly List<Delegate> m_Calls = new List<Delegate>();
         protected void AddCall(Delegate d) { if (d != null) m_Calls.Add(d); }
-        protected void RemoveCall(Delegate d) { int i = m_Calls.LastIndexOf(d); if (i >= 0) m_Calls.RemoveAt(i); }
         protected Delegate[] Calls => m_Calls.ToArray();
-        public override string ToString() => base.ToString() + " " + GetType().FullName;
     }
     [Serializable]
     public class UnityEvent : UnityEventBase
@@ -28,7 +24,6 @@ namespace UnityEngine.Events
     {
         public UnityEvent() { }
         public void AddListener(UnityAction<T0> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0> call) => RemoveCall(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Calls) a(arg0); }
     }
 }

@@ -76,7 +76,8 @@ namespace UnityEngine
             frameCount++; unscaledDeltaTime = dt; deltaTime = Math.Min(dt, maximumDeltaTime) * timeScale;
             time += deltaTime; unscaledTime += dt; realtimeSinceStartup += dt;
         }
-        internal static void ResetAll() { deltaTime = unscaledDeltaTime = time = unscaledTime = realtimeSinceStartup = 0; frameCount = 0; timeScale = 1; }
+        // The clocks run on across resets, as in one process: frame and time stamps kept from an earlier run stay in the past.
+        internal static void ResetAll() { deltaTime = unscaledDeltaTime = 0; timeScale = 1; fixedDeltaTime = 0.02f; maximumDeltaTime = 0.3333333f; }
     }
     public static class Screen
     {

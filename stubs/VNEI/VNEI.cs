@@ -38,7 +38,7 @@ namespace VNEI.UI
             label.SetParent(t, false);
             label.gameObject.AddComponent<TextMeshProUGUI>().text = "VNEI";
             var w = (RectTransform)new GameObject("VNEI(Clone)", typeof(RectTransform)).transform;
-            w.SetParent(gui.m_crafting, false);
+            w.SetParent(gui.m_crafting, false); w.sizeDelta = new Vector2(720f, 540f);
             w.gameObject.AddComponent<Image>();
             var ui = w.gameObject.AddComponent<BaseUI>();
             ui.tab = b;

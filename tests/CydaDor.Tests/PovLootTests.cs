@@ -10,7 +10,7 @@ namespace CydaDor.Tests
         [Fact]
         public void LootPageChangesPovLootFilter()
         {
-            Host.Runner.Reset();
+            Host.Runner.Reset();   // Path of Valheiman's saved filter, as it loads it at the game's start
             LootFilter.Set("Coal", LootFilter.Group.Take); LootFilter.Set("Flint", LootFilter.Group.Take);
             LootFilter.Master = 1f; LootFilter.SetVolume(LootFilter.Group.Trash, 1f); LootFilter.On = true;
             var r = new Host.Runner(pov: true);
@@ -18,12 +18,8 @@ namespace CydaDor.Tests
                 "click Group Mark/Loot Add items", "click Picker/Grid view/Content/Loot Coal", "click Picker/Grid view/Content/Loot Flint",
                 "click Picker/Button Back", "click Button Confirm", "frames 2",
                 "click Group Mark/Loot Flint", "click Button Confirm", "frames 2",
-                "click Top row/rhui_switch", "click Group Trash/Button icon", "dump Groups view/Content/Group Mark 1" })
-                r.Exec(l);
-            Host.Runner.Find("Top row/Slider").GetComponent<UnityEngine.UI.Slider>().value = 0.5f;
-            Host.Runner.Find("Group Trash/Slider").GetComponent<UnityEngine.UI.Slider>().value = 0.25f;
-            r.Exec("click Group Trash/Button icon");
-            r.Exec("dump Group Trash/Slider 1");
+                "click Top row/rhui_switch", "drag Top row/Slider -100 0", "drag Group Trash/Slider -82.5 0",
+                "click Group Trash/Button icon", "dump Groups view/Content/Group Mark 1", "dump Group Trash/Slider 1" }) r.Exec(l);
             var output = r.Output;
             Assert.Equal(LootFilter.Group.Mark, LootFilter.OfPrefab("Coal"));
             Assert.Equal(LootFilter.Group.Take, LootFilter.OfPrefab("Flint"));

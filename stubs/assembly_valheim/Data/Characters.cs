@@ -1,4 +1,4 @@
-// Stand-in for the game (assembly_valheim): characters (Character, Humanoid), skills, status effects, hits, drops, equipment visuals, camera, achievements.
+// Stand-in for the game (assembly_valheim): characters (Character, Humanoid, BaseAI alert state), skills, status effects, hits, drops, equipment visuals, camera, achievements.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -52,6 +52,7 @@ public class Character : MonoBehaviour
     public virtual void OnDestroy() => s_characters.Remove(this);
     public virtual void Update() { if (!m_dead) m_seman.Update(Time.deltaTime); if (m_staggerTimer > 0f) m_staggerTimer -= Time.deltaTime; }
     public static List<Character> GetAllCharacters() => s_characters;
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public virtual bool IsPlayer() => false;
     public bool IsBoss() => m_boss;
     public bool IsTamed() => m_tamed;
@@ -156,7 +157,7 @@ public class Humanoid : Character
         if (m_rightItem != null) { m_hiddenRightItem = m_rightItem; UnequipItem(m_rightItem, false); m_hiddenRightItem.m_equipped = false; }
         if (!onlyRightHand && m_leftItem != null) { m_hiddenLeftItem = m_leftItem; UnequipItem(m_leftItem, false); }
     }
-    protected void SetupEquipment() { if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false); }
+    protected void SetupEquipment() { if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false); if (this is Player p) p.SetPlaceMode(m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
     {
@@ -241,6 +242,14 @@ public class StatusEffect : ScriptableObject
     public virtual bool CanAdd(Character character) => true;
     public virtual void Stop() { }
     public StatusEffect Clone() { var c = (StatusEffect)MemberwiseClone(); c.name = name; return c; }
+}
+public class BaseAI : MonoBehaviour
+{
+    public bool m_alerted;
+    public Character m_targetCreature;
+    public bool IsAlerted() => m_alerted;
+    public void SetAlerted(bool alert) => m_alerted = alert;
+    public bool HaveTarget() => m_targetCreature != null;
 }
 public class SE_Stats : StatusEffect { }
 public class SE_Demister : StatusEffect { }

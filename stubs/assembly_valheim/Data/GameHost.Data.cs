@@ -80,6 +80,9 @@ public static partial class GameHost
         var bench = Child(Prefabs, "piece_workbench_piece").AddComponent<Piece>(); bench.m_name = "$piece_workbench"; bench.m_icon = Icon("piece_workbench"); bench.m_category = Piece.PieceCategory.Crafting;
         bench.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 10 } };
         table.m_pieces.Add(bench.gameObject);
+        var wall = Child(Prefabs, "woodwall").AddComponent<Piece>(); wall.m_name = "$piece_woodwall"; wall.m_icon = Icon("woodwall"); wall.m_category = Piece.PieceCategory.BuildingWorkbench;
+        wall.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 2 } };
+        table.m_pieces.Add(wall.gameObject);
         AddStatus("Rested", "Resting", 480f); AddStatus("Wet", "Wet", 60f); AddStatus("Cold", "Cold", 0f); AddStatus("Burning", "Burning", 5f);
         var cam = new GameObject("GameCamera"); cam.tag = "MainCamera"; cam.AddComponent<Camera>(); cam.AddComponent<GameCamera>();
         var go = new GameObject("Player");
@@ -148,8 +151,14 @@ public static partial class GameHost
         var drop = go.AddComponent<CharacterDrop>();
         drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab("TrophyBoar") });
         c.SetLevel(Mathf.Max(1, level));
+        go.AddComponent<BaseAI>();
         p.m_hoveringCreature = c;
         return c;
+    }
+    public static void Alert(string state)
+    {
+        var ai = Player.m_localPlayer.m_hoveringCreature.GetBaseAI();
+        ai.SetAlerted(state == "alerted"); ai.m_targetCreature = state == "off" ? null : Player.m_localPlayer;
     }
     public static void Pin(string name, float x, float z)
     {

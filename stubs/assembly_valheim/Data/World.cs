@@ -111,7 +111,7 @@ public class ZNetScene : MonoBehaviour
 }
 public class ZSyncAnimation : MonoBehaviour
 {
-    public static int GetHash(string name) => name.GetStableHashCode();
+    public static int GetHash(string name) => Animator.StringToHash(name);
 }
 public class Game : MonoBehaviour
 {

@@ -6,6 +6,7 @@ public static partial class GameHost
 {
     public static event Action<string> WorldRequested;
     public static event Action LogoutRequested;
+    public static void Reset() { GuiKit.Reset(); FejdStartup.s_joining = null; FejdStartup.s_failed = null; }
     public static Transform GuiRoot()
     {
         var root = EngineLoop.Roots().FirstOrDefault(g => g.name == "GUI");
@@ -29,6 +30,33 @@ public static partial class GameHost
         }
         if (Console.instance == null) { var c = GuiKit.Add<Console>(null, "Console"); UnityEngine.Object.DontDestroyOnLoad(c.gameObject); c.gameObject.AddComponent<Canvas>(); }
         FejdStartup.instance.ShowMainMenu();
+        FejdStartup.s_joining = null;
+        if (FejdStartup.s_failed != null) { FejdStartup.instance.ShowConnectionFailed(FejdStartup.s_failed); FejdStartup.s_failed = null; }
+    }
+    public static void Server(string name, string password = "")
+    {
+        var g = FejdStartup.instance.m_serverListPanel.GetComponent<ServerListGui>();
+        g.m_servers.Add(new ServerListGui.ServerEntry { m_name = name, m_address = name, m_favorite = true, m_online = true, m_password = password ?? "", m_private = !string.IsNullOrEmpty(password) });
+        g.OnServerFilterChanged();
+    }
+    static RectTransform PasswordDialog(Transform parent)
+    {
+        var d = GuiKit.Rt(parent, "PasswordDialog", false);
+        var p = GuiKit.Img(d, "panel").transform;
+        GuiKit.Text(p, "topic", "$menu_enterpassword");
+        var f = GuiKit.Go(p, "InputField").AddComponent<GUIFramework.GuiInputField>();
+        f.textComponent = GuiKit.Text(f.transform, "Text");
+        f.onSubmit.AddListener(PasswordEnter);
+        GuiKit.Button(p, "OK", () => PasswordEnter(f.text), "$menu_ok");
+        GuiKit.Button(p, "Cancel", () => { ZNet.instance.m_passwordDialog.gameObject.SetActive(false); RequestLogout(); }, "$menu_cancel");
+        return d;
+    }
+    static void PasswordEnter(string pw)
+    {
+        var e = FejdStartup.s_joining;
+        FejdStartup.s_joining = null;
+        ZNet.instance.m_passwordDialog.gameObject.SetActive(false);
+        if (e != null && pw != e.m_password) { FejdStartup.s_failed = "$error_wrongpassword"; RequestLogout(); }
     }
     public static void WorldGui()
     {
@@ -47,6 +75,8 @@ public static partial class GameHost
         if (TextInput.instance == null) GuiKit.Add<TextInput>(ingame, "TextInput");
         if (Chat.instance == null) GuiKit.Add<Chat>(ingame, "Chat");
         if (Menu.instance == null) GuiKit.Add<Menu>(ingame, "Menu");
+        if (ZNet.instance != null && ZNet.instance.m_passwordDialog == null) ZNet.instance.m_passwordDialog = PasswordDialog(ingame);
+        if (ZNet.instance != null && FejdStartup.s_joining != null && FejdStartup.s_joining.m_password.Length > 0) ZNet.instance.m_passwordDialog.gameObject.SetActive(true);
         if (Console.instance == null) { var c = GuiKit.Add<Console>(null, "Console"); UnityEngine.Object.DontDestroyOnLoad(c.gameObject); c.gameObject.AddComponent<Canvas>(); }
     }
     internal static void RequestWorld(string name)

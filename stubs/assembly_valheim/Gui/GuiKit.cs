@@ -97,6 +97,7 @@ public static class GuiKit
         for (int i = t.childCount - 1; i >= 0; i--) { var c = t.GetChild(i); c.SetParent(null, false); UnityEngine.Object.Destroy(c.gameObject); }
     }
     private static int s_escapeFrame = -1;
+    internal static void Reset() => s_escapeFrame = -1;
     public static bool Escape()
     {
         if (s_escapeFrame == Time.frameCount || !ZInput.GetKeyDown(KeyCode.Escape)) return false;

@@ -310,6 +310,7 @@ public class HotkeyBar : MonoBehaviour
         var t = m_elementPrefab.transform;
         GuiKit.Img(t, "sunken"); GuiKit.Img(t, "selected", false); GuiKit.Img(t, "icon"); GuiKit.Text(t, "binding");
         GuiKit.Text(t, "amount"); GuiKit.Add<GuiBar>(t, "durability", false); GuiKit.Img(t, "equiped", false); GuiKit.Img(t, "queued", false);
+        t.SetParent(null, false);
     }
     private void Update()
     {
@@ -405,7 +406,8 @@ public class EnemyHud : MonoBehaviour
         var s = GuiKit.Rt(t, "Stamina", false); GuiKit.Add<GuiBar>(s, "stamina_fast");
         var l2 = GuiKit.Rt(t, "level_2", false); GuiKit.Img(l2, "star");
         var l3 = GuiKit.Rt(t, "level_3", false); GuiKit.Img(l3, "star"); GuiKit.Img(l3, "star (1)");
-        GuiKit.Img(t, "Alerted", false); GuiKit.Img(t, "Aware", false);
+        GuiKit.Text(t, "Alerted", "!", false); var eye = GuiKit.Img(GuiKit.Rt(t, "Aware", false), "Icon");
+        eye.sprite = Sprite.Create(new Texture2D(24, 24) { name = "Aware" }, new Rect(0f, 0f, 24f, 24f), new Vector2(0.5f, 0.5f)); eye.sprite.name = "Aware";
         return go;
     }
     private void Update() { }
@@ -465,6 +467,9 @@ public class EnemyHud : MonoBehaviour
             int level = c.GetLevel();
             d.m_level2.gameObject.SetActive(level == 2);
             d.m_level3.gameObject.SetActive(level >= 3);
+            var ai = c.GetBaseAI();
+            bool alerted = ai != null && ai.IsAlerted();
+            d.m_alerted.gameObject.SetActive(alerted); d.m_aware.gameObject.SetActive(!alerted && ai != null && ai.HaveTarget());
             d.m_name.text = Localization.instance.Localize(c.GetHoverName());
         }
         if (gone != null) foreach (var c in gone)

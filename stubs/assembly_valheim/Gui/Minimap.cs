@@ -58,7 +58,7 @@ public class Minimap : MonoBehaviour
         for (int i = 0; i < m_visibleIconTypes.Length; i++) m_visibleIconTypes[i] = true;
         foreach (PinType t in Enum.GetValues(typeof(PinType))) m_icons.Add(new SpriteData { m_name = t, m_icon = MakeSprite("mapicon_" + t.ToString().ToLower()) });
         m_locationIcons.Add(new LocationSpriteData { m_name = "StartTemple", m_icon = MakeSprite("mapicon_start") });
-        m_smallRoot = GuiKit.Go(transform, "small");
+        m_smallRoot = GuiKit.Img(transform, "small").gameObject;
         var s = m_smallRoot.transform;
         m_mapImageSmall = GuiKit.Add<RawImage>(s, "map");
         m_pinRootSmall = GuiKit.Rt(m_mapImageSmall.transform, "pin_root");

@@ -145,25 +145,14 @@ public class FejdStartup : MonoBehaviour
         GuiKit.Text(m_loading.transform, "Text", "$menu_loading");
     }
     private void OnDestroy() { if (instance == this) instance = null; }
-    private void Update()
-    {
-        UpdateGamepad();
-        if (GuiKit.Escape())
-        {
-            if (m_createWorldPanel.activeSelf) OnNewWorldBack();
-            else if (m_newCharacterPanel.activeSelf) OnNewCharacterCancel();
-            else if (m_startGamePanel.activeSelf) OnStartGameBack();
-            else if (m_characterSelectScreen.activeSelf) OnSelelectCharacterBack();
-            else if (m_creditsPanel.activeSelf) OnCreditsBack();
-        }
-    }
+    private void Update() => UpdateGamepad();
     private void UpdateGamepad()
     {
         if (!ZInput.IsGamepadActive()) return;
         if (m_characterSelectScreen.activeSelf && m_selectCharacterPanel.activeSelf)
         {
-            if (ZInput.GetButtonDown("JoyDPadLeft") || ZInput.GetButtonDown("JoyLBumper")) OnCharacterLeft();
-            if (ZInput.GetButtonDown("JoyDPadRight") || ZInput.GetButtonDown("JoyRBumper")) OnCharacterRight();
+            if (ZInput.GetButtonDown("JoyDPadLeft")) OnCharacterLeft();
+            if (ZInput.GetButtonDown("JoyDPadRight")) OnCharacterRight();
         }
     }
     private void HideAll()
@@ -324,17 +313,25 @@ public class FejdStartup : MonoBehaviour
     private void LoadMainSceneIfBackendSelected()
     {
         m_loading.SetActive(false);
-        GameHost.RequestWorld(m_world != null ? m_world.m_name : "World");
+        GameHost.RequestWorld(s_joining != null ? s_joining.m_name : m_world != null ? m_world.m_name : "World");
     }
+    internal static ServerListGui.ServerEntry s_joining;
+    internal static string s_failed;
     public void JoinServer(string address)
     {
-        m_connectionFailedError.text = Localization.instance.Localize("$error_failedconnect") + " " + address;
+        var e = m_serverListPanel.GetComponent<ServerListGui>().m_servers.Find(s => s.m_address == address);
+        if (e != null && e.m_online) { s_joining = e; TransitionToMainScene(); }
+        else ShowConnectionFailed("$error_failedconnect " + address);
+    }
+    internal void ShowConnectionFailed(string text)
+    {
+        m_connectionFailedError.text = Localization.instance.Localize(text);
         m_connectionFailedPanel.SetActive(true);
     }
 }
 public class ServerListGui : MonoBehaviour
 {
-    public class ServerEntry { public string m_name, m_address, m_version = "1.0"; public int m_players, m_maxPlayers = 10; public bool m_private, m_crossplay, m_favorite; public string m_modifiers = ""; }
+    public class ServerEntry { public string m_name, m_address, m_version = "1.0", m_password = ""; public int m_players, m_maxPlayers = 10; public bool m_private, m_crossplay, m_favorite, m_online; public string m_modifiers = ""; }
     public GameObject m_addServerPanel, m_serverListElement;
     public Button m_addServerCancelButton, m_addServerConfirmButton, m_joinGameButton, m_favoriteButton, m_removeButton, m_upButton, m_downButton;
     public GuiInputField m_addServerTextInput, m_filterInputField;
@@ -358,7 +355,7 @@ public class ServerListGui : MonoBehaviour
         m_serverListElement = GuiKit.Go(t, "ServerElement", false);
         var e = m_serverListElement.transform;
         GuiKit.Img(e, "selected", false); GuiKit.Text(e, "name"); GuiKit.Text(e, "modifiers"); GuiKit.Text(e, "version"); GuiKit.Text(e, "players");
-        GuiKit.Img(e, "status"); GuiKit.Img(e, "Private", false); GuiKit.Img(e, "crossplay", false);
+        GuiKit.Img(e, "status"); GuiKit.Img(e, "Private", false).sprite = GameHost.Icon("lock"); GuiKit.Img(e, "crossplay", false);
         m_serverListElement.AddComponent<Button>();
         m_serverCount = GuiKit.Text(t, "ServerCount");
         m_filterInputField = GuiKit.Go(t, "FilterField").AddComponent<GuiInputField>();
@@ -496,7 +493,7 @@ public class ManageSavesMenu : MonoBehaviour
             listElements.Add(e);
         }
         storageUsed.text = names.Count + " " + type;
-        storageBar.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, Mathf.Min(1f, names.Count / 20f) * 200f);
+        storageBar.localScale = new Vector3(Mathf.Min(1f, names.Count / 20f), 1f, 1f);
         UpdateButtons();
     }
     internal void Select(ManageSavesMenuElement e) { selected = e; foreach (var x in listElements) x.SetSelected(x == e); UpdateButtons(); }
@@ -621,7 +618,7 @@ public class ServerOptionsGUI : MonoBehaviour
         {
             var tg = GuiKit.Toggle(toggles, k);
             GuiKit.Text(tg.transform, "Label", "$menu_" + k);
-            var kt = GuiKit.Add<KeyToggle>(tg.transform, "Key"); kt.m_enabledKey = k; kt.m_toolTipLabel = tip; kt.m_toolTip = "$menu_" + k + "_tooltip";
+            var kt = tg.gameObject.AddComponent<KeyToggle>(); kt.m_enabledKey = k; kt.m_toolTipLabel = tip; kt.m_toolTip = "$menu_" + k + "_tooltip";
             m_toggles.Add(tg);
         }
         GuiKit.Button(t, "Cancel", () => FejdStartup.instance?.OnServerOptionsCancel(), "$menu_cancel");

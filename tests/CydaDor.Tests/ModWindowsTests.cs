@@ -1,0 +1,57 @@
+// Job 27 (other mods' windows): ImmersiveTrader's log key opening our quest log page, and its tracker, VNEI hosted in our crafting panel, Worldhalla's
+// preview text plates and the Beyond skin under the Path of Valheiman look.
+using ImmersiveTrader.Quests;
+using UnityEngine;
+using Xunit;
+
+namespace CydaDor.Tests
+{
+    public class ModWindowsTests
+    {
+        [Fact]
+        public void QuestAcceptedOnOurQuestLogPageIsTrackedInOurColours()
+        {
+            var r = SoulsTests.Go(false, new[] { "ImmersiveTrader" }, "start", "world TestWorld", "frames 30", "key Y", "frames 20",
+                "dump PageHost/rhui_cpage_Quest Log/Right 1", "click PageHost/rhui_cpage_Quest Log/Right/Button Accept", "frames 5",
+                "close", "frames 10", "dump IT_QuestHud 2");
+            var q = QuestCatalog.All[0];
+            Assert.Contains("Trader \"HALDOR\"", r.Output);   // ImmersiveTrader's log key opened our page, not its own window
+            Assert.True(QuestWindow.root == null);
+            Assert.Equal(QuestProgress.State.Active, (QuestProgress.State)QuestProgress.GetState(q));
+            Assert.True(QuestProgress.IsTracked(q));
+            Assert.Contains("rhui_quest_text \"<size=19>" + q.Title + "</size>\\n<size=14><color=#D9A24E>", r.Output);
+            Assert.Contains("  Text \"<b><size=23>" + q.Title, r.Output);   // theirs stays, switched off
+            Assert.Contains("(disabled)\n    rhui_quest_text", r.Output);
+        }
+
+        [Fact]
+        public void VneiWindowOpensFromOurTabInsideTheCraftingPanel()
+        {
+            var r = SoulsTests.Go(false, new[] { "VNEI" }, "start", "world TestWorld", "frames 30", "open station Workbench", "frames 20",
+                "click CraftPanel/Frame/Button_VNEI", "frames 20", "dump VNEI(Clone) 1", "log");
+            Assert.Contains("Items \"ArmorLeatherChest\\nAxeStone", r.Output);
+            Assert.True(Host.Runner.Find("VNEI(Clone)").GetComponent<Canvas>().overrideSorting);
+            Assert.DoesNotContain("Hosting VNEI(Clone)", r.Output);
+        }
+
+        [Fact]
+        public void WorldhallaPreviewGetsPlatesOnlyBehindTextsThatShow()
+        {
+            var r = SoulsTests.Go(false, new[] { "Worldhalla" }, "start", "frames 10", "open newworld", "frames 250", "dump WorldhallaPanel/Preview 1");
+            Assert.Contains("  rhui_textplate sprite=(unnamed) #FFFFFFFF\n  Label \"New world\"", r.Output);
+            Assert.Contains("  Percent \"\" #FFFFFFFF\n  rhui_textplate", r.Output);   // none before the empty Percent
+            Assert.Contains("  Caption \"Seed ", r.Output);
+        }
+
+        [Fact]
+        public void BeyondMenuAndProphecyWindowAreDressedUnderThePovLook()
+        {
+            var r = SoulsTests.Go(true, new[] { "Beyond" }, "start", "world TestWorld", "frames 30", "key F8", "frames 70",
+                "click Beyond menu/Prophecy", "frames 70", "dump Beyond presentation 2", "set General/Theme=Runeheim", "frames 5", "echo off", "dump Beyond presentation 1");
+            var parts = r.Output.Split("off\n");
+            Assert.Contains("  Beyond menu sprite=(unnamed)", parts[0]);
+            Assert.Contains("  Prophecy window sprite=(unnamed)", parts[0]);
+            Assert.Contains("  Beyond menu #FFFFFFFF\n", parts[1]);   // the Runeheim look gives it back as Beyond made it
+        }
+    }
+}
