@@ -60,6 +60,7 @@ namespace Jotunn.Managers
             var img = go.GetComponent<Image>();
             img.type = Image.Type.Sliced;
             img.color = Color.white;
+            img.sprite = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f)); img.sprite.name = "woodpanel";   // the game's wood panel
             return go;
         }
     }

@@ -1,5 +1,5 @@
 // Job 27 (other mods' windows): ImmersiveTrader's log key opening our quest log page, and its tracker, VNEI hosted in our crafting panel, Worldhalla's
-// preview text plates and the Beyond skin under the Path of Valheiman look.
+// preview text plates, a Jotunn wood-panel window of another mod (ForeignWindows) and the Beyond skin under the PoV look.
 using ImmersiveTrader.Quests;
 using UnityEngine;
 using Xunit;
@@ -41,6 +41,19 @@ namespace CydaDor.Tests
             Assert.Contains("  rhui_textplate sprite=(unnamed) #FFFFFFFF\n  Label \"New world\"", r.Output);
             Assert.Contains("  Percent \"\" #FFFFFFFF\n  rhui_textplate", r.Output);   // none before the empty Percent
             Assert.Contains("  Caption \"Seed ", r.Output);
+        }
+
+        [Fact]
+        public void JotunnWoodPanelOfAnotherModIsThemedAndGivenBack()
+        {
+            var r = SoulsTests.Go(false, null, "start", "world TestWorld", "frames 30");
+            var panel = Jotunn.Managers.GUIManager.Instance.CreateWoodpanel(Jotunn.Managers.GUIManager.CustomGUIFront.transform,
+                new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, 400f, 300f);
+            panel.name = "OtherMod_Window";
+            foreach (var l in new[] { "frames 90", "dump OtherMod_Window 1", "set General/Enabled=false", "frames 5", "echo off", "dump OtherMod_Window 1" }) r.Exec(l);
+            var parts = r.Output.Split("off\n");
+            Assert.Contains("OtherMod_Window sprite=woodpanel #00000000\n  rhui_plate", parts[0]);   // our plate over the hidden wood
+            Assert.Equal("OtherMod_Window sprite=woodpanel #FFFFFFFF", parts[1].Trim());
         }
 
         [Fact]

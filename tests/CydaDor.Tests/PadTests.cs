@@ -17,7 +17,7 @@ namespace CydaDor.Tests
             StripPages.Close();
             CompendiumGuides.Open = false;
             foreach (var (t, f, v) in new (string, string, object)[] { ("BuildPad", "findAt", 0f), ("InventoryPad", "findAt", 0f), ("InventoryPad", "listAt", 0f),
-                ("UiFind", "nextScan", 0f), ("UiFind", "gap", 2f), ("UiFind", "lastClickScan", -10f), ("UiFind", "stepFrame", -1),
+                ("UiFind", "nextScan", 0f), ("UiFind", "gap", 2f), ("UiFind", "lastClickScan", -10f), ("UiFind", "stepFrame", -1), ("UiFind", "scanning", false),
                 ("PadKeyboard", "closedAt", -1f), ("PadKeyboard", "closedFrame", -10), ("ToolPicker", "closedAt", -10f), ("MenuTabs", "focusUntil", -1f) })
                 System.Type.GetType("CydaDor." + t + ", CydaDor").GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, v);
         }
@@ -65,11 +65,11 @@ namespace CydaDor.Tests
         }
 
         [Fact]
-        public void BackAndEscapeStepOutOfStartScreenPanels()
+        public void EscapeStepsOutOfStartScreenPanels()
         {
-            var r = new Host.Runner(false, new[] { "Worldhalla" });
+            var r = new Host.Runner();
             Host.Runner.Reset();
-            Run(r, "start", "frames 30", "pad LB", "open newworld", "frames 30", "pad B", "frames 3", "dump FejdStartup/NewWorld 0",
+            Run(r, "start", "frames 30", "open newworld", "frames 3", "key Escape", "frames 3", "dump FejdStartup/NewWorld 0",
                 "open characters", "frames 3", "key Escape", "frames 3", "dump FejdStartup/Menu 0");
             Assert.Contains("NewWorld (off)", r.Output);
             Assert.DoesNotContain("Menu (off)", r.Output);

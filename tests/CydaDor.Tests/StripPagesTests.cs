@@ -27,8 +27,8 @@ namespace CydaDor.Tests
             Assert.Contains("Trader \"HALDOR\"", r.Output);
             Assert.Contains("Gather 10 wood (", r.Output);
             Assert.Contains("Label \"UNTRACK\"", r.Output);
-            Run(r, "open texts", "frames 3", "dump CydaDor_Root/CompendiumWindow 0");
-            Assert.Contains("CompendiumWindow alpha=0.", r.Output);
+            Run(r, "open texts", "frames 3");
+            Assert.False(StripPages.AnyOpen);
         }
 
         [Fact]
@@ -42,8 +42,8 @@ namespace CydaDor.Tests
             var o = r.Output;
             Assert.True(o.IndexOf("Name \"Boar\"") > 0 && o.IndexOf("Name \"Boar\"") < o.IndexOf("Name \"Deer\""), o);
             Assert.Contains("Empty (off)", o);
-            Run(r, "open trophies", "frames 3", "dump CydaDor_Root/TrophiesWindow 0");
-            Assert.Contains("TrophiesWindow alpha=0.", r.Output);
+            Run(r, "open trophies", "frames 3");
+            Assert.False(StripPages.AnyOpen);
         }
 
         [Fact]
