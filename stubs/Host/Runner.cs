@@ -57,7 +57,6 @@ namespace Host
             SynchronizationManager.Instance.Reset();
             lock (BepInEx.Logging.Logger.Lines) BepInEx.Logging.Logger.Lines.Clear();
             try { GameType?.GetMethod("Reset", BindingFlags.Public | BindingFlags.Static, Type.EmptyTypes)?.Invoke(null, null); } catch (Exception) { }
-            try { Type.GetType("CydaDor.PovBridge, CydaDor")?.GetProperty("Present")?.SetValue(null, false); } catch (Exception) { }
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies()) if (IsMod(asm)) Restart(asm);
         }
 

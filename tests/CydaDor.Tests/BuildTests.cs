@@ -4,11 +4,8 @@ using static CydaDor.Tests.InventoryTests;
 
 namespace CydaDor.Tests
 {
-    public class BuildTests : System.IDisposable
+    public class BuildTests
     {
-        public BuildTests() => PadTests.Fresh();
-        public void Dispose() => PadTests.Fresh();
-
         [Fact]
         public void BuildMenuGetsTilesAndPadStepsCategories()
         {

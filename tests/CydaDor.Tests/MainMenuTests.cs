@@ -14,8 +14,6 @@ namespace CydaDor.Tests
         internal static Host.Runner Run(Host.Runner r, string[] lines)
         {
             Host.Runner.Reset();
-            // A process without Path of Valheiman never sets PovBridge.Present; an earlier test in this one may have.
-            if (!r.Pov) Type.GetType("CydaDor.PovBridge, CydaDor").GetProperty("Present").SetValue(null, false);
             foreach (var l in lines)
             {
                 r.Exec(l);
@@ -114,8 +112,6 @@ namespace CydaDor.Tests
         [Fact]
         public void EldenRingBannerFollowsTheBuild()
         {
-            // ErMenuStatus looks the module up once a process; earlier tests ran without Runeheim Souls.
-            typeof(ErMenuStatus).GetField("looked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             var r = Run("RuneheimSouls", "start", "frames 40", "dump CydaDor_Root/rhui_er_status/Body 1",
                 "set Systems/Elden Ring mode=true", "frames 40", "dump CydaDor_Root/rhui_er_status/Body 1",
                 "click CydaDor_Root/rhui_er_status/Body/Button Build", "frames 40", "dump CydaDor_Root/rhui_er_status/Body 1",

@@ -5,23 +5,8 @@ using static CydaDor.Tests.InventoryTests;
 
 namespace CydaDor.Tests
 {
-    public class PadTests : System.IDisposable
+    public class PadTests
     {
-        public PadTests() => Fresh();
-        public void Dispose() => Fresh();
-
-        // The plug-in's statics outlive a host run while the engine's clock and frame count restart: close the strip page and
-        // the mods fold, clear the search timers and the pad's quiet spans (they swallow the game's pad buttons).
-        internal static void Fresh()
-        {
-            StripPages.Close();
-            CompendiumGuides.Open = false;
-            foreach (var (t, f, v) in new (string, string, object)[] { ("BuildPad", "findAt", 0f), ("InventoryPad", "findAt", 0f), ("InventoryPad", "listAt", 0f),
-                ("UiFind", "nextScan", 0f), ("UiFind", "gap", 2f), ("UiFind", "lastClickScan", -10f), ("UiFind", "stepFrame", -1), ("UiFind", "scanning", false),
-                ("PadKeyboard", "closedAt", -1f), ("PadKeyboard", "closedFrame", -10), ("ToolPicker", "closedAt", -10f), ("MenuTabs", "focusUntil", -1f) })
-                System.Type.GetType("CydaDor." + t + ", CydaDor").GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, v);
-        }
-
         [Fact]
         public void InventoryOptionsAndTabsAnswerThePad()
         {

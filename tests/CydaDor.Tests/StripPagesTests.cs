@@ -4,11 +4,8 @@ using static CydaDor.Tests.InventoryTests;
 
 namespace CydaDor.Tests
 {
-    public class StripPagesTests : System.IDisposable
+    public class StripPagesTests
     {
-        public StripPagesTests() => PadTests.Fresh();
-        public void Dispose() => PadTests.Fresh();
-
         const string Comp = "CydaDor_Root/CompendiumWindow/Frame/";
 
         [Fact]
