@@ -19,7 +19,8 @@ namespace CydaDor.Tests
         {
             var r = World(null, "give Wood 2", "look chest Box");
             GameHost.Stock("Wood", 10);
-            Run(r, "open station Workbench", "frames 3", "echo ---", DumpList, "dump " + Body + "Details/Requirements/Amount 0",
+            // Chest counts are cached for half a second of game time.
+            Run(r, "frames 40", "open station Workbench", "frames 3", "echo ---", DumpList, "dump " + Body + "Details/Requirements/Amount 0",
                 "click " + Body + "Chip Tools", "echo ---", DumpList,
                 "click " + Body + "Chip Tools", "type " + Body + "rhui_search axe", "echo ---", DumpList);
             Assert.Equal("WEAPONS,Club,Stone axe,ARMOR,Leather tunic,TOOLS,Hammer,Torch,FOOD,Cooked boar meat", List(r.Output, 1));
