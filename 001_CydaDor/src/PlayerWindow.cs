@@ -422,8 +422,8 @@ namespace CydaDor
                 b.Tip = it.Item3;
                 b.TipBody = it.Item4;
                 if (i == 0) b.ThemeIcon("btn_sort", 22f); else b.ThemeIcon(i == 1 ? "btn_pull" : "btn_store", 24f);
-                // Pull and Store are disabled while PovStores is set; Sort stays usable.
-                if (i > 0) b.Interactable = () => !PovBridge.PovStores;
+                // Pull and Store follow Logistics.PullStoreOn (the server switch, off while PovStores is set); Sort stays usable.
+                if (i > 0) b.Interactable = () => Logistics.PullStoreOn;
                 // Without InvActions the buttons are still built, just hidden.
                 if (!InvActions.Available) b.gameObject.SetActive(false);
             }

@@ -406,9 +406,9 @@ namespace CydaDor
                     else buckets[9].Add(a);
                 }
             var all = new List<Achievement>();
-            // Bucket 0 is filled but never copied out, so only buckets 1 to 9 reach the list, in
-            // that order. Unkeyed achievements sit at the end with bucket 9.
-            for (int i = 1; i <= 9; i++) all.AddRange(buckets[i]);
+            // Buckets 0 to 9 reach the list, in that order. Unkeyed achievements sit at the end
+            // with bucket 9.
+            for (int i = 0; i <= 9; i++) all.AddRange(buckets[i]);
             return all;
         }
 

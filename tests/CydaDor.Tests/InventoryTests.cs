@@ -30,6 +30,16 @@ namespace CydaDor.Tests
         }
 
         [Fact]
+        public void PullAndStoreFollowTheServerSwitch()
+        {
+            var r = World("RuneheimQOL", "admin", "give Wood 30", "look chest Box", "stock Wood 40", "open inventory", "frames 5",
+                "click " + Frame + "Button icon[1]", "frames 3");
+            Assert.True(Bag.CountItems("$item_wood") == 50, r.Output);
+            Run(r, "set Server/Allow inventory pull and store=false", "click " + Frame + "Button icon[2]", "frames 3");
+            Assert.Equal(50, Bag.CountItems("$item_wood"));
+        }
+
+        [Fact]
         public void ShiftClickSplitsThroughOurDialog()
         {
             var r = World(null, "give Wood 30", "open inventory", "frames 3", "hold LeftShift", "click " + Frame + "Slot 0,3",

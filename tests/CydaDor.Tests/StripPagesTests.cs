@@ -51,7 +51,10 @@ namespace CydaDor.Tests
             Assert.Contains("Part \"CHARACTER\"", r.Output);
             foreach (var cell in new[] { "Runes", "4 / 4", "Empty", "25 / 25", "SKILLS", "39 / 1000", "12" })
                 Assert.Contains("Cell \"" + cell + "\"", r.Output);
-            Assert.Contains("Part \"1 / 3\"", r.Output);
+            // The achievement whose locked icon name starts with "00" is counted and listed first.
+            Assert.Contains("Part \"1 / 4\"", r.Output);
+            int first = r.Output.IndexOf("Name \"$achievement_00_first_fire\"");
+            Assert.True(first >= 0 && first < r.Output.IndexOf("Name \"$achievement_first_tree\""), r.Output);
             Assert.Contains("Name \"$inventory_achievement_secret\"", r.Output);
         }
     }

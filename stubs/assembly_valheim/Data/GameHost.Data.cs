@@ -96,8 +96,8 @@ public static partial class GameHost
         foreach (var (t, lv) in new[] { (Skills.SkillType.Axes, 12.4f), (Skills.SkillType.Clubs, 3f), (Skills.SkillType.WoodCutting, 15f), (Skills.SkillType.Run, 7f), (Skills.SkillType.Jump, 2f) })
         { var sk = p.GetSkills().GetSkill(t); sk.m_level = Mathf.Floor(lv); sk.m_accumulator = (lv - sk.m_level) * sk.GetNextLevelRequirement(); sk.m_info.m_description = "$skill_" + t.ToString().ToLowerInvariant() + "_description"; sk.m_info.m_icon = Icon("skill_" + t); }
         var list = new Achievements.AchievementList { m_name = "$achievements_general" };
-        foreach (var (n, got, secret) in new[] { ("first_tree", true, false), ("first_boss", false, false), ("hidden_cave", false, true) })
-            list.m_achievements.Add(new Achievement { m_name = "$achievement_" + n, m_description = "$achievement_" + n + "_description", m_unlocked = got, m_isSecret = secret, m_icon = Icon("achievement_" + n), m_iconLocked = Icon("achievement_locked") });
+        foreach (var (n, got, secret) in new[] { ("first_tree", true, false), ("first_boss", false, false), ("hidden_cave", false, true), ("00_first_fire", false, false) })
+            list.m_achievements.Add(new Achievement { m_name = "$achievement_" + n, m_description = "$achievement_" + n + "_description", m_unlocked = got, m_isSecret = secret, m_icon = Icon("achievement_" + n), m_iconLocked = Icon(n.StartsWith("00") ? n : "achievement_locked") });
         Achievements.m_instance.m_achievementLists.Add(list);
         p.AddKnownText("Hammer", "Use the hammer to build. Right-click opens the build menu."); p.AddKnownText("Workbench", "A workbench lets you craft and repair tools.");
     }
