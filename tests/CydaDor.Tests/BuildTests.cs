@@ -31,6 +31,12 @@ namespace CydaDor.Tests
             Run(r, "hold W", "frames 30", "release W");
             Assert.Equal(player, Player.m_localPlayer.transform.position);
             Assert.NotEqual(cam, GameCamera.instance.transform.position);
+            // R puts the hammer away and ends the mode; B typed in chat doesn't start it again.
+            Run(r, "key R", "log");
+            Assert.False(CydaDor.BuildCam.Active);
+            Assert.DoesNotContain("Freecam:", r.Output);
+            Run(r, "equip Hammer", "key Return", "key B");
+            Assert.False(CydaDor.BuildCam.Active);
         }
     }
 }

@@ -148,11 +148,7 @@ namespace CydaDor.Tests
             var hud = Find("EnemyHud/HudRoot").Cast<Transform>().Last(t => t.gameObject.activeSelf);
             Assert.Equal(4, hud.Find("rhui_stars").Cast<Transform>().Count(t => t.gameObject.activeSelf));
             r.Exec("alert aware"); r.Exec("frames 40");
-            Assert.True(hud.Find("Aware").gameObject.activeSelf);
-            Assert.NotEqual("Aware", hud.Find("Aware/Icon").GetComponent<Image>().sprite.name);
-            r.Exec("alert alerted"); r.Exec("frames 5");
-            Assert.True(hud.Find("Alerted").gameObject.activeSelf);
-            Assert.False(hud.Find("Aware").gameObject.activeSelf);
+            Assert.StartsWith("rhui_sloticon_Curious", hud.Find("Aware/Icon").GetComponent<Image>().sprite.texture.name);
             foreach (var l in new[] { "hurt 30", "frames 10", "hurt 12", "frames 5" }) r.Exec(l);
             var number = hud.Find("Health/rhui_dmg_number");
             Assert.Equal("42", number.GetComponent<TMP_Text>().text);

@@ -154,8 +154,8 @@ public class Humanoid : Character
     }
     public void HideHandItems(bool onlyRightHand = false, bool animation = true)
     {
-        if (m_rightItem != null) { m_hiddenRightItem = m_rightItem; UnequipItem(m_rightItem, false); m_hiddenRightItem.m_equipped = false; }
-        if (!onlyRightHand && m_leftItem != null) { m_hiddenLeftItem = m_leftItem; UnequipItem(m_leftItem, false); }
+        if (m_rightItem != null) { var right = m_rightItem; UnequipItem(right, false); m_hiddenRightItem = right; }
+        if (!onlyRightHand && m_leftItem != null) { var left = m_leftItem; UnequipItem(left, false); m_hiddenLeftItem = left; }
     }
     protected void SetupEquipment() { if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false); if (this is Player p) p.SetPlaceMode(m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null); }
     [MethodImpl(MethodImplOptions.NoInlining)]

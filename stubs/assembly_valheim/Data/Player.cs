@@ -81,7 +81,7 @@ public class Player : Humanoid
         UpdatePlacement(true, dt);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    bool TakeInput() => !m_dead;
+    bool TakeInput() => !m_dead && !Chat.HasFocusStatic() && !Console.IsVisible();
     [MethodImpl(MethodImplOptions.NoInlining)]
     void UpdatePlacement(bool takeInput, float dt) { if (InPlaceMode()) { PieceRayTest(); UpdateWearNTearHover(); } }
     void PieceRayTest() { }
