@@ -184,6 +184,7 @@ namespace Host
                     if (a[0] == "runes") st.GetProperty("Runes").SetValue(null, long.Parse(a[1], Inv)); else st.GetMethod("Give").Invoke(null, new object[] { a[1] });
                     Frames(1);
                     break;
+                case "classes": System.Type.GetType("RuneheimSouls.ClassScreen, RuneheimSouls").GetMethod("Toggle").Invoke(null, null); Frames(1); break;   // Runeheim Souls' class screen, opened or closed
                 case "admin":
                     bool admin = a.Length == 0 || a[0] != "off";
                     SynchronizationManager.Instance.IsAdmin = admin;

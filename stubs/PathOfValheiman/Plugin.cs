@@ -29,6 +29,7 @@ namespace PathOfValheiman.Core
         private void Update()
         {
             if (ObjectDB.instance != null && ObjectDB.instance.GetItemPrefab(Looks.RuneItem) == null) GameHost.AddItem(Looks.RuneItem, "Rune of Guise", ItemDrop.ItemData.ItemType.Material, 50, 0.1f);
+            if (ObjectDB.instance != null && ObjectDB.instance.GetItemPrefab("GoldRing") == null) GameHost.AddItem("GoldRing", "Gold ring", ItemDrop.ItemData.ItemType.Misc, 1, 0.1f);
             var gui = InventoryGui.instance;
             if (gui != null) Inventory(gui);
             var hud = Hud.instance;

@@ -213,6 +213,7 @@ namespace PassiveTree.Gear
             {
                 var rt = Make.Rect(id.StartsWith("arrow.") && id.EndsWith(".0") ? "Quiver" : id, extra);
                 var c = new Cell { Root = rt.gameObject.AddComponent<Image>(), Label = Make.Text("Label", extra, id) };
+                rt.gameObject.AddComponent<Button>().onClick.AddListener(() => Equip(id));
                 cells[id] = c;
             }
             arrowsKey = Make.Text("ArrowsKey", extra, Equipment.KeyLabel("arrow.0"));
@@ -227,6 +228,17 @@ namespace PassiveTree.Gear
             for (int i = 0; i < 3; i++) yield return "arrow." + i;
             for (int i = 0; i < 8; i++) yield return "tool." + i;
             for (int i = 0; i < 8; i++) yield return "key." + i;
+        }
+        // A click on an open cell equips the first item in the bag that fits it and sits in no cell yet; a storage provider
+        // that holds the cells is handed the item.
+        void Equip(string id)
+        {
+            var p = Player.m_localPlayer;
+            if (p == null || !Equipment.IsOpen(p, id)) return;
+            var it = p.GetInventory().GetAllItems().FirstOrDefault(i => Equipment.Accepts(id, i) && !cells.Keys.Any(k => Equipment.ItemIn(p, k) == i));
+            if (it == null) return;
+            if (Storage.Current != null) Storage.Current.PutIn(p.GetInventory(), id, it);
+            else Equipment.Put(p, id, it);
         }
         public void LayoutRows()
         {

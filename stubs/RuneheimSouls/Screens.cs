@@ -1,4 +1,4 @@
-// Stand-in for Runeheim Souls: its screens under Jotunn's front GUI (level screen, HUDs, talisman popup) and grave markers.
+// Stand-in for Runeheim Souls: its screens under Jotunn's front GUI (level screen, class screen, HUDs, talisman popup) and grave markers.
 using System.Collections.Generic;
 using Jotunn.Managers;
 using TMPro;
@@ -47,8 +47,7 @@ namespace RuneheimSouls
                 Img("backing", pop); Text("Title", pop, "");
                 pop.gameObject.SetActive(false);
                 TalismanPopup.Root = pop.gameObject;
-                var cls = Rect("RuneheimSouls_ClassScreen", front.transform);
-                Img("Page", cls); cls.gameObject.SetActive(false);
+                ClassScreen.Build(front.transform);
                 LevelScreen.Build(front.transform);
             }
             if (runes == null) return;
@@ -83,7 +82,7 @@ namespace RuneheimSouls
         static readonly Dictionary<int, string> shownTal = new Dictionary<int, string>(), shownKs = new Dictionary<int, string>();
         Transform panel, page;
         Text title;
-        static Text Legacy(string name, Transform parent, string text, int size)
+        internal static Text Legacy(string name, Transform parent, string text, int size)
         {
             var t = Screens.Rect(name, parent).gameObject.AddComponent<Text>();
             t.text = text; t.fontSize = size;
@@ -145,6 +144,50 @@ namespace RuneheimSouls
             shownTal.Clear(); shownKs.Clear();
             instance?.Refresh();
         }
+    }
+
+    // The class screen: a button per class (the chosen one's label in Souls' orange), the chosen class's line, Confirm.
+    public class ClassScreen : MonoBehaviour
+    {
+        static ClassScreen instance;
+        static readonly string[] names = { "Warrior", "Hunter", "Mystic" }, lines = { "Strength 14  ·  Vigor 12", "Dexterity 14  ·  Endurance 12", "Intelligence 14  ·  Mind 12" };
+        static string chosen = "", picked = "";
+        Transform panel;
+        Text line;
+        readonly List<Text> labels = new List<Text>();
+        internal static void Build(Transform front)
+        {
+            var root = Screens.Rect("RuneheimSouls_ClassScreen", front);
+            instance = root.gameObject.AddComponent<ClassScreen>();
+            var panel = instance.panel = Screens.Img("Panel", root).transform;
+            ((RectTransform)panel).sizeDelta = new Vector2(640f, 480f);
+            LevelScreen.Legacy("Title", panel, "Choose your class", 22);
+            instance.line = LevelScreen.Legacy("Line", panel, "", 15);
+            for (int i = 0; i <= names.Length; i++)
+            {
+                var id = i < names.Length ? names[i] : "Confirm";
+                var b = Screens.Img(id, panel).gameObject.AddComponent<Button>();
+                var label = LevelScreen.Legacy("Text", b.transform, id, 16);
+                b.onClick.AddListener(() => { if (id == "Confirm") Confirm(); else Choose(id); });
+                ((RectTransform)b.transform).anchoredPosition = new Vector2(0f, 120f - i * 60f);
+                if (i < names.Length) instance.labels.Add(label);
+            }
+            panel.gameObject.SetActive(false);
+        }
+        public static void Toggle()
+        {
+            if (instance == null) return;
+            var go = instance.panel.gameObject;
+            go.SetActive(!go.activeSelf);
+            if (go.activeSelf) Choose(picked != "" ? picked : names[0]);
+        }
+        static void Choose(string id)
+        {
+            chosen = id;
+            for (int i = 0; i < names.Length; i++) instance.labels[i].color = names[i] == id ? new Color(1f, 0.6f, 0.2f) : Color.white;
+            instance.line.text = lines[System.Array.IndexOf(names, id)];
+        }
+        static void Confirm() { picked = chosen; instance.panel.gameObject.SetActive(false); }
     }
 
     public class GraveGlow : MonoBehaviour

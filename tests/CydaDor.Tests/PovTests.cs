@@ -1,5 +1,6 @@
 // Job 25 (Path of Valheiman present): our character page (stats wheel, appearance page) with PoV's layout off, the item tip
-// through our own tooltip, and PoV's HUD pieces taken over once moved or resized in our layout.
+// through our own tooltip, a ring equipped from PoV's sheet into our ring cell, and PoV's HUD pieces taken over once moved or
+// resized in our layout.
 using System.Linq;
 using UnityEngine;
 using Valheiman.Api;
@@ -40,6 +41,19 @@ namespace CydaDor.Tests
             Assert.True(tip.activeSelf);
             r.Exec("hover PlayerWindow/Frame/Header"); r.Exec("frames 3");
             Assert.True(tip == null || !tip.activeInHierarchy);
+        }
+
+        [Fact]
+        public void RingEquippedFromPovSheetLandsInOurRingCell()
+        {
+            var r = SoulsTests.Go(true, null, "start", "set Path of Valheiman/Path of Valheiman layout=false", "world TestWorld", "frames 30",
+                "give GoldRing", "open inventory", "frames 10", "click Valheiman equipment/Extra rows/ring.0", "frames 5",
+                "dump PlayerWindow/Frame/Slot 0,10/IconClip 1");
+            var p = Player.m_localPlayer;
+            var ring = p.GetInventory().GetItemAt(0, 10);
+            Assert.Equal("GoldRing", ring?.m_dropPrefab.name);
+            Assert.Same(ring, Equipment.ItemIn(p, "ring.0"));
+            Assert.Contains("  Icon sprite=", r.Output);
         }
 
         [Fact]

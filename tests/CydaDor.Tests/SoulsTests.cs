@@ -1,5 +1,5 @@
 // Job 26 (Runeheim Souls present): runes counter, the level screen's talisman and spirit pages (chosen, then Confirm), the
-// inventory's Equipment tab sockets and the secondary weapon slot.
+// class screen, the inventory's Equipment tab sockets and the secondary weapon slot.
 using System.Linq;
 using RuneheimSouls;
 using Xunit;
@@ -50,6 +50,18 @@ namespace CydaDor.Tests
                 "click rhui_inventory_tabs/Button Equipment", "frames 20", "dump rhui_inventory_tabs/TalismanPage/Spirit 1" }) r.Exec(l);
             Assert.Equal("raven", Spirits.Worn);
             Assert.Contains("  Name \"Raven Spirit\"", r.Output);
+        }
+
+        [Fact]
+        public void ClassScreenTakesOurPlateAndMarksTheChosenClass()
+        {
+            const string Cls = "RuneheimSouls_ClassScreen/Panel/";
+            var r = Go(false, Souls, "start", "world TestWorld", "frames 30", "classes", "frames 5", "click " + Cls + "Hunter", "frames 5",
+                "dump " + Cls + "Line 1");
+            Assert.NotNull(Host.Runner.Find(Cls + "rhui_plate"));
+            Assert.Contains("  rhui_text \"Dexterity 14  ·  Endurance 12\"", r.Output);
+            Assert.Equal(UiStyle.Selected, Host.Runner.Find(Cls + "Hunter/Text/rhui_text").GetComponent<TMPro.TMP_Text>().color);
+            Assert.Equal(UiStyle.Rest, Host.Runner.Find(Cls + "Warrior/Text/rhui_text").GetComponent<TMPro.TMP_Text>().color);
         }
 
         [Fact]
