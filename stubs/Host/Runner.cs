@@ -163,6 +163,8 @@ namespace Host
                 case "kill": Game("Kill", a.Length > 0 ? a[0] : ""); Frames(1); break;
                 case "hit": Game("Hit", rest); Frames(1); break;
                 case "alert": Game("Alert", a.Length > 0 ? a[0] : "alerted"); Frames(1); break;
+                case "train": System.Type.GetType("HypnoCode.Dummy.TrainingWindow, ImmersiveTrader").GetMethod("Open").Invoke(null, null); Frames(2); break;   // a training dummy used: ImmersiveTrader's training window opens (or closes)
+                case "dungeon": { var pt = Player.m_localPlayer.transform; pt.position = new Vector3(pt.position.x, a.Length > 0 && a[0] == "off" ? 0f : 5000f, pt.position.z); Frames(2); break; }   // into a dungeon ("off": out of it): ImmersiveTrader's clock runs there
                 case "hurt":
                     {
                         var c = Player.m_localPlayer.m_hoveringCreature;

@@ -7,6 +7,7 @@ using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
+using TMPro;
 using ImmersiveTrader.Quests;
 
 namespace ImmersiveTrader
@@ -23,7 +24,16 @@ namespace ImmersiveTrader
             QuestProgress.Tick();
             QuestHud.Redraw();
             if (LogKey.Value.IsDown()) QuestWindow.OpenLog();
+            bool store = StoreGui.IsVisible();   // talking to a trader: the store comes up in our window, and goes with it
+            if (store && !trading) QuestWindow.OpenTrader(StoreGui.instance);
+            else if (!store && trading && QuestWindow.root != null) QuestWindow.root.SetActive(false);
+            trading = store;
+            bool deep = Player.m_localPlayer.InInterior();   // in a dungeon its clock runs
+            if (deep && clock == null) clock = new GameObject("IT_Dungeon").AddComponent<HypnoCode.Dungeons.DungeonClock>();
+            else if (!deep && clock != null) { Destroy(clock.canvas); Destroy(clock.gameObject); clock = null; }
         }
+        static bool trading;
+        static HypnoCode.Dungeons.DungeonClock clock;
         internal static RectTransform Rect(string name, Transform parent)
         {
             var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
@@ -165,31 +175,167 @@ namespace ImmersiveTrader.Quests
         }
     }
 
+    // A page pick of the trader window: shows its page, lit while open.
+    public class BookTab : MonoBehaviour
+    {
+        public float Height = 40f;
+        public GameObject Page;
+        public void Open()
+        {
+            foreach (var t in transform.parent.GetComponentsInChildren<BookTab>(true))
+            {
+                t.Page.SetActive(t == this);
+                var b = t.GetComponent<Button>(); var c = b.colors;
+                c.normalColor = t == this ? new Color(1f, 0.63f, 0.2f) : new Color(0.3f, 0.3f, 0.3f);
+                b.colors = c;
+            }
+        }
+    }
+
     public static class QuestWindow
     {
         public static GameObject root;
+        static Quest chosen;
         public static int StandingOf(string trader) => !TraderRegistry.Traders.Any(t => t.Id == trader) ? 2 : ItBridge.Found.Contains(trader) ? 0 : 1;
-        public static void OpenLog()
+        static Transform Root()
         {
             var front = GUIManager.CustomGUIFront;
-            if (front == null) return;
-            if (root == null)
+            if (root == null && front != null)
             {
                 root = TraderPlugin.Rect("IT_QuestWindow", front.transform).gameObject;
-                root.AddComponent<Image>();
+                root.AddComponent<Image>().color = new Color(0.12f, 0.1f, 0.08f, 0.95f);
+                ((RectTransform)root.transform).sizeDelta = new Vector2(900f, 620f);
                 var log = TraderPlugin.Rect("IT_QuestLog", root.transform);
                 log.gameObject.AddComponent<Text>();
                 root.SetActive(false);
             }
+            return root != null ? root.transform : null;
+        }
+        public static void OpenLog()
+        {
+            if (Root() == null) return;
             root.transform.Find("IT_QuestLog").GetComponent<Text>().text = string.Join("\n", QuestCatalog.All.Select(q => q.Title + " - " + (QuestProgress.State)QuestProgress.GetState(q)));
+            root.transform.Find("IT_QuestLog").gameObject.SetActive(true);
+            root.transform.Find("Trader")?.gameObject.SetActive(false);
             root.SetActive(!root.activeSelf);
+        }
+
+        // The trader window: the trader's name, its pages (the store, docked here, and the trader's quests with their rewards).
+        public static void OpenTrader(StoreGui store)
+        {
+            var t = typeof(StoreGui).GetField("m_trader", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(store) as Trader;
+            if (t == null || Root() == null) return;
+            var w = root.transform.Find("Trader") ?? BuildTrader(store);
+            var name = Localization.instance.Localize(t.m_name);
+            w.Find("PageName").GetComponent<Text>().text = name;
+            foreach (Transform row in store.m_listRoot)
+                if (row.Find("bkg") == null)
+                {
+                    var bkg = TraderPlugin.Rect("bkg", row); bkg.SetAsFirstSibling(); bkg.anchorMin = Vector2.zero; bkg.anchorMax = Vector2.one; bkg.sizeDelta = Vector2.zero;
+                    bkg.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.3f);
+                    var coin = TraderPlugin.Rect("coin_bkg", row); coin.sizeDelta = new Vector2(60f, 30f); coin.gameObject.AddComponent<Image>();
+                }
+            var trader = TraderRegistry.Traders.FirstOrDefault(x => x.Name == name);
+            chosen = trader != null ? QuestCatalog.ForTrader(trader.Id).FirstOrDefault() : null;
+            Quests(w.Find("QuestPage"), trader);
+            root.transform.Find("IT_QuestLog").gameObject.SetActive(false);
+            w.gameObject.SetActive(true);
+            w.Find("PageBar/PageStore").GetComponent<BookTab>().Open();
+            root.SetActive(true);
+        }
+
+        static Transform BuildTrader(StoreGui store)
+        {
+            var w = TraderPlugin.Rect("Trader", root.transform);
+            w.anchorMin = Vector2.zero; w.anchorMax = Vector2.one; w.sizeDelta = Vector2.zero;
+            var title = TraderPlugin.Rect("PageName", w); title.sizeDelta = new Vector2(400f, 40f); title.anchoredPosition = new Vector2(0f, 280f);
+            var tt = title.gameObject.AddComponent<Text>(); tt.fontSize = 30; tt.color = new Color(1f, 0.63f, 0.2f);
+            var bar = TraderPlugin.Rect("PageBar", w); bar.sizeDelta = new Vector2(860f, 40f); bar.anchoredPosition = new Vector2(0f, 235f);
+            bar.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.4f);
+            foreach (var (page, label, x) in new[] { ("Store", "Store", -100f), ("Quest", "Quests", 100f) })
+            {
+                var p = TraderPlugin.Rect(page + "Page", w); p.sizeDelta = new Vector2(860f, 460f); p.anchoredPosition = new Vector2(0f, -40f);
+                var tab = TraderPlugin.Rect("Page" + label, bar); tab.sizeDelta = new Vector2(180f, 40f); tab.anchoredPosition = new Vector2(x, 0f);
+                var b = tab.gameObject.AddComponent<Button>(); b.targetGraphic = tab.gameObject.AddComponent<Image>();
+                var bt = tab.gameObject.AddComponent<BookTab>(); bt.Page = p.gameObject;
+                b.onClick.AddListener(bt.Open);
+                var lt = TraderPlugin.Rect("Text", tab).gameObject.AddComponent<Text>(); lt.text = label; lt.fontSize = 20;
+            }
+            var panel = store.m_rootPanel.transform;
+            panel.SetParent(w.Find("StorePage"), false);
+            var badge = TraderPlugin.Rect("coins", panel); badge.sizeDelta = new Vector2(160f, 40f); badge.anchoredPosition = new Vector2(0f, -200f);
+            TraderPlugin.Rect("coin icon", badge).gameObject.AddComponent<Image>();
+            store.m_coinText.transform.SetParent(badge, false);
+            return w;
+        }
+
+        // One row a quest of this trader, the chosen one lit, and the chosen quest's rewards in slots.
+        static void Quests(Transform page, TraderInfo trader)
+        {
+            for (int i = page.childCount - 1; i >= 0; i--) { var c = page.GetChild(i); c.SetParent(null, false); UnityEngine.Object.Destroy(c.gameObject); }
+            var quests = trader != null ? QuestCatalog.ForTrader(trader.Id) : new List<Quest>();
+            for (int i = 0; i < quests.Count; i++)
+            {
+                var q = quests[i];
+                var row = TraderPlugin.Rect("Row", page); row.sizeDelta = new Vector2(400f, 48f); row.anchoredPosition = new Vector2(-210f, 200f - i * 56f);
+                var b = row.gameObject.AddComponent<Button>(); b.targetGraphic = row.gameObject.AddComponent<Image>();
+                var c = b.colors; c.normalColor = q == chosen ? new Color(1f, 0.63f, 0.2f) : new Color(0.3f, 0.3f, 0.3f); b.colors = c;
+                b.onClick.AddListener(() => { chosen = q; Quests(page, trader); });
+                var t = TraderPlugin.Rect("Text", row).gameObject.AddComponent<Text>(); t.text = q.Title + " - " + (QuestProgress.State)QuestProgress.GetState(q); t.fontSize = 18;
+            }
+            for (int i = 0; chosen != null && i < chosen.Rewards.Count; i++)
+            {
+                var r = chosen.Rewards[i];
+                var item = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(r.Prefab)?.GetComponent<ItemDrop>() : null;
+                var slot = TraderPlugin.Rect("Slot", page); slot.sizeDelta = new Vector2(64f, 64f); slot.anchoredPosition = new Vector2(60f + i * 72f, 200f);
+                slot.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.5f);
+                var icon = TraderPlugin.Rect("res_icon", slot); icon.sizeDelta = new Vector2(56f, 56f);
+                icon.gameObject.AddComponent<Image>().sprite = item != null ? item.m_itemData.GetIcon() : null;
+                var n = TraderPlugin.Rect("res_name", slot).gameObject.AddComponent<TextMeshProUGUI>(); n.text = item != null ? Localization.instance.Localize(item.m_itemData.m_shared.m_name) : r.Prefab; n.fontSize = 14f;
+                var a = TraderPlugin.Rect("res_amount", slot).gameObject.AddComponent<TextMeshProUGUI>(); a.text = "x" + r.Amount; a.fontSize = 14f;
+            }
         }
     }
 }
 
 namespace HypnoCode.Dummy
 {
-    public static class TrainingWindow { public static GameObject root; }
+    // The window a training dummy opens (and closes): the skills the player trains, with their levels.
+    public static class TrainingWindow
+    {
+        public static GameObject root;
+        public static void Open()
+        {
+            var front = GUIManager.CustomGUIFront;
+            var p = Player.m_localPlayer;
+            if (front == null || p == null) return;
+            if (root == null)
+            {
+                root = ImmersiveTrader.TraderPlugin.Rect("IT_TrainingWindow", front.transform).gameObject;
+                ((RectTransform)root.transform).sizeDelta = new Vector2(520f, 600f);
+                var panel = ImmersiveTrader.TraderPlugin.Rect("panel", root.transform); panel.anchorMin = Vector2.zero; panel.anchorMax = Vector2.one; panel.sizeDelta = Vector2.zero;
+                panel.gameObject.AddComponent<Image>().color = new Color(0.1f, 0.1f, 0.1f, 0.95f);
+                var title = ImmersiveTrader.TraderPlugin.Rect("title", panel); title.sizeDelta = new Vector2(400f, 50f); title.anchoredPosition = new Vector2(0f, 250f);
+                var tt = title.gameObject.AddComponent<TextMeshProUGUI>(); tt.text = "Training"; tt.fontSize = 40f; tt.color = new Color(1f, 0.63f, 0.2f);
+                ImmersiveTrader.TraderPlugin.Rect("list", panel).sizeDelta = new Vector2(480f, 480f);
+                root.SetActive(false);
+            }
+            var list = root.transform.Find("panel/list");
+            for (int i = list.childCount - 1; i >= 0; i--) { var c = list.GetChild(i); c.SetParent(null, false); UnityEngine.Object.Destroy(c.gameObject); }
+            var skills = p.GetSkills().GetSkillList();
+            for (int i = 0; i < skills.Count; i++)
+            {
+                var row = ImmersiveTrader.TraderPlugin.Rect("item", list); row.sizeDelta = new Vector2(460f, 56f); row.anchoredPosition = new Vector2(0f, 200f - i * 62f);
+                row.gameObject.AddComponent<Image>().color = new Color(0.2f, 0.2f, 0.2f, 0.9f);
+                var slot = ImmersiveTrader.TraderPlugin.Rect("slot", row); slot.sizeDelta = new Vector2(48f, 48f); slot.anchoredPosition = new Vector2(-200f, 0f);
+                slot.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.5f);
+                ImmersiveTrader.TraderPlugin.Rect("icon", slot).gameObject.AddComponent<Image>().sprite = skills[i].m_info.m_icon;
+                var name = ImmersiveTrader.TraderPlugin.Rect("name", row).gameObject.AddComponent<TextMeshProUGUI>(); name.text = skills[i].SkillType.ToString(); name.fontSize = 20f;
+                var level = ImmersiveTrader.TraderPlugin.Rect("level", row).gameObject.AddComponent<TextMeshProUGUI>(); level.text = Mathf.FloorToInt(skills[i].m_level).ToString(); level.fontSize = 20f;
+            }
+            root.SetActive(!root.activeSelf);
+        }
+    }
 }
 
 namespace HypnoCode.Dungeons

@@ -25,6 +25,25 @@ namespace CydaDor.Tests
         }
 
         [Fact]
+        public void TraderTrainingAndClockWindowsTakeThePovLookAndGiveItBack()
+        {
+            var r = SoulsTests.Go(true, new[] { "ImmersiveTrader" }, "start", "world TestWorld", "frames 30", "open trader Haldor", "train", "dungeon",
+                "frames 60", "dump IT_QuestWindow 0", "dump IT_QuestWindow/Trader/PageName 1", "dump IT_QuestWindow/Trader/StorePage/Store/ItemList/Items/Viewport/Content 2",
+                "dump IT_TrainingWindow 4", "dump IT_DungeonClock 2", "set General/Theme=Runeheim", "frames 10", "echo off",
+                "dump IT_QuestWindow/Trader/PageName 1", "dump IT_TrainingWindow 4", "dump IT_DungeonClock 2");
+            var parts = r.Output.Split("off\n");
+            Assert.Contains("IT_QuestWindow sprite=(unnamed) #FFFFFFFF\n", parts[0]);   // our plate on the trader window
+            Assert.Contains("PageName \"Haldor\" #FFA133FF (disabled)\n  rhui_text \"Haldor\" #E0BD78FF", parts[0]);
+            Assert.Contains("  ItemElement\n    bkg sprite=(unnamed)", parts[0]);   // the docked store's rows
+            Assert.Contains("  panel sprite=(unnamed) #FFFFFFFF\n    title \"Training\" #E0BD78FF", parts[0]);
+            Assert.Contains("      item sprite=(unnamed) #121416EB\n        rhui_edge", parts[0]);
+            Assert.Contains("(disabled)\n    rhui_text \"9:5", parts[0]);   // the dungeon clock's time
+            Assert.Contains("  panel #1A1A1AF2\n    title \"Training\" #FFA133FF\n    list\n      item #333333E6\n", parts[1]);
+            Assert.DoesNotContain("rhui_", parts[1]);
+            Assert.DoesNotContain("(disabled)", parts[1]);
+        }
+
+        [Fact]
         public void VneiWindowOpensFromOurTabInsideTheCraftingPanel()
         {
             var r = SoulsTests.Go(false, new[] { "VNEI" }, "start", "world TestWorld", "frames 30", "open station Workbench", "frames 20",
