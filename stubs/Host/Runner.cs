@@ -420,6 +420,7 @@ namespace Host
                 ExecuteEvents.ExecuteHierarchy(go, ped, ExecuteEvents.dragHandler);
                 Frames(1);
             }
+            ped.pointerCurrentRaycast = new RaycastResult { gameObject = to };
             if (to != null) { ped.pointerEnter = to; ExecuteEvents.ExecuteHierarchy(to, ped, ExecuteEvents.pointerEnterHandler); ExecuteEvents.ExecuteHierarchy(to, ped, ExecuteEvents.dropHandler); }
             ExecuteEvents.ExecuteHierarchy(go, ped, ExecuteEvents.endDragHandler);
             EngineLoop.MouseButton(0, false);

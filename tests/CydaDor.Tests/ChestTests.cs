@@ -38,6 +38,15 @@ namespace CydaDor.Tests
         }
 
         [Fact]
+        public void DragFromAChestCellLandsInTheBagCell()
+        {
+            var r = Open(null, ("Flint", 9));
+            Run(r, "dragto " + Frame + "Slot 0,1 => CydaDor_Root/PlayerWindow/Frame/Slot 6,2", "frames 3");
+            Assert.Equal("", Items(Chest));
+            Assert.Equal("flint9@6,2,wood10@0,3,stone3@1,3", Items(Bag));
+        }
+
+        [Fact]
         public void SortButtonArrangesTheChestWithQol()
         {
             var r = Open("RuneheimQOL", ("Wood", 4), ("Club", 1), ("Stone", 2), ("Wood", 40));

@@ -57,6 +57,17 @@ namespace CydaDor.Tests
             Assert.Equal(0, Count(GameHost.Chest.GetInventory(), "CopperOre"));
         }
 
+        [Fact]
+        public void SmelterOutputNearChestEndsUpInIt()
+        {
+            var r = World("look chest Box");
+            GameHost.Stock("CopperOre", 1); GameHost.Stock("Coal", 1);
+            foreach (var l in new[] { "look machine smelter", "hold LeftShift", "key E", "release LeftShift",
+                "click CydaDor_Machine/Window/Rows/Content/Item CopperOre/Toggle Copper ore", "click CydaDor_Machine/Window/Rows/Content/Item Coal/Toggle Coal",
+                "click CydaDor_Machine/Window/Rows/Content/Item Copper/Toggle Copper", "frames 2400" }) r.Exec(l);
+            Assert.True(Count(GameHost.Chest.GetInventory(), "Copper") == 1, r.Output);
+        }
+
         static int Drops(Host.Runner r, string by)
         {
             int before = ItemDrop.s_instances.Count;

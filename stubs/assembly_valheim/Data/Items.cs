@@ -31,6 +31,7 @@ public class ItemDrop : MonoBehaviour
     {
         var go = new GameObject(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
         go.transform.position = position; go.transform.rotation = rotation;
+        go.AddComponent<ZNetView>(); go.AddComponent<BoxCollider>();
         var d = go.AddComponent<ItemDrop>();
         d.m_itemData = item.Clone(); d.m_itemData.m_equipped = false;
         if (amount > 0) d.m_itemData.m_stack = amount;

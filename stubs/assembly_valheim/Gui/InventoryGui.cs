@@ -135,8 +135,8 @@ public class InventoryGui : MonoBehaviour
     }
     private void Start()
     {
-        m_playerGrid.m_onSelected = OnSelectedItem; m_playerGrid.m_onRightClick = OnRightClickItem;
-        m_containerGrid.m_onSelected = OnSelectedItem; m_containerGrid.m_onRightClick = OnRightClickItem;
+        m_playerGrid.m_onSelected = OnSelectedItem; m_playerGrid.m_onRightClick = OnRightClickItem; m_playerGrid.m_onReleased = OnReleasedItem;
+        m_containerGrid.m_onSelected = OnSelectedItem; m_containerGrid.m_onRightClick = OnRightClickItem; m_containerGrid.m_onReleased = OnReleasedItem;
     }
     private void OnDestroy() { if (instance == this) instance = null; }
     private static GameObject RecipeElementPrefab()
