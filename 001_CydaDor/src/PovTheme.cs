@@ -29,17 +29,10 @@ namespace CydaDor
             }
         }
 
-        // Changes whenever the look or the art read from Path of Valheiman changes.
-        public static int ArtStamp
-        {
-            get
-            {
-                int look = UiLook.Current * 100000 + artReads;
-                if (look != stampFor) { stampFor = look; stamp++; }
-                return stamp;
-            }
-        }
-        private static int stamp, stampFor = int.MinValue, artReads;
+        // Changes whenever the look or the art read from Path of Valheiman changes; the look's number
+        // (UiLook) itself while none of that art has been read.
+        public static int ArtStamp => UiLook.Current + 3 * artReads;
+        private static int artReads;
 
         public static readonly Color SlotFill = new Color(0.070f, 0.080f, 0.088f, 0.92f);
         public static readonly Color SlotFrame = new Color(0.600f, 0.520f, 0.380f, 0.85f);

@@ -107,7 +107,7 @@ namespace CydaDor
             var rt = root != null ? root.transform as RectTransform : null;
             if (rt == null || rt == padded) return;
             padded = rt;
-            Pad.Add(rt, () => Open, CloseTree);
+            Pad.Add(rt, () => Open, CloseTree, MenuTabs.Step);
         }
     }
 }

@@ -5,6 +5,7 @@ using BepInEx.Configuration;
 using Jotunn.Managers;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace CydaDor;
@@ -100,6 +101,10 @@ public class SettingsWindow : MonoBehaviour
     emb.controller = controller;
     emb.tabs = th;
     emb.tabAt = th != null ? th.GetActiveTab() : -1;
+    // A click on any of the game's tabs makes way for it, the one under ours too, which the game keeps unclickable.
+    if (th != null && !controller)
+      foreach (var t in th.m_tabs)
+        if (t.m_button != null && t.m_button.GetComponent<TabClick>() == null) t.m_button.gameObject.AddComponent<TabClick>();
     using (Appearance.Use(UiPart.Windows)) emb.Build(host, host.sizeDelta, false);
     emb.Rebuild();
   }
@@ -112,6 +117,12 @@ public class SettingsWindow : MonoBehaviour
     var e = emb;
     emb = null;
     Destroy(e.gameObject);
+  }
+
+  // On the game's tab buttons: a click there closes our page (the controller tab's own is closed by the tab).
+  class TabClick : MonoBehaviour, IPointerClickHandler
+  {
+    public void OnPointerClick(PointerEventData e) { if (e.button == PointerEventData.InputButton.Left && emb != null && !emb.controller) CloseEmbedded(); }
   }
 
   // A window that goes with its scene lets go of the input it held.
@@ -192,6 +203,7 @@ public class SettingsWindow : MonoBehaviour
     // Right: the chosen page's rows.
     float rx = P + LeftW + 16, rw = W - rx - P;
     pageTitle = Label(frame, "", rx, bodyY, rw, 17, UiStyle.Hover, true);
+    ThemeSwap.AddLook(pageTitle.gameObject, _ => pageTitle.color = UiStyle.Hover);
     var right = UiUtil.NewRect("Rows", frame);
     At(right, rx, bodyY + 30, rw, bodyH - 30);
     var rbg = right.gameObject.AddComponent<Image>();
@@ -207,8 +219,12 @@ public class SettingsWindow : MonoBehaviour
     At((RectTransform)look.transform, rx, fy, 170, 30);
     var lay = PlateButton.Create(frame, "Edit layout", new Vector2(150, 30), () =>
     {
+      bool embedded = this == emb;
       Close();
       CloseEmbedded();
+      // From the game's Settings: those and the pause menu under them close too, so the boxes show at once.
+      if (embedded && Settings.instance != null) Settings.instance.OnBack();
+      if (embedded && Menu.IsVisible() && Menu.instance != null) Menu.instance.Hide();
       LayoutEditor.Toggle();
     }, 12);
     lay.Tip = "Edit layout";

@@ -91,9 +91,9 @@ namespace CydaDor.Tests
             r.Exec("log");
             Assert.Equal("English", LanguageText());
             Assert.Contains("Kept the language", r.Output);
-            r.Exec("click " + S + "TabButtons/Controls");
-            Assert.False(SettingsWindow.EmbeddedOpen);
+            // The game's tab under ours (which the game keeps unclickable) closes our page too.
             r.Exec("click " + S + "TabButtons/Gameplay");
+            Assert.False(SettingsWindow.EmbeddedOpen);
             right.onClick.Invoke();
             Assert.NotEqual("English", LanguageText());
         }

@@ -24,11 +24,16 @@ namespace CydaDor.Tests
             Assert.Contains("  GemBack (off)", parts[1]);
             Assert.Equal(UiLook.Elden, UiLook.Current);
             Assert.Equal(Plugin.ThemeKind.EldenRing, Plugin.LastOwnTheme.Value);
+            Assert.Equal(RuneheimCore.RhTheme.Look.Vaulted, RuneheimCore.RhTheme.Current);
             r.Exec("set General/Theme=Automatic");
             Assert.Equal(UiLook.Elden, UiLook.Current);
             r.Exec("set General/Theme=Runeheim");
+            Assert.Equal(RuneheimCore.RhTheme.Look.Standard, RuneheimCore.RhTheme.Current);
             r.Exec("set General/Theme=Automatic");
             Assert.Equal(UiLook.Runeheim, UiLook.Current);
+            // Other mods get the look of each Elden Ring pick, not of the number of changes.
+            r.Exec("set General/Theme=EldenRing");
+            Assert.Equal(RuneheimCore.RhTheme.Look.Vaulted, RuneheimCore.RhTheme.Current);
         }
 
         [Fact]
