@@ -1,4 +1,4 @@
-// Job 18 (crafting panel): grouped list, filters, search, requirements with chest stock, amount and queue, upgrade, repair.
+// Job 18 (crafting panel): grouped list, filters, search, requirements with chest stock, amount and queue, quality and style, upgrade, repair.
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -50,9 +50,23 @@ namespace CydaDor.Tests
         public void UpgradeTabRaisesTheItemsQuality()
         {
             var r = World(null, "give Wood 20", "give Club", "open station Workbench", "frames 3", "click CydaDor_Root/CraftPanel/Frame/Button_Upgrade",
-                "frames 3", "echo ---", DumpList, "click " + Body + "Details/Button Craft", "frames 200");
+                "frames 3", "echo ---", DumpList, "click " + Body + "Details/Button Craft", "frames 200", "log");
             Assert.Equal("WEAPONS,Club  <color=#DBD6CC8C>1 → 2</color>", List(r.Output, 1));
             Assert.Equal(2, Bag.GetAllItems().Single(i => i.m_shared.m_name == "$item_club").m_quality);
+            Assert.DoesNotContain("queue stopped", r.Output);
+        }
+
+        [Fact]
+        public void QualityStepperAndStylePickShapeTheCraftedItem()
+        {
+            const string Dialog = "GUI/IngameGui/Inventory_screen/VariantDialog";
+            var r = World(null, "give Wood 10", "give Resin 10", "open station Workbench", "frames 3", "click " + Body + "List/Content/Line[6]",
+                "frames 2", "click " + Body + "Details/Button_+", "frames 2", "dump " + Body + "Details/Quality 0", "click " + Body + "Details/Button_Style",
+                "frames 3", "dump " + Dialog + " 1", "click " + Dialog + "/VariantRoot/VariantElement[1]", "click " + Body + "Details/Button Craft", "frames 200");
+            Assert.Contains("Quality \"2\"", r.Output);
+            Assert.Contains("rhui_plate", r.Output);
+            var torch = Bag.GetAllItems().Single(i => i.m_shared.m_name == "$item_torch");
+            Assert.Equal((2, 1), (torch.m_quality, torch.m_variant));
         }
 
         [Fact]

@@ -66,13 +66,13 @@ public static partial class GameHost
         AddItem("CookedMeat", "Cooked boar meat", ItemDrop.ItemData.ItemType.Consumable, 20, 1f, s => { s.m_food = 30f; s.m_foodStamina = 10f; s.m_foodBurnTime = 1200f; s.m_foodRegen = 2f; });
         AddItem("Mushroom", "Mushroom", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f, s => { s.m_food = 15f; s.m_foodStamina = 15f; s.m_foodBurnTime = 900f; s.m_foodRegen = 1f; });
         AddItem("Raspberry", "Raspberries", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f, s => { s.m_food = 7f; s.m_foodStamina = 20f; s.m_foodBurnTime = 600f; s.m_foodRegen = 1f; });
-        AddItem("Torch", "Torch", ItemDrop.ItemData.ItemType.Torch, 1, 1f, s => { s.m_useDurability = true; s.m_maxDurability = 20f; });
+        AddItem("Torch", "Torch", ItemDrop.ItemData.ItemType.Torch, 1, 1f, s => { s.m_useDurability = true; s.m_maxDurability = 20f; s.m_maxQuality = 2; s.m_variants = 2; s.m_icons = new[] { Icon("Torch"), Icon("Torch_1") }; });
         var hammer = AddItem("Hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, s => { s.m_useDurability = true; s.m_maxDurability = 100f; });
         AddItem("TrophyBoar", "Boar trophy", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, s => s.m_trophyPos = new Vector2Int(0, 0));
         AddItem("TrophyDeer", "Deer trophy", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, s => s.m_trophyPos = new Vector2Int(1, 0));
         AddRecipe("AxeStone", null, 1, ("Wood", 5), ("Stone", 4));
         AddRecipe("Club", null, 1, ("Wood", 6));
-        AddRecipe("Torch", null, 1, ("Wood", 1), ("Resin", 2));
+        AddRecipe("Torch", null, 1, ("Wood", 1), ("Resin", 2)).m_maxQuality = 2;
         AddRecipe("Hammer", null, 1, ("Wood", 3), ("Stone", 2));
         AddRecipe("ArmorLeatherChest", "Workbench", 1, ("Wood", 2), ("RawMeat", 6));
         AddRecipe("CookedMeat", "Workbench", 1, ("RawMeat", 1), ("Coal", 1));

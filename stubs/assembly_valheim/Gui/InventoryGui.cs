@@ -44,9 +44,11 @@ public class InventoryGui : MonoBehaviour
     private List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     private RecipeDataPair m_selectedRecipe;
     private int m_selectedVariant;
+    private int m_selectedQuality = 1;
     private Recipe m_craftRecipe;
     private ItemDrop.ItemData m_craftUpgradeItem;
     private int m_craftVariant;
+    private int m_craftQuality = 1;
     private float m_craftTimer = -1f;
     private bool m_multiCrafting;
     private int m_multiCraftAmount = 1;
@@ -288,8 +290,9 @@ public class InventoryGui : MonoBehaviour
     private void OnSelectedRecipe(int index) { SetRecipe(index, false); }
     private void SetRecipe(int index, bool center)
     {
-        m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : null;
-        m_selectedVariant = 0;
+        var selected = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : null;
+        if (selected == null || m_selectedRecipe == null || selected.Recipe != m_selectedRecipe.Recipe || selected.ItemData != m_selectedRecipe.ItemData) { m_selectedVariant = 0; m_selectedQuality = 1; }
+        m_selectedRecipe = selected;
         for (int i = 0; i < m_availableRecipes.Count; i++)
         {
             var el = m_availableRecipes[i].InterfaceElement;
@@ -326,7 +329,7 @@ public class InventoryGui : MonoBehaviour
         }
         var recipe = m_selectedRecipe.Recipe;
         var item = m_selectedRecipe.ItemData;
-        int quality = item != null ? item.m_quality + 1 : 1;
+        int quality = item != null ? item.m_quality + 1 : m_selectedQuality;
         var shared = recipe.m_item.m_itemData.m_shared;
         m_recipeIcon.enabled = true; m_recipeIcon.sprite = recipe.m_item.m_itemData.GetIcon();
         m_recipeName.enabled = true;
@@ -337,7 +340,11 @@ public class InventoryGui : MonoBehaviour
         m_recipeDecription.text = Localization.instance.Localize(item != null ? item.GetTooltip() : recipe.m_item.m_itemData.GetTooltip());
         m_itemCraftType.gameObject.SetActive(item != null);
         if (item != null) m_itemCraftType.text = Localization.instance.Localize("$inventory_upgrade") + " " + item.m_quality + " -> " + quality;
-        m_qualityPanel.gameObject.SetActive(false);
+        m_qualityPanel.gameObject.SetActive(item == null && recipe.m_maxQuality > 1);
+        m_qualityLevel.text = quality.ToString();
+        m_qualityLevelDown.interactable = quality > 1;
+        m_qualityLevelUp.interactable = quality < recipe.m_maxQuality;
+        m_variantButton.gameObject.SetActive(shared.m_variants > 1);
         bool all = true;
         for (int i = 0; i < m_recipeRequirementList.Length; i++)
         {
@@ -365,19 +372,14 @@ public class InventoryGui : MonoBehaviour
     private void DoCrafting(Player player)
     {
         if (m_craftRecipe == null) return;
-        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : m_craftQuality;
         var inv = player.GetInventory();
         if (!player.HaveRequirements(m_craftRecipe, false, quality, m_multiCraftAmount) && !player.NoCostCheat()) { m_craftRecipe = null; return; }
         if (m_craftUpgradeItem != null && !inv.ContainsItem(m_craftUpgradeItem)) { m_craftRecipe = null; return; }
         if (m_craftUpgradeItem == null && !inv.HaveEmptySlot() && inv.FindFreeStackSpace(m_craftRecipe.m_item.m_itemData.m_shared.m_name, 1f) < m_craftRecipe.m_amount) { m_craftRecipe = null; return; }
         if (!player.NoCostCheat()) player.ConsumeResources(m_craftRecipe.m_resources, quality, -1, m_multiCraftAmount);
-        if (m_craftUpgradeItem != null)
-        {
-            m_craftUpgradeItem.m_quality = quality;
-            m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
-            m_craftUpgradeItem.m_variant = m_craftVariant;
-        }
-        else inv.AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount * m_multiCraftAmount, quality, m_craftVariant, player.GetPlayerID(), player.GetPlayerName());
+        if (m_craftUpgradeItem != null) { player.UnequipItem(m_craftUpgradeItem); inv.RemoveItem(m_craftUpgradeItem); }
+        inv.AddItem(m_craftRecipe.m_item.gameObject.name, m_craftUpgradeItem != null ? 1 : m_craftRecipe.m_amount * m_multiCraftAmount, quality, m_craftVariant, player.GetPlayerID(), player.GetPlayerName());
         m_craftItemEffects.Create(player.transform.position, Quaternion.identity);
         m_craftRecipe = null;
         m_craftUpgradeItem = null;
@@ -389,11 +391,12 @@ public class InventoryGui : MonoBehaviour
         m_craftRecipe = m_selectedRecipe.Recipe;
         m_craftUpgradeItem = m_selectedRecipe.ItemData;
         m_craftVariant = m_selectedVariant;
+        m_craftQuality = m_selectedQuality;
         m_craftTimer = 0f;
     }
     private void OnCraftCancelPressed() { m_craftTimer = -1f; m_craftRecipe = null; m_craftUpgradeItem = null; }
-    private void OnQualityLevelDown() { m_multiCraftAmount = Mathf.Max(1, m_multiCraftAmount - 1); m_multiCrafting = m_multiCraftAmount > 1; }
-    private void OnQualityLevelUp() { m_multiCraftAmount++; m_multiCrafting = true; }
+    private void OnQualityLevelDown() { m_selectedQuality = Mathf.Max(1, m_selectedQuality - 1); }
+    private void OnQualityLevelUp() { if (m_selectedRecipe != null) m_selectedQuality = Mathf.Min(m_selectedRecipe.Recipe.m_maxQuality, m_selectedQuality + 1); }
     private void OnShowVariantSelection() { if (m_selectedRecipe != null) m_variantDialog.Setup(m_selectedRecipe.Recipe.m_item.m_itemData, v => m_selectedVariant = v); }
     private ItemDrop.ItemData RepairableItem(Player player)
     {
