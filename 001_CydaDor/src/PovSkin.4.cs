@@ -16,7 +16,7 @@ namespace CydaDor
     {
         /// <summary>
         /// Three always-on bag buttons in the strip above the grid: Sort, Pull materials, Store materials.
-        /// Pull and Store are disabled while <c>PovBridge.PovStores</c> is set. The strip runs from the window's
+        /// Pull and Store follow <c>Logistics.PullStoreOn</c> (the server switch, off while PovStores is set). The strip runs from the window's
         /// top edge up <see cref="SortRoom"/> units, its bottom lowered to the grid's top when that sits lower.
         /// </summary>
         private void BagActions(InventoryGui gui, RectTransform bkg)
@@ -71,9 +71,9 @@ namespace CydaDor
                         false);
                     if (d.stash)
                     {
-                        // The check is a delegate, so it follows PovStores whenever it is
+                        // The check is a delegate, so it follows PullStoreOn whenever it is
                         // evaluated, not just at build time.
-                        b.Interactable = () => !PovBridge.PovStores;
+                        b.Interactable = () => Logistics.PullStoreOn;
                     }
 
                     var ico = rt.Find("Icon") as RectTransform;

@@ -37,6 +37,12 @@ namespace CydaDor.Tests
             Assert.True(Bag.CountItems("$item_wood") == 50, r.Output);
             Run(r, "set Server/Allow inventory pull and store=false", "click " + Frame + "Button icon[2]", "frames 3");
             Assert.Equal(50, Bag.CountItems("$item_wood"));
+            // With Path of Valheiman our bag strip sits in its window and reads the same switch.
+            r = SoulsTests.Go(true, new[] { "RuneheimQOL" }, "start", "world TestWorld", "admin", "set Server/Allow inventory pull and store=false",
+                "give Wood 30", "look chest Box", "stock Wood 40", "open inventory", "frames 5", "click rhui_bagactions/Button Pull", "frames 3");
+            Assert.Equal(30, Bag.CountItems("$item_wood"));
+            Run(r, "set Server/Allow inventory pull and store=true", "frames 3", "click rhui_bagactions/Button Pull", "frames 3");
+            Assert.True(Bag.CountItems("$item_wood") == 50, r.Output);
         }
 
         [Fact]
