@@ -939,7 +939,7 @@ public class AppearanceWindow : MonoBehaviour
   // -- per-option plumbing --------------------------------------------------
 
   // Places r by its top-left corner, y counting down from the parent's top.
-  static void At(RectTransform r, float x, float y, float w, float h)
+  internal static void At(RectTransform r, float x, float y, float w, float h)
   {
     // For example, At(r, 24, 58, 220, 28) puts the top-left corner at (24, -58).
     r.pivot = r.anchorMax = r.anchorMin = new(0f, 1f);
@@ -947,7 +947,7 @@ public class AppearanceWindow : MonoBehaviour
     r.anchoredPosition = new(x, -y);
   }
 
-  static TMP_Text Label(RectTransform parent, string text, float x, float y, float w, int size, Color c,
+  internal static TMP_Text Label(RectTransform parent, string text, float x, float y, float w, int size, Color c,
     bool heading = false)
   {
     var t = UiUtil.NewText("Label", parent, size, c, TextAnchor.MiddleLeft, default, heading);

@@ -3,6 +3,7 @@ using Jotunn.Managers;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using static CydaDor.AppearanceWindow;
 
 namespace CydaDor;
 
@@ -222,12 +223,5 @@ public class MachineWindow : MonoBehaviour
     kt.Get = () => machine != null && Machines.Links(machine, inputs).Contains(id);
     kt.Set = v => { if (machine != null) Machines.SetLink(machine, inputs, id, v); };
     At((RectTransform)kt.transform, x, 4, 140, 28);
-  }
-
-  static void At(RectTransform r, float x, float y, float w, float h)
-  {
-    r.pivot = r.anchorMax = r.anchorMin = new Vector2(0f, 1f);
-    r.sizeDelta = new Vector2(w, h);
-    r.anchoredPosition = new Vector2(x, -y);
   }
 }

@@ -7,6 +7,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using static CydaDor.AppearanceWindow;
 
 namespace CydaDor;
 
@@ -509,23 +510,5 @@ public class SettingsWindow : MonoBehaviour
       }
     }
     return y;
-  }
-
-  static void At(RectTransform r, float x, float y, float w, float h)
-  {
-    r.pivot = r.anchorMax = r.anchorMin = new Vector2(0f, 1f);
-    r.sizeDelta = new Vector2(w, h);
-    r.anchoredPosition = new Vector2(x, -y);
-  }
-
-  static TMP_Text Label(RectTransform parent, string text, float x, float y, float w, int size, Color c, bool heading = false)
-  {
-    var t = UiUtil.NewText("Label", parent, size, c, TextAnchor.MiddleLeft, default, heading);
-    t.raycastTarget = false;
-    t.textWrappingMode = TextWrappingModes.NoWrap;
-    t.overflowMode = TextOverflowModes.Ellipsis;
-    t.text = text;
-    At(t.rectTransform, x, y, w, size + 8);
-    return t;
   }
 }
