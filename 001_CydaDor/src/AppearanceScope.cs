@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -14,6 +15,7 @@ namespace CydaDor
             int count = 0;
             HarmonyMethod before = new HarmonyMethod(typeof(AppearanceScope), nameof(Before), null);
             HarmonyMethod after = new HarmonyMethod(typeof(AppearanceScope), nameof(After), null);
+            HashSet<MethodBase> patched = new HashSet<MethodBase>();
             Type[] types;
             // Some types may fail to load. The exception still carries the ones that did, so those
             // are patched instead of the whole pass being dropped.
@@ -28,18 +30,24 @@ namespace CydaDor
                 // still patched.
                 try
                 {
-                    if (!typeof(MonoBehaviour).IsAssignableFrom(type) || type.IsAbstract || type.ContainsGenericParameters) continue;
+                    if (!typeof(MonoBehaviour).IsAssignableFrom(type) || type.ContainsGenericParameters) continue;
                     if (typeof(UiElement).IsAssignableFrom(type)) continue;
                     foreach (string name in new[] { "Update", "LateUpdate" })
                     {
-                        // DeclaredOnly patches an inherited Update once, on the type that declares
-                        // it, rather than again for every subclass.
-                        MethodInfo m = type.GetMethod(name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                        if (m == null || m.IsAbstract) continue;
-                        // The finalizer runs even when the update throws, so every Enter gets its
-                        // Exit. Returning the exception unchanged lets it propagate as before.
-                        h.Patch(m, prefix: before, finalizer: after);
-                        count++;
+                        // Closed generic bases of this suite are not listed on their own, so their
+                        // updates are reached through each subclass.
+                        for (Type t = type; t != null; t = t.BaseType)
+                        {
+                            if (t != type && !(t.IsGenericType && t.Assembly == type.Assembly && !OwnerName(t).StartsWith("Pov"))) continue;
+                            // DeclaredOnly patches an inherited Update once, on the type that declares
+                            // it, rather than again for every subclass.
+                            MethodInfo m = t.GetMethod(name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                            if (m == null || m.IsAbstract || !patched.Add(m)) continue;
+                            // The finalizer runs even when the update throws, so every Enter gets its
+                            // Exit. Returning the exception unchanged lets it propagate as before.
+                            h.Patch(m, prefix: before, finalizer: after);
+                            count++;
+                        }
                     }
                 }
                 catch (Exception e)
