@@ -60,6 +60,8 @@ public static class CompendiumPages
         // A rect built under another parent, for example by ShowIn, is rebuilt here.
         if (!areas.TryGetValue(p, out RectTransform area) || area == null || area.parent != textRect.parent)
         {
+            if (area != null)
+                Destroy(area.gameObject);
             area = UiUtil.NewRect("rhui_cpage_" + p.Title, textRect.parent);
             area.anchorMin = textRect.anchorMin;
             area.anchorMax = textRect.anchorMax;
