@@ -299,7 +299,7 @@ namespace CydaDor
             {
                 // With no player or map the session is over. Clearing loadedFor makes the next one
                 // reload from its own file.
-                if (loadedFor != null) { marks.Clear(); loadedFor = null; }
+                if (loadedFor != null) { ClearPins(); marks.Clear(); loadedFor = null; }
                 return;
             }
             // All discovery and cleanup work runs at most once per second.
