@@ -55,6 +55,7 @@ namespace CydaDor
             // A null words array makes Words() re-split the new list on its next call.
             NeverRestyle.SettingChanged += (s, a) => { cache.Clear(); chainMemo.Clear(); words = null; };
             LeaveOthers.SettingChanged += (s, a) => { cache.Clear(); chainMemo.Clear(); };
+            cache.Clear(); chainMemo.Clear(); words = null;
         }
 
         private static string[] words;
