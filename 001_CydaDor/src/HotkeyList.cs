@@ -108,7 +108,7 @@ public static class HotkeyList
                     Display = display,
                     Combo = combo,
                     Inactive = InactiveReason(kv.Value.Metadata.GUID, e.Key),
-                    Entry = e.Value as ConfigEntry<KeyboardShortcut>,
+                    Entry = e.Value,
                 });
             }
         }
