@@ -62,10 +62,10 @@ namespace CydaDor
             try
             {
                 // The overload is chosen by each argument's runtime type, and a null argument only
-                // matches an object parameter. If that lookup finds nothing or its call returns
-                // null, the lookup by name alone is tried.
-                return AccessTools.Method(t, name, args.Select(a => a?.GetType() ?? typeof(object)).ToArray())?.Invoke(null, args)
-                       ?? AccessTools.Method(t, name)?.Invoke(null, args);
+                // matches an object parameter. If that lookup finds nothing, the lookup by name
+                // alone is tried.
+                return (AccessTools.Method(t, name, args.Select(a => a?.GetType() ?? typeof(object)).ToArray())
+                       ?? AccessTools.Method(t, name))?.Invoke(null, args);
             }
             catch (Exception e)
             {
