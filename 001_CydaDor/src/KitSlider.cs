@@ -16,6 +16,7 @@ public class KitSlider : MonoBehaviour
     Func<Slider> target;
     Slider slider;
     bool cleaned;
+    bool syncing;
 
     void CleanLook()
     {
@@ -94,7 +95,7 @@ public class KitSlider : MonoBehaviour
             var game = k.target?.Invoke();
             // The tolerance stops LateUpdate's copy-back and this write from bouncing float noise
             // between the two sliders.
-            if (game != null && Mathf.Abs(game.value - v) > 0.0001f) game.value = v;
+            if (game != null && !k.syncing && Mathf.Abs(game.value - v) > 0.0001f) game.value = v;
         });
         k.slider = s;
         return k;
@@ -106,9 +107,14 @@ public class KitSlider : MonoBehaviour
         if (game == null) return;
         // Range is synced before the value, so SetValueWithoutNotify is not clamped to a stale
         // range.
-        if (slider.minValue != game.minValue) slider.minValue = game.minValue;
-        if (slider.maxValue != game.maxValue) slider.maxValue = game.maxValue;
-        slider.wholeNumbers = game.wholeNumbers;
+        syncing = true;
+        try
+        {
+            if (slider.minValue != game.minValue) slider.minValue = game.minValue;
+            if (slider.maxValue != game.maxValue) slider.maxValue = game.maxValue;
+            slider.wholeNumbers = game.wholeNumbers;
+        }
+        finally { syncing = false; }
         // While the left button is held the local value wins, so a drag is not yanked back to the
         // game value.
         if (!Input.GetMouseButton(0) && Mathf.Abs(slider.value - game.value) > 0.0001f)
