@@ -28,6 +28,7 @@ namespace CydaDor
 
         private static readonly AccessTools.FieldRef<Minimap, bool[]> Visible =
             RhSafe.FieldRef<Minimap, bool[]>("m_visibleIconTypes");
+        private static bool[] visOrig;
         private static readonly Chip[] Chips =
         {
             new Chip { Label = "Fires and graces", Types = new[] { Minimap.PinType.Icon0 } },
@@ -90,6 +91,7 @@ namespace CydaDor
                 if (surround != null) surround.gameObject.SetActive(false);
                 Hints(map, false);
                 PovGearLeft(map, false);
+                RestoreVisible(map);
                 VanillaHider.Restore("Map marker picker");
                 VanillaHider.Restore("Map marker picker 2");
                 return;
@@ -374,6 +376,7 @@ namespace CydaDor
         private void Build(Minimap map)
         {
             if (bar != null) UnityEngine.Object.Destroy(bar.gameObject);
+            if (builtFor != map) visOrig = null;
             chips.Clear();
             builtFor = map;
             bar = UiUtil.NewRect("rhui_map_filters", map.m_largeRoot.transform);
@@ -476,6 +479,7 @@ namespace CydaDor
         {
             bool[] vis = Visible(map);
             if (vis == null) return;
+            if (visOrig == null) visOrig = (bool[])vis.Clone();
             var h = HiddenSet();
             foreach (var c in Chips)
             {
@@ -484,6 +488,15 @@ namespace CydaDor
                     if (t == Minimap.PinType.None && PovBridge.Present) { if ((int)t < vis.Length) vis[(int)t] = true; }
                     else if ((int)t < vis.Length) vis[(int)t] = show;
             }
+        }
+
+        /// <summary>The visible-types array as it was before the filter first touched it.</summary>
+        private static void RestoreVisible(Minimap map)
+        {
+            bool[] vis = Visible(map);
+            if (visOrig != null && vis != null && vis.Length == visOrig.Length)
+                Array.Copy(visOrig, vis, vis.Length);
+            visOrig = null;
         }
 
         [HarmonyPatch(typeof(Minimap), "UpdatePins")]

@@ -129,6 +129,8 @@ namespace CydaDor.Tests
             r.Exec("click Minimap/large/rhui_map_filters/Button icon"); r.Exec("frames 3");
             Assert.Equal(0, Find("Minimap/large/map/pin_root").childCount);
             Assert.Equal("Icon0", MapUi.Hidden.Value);
+            r.Exec("set General/Enabled=false"); r.Exec("frames 3");
+            Assert.Equal(1, Find("Minimap/large/map/pin_root").childCount);   // switched off, the hidden kind shows again
         }
 
         [Fact]
