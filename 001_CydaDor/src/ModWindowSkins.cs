@@ -67,8 +67,7 @@ namespace CydaDor
             if (!Plugin.Enabled.Value || !Pieces.ModWindows.Value || !Fonts.Ready) return;
             // MinValue means no theme stamp has been seen, so the first stamp is only recorded and
             // nothing is restored.
-            if (!PovTheme.Active) stamp = int.MinValue;
-            else if (stamp != PovTheme.ArtStamp)
+            if (stamp != PovTheme.ArtStamp)
             {
                 if (stamp != int.MinValue)
                 {
