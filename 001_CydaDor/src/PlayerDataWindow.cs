@@ -275,7 +275,7 @@ namespace CydaDor
                 string name = Localization.instance.Localize("$skill_" + t.ToString().ToLower());
                 // A gap between the effective and stored level shows in brackets, rounded to a
                 // signed whole number. 20.6 stored and 25.6 effective reads "20 (+5)".
-                string lvl = skills.GetSkillLevel(t) is float lv && lv != Mathf.Floor(s.m_level)
+                string lvl = skills.GetSkillLevel(t) is float lv && lv != s.m_level
                     ? $"{(int)s.m_level} ({(lv - s.m_level):+0;-0})"
                     : ((int)s.m_level).ToString();
                 if (r.Name.text != name) r.Name.text = name;
@@ -375,7 +375,7 @@ namespace CydaDor
             {
                 var t = sk.m_info.m_skill;
                 var lvl = s.GetSkillLevel(t);
-                string lv = $"{(int)sk.m_level}" + (lvl != Mathf.Floor(sk.m_level) ? $" ({(lvl - sk.m_level):+0;-0})" : "");
+                string lv = $"{(int)sk.m_level}" + (lvl != sk.m_level ? $" ({(lvl - sk.m_level):+0;-0})" : "");
                 string name = Localization.instance.Localize("$skill_" + t.ToString().ToLower());
                 string desc = Localization.instance.Localize(sk.m_info.m_description ?? "");
                 desc = (desc.Length > 0 ? desc + "\n\n" : "") + $"To next level: {Mathf.FloorToInt(sk.GetLevelPercentage() * 100)}%";

@@ -46,7 +46,10 @@ namespace CydaDor.Tests
         [Fact]
         public void CharacterButtonOpensSoulsReportWithSkillsAndAchievementsHideSecrets()
         {
-            var r = World("RuneheimSouls", "open inventory", "frames 3", "click Inventory_screen/root/Info/rhui_playerdata", "frames 3",
+            var r = World("RuneheimSouls");
+            // A stored level left fractional (as a death leaves it) with no bonus shows no bracket.
+            Player.m_localPlayer.GetSkills().GetSkill(Skills.SkillType.Axes).m_level = 12.25f;
+            Run(r, "open inventory", "frames 3", "click Inventory_screen/root/Info/rhui_playerdata", "frames 3",
                 "dump CydaDor_Root/PlayerDataWindow/Frame 4", "open achievements", "frames 3", "dump CydaDor_Root/AchievementsWindow/Frame 4");
             Assert.Contains("Part \"CHARACTER\"", r.Output);
             foreach (var cell in new[] { "Runes", "4 / 4", "Empty", "25 / 25", "SKILLS", "39 / 1000", "12" })
