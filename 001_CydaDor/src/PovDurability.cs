@@ -39,7 +39,7 @@ namespace CydaDor
         /// Starting at -1 forces the first fill write, since v always lies between 0 and 1.
         /// </summary>
         float shown = -1;
-        Color shownColor;
+        Color shownColor = Healthy;
 
         void Start()
         {
