@@ -118,7 +118,7 @@ namespace CydaDor
         private static readonly Vector3[] cornersA = new Vector3[4], cornersB = new Vector3[4];
 
         // What a hosted window was before it was hosted, and the parts added to host it.
-        private class Held { public Vector3 Scale, Position; public Canvas Canvas; public CanvasGroup Group; public GraphicRaycaster Ray; public int Frames; }
+        private class Held { public Vector3 Scale, Position; public Canvas Canvas; public CanvasGroup Group; public GraphicRaycaster Ray; public bool RayOn; public int Frames; }
 
         // Refused: it would cover or leave the screen, or come out so far off size.
         // Tried once, stays as its mod drew it.
@@ -148,7 +148,9 @@ namespace CydaDor
                 // them back. Parts already on the window are reused.
                 h = new Held { Scale = win.localScale, Position = win.localPosition };
                 h.Canvas = win.GetComponent<Canvas>() ?? win.gameObject.AddComponent<Canvas>();
-                h.Ray = win.GetComponent<GraphicRaycaster>() ?? win.gameObject.AddComponent<GraphicRaycaster>();
+                var ray = win.GetComponent<GraphicRaycaster>();
+                h.RayOn = ray != null && ray.enabled;
+                h.Ray = ray ?? win.gameObject.AddComponent<GraphicRaycaster>();
                 h.Group = win.GetComponent<CanvasGroup>() ?? win.gameObject.AddComponent<CanvasGroup>();
                 held.Add(win, h);
             }
@@ -240,7 +242,7 @@ namespace CydaDor
             win.localScale = h.Scale;
             win.localPosition = h.Position;
             h.Group.ignoreParentGroups = false;
-            h.Ray.enabled = false;
+            h.Ray.enabled = h.RayOn;
             // Its Canvas may already be gone with the window; never add one back.
             if (win.gameObject.activeInHierarchy) h.Canvas.overrideSorting = false;
         }
