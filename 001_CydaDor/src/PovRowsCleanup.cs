@@ -57,10 +57,11 @@ namespace CydaDor
                 // need no cleanup: base 4, talent 2, row start 6 stays.
                 if (cur <= baseRows && e <= baseRows + talentMove) return;
 
-                // Any item at row e + 8 or further down stops the cleanup, and the talent marker
-                // stays too.
+                // Any item at row e + 8 or further down, or between the bought rows and the
+                // equipment rows when the bag would shrink, stops the cleanup, and the talent
+                // marker stays too.
                 foreach (var item in __instance.GetInventory().GetAllItems())
-                    if (item.m_gridPos.y >= e + 8)
+                    if (item.m_gridPos.y >= e + 8 || (cur > baseRows && item.m_gridPos.y >= baseRows && item.m_gridPos.y < e))
                     {
                         Plugin.Log.LogWarning($"Path of Valheiman layout: bag left at {cur} rows: an item ({item.m_shared.m_name}) lies below the equipment rows, shrinking could drop it");
                         return;
