@@ -177,7 +177,7 @@ namespace CydaDor
             }
             v("Adrenaline", PassiveTree.AffixSource.ResourceValue, PassiveTree.AffixSource.ResourceMax);
             v("Rage", PassiveTree.AffixSource.ResourceValue2, PassiveTree.AffixSource.ResourceMax2);
-            v("Fortification", PassiveTree.AffixSource.ResourceValue4, PassiveTree.AffixSource.ResourceMax3);
+            v("Fortification", PassiveTree.AffixSource.ResourceValue3, PassiveTree.AffixSource.ResourceMax3);
 
         }
 

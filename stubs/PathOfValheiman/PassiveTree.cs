@@ -79,7 +79,7 @@ namespace PassiveTree
     }
 
     public enum Stat { Barrier, MaxValue, Endurance }
-    public enum AffixSource { ResourceValue, ResourceMax, ResourceValue2, ResourceMax2, ResourceValue4, ResourceMax3 }
+    public enum AffixSource { ResourceValue, ResourceMax, ResourceValue2, ResourceMax2, ResourceValue3, ResourceMax3 }
     public class StatBlock
     {
         public readonly Dictionary<Stat, float> Values = new Dictionary<Stat, float>();
