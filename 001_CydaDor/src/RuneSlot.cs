@@ -255,6 +255,7 @@ namespace CydaDor
                 // cannot be restored.
                 ownBg = bg.sprite; ownGlow = glow.sprite; ownEdge = edge.sprite;
                 ownBgColor = bg.color; ownGlowColor = glow.color;
+                if (emptyIcon != null) { ownEmpty = emptyIcon.sprite; ownEmptyColor = emptyIcon.color; }
             }
             skin = u;
             bool pov = u == 1;      // Path of Valheim
@@ -285,7 +286,6 @@ namespace CydaDor
             if (emptyIcon != null)
             {
                 // PoV and Elden get pale glyphs of the same name; the text caption then retires.
-                if (ownEmpty == null) { ownEmpty = emptyIcon.sprite; ownEmptyColor = emptyIcon.color; }
                 Sprite art = pov ? IconSkin.PovGrey("slot_" + emptyName)
                     : elden ? IconSkin.ThemeArt("slot_" + emptyName) : null;
                 emptyIcon.sprite = art ?? ownEmpty;
