@@ -831,7 +831,7 @@ public static class ShapeArt
         Note("GradientPill", w, h, dark, mid, bright);
         int pw = Mathf.RoundToInt(w * Ppu), ph = Mathf.RoundToInt(h * Ppu);
         float r = ph / 2f;
-        return Make($"gpill{pw}x{ph}_{ColorUtility.ToHtmlStringRGB(mid)}", pw, ph, (x, y) =>
+        return Make($"gpill{pw}x{ph}_{ColorUtility.ToHtmlStringRGBA(dark)}_{ColorUtility.ToHtmlStringRGBA(mid)}_{ColorUtility.ToHtmlStringRGBA(bright)}", pw, ph, (x, y) =>
         {
             // The capsule is the distance to the nearest point of the centre line from x = r to pw
             // − r.
