@@ -852,6 +852,19 @@ namespace CydaDor
                 var area = panel.Find("rhui_area");
                 if (area != null) Destroy(area.gameObject);
                 WordDividers.Remove(panel);
+                if (equipTabs != null) equipTabs.gameObject.SetActive(false);
+                foreach (var b in new[] { soulsTal, soulsSpi })
+                {
+                    var cg = b != null ? b.GetComponent<CanvasGroup>() : null;
+                    if (cg != null) { cg.alpha = 1f; cg.blocksRaycasts = true; cg.interactable = true; }
+                }
+                foreach (var n in new[] { "rhui_talismans", "rhui_keepsakes" })
+                {
+                    var kept = panel.Find(n);
+                    if (kept != null) kept.GetComponent<TalismanSlots>().Show(false);
+                }
+                var spirits = panel.Find("rhui_spirits");
+                if (spirits != null) spirits.GetComponent<SpiritPage>().Show(false);
             }
             foreach (var o in txts.Values)
             {

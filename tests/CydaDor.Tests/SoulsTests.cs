@@ -50,6 +50,10 @@ namespace CydaDor.Tests
                 "click rhui_inventory_tabs/Button Equipment", "frames 20", "dump rhui_inventory_tabs/TalismanPage/Spirit 1" }) r.Exec(l);
             Assert.Equal("raven", Spirits.Worn);
             Assert.Contains("  Name \"Raven Spirit\"", r.Output);
+            // Switched off, our spirit page goes and Souls' own rows show and take clicks again.
+            r.Exec("set General/Enabled=false"); r.Exec("frames 3");
+            var rows = Host.Runner.Find(Lv + "Page").GetComponent<UnityEngine.CanvasGroup>();
+            Assert.True(rows.alpha == 1f && rows.blocksRaycasts);
         }
 
         [Fact]
