@@ -24,8 +24,8 @@ namespace CydaDor {
         protected readonly List<Image> imgBuf = new List<Image>();
         protected readonly List<TMP_Text> txtBuf = new List<TMP_Text>();
         /// <summary>
-        /// Static, so shared by every instance and keyed by instance ID. RestoreAll does not clear
-        /// these.
+        /// Static, so shared by every instance and keyed by instance ID. RestoreAll drops only the
+        /// entries of boxes whose arrow it removes.
         /// </summary>
         static readonly Dictionary<int, Vector3> boxDone = new Dictionary<int, Vector3>();
         static readonly Dictionary<int, float> baseSize = new Dictionary<int, float>();
@@ -132,7 +132,7 @@ namespace CydaDor {
             }
             // themed menus must own every image: cleaning one would put the
             // stock engraved window art back over the carved panel
-            if (Clean) { if (!ThemedButton(img, o)) CleanImage(img); return; }
+            if (Clean) { o.Cleaned = true; if (!ThemedButton(img, o)) CleanImage(img); return; }
             // themed look: anything we do not recognise keeps its own appearance
             if (o.Kind == Kind.AsIs) return;
             Selectable s = img.GetComponent<Selectable>();
@@ -722,8 +722,13 @@ namespace CydaDor {
             // applied is cleared first. What follows puts back what was recorded at first sight.
             applied = false;
             foreach (ImgOrig o in imgs.Values) {
-                // Images classed AsIs are not written back.
-                if (o.Img == null || o.Kind == Kind.AsIs) continue;
+                // Images classed AsIs are written back only if the clean look touched them.
+                if (o.Img == null) continue;
+                Transform ddArrow = o.Img.transform.Find("rhui_ddarrow");
+                if (ddArrow != null) { Destroy(ddArrow.gameObject); boxDone.Remove(o.Img.GetInstanceID()); }
+                Transform ddEdge = o.Img.transform.Find("rhui_ddedge");
+                if (ddEdge != null) Destroy(ddEdge.gameObject);
+                if (o.Kind == Kind.AsIs && !o.Cleaned) continue;
                 var kit = o.Img.GetComponent<KitImage>();
                 if (kit != null) Destroy(kit);
                 o.Img.sprite = o.Sprite;
@@ -759,7 +764,7 @@ namespace CydaDor {
         /// KindFor is the sprite the Kind was worked out from. Sprite is the one RestoreAll puts
         /// back.
         /// </summary>
-        class ImgOrig { public Image Img; public Sprite Sprite; public Sprite KindFor; public Image.Type Type; public Color Color; public bool Enabled, Aspect; public float Ppu; public Material Mat; public Kind Kind; }
+        class ImgOrig { public Image Img; public Sprite Sprite; public Sprite KindFor; public Image.Type Type; public Color Color; public bool Enabled, Aspect, Cleaned; public float Ppu; public Material Mat; public Kind Kind; }
         class TxtOrig { public TMP_Text Txt; public TMP_FontAsset Font; public Material Mat; }
         class SelOrig { public Selectable Sel; public Selectable.Transition Transition; }
     }
