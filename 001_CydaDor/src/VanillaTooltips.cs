@@ -40,8 +40,9 @@ namespace CydaDor {
             if (tip == null || !tip.activeInHierarchy) return false;
             // With the mod off, this still returns true, so the game-tooltip path below is skipped
             // while a settings tooltip shows.
-            if (!Plugin.Enabled.Value) return true;
+            if (!Plugin.Enabled.Value) { Unhide(); return true; }
             if (!On) {
+                Unhide();
                 // With skinning off, a background left disabled is re-enabled with a plain dark
                 // fill.
                 Image bg = tip.transform.Find("Background")?.GetComponent<Image>();
