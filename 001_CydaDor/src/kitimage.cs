@@ -15,7 +15,8 @@ public class KitImage : MonoBehaviour {
 
   public static KitImage On(Image img, KitDraw.Look look) {
     // Reuses an existing component so repeated calls never stack them.
-    var k = img.GetComponent<KitImage>() ?? img.gameObject.AddComponent<KitImage>();
+    var k = img.GetComponent<KitImage>();
+    if (k == null) k = img.gameObject.AddComponent<KitImage>();
     k.Look = look;
     k.img = img;
     k.Refresh();
