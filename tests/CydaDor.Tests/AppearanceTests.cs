@@ -1,4 +1,4 @@
-// Job 3 (appearance window): per-part looks, colours, opacities; presets saved, loaded, deleted; the built-ins.
+// Appearance window: per-part looks, colours, opacities; presets saved, loaded, deleted; the built-ins.
 using System.IO;
 using System.Linq;
 using Xunit;

@@ -1,4 +1,4 @@
-// Job 23 (build menu tiles, build camera) and the build window's pad.
+// Build menu tiles, build camera and the build window's pad.
 using Xunit;
 using static CydaDor.Tests.InventoryTests;
 

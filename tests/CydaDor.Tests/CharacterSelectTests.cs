@@ -1,4 +1,4 @@
-// Job 7 (character select, new character look and name): the huds mirror and drive the game's own character screens.
+// Character select, new character look and name: the huds mirror and drive the game's own character screens.
 using System.Linq;
 using Xunit;
 using static CydaDor.Tests.MainMenuTests;

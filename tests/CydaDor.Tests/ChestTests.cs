@@ -1,4 +1,4 @@
-// Job 17 (chest window): take all, stack, sort.
+// Chest window: take all, stack, sort.
 using Xunit;
 using static CydaDor.Tests.InventoryTests;
 

@@ -1,4 +1,4 @@
-// Job 18 (crafting panel): grouped list, filters, search, requirements with chest stock, amount and queue, quality and style, upgrade, repair.
+// Crafting panel: grouped list, filters, search, requirements with chest stock, amount and queue, quality and style, upgrade, repair.
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;

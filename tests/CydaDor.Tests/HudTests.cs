@@ -1,4 +1,4 @@
-// Jobs 10-14 (HUD): status effects, HUD formats, hotbar tiers and rarity, map filters, enemy stars and awareness, chest names, runestone text.
+// HUD: status effects, HUD formats, hotbar tiers and rarity, map filters, enemy stars and awareness, chest names, runestone text.
 using System.Linq;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Job 16 (own inventory window): grid, sort, weight, split overlay, extra slots, gear visibility; vanilla restyle (layout and skin) when it is off.
+// Own inventory window: grid, sort, weight, split overlay, extra slots, gear visibility; vanilla restyle (layout and skin) when it is off.
 using System.Linq;
 using Xunit;
 

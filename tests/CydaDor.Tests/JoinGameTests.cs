@@ -1,4 +1,4 @@
-// Job 9 (join game, add server, password dialog): the huds mirror and press the game's server list, and the
+// Join game, add server, password dialog: the huds mirror and press the game's server list, and the
 // password dialog the game shows while joining is skinned.
 using System.Linq;
 using Xunit;

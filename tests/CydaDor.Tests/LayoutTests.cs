@@ -1,4 +1,4 @@
-// Job 4 (layout editor): boxes round the shown elements; drag moves, the wheel scales, right-click and Reset all
+// Layout editor: boxes round the shown elements; drag moves, the wheel scales, right-click and Reset all
 // put back; Done (or Escape) ends it and saves the config.
 using System.IO;
 using UnityEngine;

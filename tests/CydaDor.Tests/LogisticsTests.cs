@@ -1,4 +1,4 @@
-// Job 24 (logistics): craft from nearby chests, machine feeding, loot from player kills only, discovery pins.
+// Logistics: craft from nearby chests, machine feeding, loot from player kills only, discovery pins.
 using System.Linq;
 using UnityEngine;
 using Xunit;

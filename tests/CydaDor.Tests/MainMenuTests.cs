@@ -1,4 +1,4 @@
-// Job 6 (main menu): MainMenuHud mirrors the title list and follows its fade, MenuPopups closes unasked mod popups,
+// Main menu: MainMenuHud mirrors the title list and follows its fade, MenuPopups closes unasked mod popups,
 // PopupPlate and PopupPad dress the game's popup, MenuExit fades out before the world loads, ErMenuStatus shows Runeheim Souls' build.
 using System;
 using System.Linq;

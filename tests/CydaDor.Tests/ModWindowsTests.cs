@@ -1,4 +1,4 @@
-// Job 27 (other mods' windows): ImmersiveTrader's log key opening our quest log page, and its tracker, VNEI hosted in our crafting panel, Worldhalla's
+// Other mods' windows: ImmersiveTrader's log key opening our quest log page, and its tracker, VNEI hosted in our crafting panel, Worldhalla's
 // preview text plates, a Jotunn wood-panel window of another mod (ForeignWindows) and the Beyond skin under the PoV look.
 using ImmersiveTrader.Quests;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Job 22 (gamepad): inventory pad and options, menu tabs, tool picker, focus art, pad keyboard, Worldhalla pad, menu escape.
+// Gamepad: inventory pad and options, menu tabs, tool picker, focus art, pad keyboard, Worldhalla pad, menu escape.
 using System.Linq;
 using Xunit;
 using static CydaDor.Tests.InventoryTests;

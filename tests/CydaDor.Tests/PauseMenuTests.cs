@@ -1,4 +1,4 @@
-// Job 15 (pause menu): PauseMenuHud mirrors the game's pause entries, last-save line and logout/quit questions.
+// Pause menu: PauseMenuHud mirrors the game's pause entries, last-save line and logout/quit questions.
 using System.Linq;
 using Xunit;
 using static CydaDor.Tests.MainMenuTests;

@@ -1,4 +1,4 @@
-// Job 25 (the companion's loot filter page): with Path of Valheiman, the page opens from the inventory strip and its
+// The companion's loot filter page: with Path of Valheiman, the page opens from the inventory strip and its
 // groups, items, volumes and map marks change Path of Valheiman's loot filter.
 using PassiveTree;
 using Xunit;

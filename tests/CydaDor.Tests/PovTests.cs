@@ -1,4 +1,4 @@
-// Job 25 (Path of Valheiman present): our character page (stats wheel, appearance page) with PoV's layout off, the item tip
+// Path of Valheiman present: our character page (stats wheel, appearance page) with PoV's layout off, the item tip
 // through our own tooltip, a ring equipped from PoV's sheet into our ring cell, and PoV's HUD pieces taken over once moved or
 // resized in our layout.
 using System.Linq;

@@ -1,4 +1,4 @@
-// Job 2 (settings window): the settings key, pad A on the menus, the Runeheim tab in the game's Settings, the pages,
+// Settings window: the settings key, pad A on the menus, the Runeheim tab in the game's Settings, the pages,
 // the hotkeys page (KeyCapture, PathCapture, clashes), Beyond's clash note, typing, LanguageGuard.
 using System.Linq;
 using UnityEngine.UI;

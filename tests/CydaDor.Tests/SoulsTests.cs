@@ -1,4 +1,4 @@
-// Job 26 (Runeheim Souls present): runes counter, the level screen's talisman and spirit pages (chosen, then Confirm), the
+// Runeheim Souls present: runes counter, the level screen's talisman and spirit pages (chosen, then Confirm), the
 // class screen, the inventory's Equipment tab sockets and the secondary weapon slot.
 using System.Linq;
 using RuneheimSouls;

@@ -1,4 +1,4 @@
-// Job 1 (start): the plug-in loads under the host and UiRoot builds CydaDor_Root with its elements.
+// Start: the plug-in loads under the host and UiRoot builds CydaDor_Root with its elements.
 using System;
 using Xunit;
 

@@ -1,4 +1,4 @@
-// Jobs 21 and 28 (strip pages, compendium guides): compendium with keybinds, mods list and quest log, trophies, character page.
+// Strip pages, compendium guides: compendium with keybinds, mods list and quest log, trophies, character page.
 using Xunit;
 using static CydaDor.Tests.InventoryTests;
 

@@ -1,4 +1,4 @@
-// Job 5 (themes): Runeheim, Elden Ring, Path of Valheiman, Automatic; brightness, panel opacity, transparency, UI size
+// Themes: Runeheim, Elden Ring, Path of Valheiman, Automatic; brightness, panel opacity, transparency, UI size
 // live; the theme/*.png kit, art/*.png and fonts when present; the cursor.
 using System;
 using System.Diagnostics;

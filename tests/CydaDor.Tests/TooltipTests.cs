@@ -1,4 +1,4 @@
-// Job 19 (item tooltip and compare card): our tooltip for our slots and in place of the game's; the game's tooltip and drag lifted above our UI.
+// Item tooltip and compare card: our tooltip for our slots and in place of the game's; the game's tooltip and drag lifted above our UI.
 using HarmonyLib;
 using UnityEngine;
 using Xunit;

@@ -1,4 +1,4 @@
-// Job 20 (trash bin): Ctrl+click and a carried stack go in, Confirm delete removes them; closing the inventory hands them back.
+// Trash bin: Ctrl+click and a carried stack go in, Confirm delete removes them; closing the inventory hands them back.
 using Xunit;
 using static CydaDor.Tests.InventoryTests;
 

@@ -1,4 +1,4 @@
-// Job 8 (world select, new world, world modifiers, manage saves, remove world): the huds mirror and press the game's start-game screens.
+// World select, new world, world modifiers, manage saves, remove world: the huds mirror and press the game's start-game screens.
 using System.Linq;
 using Xunit;
 using static CydaDor.Tests.MainMenuTests;
