@@ -40,15 +40,15 @@ namespace CydaDor
                 if (!File.Exists(FilePath)) return;
                 foreach (var line in File.ReadAllLines(FilePath))
                 {
-                    var im = line.Split('|');
+                    var fields = line.Split('|');
                     // Lines with fewer than four fields or an unparsable number are skipped, and a
                     // repeated title keeps its last line. Invariant culture means '.' is the
                     // decimal point in any locale.
-                    if (im.Length < 4) continue;
-                    if (float.TryParse(im[1], NumberStyles.Float, Ci, out float x)
-                        && float.TryParse(im[2], NumberStyles.Float, Ci, out float y)
-                        && float.TryParse(im[3], NumberStyles.Float, Ci, out float s))
-                        map[im[0]] = (new Vector2(x, y), s);
+                    if (fields.Length < 4) continue;
+                    if (float.TryParse(fields[1], NumberStyles.Float, Ci, out float x)
+                        && float.TryParse(fields[2], NumberStyles.Float, Ci, out float y)
+                        && float.TryParse(fields[3], NumberStyles.Float, Ci, out float s))
+                        map[fields[0]] = (new Vector2(x, y), s);
                 }
             }
             catch (Exception e) { Plugin.Log.LogWarning("Could not read baked layout: " + e.Message); }
