@@ -158,20 +158,19 @@ namespace CydaDor
             for (int i = 0; i < Count; i++)
             {
                 S s = slots[i];
-                int s_ = i;
-                ItemDrop.ItemData it = s_ < inv.GetWidth() ? inv.GetItemAt(s_, 0) : null;
+                ItemDrop.ItemData it = i < inv.GetWidth() ? inv.GetItemAt(i, 0) : null;
                 bool equipped = it != null && p.IsItemEquiped(it);
 
                 // Clean mode: the edge colour comes from the forge mark, the equipped state, PoV's marks or the theme.
                 if (s.Edge != null)
                 {
-                    PovMarks dress = PovBridge.MarksOf(it);
-                    bool forge = PovBridge.ForgeMark(it, out Color fc, out float perfect);
+                    PovMarks marks = PovBridge.MarksOf(it);
+                    bool forge = PovBridge.ForgeMark(it, out Color fc, out float reviving);
                     // Priority: forge mark, then equipped, then PoV's frame mark, then the theme
                     // edge.
                     s.Edge.color = forge ? fc
                             : equipped ? UiStyle.Hover
-                            : dress != null && dress.Frame ? dress.FrameColor
+                            : marks != null && marks.Frame ? marks.FrameColor
                             : (pov ? PovTheme.CellFrame : UiStyle.SlotEdge(0.22f));
                     s.Glow.enabled = false;
                     s.Edge.sprite = pov ? PovTheme.Fit("rarity-slot.frame", CleanSize, CleanSize) : elden
@@ -184,7 +183,7 @@ namespace CydaDor
                         s.Edge.color = Color.white;
                     }
                     // Zero progress hides the overlay.
-                    if (s.Reviving != null) { s.Reviving.enabled = perfect > 0f; s.Reviving.fillAmount = perfect; }
+                    if (s.Reviving != null) { s.Reviving.enabled = reviving > 0f; s.Reviving.fillAmount = reviving; }
                     GameObject pip = s.Pip.transform.parent.gameObject;
                     // The appear animation plays only when the pip turns on.
                     if (pip.activeSelf != equipped) { pip.SetActive(equipped); if (equipped) Appear.Play(pip.transform, 0.3f); }
