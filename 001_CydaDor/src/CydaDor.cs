@@ -79,8 +79,7 @@ namespace CydaDor
                 }
                 ItemDrop.ItemData item =
                     inv != null && width > 0 ? inv.GetItemAt(i % width, i / width) : null;
-                string src = PovBridge.RarityKitName(item);
-                Colours(c, src != null);
+                Colours(c, PovBridge.RarityKitName(item) != null);
                 Hover(e, c, item != null);
             }
             // Destroyed elements are pruned at most every 10 s.
@@ -129,7 +128,7 @@ namespace CydaDor
             Boost(c.Fill, ref c.FillBase, ref c.FillSet, on ? 2.4f : 0f);
             Boost(c.Glow, ref c.GlowBase, ref c.GlowSet, on ? 3f : 0f);
         }
-        private static void Vivid(Image img, ref Color pov, ref Color set, bool on)
+        private static void Vivid(Image img, ref Color baseColor, ref Color set, bool on)
         {
             if (img == null || !img.gameObject.activeSelf)
             {
@@ -142,12 +141,12 @@ namespace CydaDor
             // time rather than 0.675, then 0.91, and so on.
             if (now != set)
             {
-                pov = now;
+                baseColor = now;
             }
-            Color want = pov;
+            Color want = baseColor;
             if (on)
             {
-                Color.RGBToHSV(pov, out float h, out float s, out float v);
+                Color.RGBToHSV(baseColor, out float h, out float s, out float v);
                 // Saturation rises by 40% and value by 35%, each capped at 1. For example, s 0.5
                 // and v 0.8 become 0.7 and 1.0 (1.08 capped).
                 want = Color.HSVToRGB(h, Mathf.Min(1f, s * 1.4f), Mathf.Min(1f, v * 1.35f));
@@ -197,7 +196,7 @@ namespace CydaDor
                 img.color = Color.white;
             }
         }
-        private static void Boost(Image img, ref Color pov, ref Color set, float k)
+        private static void Boost(Image img, ref Color baseColor, ref Color set, float k)
         {
             if (img == null || !img.gameObject.activeSelf)
             {
@@ -208,11 +207,11 @@ namespace CydaDor
             // is capped at 1, and k = 0 writes the base back unchanged.
             if (now != set)
             {
-                pov = now;
+                baseColor = now;
             }
             Color want = k > 0f
-                ? new Color(pov.r, pov.g, pov.b, Mathf.Min(1f, pov.a * k))
-                : pov;
+                ? new Color(baseColor.r, baseColor.g, baseColor.b, Mathf.Min(1f, baseColor.a * k))
+                : baseColor;
             if (now != want)
             {
                 img.color = want;
