@@ -156,11 +156,11 @@ public class HoverPeek : UiElement
         title = ChestName(c);
         // Locked if a guard stone denies access, or unless the chest is public or private and
         // built by the local player. Any other privacy setting counts as locked.
-        bool privacy = c.m_checkGuardStone && !PrivateArea.CheckAccess(c.transform.position, 0f, false, false);
-        privacy = privacy || !(c.m_privacy == Container.PrivacySetting.Public ||
+        bool locked = c.m_checkGuardStone && !PrivateArea.CheckAccess(c.transform.position, 0f, false, false);
+        locked = locked || !(c.m_privacy == Container.PrivacySetting.Public ||
             (c.m_privacy == Container.PrivacySetting.Private && CPiece.Invoke(c) != null && Player.m_localPlayer != null &&
              CPiece.Invoke(c).GetCreator() == Player.m_localPlayer.GetPlayerID()));
-        if (privacy)
+        if (locked)
         {
             sections.Add(new Section { Label = "Locked", Cells = [] });
             return;
@@ -272,8 +272,8 @@ public class HoverPeek : UiElement
                 var conv = station.m_conversion.FirstOrDefault(cv => cv.m_from && cv.m_from.gameObject.name == name);
                 // Anything overcooked, without a known recipe, or with a status other than NotDone
                 // is listed under Ready.
-                bool burnt = (station.m_overCookedItem && name == station.m_overCookedItem.name) || conv == null || status != "NotDone";
-                (burnt ? done : cooking).Add((Icon(name), ""));
+                bool ready = (station.m_overCookedItem && name == station.m_overCookedItem.name) || conv == null || status != "NotDone";
+                (ready ? done : cooking).Add((Icon(name), ""));
             }
             sections.Add(new Section { Label = cooking.Count > 0 ? "Cooking" : "Nothing cooking", Cells = cooking });
             if (done.Count > 0) sections.Add(new Section { Label = "Ready", Cells = done });
@@ -310,7 +310,7 @@ public class HoverPeek : UiElement
 
         // Running y cursor going down from below the title. One labelled row of six cells ends at
         // -30 - 17 - 34 = -81, giving a height of 88 and a width of 20 + 6 * 32 - 4 = 208.
-        float size = -30f;
+        float y = -30f;
         float width = Mathf.Max(132f, head.preferredWidth + 20f);
 
         int row = 0;
@@ -323,9 +323,9 @@ public class HoverPeek : UiElement
             if (s.Label != null)
             {
                 label.text = s.Label;
-                label.rectTransform.anchoredPosition = new Vector2(PadX, size);
+                label.rectTransform.anchoredPosition = new Vector2(PadX, y);
                 width = Mathf.Max(width, label.preferredWidth + PadX * 2);
-                size -= 17f;
+                y -= 17f;
             }
 
             int shown = Mathf.Min(s.Cells.Count, MaxCells);
@@ -344,11 +344,11 @@ public class HoverPeek : UiElement
                 if (!show) continue;
 
                 // Six columns, the same as MaxCols.
-                int col = i % 6, r = i / 6;
+                int col = i % (int)MaxCols, r = i / (int)MaxCols;
                 icons[i].sprite = s.Cells[i].Item1;
                 // A null sprite hides the icon but keeps its slot.
                 icons[i].enabled = s.Cells[i].Item1 != null;
-                slot.anchoredPosition = new Vector2(PadX + col * (Cell + Gap), size - r * (Cell + Gap));
+                slot.anchoredPosition = new Vector2(PadX + col * (Cell + Gap), y - r * (Cell + Gap));
                 // More than MaxCells cells: the last slot shows "+N", where N counts itself and
                 // every hidden cell. With 25 cells, slots 0 to 16 are normal and slot 17 reads
                 // "+8".
@@ -357,9 +357,9 @@ public class HoverPeek : UiElement
 
             if (shown > 0)
             {
-                int rows = (shown + (int)MaxCols - 1) / (int)MaxCols;
+                int rowCount = (shown + (int)MaxCols - 1) / (int)MaxCols;
                 width = Mathf.Max(width, PadX * 2 + Mathf.Min(shown, MaxCols) * (Cell + Gap) - Gap);
-                size -= rows * (Cell + Gap) + 2f;
+                y -= rowCount * (Cell + Gap) + 2f;
             }
         }
 
@@ -370,7 +370,7 @@ public class HoverPeek : UiElement
             foreach (var img in rows[i].icons) ((RectTransform)img.transform.parent).gameObject.SetActive(false);
         }
 
-        float height = -size + 7f;
+        float height = -y + 7f;
         Vector2 final = new(Mathf.Ceil(width), Mathf.Ceil(height));
         if (Rect.sizeDelta != final) Rect.sizeDelta = final;
 
