@@ -232,13 +232,13 @@ namespace CydaDor
             itemSub.text = any && g.m_itemCraftType != null
                 && VanillaHider.On(g.m_itemCraftType.gameObject) ? Strip(g.m_itemCraftType.text) : "";
 
-            string d2 = any && g.m_recipeDecription != null ? g.m_recipeDecription.text : "";
+            string newDesc = any && g.m_recipeDecription != null ? g.m_recipeDecription.text : "";
             // TableText rebuilds only when the vanilla text changes. lastDesc starts null, so the
             // first tick always formats.
-            if (d2 != lastDesc)
+            if (newDesc != lastDesc)
             {
-                lastDesc = d2;
-                desc.text = TableText(d2);
+                lastDesc = newDesc;
+                desc.text = TableText(newDesc);
             }
             ShowRequirements(g, any);
 
