@@ -217,13 +217,13 @@ namespace CydaDor
                 plate.SetRun(sh.m_foodBurnTime > 0f ? Mathf.Clamp01(f.m_time / sh.m_foodBurnTime) : 0f);
                 bool eatAgain = f.CanEatAgain();
                 // Alpha swings between 0.2 and 1.0 at 5 rad/s.
-                float pulse2 = 0.6f + Mathf.Sin(Time.time * 5f) * 0.4f;
-                plate.Run.color = eatAgain ? new Color(UiStyle.Hover.r, UiStyle.Hover.g, UiStyle.Hover.b, pulse2) : plate.RunRest;
-                plate.Edge.color = eatAgain ? new Color(UiStyle.Hover.r, UiStyle.Hover.g, UiStyle.Hover.b, pulse2) : ShapeArt.GoldBottom;
-                // Despite the name, this is remaining seconds: m_time divided by the food rate.
-                // The rate is floored at 0.01 to avoid dividing by zero.
-                float fill = f.m_time / Mathf.Max(0.01f, Game.m_foodRate);
-                plate.Value.text = TimerText(fill);      // live each tick
+                float pulse = 0.6f + Mathf.Sin(Time.time * 5f) * 0.4f;
+                plate.Run.color = eatAgain ? new Color(UiStyle.Hover.r, UiStyle.Hover.g, UiStyle.Hover.b, pulse) : plate.RunRest;
+                plate.Edge.color = eatAgain ? new Color(UiStyle.Hover.r, UiStyle.Hover.g, UiStyle.Hover.b, pulse) : ShapeArt.GoldBottom;
+                // The remaining seconds: m_time divided by the food rate. The rate is floored at
+                // 0.01 to avoid dividing by zero.
+                float secs = f.m_time / Mathf.Max(0.01f, Game.m_foodRate);
+                plate.Value.text = TimerText(secs);      // live each tick
                 plate.Value.color = eatAgain ? UiStyle.Hover : UiStyle.Muted;
                 if (UiUtil.Hovered((RectTransform)plate.transform)) UiTooltip.Show(title, Tip(f, sh));
             }
@@ -454,10 +454,10 @@ namespace CydaDor
         static RectTransform FoodSlotOf(Hud hud, int i) => hud.m_foodIcons == null || i >= hud.m_foodIcons.Length || hud.m_foodIcons[i] == null ? null : FoodSlotOf2(hud, i);
         static RectTransform FoodSlotOf2(Hud hud, int i)
         {
-            var w = hud.m_foodIcons[i].rectTransform;
-            var ours = w.parent as RectTransform;
+            var icon = hud.m_foodIcons[i].rectTransform;
+            var parent = icon.parent as RectTransform;
             // The health panel itself is never returned, even when it is the direct parent.
-            return ours != null && ours != hud.m_healthPanel && ours.name.StartsWith("food") ? ours : w;
+            return parent != null && parent != hud.m_healthPanel && parent.name.StartsWith("food") ? parent : icon;
         }
     }
 }
