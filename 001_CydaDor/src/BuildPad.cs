@@ -59,7 +59,7 @@ namespace CydaDor
                     findAt = Time.unscaledTime + 0.5f;
                     root = PopupSkins.BuildWindow();
                     // Register the window with the pad: closing it toggles the piece selection off.
-                    if ((object)root is RectTransform built)
+                    if (root is RectTransform built)
                     {
                         // Closing toggles the selection only while it is visible, so it cannot
                         // open it instead.
@@ -120,14 +120,14 @@ namespace CydaDor
         {
             var mine = new System.Collections.Generic.List<UnityEngine.UI.Image>(
                 GetComponentsInChildren<UnityEngine.UI.Image>(true));
-            var sayIt = ((RectTransform)transform).rect;
+            var chipRect = ((RectTransform)transform).rect;
             foreach (var img in mine)
             {
                 if (img.name.StartsWith("rhui_")) continue;
                 var b = img.rectTransform.rect;
                 // Images covering at least 60% of the width and half the height count as the
                 // game's plate; smaller ones such as arrows stay visible.
-                if (b.width >= sayIt.width * 0.6f && b.height >= sayIt.height * 0.5f) theirs.Add(img);
+                if (b.width >= chipRect.width * 0.6f && b.height >= chipRect.height * 0.5f) theirs.Add(img);
             }
             fill = UiUtil.NewImage("rhui_chipfill", transform, Color.white);
             fill.raycastTarget = true;                       // this is the button now - it has to take the click
