@@ -164,11 +164,11 @@ namespace CydaDor
                 var sh = it.m_shared;
                 count.text = sh.m_maxStackSize > 1 ? it.m_stack.ToString() : "";
                 quality.text = sh.m_maxQuality > 1 ? it.m_quality.ToString() : "";
-                // Despite its name, damaged is true for any item using durability with a positive
-                // maximum, so full items show a bar too.
-                bool damaged = sh.m_useDurability && it.GetMaxDurability() > 0f;
-                durBack.enabled = durFill.enabled = damaged;
-                if (damaged)
+                // True for any item using durability with a positive maximum, so full items show a
+                // bar too.
+                bool hasDurability = sh.m_useDurability && it.GetMaxDurability() > 0f;
+                durBack.enabled = durFill.enabled = hasDurability;
+                if (hasDurability)
                 {
                     float f = Mathf.Clamp01(it.GetDurabilityPercentage());
                     // Max keeps anchorMax.x above the fill's anchorMin.x of 0.
