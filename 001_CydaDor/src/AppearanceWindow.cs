@@ -371,19 +371,19 @@ public class AppearanceWindow : MonoBehaviour
     if (formatsTab != null) formatsTab.gameObject.SetActive(FormatsHere);
 
     // Formats apply to the whole HUD rather than to one category, so the reset button says so there.
-    bool page = tab == Appearance.Tab.Formats && query.Length == 0;
+    bool formatsPage = tab == Appearance.Tab.Formats && query.Length == 0;
     // Only the tooltip's body changes here. The button's label stays the same.
     if (resetCatButton != null)
-      resetCatButton.TipBody = page
+      resetCatButton.TipBody = formatsPage
         ? "Every HUD format back to its default."
         : "Every option of the category on the left back to its default.";
 
     using (Appearance.Use(UiPart.Windows))
     {
       bool searching = query.Length > 0;
-      pageTitle.text = searching ? "Search: " + query : page ? "HUD formats" : Appearance.Name(part);
+      pageTitle.text = searching ? "Search: " + query : formatsPage ? "HUD formats" : Appearance.Name(part);
       pageBlurb.text = searching ? "Matching options in every category."
-        : page ? "How the HUD writes its numbers, timers and the minimap's clock. One setting for the whole HUD."
+        : formatsPage ? "How the HUD writes its numbers, timers and the minimap's clock. One setting for the whole HUD."
         : Appearance.Blurb(part);
 
       float y = 0;
@@ -414,7 +414,7 @@ public class AppearanceWindow : MonoBehaviour
         shown++;
       }
       // The HUD formats are only listed while PovTheme is active, on the Formats page or in a search.
-      if (PovTheme.Active && (page || searching))
+      if (PovTheme.Active && (formatsPage || searching))
       {
         string q = query.ToLowerInvariant();
         foreach (var f in FormatList())
@@ -965,7 +965,7 @@ public class AppearanceWindow : MonoBehaviour
   List<Fmt> FormatList()
   {
     var l = new List<Fmt>();
-    void f<T>(ConfigEntry<T> e, string group, string title, string desc, System.Func<T, string> name)
+    void AddFormat<T>(ConfigEntry<T> e, string group, string title, string desc, System.Func<T, string> name)
       where T : struct, System.Enum
     {
       // A missing setting adds no row.
@@ -974,41 +974,41 @@ public class AppearanceWindow : MonoBehaviour
           Make = y => FormatRow(e, title, desc, name, y) });
     }
     // The name function gives both the dropdown's text and the reset tooltip's "Back to ..." text.
-    f(HudFormats.Vitals, "Numbers", "Vitals numbers", "How health, stamina and eitr numbers are written.", v => v switch {
+    AddFormat(HudFormats.Vitals, "Numbers", "Vitals numbers", "How health, stamina and eitr numbers are written.", v => v switch {
       HudFormats.VitalsFmt.Percent => "78%",
       HudFormats.VitalsFmt.CurrentOfMax => "312 / 400",
       HudFormats.VitalsFmt.Current => "312",
       _ => "Hidden"
     });
-    f(HudFormats.Big, "Numbers", "Big numbers", "Large values like a big rune shield.", v => v switch {
+    AddFormat(HudFormats.Big, "Numbers", "Big numbers", "Large values like a big rune shield.", v => v switch {
       HudFormats.BigFmt.Grouped => "3,450",
       HudFormats.BigFmt.Plain => "3450",
       _ => "3.4k"
     });
-    f(HudFormats.Timers, "Numbers", "Timers", "Status effect and food timers. No text keeps only the draining ring or line.", v => v switch {
+    AddFormat(HudFormats.Timers, "Numbers", "Timers", "Status effect and food timers. No text keeps only the draining ring or line.", v => v switch {
       HudFormats.TimerFmt.Seconds => "118s",
       HudFormats.TimerFmt.Short => "2m",
       HudFormats.TimerFmt.Clock => "1:58",
       HudFormats.TimerFmt.AsBefore => "As before",
       _ => "No text"
     });
-    f(HudFormats.Clock, "Minimap", "Clock", "The time under the minimap.", v => v switch {
+    AddFormat(HudFormats.Clock, "Minimap", "Clock", "The time under the minimap.", v => v switch {
       HudFormats.ClockFmt.H12 => "10:48 PM",
       HudFormats.ClockFmt.H24 => "22:48",
       _ => "Hidden"
     });
-    f(HudFormats.Day, "Minimap", "Day", "The day count under the minimap.", v => v switch {
+    AddFormat(HudFormats.Day, "Minimap", "Day", "The day count under the minimap.", v => v switch {
       HudFormats.DayFmt.Shown => "Day 5",
       _ => "Hidden"
     });
-    f(HudFormats.Place, "Health, stamina and eitr", "Number placement", "Where the health, stamina and eitr numbers sit.", v => v switch {
+    AddFormat(HudFormats.Place, "Health, stamina and eitr", "Number placement", "Where the health, stamina and eitr numbers sit.", v => v switch {
       HudFormats.VitalsPlace.InsideCenter => "Inside, centered",
       HudFormats.VitalsPlace.AfterLongest => "After the longest bar",
       HudFormats.VitalsPlace.InsideLeft => "Inside, left",
       HudFormats.VitalsPlace.LeftOfIcons => "Left of the icons",
       _ => "Above each bar"
     });
-    f(HudFormats.Shield, "Health, stamina and eitr", "Rune shield", "As glass over the health bar (a shield bigger than your health reaches past it), or as its own bar above health.", v => v == HudFormats.ShieldLook.GlassOverHealth ? "Over health" : "Own bar");
+    AddFormat(HudFormats.Shield, "Health, stamina and eitr", "Rune shield", "As glass over the health bar (a shield bigger than your health reaches past it), or as its own bar above health.", v => v == HudFormats.ShieldLook.GlassOverHealth ? "Over health" : "Own bar");
 
     // The longest bar is a number, so it gets a slider row.
     if (HudFormats.MaxBar != null)
