@@ -122,14 +122,14 @@ namespace CydaDor
             // The badge is found by name, so repeated polls create it only once.
             if (mark == null)
             {
-                var go = new GameObject(Child, typeof(RectTransform)).GetComponent<RectTransform>();
-                go.SetParent(alerted, false);
-                go.anchorMin = go.anchorMax = new Vector2(0.5f, 0.5f);
-                go.pivot = new Vector2(0.5f, 0.5f);
+                var badge = new GameObject(Child, typeof(RectTransform)).GetComponent<RectTransform>();
+                badge.SetParent(alerted, false);
+                badge.anchorMin = badge.anchorMax = new Vector2(0.5f, 0.5f);
+                badge.pivot = new Vector2(0.5f, 0.5f);
                 // A 30×30 badge centred on the marker.
-                go.sizeDelta = new Vector2(30f, 30f);
-                go.anchoredPosition = Vector2.zero;
-                var img = go.gameObject.AddComponent<Image>();
+                badge.sizeDelta = new Vector2(30f, 30f);
+                badge.anchoredPosition = Vector2.zero;
+                var img = badge.gameObject.AddComponent<Image>();
                 img.sprite = sprite;
                 img.preserveAspect = true;
                 img.raycastTarget = false;
