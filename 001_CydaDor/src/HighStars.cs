@@ -50,9 +50,9 @@ namespace CydaDor
             if (PovBridge.Present)
             {
                 // PoV draws its own stars: remove any row of ours left behind.
-                RectTransform mine = fLevel3?.GetValue(data) as RectTransform;
-                Transform stale = mine != null && mine.parent != null
-                    ? mine.parent.Find("rhui_stars")
+                RectTransform level3 = fLevel3?.GetValue(data) as RectTransform;
+                Transform stale = level3 != null && level3.parent != null
+                    ? level3.parent.Find("rhui_stars")
                     : null;
                 if (stale != null) UnityEngine.Object.Destroy(stale.gameObject);
                 return;
@@ -60,13 +60,13 @@ namespace CydaDor
 
             RectTransform three = fLevel3?.GetValue(data) as RectTransform;
             if (three == null || three.parent == null) return;
-            RectTransform star = three.parent.Find("rhui_stars") as RectTransform;
+            RectTransform row = three.parent.Find("rhui_stars") as RectTransform;
             // A missing character counts as level 0, so its row is hidden.
             int level = c != null ? c.GetLevel() : 0;
             if (level < 4)
             {
                 // Hidden, not destroyed, so the row is reused if the level rises again.
-                if (star != null && star.gameObject.activeSelf) star.gameObject.SetActive(false);
+                if (row != null && row.gameObject.activeSelf) row.gameObject.SetActive(false);
                 return;
             }
             // Example: level 5 gives 4 slots.
@@ -75,33 +75,33 @@ namespace CydaDor
             // Copied, not built: the row's size, anchors and art carry over from the third star.
 
             // A row without children is rebuilt.
-            if (star == null || star.childCount == 0)
+            if (row == null || row.childCount == 0)
             {
-                if (star != null) UnityEngine.Object.Destroy(star.gameObject);
+                if (row != null) UnityEngine.Object.Destroy(row.gameObject);
 
                 // Instantiated beside the third star, on its parent
-                star = (RectTransform)UnityEngine.Object.Instantiate(three.gameObject, three.parent).transform;
-                star.name = "rhui_stars";
+                row = (RectTransform)UnityEngine.Object.Instantiate(three.gameObject, three.parent).transform;
+                row.name = "rhui_stars";
             }
-            if (!star.gameObject.activeSelf) star.gameObject.SetActive(true);
+            if (!row.gameObject.activeSelf) row.gameObject.SetActive(true);
 
             // Extra slots are copies of the first; the step is the spacing of the first two
-            RectTransform src = (RectTransform)star.GetChild(0);
+            RectTransform src = (RectTransform)row.GetChild(0);
             // With a single child, the slot width stands in for the spacing.
-            float step = star.childCount > 1 ? ((RectTransform)star.GetChild(1)).anchoredPosition.x - src.anchoredPosition.x : src.rect.width;
+            float step = row.childCount > 1 ? ((RectTransform)row.GetChild(1)).anchoredPosition.x - src.anchoredPosition.x : src.rect.width;
             // Slots stacked at the same x would overlap, so the step falls back to at least 8.
             if (Mathf.Abs(step) < 1f) step = Mathf.Max(8f, src.rect.width);
             // Slots are only ever added; surplus ones are hidden below.
-            while (star.childCount < n)
-                UnityEngine.Object.Instantiate(src.gameObject, star);
+            while (row.childCount < n)
+                UnityEngine.Object.Instantiate(src.gameObject, row);
 
             // Slots are spread around the third star's first slot; unused ones are hidden.
             float first = ((RectTransform)three.GetChild(0)).anchoredPosition.x - (n - 2) * step / 2f;
             // Example: n = 4, step 10, third star's first slot at x 0, giving slots at -10, 0, 10
             // and 20.
-            for (int i = 0; i < star.childCount; i++)
+            for (int i = 0; i < row.childCount; i++)
             {
-                RectTransform slot = (RectTransform)star.GetChild(i);
+                RectTransform slot = (RectTransform)row.GetChild(i);
                 bool on = i < n;
                 if (slot.gameObject.activeSelf != on) slot.gameObject.SetActive(on);
 
@@ -109,13 +109,13 @@ namespace CydaDor
             }
 
             // The row takes the third star's placement
-            star.anchorMin = three.anchorMin;
+            row.anchorMin = three.anchorMin;
             // Reapplied on every pass, so the row follows any later move of the third star.
-            star.anchorMax = three.anchorMax;
-            star.pivot = three.pivot;
-            star.anchoredPosition = three.anchoredPosition;
-            star.sizeDelta = three.sizeDelta;
-            star.localScale = three.localScale;
+            row.anchorMax = three.anchorMax;
+            row.pivot = three.pivot;
+            row.anchoredPosition = three.anchoredPosition;
+            row.sizeDelta = three.sizeDelta;
+            row.localScale = three.localScale;
         }
     }
 }
