@@ -9,8 +9,8 @@ using static CydaDor.UiStyle;
 namespace CydaDor
 {
     /// <summary>
-    /// A horizon strip replacing the vanilla radial compass
-    /// (design/50_components_misc.md): heading cardinals along a degree rule with a diamond
+    /// A horizon strip replacing the vanilla radial compass:
+    /// heading cardinals along a degree rule with a diamond
     /// center mark, and sighted map pins projected left-to-right by bearing. North is 0;
     /// the 360-degree wrap is handled in both spaces so a cardinal crossing the rim slides
     /// on gracefully. The pin scan is throttled to a few times a second — this is cosmetic.
@@ -59,7 +59,7 @@ namespace CydaDor
             var dark = new Color(0f, 0f, 0f, 0.42f);
             // The band is 22 px tall and centred at HeadY -10, so it spans -21 to +1 and its lower
             // edge is exactly RuleY.
-            band.sprite = ShapeArt.RoundRect((int)W, (int)22, BandCorner, dark, dark);
+            band.sprite = ShapeArt.RoundRect((int)W, 22, BandCorner, dark, dark);
             At(band.rectTransform, 0, HeadY, W, 22);
             EldenSkin.Dress(band,
                 () => EldenTheme.Band((int)W, 22),
