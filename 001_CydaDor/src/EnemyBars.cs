@@ -106,7 +106,7 @@ namespace CydaDor
         /// </summary>
         private static void KeepClear(Transform hud)
         {
-            var nameT = (TMP_Text)hud.Find("Name")?.GetComponent<TMP_Text>();
+            var nameT = hud.Find("Name")?.GetComponent<TMP_Text>();
             if (nameT != null && nameT.gameObject.activeInHierarchy && !string.IsNullOrEmpty(nameT.text))
             {
                 var t = nameT.textBounds;
@@ -301,7 +301,7 @@ namespace CydaDor
 
         private static void Number(RectTransform box, Watch w, float now)
         {
-            var label = (TMP_Text)box.Find(NumberName)?.GetComponent<TMP_Text>();
+            var label = box.Find(NumberName)?.GetComponent<TMP_Text>();
             var age = now - w.Last;
             // The number stays for NumberHold + NumberFade = 2.1 s after the last hit. Totals
             // under 0.5 would round to 0 and are not shown.
@@ -545,31 +545,31 @@ namespace CydaDor
         /// </summary>
         private static void TightenTimes(RectTransform row)
         {
-            var times = (TMP_Text)row.Find("Times")?.GetComponent<TMP_Text>();
+            var times = row.Find("Times")?.GetComponent<TMP_Text>();
             if (times == null || !times.gameObject.activeSelf) return;
             var box = times.rectTransform;
             RectTransform prev = null;
             foreach (Transform child in row)
             {
                 if (!child.name.StartsWith("Modifier") || !child.gameObject.activeSelf) continue;
-                var env = child as RectTransform;
+                var plate = child as RectTransform;
                 // Only active modifier plates to the left of Times are candidates. The rightmost
                 // of them is kept.
-                if (env == null || env.anchoredPosition.x >= box.anchoredPosition.x) continue;
-                if (prev == null || env.anchoredPosition.x > prev.anchoredPosition.x) prev = env;
+                if (plate == null || plate.anchoredPosition.x >= box.anchoredPosition.x) continue;
+                if (prev == null || plate.anchoredPosition.x > prev.anchoredPosition.x) prev = plate;
             }
             if (prev == null) return;
-            var right = prev.rect.width;
+            var plateWidth = prev.rect.width;
             // Example: a plate 20 units wide gives 12.4-point digits. The font size never goes
             // below 8.
-            var h = Mathf.Max(8f, right * 0.62f); // digits sized from the plate width
-            if (!Mathf.Approximately(times.fontSize, h)) times.fontSize = h;
+            var fontSize = Mathf.Max(8f, plateWidth * 0.62f); // digits sized from the plate width
+            if (!Mathf.Approximately(times.fontSize, fontSize)) times.fontSize = fontSize;
             // keep the label as wide as the text it holds
             var need = times.GetPreferredValues(times.text).x + 1f;
             if (Mathf.Abs(box.sizeDelta.x - need) > 0.5f) box.sizeDelta = new Vector2(need, box.sizeDelta.y);
             // Half the plate width past its position plus one unit, shifted by the label's pivot
             // so its left edge lands there.
-            var x = prev.anchoredPosition.x + right * 0.5f + 1f + box.pivot.x * need;
+            var x = prev.anchoredPosition.x + plateWidth * 0.5f + 1f + box.pivot.x * need;
             if (Mathf.Abs(box.anchoredPosition.x - x) > 0.25f) box.anchoredPosition = new Vector2(x, box.anchoredPosition.y);
             if (times.alignment != TextAlignmentOptions.MidlineLeft) times.alignment = TextAlignmentOptions.MidlineLeft;
         }
