@@ -78,12 +78,12 @@ namespace CydaDor
                 // next sweep.
                 if (c.Go == null || !c.Go.gameObject.activeInHierarchy) continue;
                 bool isSel = sel != null && c.Button != null && c.Button.Piece == sel;
-                bool isHome = hover != null && c.Button == hover;
-                bool lit = isHome || UiUtil.Hovered(c.Go);
+                bool isPadHover = hover != null && c.Button == hover;
+                bool lit = isPadHover || UiUtil.Hovered(c.Go);
                 c.Sel.enabled = isSel;
                 // The gamepad highlight gets the theme's hover colour and pointer hover a dark
                 // grey. Otherwise the rim is near-black.
-                c.Edge.color = isHome ? UiStyle.Hover : lit ? new Color(0.16f, 0.15f, 0.14f, 0.95f) : new Color(0, 0, 0, 0.85f);
+                c.Edge.color = isPadHover ? UiStyle.Hover : lit ? new Color(0.16f, 0.15f, 0.14f, 0.95f) : new Color(0, 0, 0, 0.85f);
                 c.Plate.color = lit ? new Color(0.05f, 0.05f, 0.058f, 0.8f) : new Color(0.024f, 0.024f, 0.028f, 0.62f);
                 // Checked every frame in case the game resets its backing colour. It is written
                 // only when it has become visible.
@@ -95,18 +95,18 @@ namespace CydaDor
         // put back, and the icon is shrunk to sit inside the new tile.
         private void Dress(BuildUiPieceButton b)
         {
-            RectTransform go = (RectTransform)b.transform;
-            Vector2 r = go.rect.size;
+            RectTransform rt = (RectTransform)b.transform;
+            Vector2 r = rt.rect.size;
             // Returns before the cell is recorded, so the next sweep tries it again.
             if (r.x < 8f) return;                    // not laid out yet - next sweep gets it
 
-            Image vb = go.GetComponent<Image>();
-            Transform iconT = go.Find("Piece Icon");
+            Image vb = rt.GetComponent<Image>();
+            Transform iconT = rt.Find("Piece Icon");
             Image icon = iconT != null ? iconT.GetComponent<Image>() : null;
             // Originals are captured before anything is changed, so RestoreAll can put them back.
             var cell = new Cell
             {
-                Go = go, Button = b, VanillaBg = vb,
+                Go = rt, Button = b, VanillaBg = vb,
                 BgColor = vb != null ? vb.color : default,
                 Icon = icon, IconSize = icon != null ? icon.rectTransform.sizeDelta : default,
             };
@@ -120,7 +120,7 @@ namespace CydaDor
 
             // Inset 2 units on each side, so a 70x70 cell gets 66x66 tiles.
             float w = r.x - 4f, h = r.y - 4f;
-            cell.Plate = UiUtil.NewImage("rhui_slot", go, Color.white);
+            cell.Plate = UiUtil.NewImage("rhui_slot", rt, Color.white);
             cell.Plate.raycastTarget = false;
             cell.Plate.sprite = ShapeArt.RoundRect(w, h, 7f, Color.white, Color.white);
             Center(cell.Plate.rectTransform, w, h);
@@ -128,13 +128,13 @@ namespace CydaDor
             // above it, and the ring, added last, draws on top.
             cell.Plate.transform.SetAsFirstSibling();
 
-            cell.Edge = UiUtil.NewImage("rhui_slot_edge", go, Color.white);
+            cell.Edge = UiUtil.NewImage("rhui_slot_edge", rt, Color.white);
             cell.Edge.raycastTarget = false;
             cell.Edge.sprite = ShapeArt.RoundRectLine(w, h, 7f, 1.5f);
             Center(cell.Edge.rectTransform, w, h);
             cell.Edge.transform.SetSiblingIndex(1);
 
-            cell.Sel = UiUtil.NewImage("rhui_slot_sel", go, Color.white);
+            cell.Sel = UiUtil.NewImage("rhui_slot_sel", rt, Color.white);
             cell.Sel.raycastTarget = false;
             cell.Sel.sprite = ShapeArt.GoldOutline(w, h, 7f, 2f, 0.80f);
             Center(cell.Sel.rectTransform, w, h);
@@ -143,7 +143,7 @@ namespace CydaDor
             EldenSkin.Dress(cell.Plate, () => EldenTheme.Square(w, h));
             EldenSkin.Dress(cell.Edge, () => EldenTheme.Outline(w, h, 0.3f));
             EldenSkin.Dress(cell.Sel, () => EldenTheme.SlotGlow(Mathf.Min(w, h)));
-            cells[go.gameObject] = cell;
+            cells[rt.gameObject] = cell;
         }
 
         private static void Center(RectTransform r, float w, float h)
