@@ -128,10 +128,10 @@ namespace CydaDor
             // Without a RectTransform, a 30 by 30 size is assumed.
             float h = rt != null ? rt.rect.height : 30f;
             float w = rt != null ? rt.rect.width : 30f;
-            bool hard = look == 2, threat = look == 1;
-            // Default radii: look 2 (hard) gives 0, look 1 (threat) gives 2, any other gives 7.
+            bool hard = look == 2, pov = look == 1;
+            // Default radii: look 2 (hard) gives 0, look 1 (pov) gives 2, any other gives 7.
             // The first matching rule below wins, so their order matters.
-            rad = hard ? 0f : threat ? 2f : 7f;
+            rad = hard ? 0f : pov ? 2f : 7f;
             if (go == null) return Shape.Rounded;
             if (Has("PovHexSlot")) return Shape.Hex;
             var rb = go.GetComponent<RuneButton>();
@@ -147,7 +147,7 @@ namespace CydaDor
             }
             if (Has("RuneSlot") || Has("SlotView") || Has("WeaponSlotView") || Has("ToolCell")
                 || go.name.StartsWith("InventoryElement") || Has("PovLootCell"))
-            { rad = hard ? 0f : threat ? 4f : 6f; return Shape.Rounded; }
+            { rad = hard ? 0f : pov ? 4f : 6f; return Shape.Rounded; }
             if (go.transform.Find("rhui_edge") != null) // framed panels & list rows
             {
                 bool wide = w > 180f && h > 36f; // wide rows/cards (soft corners)
@@ -158,7 +158,7 @@ namespace CydaDor
             }
             // Plate buttons and remaining rune buttons — gentle plate radius.
             if (Has("PlateButton") || rb != null)
-            { rad = hard ? 0f : threat ? 3f : 8f; return Shape.Rounded; }
+            { rad = hard ? 0f : pov ? 3f : 8f; return Shape.Rounded; }
             return Shape.Rounded;
         }
 
