@@ -105,8 +105,8 @@ namespace CydaDor
                 sb.Append(Row(ModKey(Plugin.Guid, "Freecam", "Key", "B"), "Freecam building, near a crafting station"));
                 // "unbound" doubles as both the fallback and the skip marker. A missing entry and
                 // a cleared key both hide the row.
-                var ag = ModKey(Plugin.Guid, "Logistics", "Toggle key", "unbound");
-                if (ag != "unbound") sb.Append(Row(ag, "Crafting and building from nearby chests on / off"));
+                var toggleKey = ModKey(Plugin.Guid, "Logistics", "Toggle key", "unbound");
+                if (toggleKey != "unbound") sb.Append(Row(toggleKey, "Crafting and building from nearby chests on / off"));
                 foreach (var (a, what) in new[] { ("Sort key", "Sort your bag"), ("Pull key", "Pull: top up materials from nearby chests"),
                     ("Store key", "Store: put items into nearby chests that hold them") })
                 {
