@@ -98,7 +98,7 @@ namespace CydaDor {
       /// <summary>
       /// The eased open amount, 0 shut and 1 open.
       /// </summary>
-      private float o;
+      private float openAmount;
 
       public void Setup(TextsDialog d, List<TextsDialog.TextInfo> texts, TextsDialog.TextInfo h,
         List<TextsDialog.TextInfo> m) {
@@ -109,7 +109,7 @@ namespace CydaDor {
         // rows.
         mods = new HashSet<TextsDialog.TextInfo>(m);
         // Starting at the target means a fresh setup shows the current state without animating.
-        o = Open ? 1 : 0;
+        openAmount = Open ? 1 : 0;
         // An arrow at the header's right edge
         RectTransform hdr = (RectTransform) h.m_listElement.transform;
         Image a = UiUtil.NewImage("rhui_foldarrow", hdr, UiStyle.Selected);
@@ -151,21 +151,21 @@ namespace CydaDor {
         float target = Open ? 1 : 0;
         // Frame-rate independent ease; once close enough it snaps to the
         // target and then leaves the layout alone.
-        if (Mathf.Abs(o - target) < 0.002f) {
-          if (o == target) {
+        if (Mathf.Abs(openAmount - target) < 0.002f) {
+          if (openAmount == target) {
             return;
           }
-          o = target;
+          openAmount = target;
         } else {
-          o = Mathf.Lerp(o, target, Mathf.Clamp01(Time.unscaledDeltaTime * 11f));
+          openAmount = Mathf.Lerp(openAmount, target, Mathf.Clamp01(Time.unscaledDeltaTime * 11f));
         }
         Layout();
       }
 
       // Rows pack from the top of the list.
       private void Layout() {
-        // For example, o = 0.25 gives t ≈ 0.156, and o = 0.5 gives 0.5.
-        float t = o * o * (3 - 2 * o); // smoothstep: gentle at both ends
+        // For example, openAmount = 0.25 gives t ≈ 0.156, and 0.5 gives 0.5.
+        float t = openAmount * openAmount * (3 - 2 * openAmount); // smoothstep: gentle at both ends
         // y grows more negative going down the list.
         float y = 0f; // next row's top edge, as an offset from the list top
         float step = dlg.m_spacing;
