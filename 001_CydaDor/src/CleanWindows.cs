@@ -506,14 +506,14 @@ namespace CydaDor
                 if (!FollowsPartner) return Position.Value + MenuRoom;
                 foreach (UiElement e in UiRoot.Elements)
                 {
-                    var h = e as PlayerWindow;
-                    if (h == null || h.Rect == null || !((Behaviour)h).isActiveAndEnabled) continue;
+                    var win = e as PlayerWindow;
+                    if (win == null || win.Rect == null || !win.isActiveAndEnabled) continue;
                     var parent = (RectTransform)Rect.parent;
-                    Rect hr = h.Rect.rect;
-                    Vector2 p = parent.InverseTransformPoint(h.Rect.TransformPoint(new Vector2(hr.xMin, hr.yMin)));
+                    Rect hr = win.Rect.rect;
+                    Vector2 p = parent.InverseTransformPoint(win.Rect.TransformPoint(new Vector2(hr.xMin, hr.yMin)));
                     // Places the panel 16 below the partner's bottom-left corner, measured from
                     // the parent's top-left. The partner's applied slide is taken out.
-                    return new Vector2(p.x, p.y - 16f) - new Vector2(parent.rect.xMin, parent.rect.yMax) - h.AppliedSlide;
+                    return new Vector2(p.x, p.y - 16f) - new Vector2(parent.rect.xMin, parent.rect.yMax) - win.AppliedSlide;
                 }
                 return Position.Value;
             }
