@@ -175,12 +175,12 @@ public class EyeToggle : MonoBehaviour, IPointerDownHandler, IPointerUpHandler,
     public static EyeToggle Add(RectTransform slot, GearVisibility.Piece piece, Vector2i cell,
         System.Func<InventoryGrid> grid)
     {
-        var go = UiUtil.NewRect("rhui_eye_" + piece, slot);
+        var rt = UiUtil.NewRect("rhui_eye_" + piece, slot);
         // Top-right pivot with a -3 offset puts the 16×16 eye 3 units in from the slot's corner.
-        go.anchorMin = go.anchorMax = go.pivot = new Vector2(1, 1);
-        go.sizeDelta = new Vector2(Size, Size);
-        go.anchoredPosition = new Vector2(-3f, -3f);
-        var t = go.gameObject.AddComponent<EyeToggle>();
+        rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(1, 1);
+        rt.sizeDelta = new Vector2(Size, Size);
+        rt.anchoredPosition = new Vector2(-3f, -3f);
+        var t = rt.gameObject.AddComponent<EyeToggle>();
         t.piece = piece;
         t.cell = cell;
         t.grid = grid;
