@@ -71,7 +71,7 @@ namespace CydaDor
             MakeFrame(new Vector2(W, H));
 
             // Header: station name with its level.
-            header = HeaderLine.Create(Frame, W - 2 * 24f, 12f, -1f, LineH);
+            header = HeaderLine.Create(Frame, W - 2 * P, 12f, -1f, LineH);
             RectTransform headerRect = (RectTransform)header.transform;
             headerRect.pivot = new Vector2(0.5f, 1f);
             headerRect.anchorMax = headerRect.anchorMin = new Vector2(0.5f, 1f);
@@ -115,7 +115,7 @@ namespace CydaDor
             Place(hostFull, P, 44f, W - 2 * P, H - 44f - P);
 
             // Right-aligned to the frame padding: x = 660 - 24 - 150 = 486.
-            search = SearchBox(body, W - P - 150f, 40f, 150f, 26f);
+            search = SearchBox(body, W - P - SearchW, 40f, SearchW, 26f);
             // Filter chips under the tabs, one shared filter.
             float fx = P;
             foreach (string label in Filters)
@@ -634,12 +634,12 @@ namespace CydaDor
                 x += w + 6f;
             }
 
-            bool pogo = show && gui.m_tabUpgrade != null && VanillaHider.On(gui.m_tabUpgrade.gameObject);
+            bool hasUpgrade = show && gui.m_tabUpgrade != null && VanillaHider.On(gui.m_tabUpgrade.gameObject);
             // Craft appears only alongside Upgrade or an extra tab. A lone tab isn't shown. Extras
             // shrink Craft and Upgrade to make room.
-            Lay(tabCraft, show && gui.m_tabCraft != null && VanillaHider.On(gui.m_tabCraft.gameObject) && (pogo || extra),
+            Lay(tabCraft, show && gui.m_tabCraft != null && VanillaHider.On(gui.m_tabCraft.gameObject) && (hasUpgrade || extra),
                 extra ? 64f : 90f);
-            Lay(tabUpgrade, pogo, extra ? 88f : 110f);
+            Lay(tabUpgrade, hasUpgrade, extra ? 88f : 110f);
             string salvName = "Salvage";
             if (hasSalvage)
             {
