@@ -221,7 +221,7 @@ namespace CydaDor
         /// One trader's standing, for the reputation band: the player's raw value,
         /// their level and its name, and what IT reports as the next level's start.
         /// </summary>
-        public static (int current, int rank, string next, int need) Reputation(string id)
+        public static (int current, int rank, string name, int need) Reputation(string id)
         {
             var player = Player.m_localPlayer;
             // The signature is spelled out here because Player.m_localPlayer can be null, and Call

@@ -360,7 +360,7 @@ namespace CydaDor
             traderName.text = traders.First(t => t.Id == trader).Name.ToUpperInvariant();
             repLine.text = standing == ItQuests.Standing.NotFound
                 ? "Not found yet"
-                : $"Reputation {rep.rank}  <color=#c9a96e>◆</color>  {rep.next}   <color=#8a8478>{rep.current} / {rep.need}</color>";
+                : $"Reputation {rep.rank}  <color=#c9a96e>◆</color>  {rep.name}   <color=#8a8478>{rep.current} / {rep.need}</color>";
             repFill.rectTransform.anchorMax = new Vector2(
                 Mathf.Clamp01(rep.need > 0 ? (float)rep.current / rep.need : 0f), 1f);
 
