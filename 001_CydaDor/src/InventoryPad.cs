@@ -367,13 +367,13 @@ namespace CydaDor
                         }
                     }
 
-                    List<InventoryElement> sells = GridElements.Invoke(__instance);
-                    if (sells == null)
+                    List<InventoryElement> elements = GridElements.Invoke(__instance);
+                    if (elements == null)
                     {
                         return;
                     }
 
-                    foreach (InventoryElement e in sells)
+                    foreach (InventoryElement e in elements)
                     {
                         // The game's slot highlight is switched off after every grid refresh, so
                         // only the pad's highlight is visible.
