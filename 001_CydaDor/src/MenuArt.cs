@@ -11,7 +11,7 @@ namespace CydaDor
     {
         private const float Size = 48f;
         private static readonly Dictionary<string, Sprite> cache = new Dictionary<string, Sprite>();
-        private static readonly Dictionary<Image, (Sprite icon, Color tint, Vector2 frame, Material mat, Selectable.Transition transition, Vector2 anchorMin, Vector2 anchorMax, (Vector2 pivot, Vector2 pos) Pose)> originals = new Dictionary<Image, (Sprite, Color, Vector2, Material, Selectable.Transition, Vector2, Vector2, (Vector2, Vector2))>();
+        private static readonly Dictionary<Image, (Sprite icon, Color tint, Vector2 size, Material mat, Selectable.Transition transition, Vector2 anchorMin, Vector2 anchorMax, (Vector2 pivot, Vector2 pos) Pose)> originals = new Dictionary<Image, (Sprite, Color, Vector2, Material, Selectable.Transition, Vector2, Vector2, (Vector2, Vector2))>();
 
         /// <summary>
         /// Theme art wins; the mod's own PNG is only a fallback.
@@ -247,7 +247,7 @@ namespace CydaDor
                 rt.pivot = saved.Pose.pivot; rt.anchoredPosition = saved.Pose.pos;
                 icon.sprite = saved.icon;
                 icon.color = saved.tint;
-                rt.sizeDelta = saved.frame;
+                rt.sizeDelta = saved.size;
                 icon.material = saved.mat;
                 var button_ui = t.GetComponent<Button>();
                 if (button_ui != null && button_ui.targetGraphic == icon) button_ui.transition = saved.transition;
