@@ -47,7 +47,7 @@ public class SwordsToggle : MonoBehaviour
 		var drawn = art ?? ShapeArt.Rune("sword", size * 0.95f);
 		var r = img.rectTransform;
 		r.anchorMin = r.anchorMax = new Vector2(0.5f, 0.5f);
-		var bls = size * 0.95f;
+		var swordH = size * 0.95f;
 		r.pivot = new Vector2(0.5f, 0.6f);
 
 		ThemeSwap.AddLook(img.gameObject, look =>
@@ -59,7 +59,7 @@ public class SwordsToggle : MonoBehaviour
 				look == 1 && themed != null ? ThemeCross : 0.6f);
 			// Keeps the art's aspect at the sword height. With no sprite it uses 10:14. Example:
 			// height 38 gives a width of about 27.1.
-			r.sizeDelta = s != null ? new Vector2(bls * s.rect.width / s.rect.height, bls) : new Vector2(bls * 10f / 14f, bls);
+			r.sizeDelta = s != null ? new Vector2(swordH * s.rect.width / s.rect.height, swordH) : new Vector2(swordH * 10f / 14f, swordH);
 		});
 		coloured = art != null;
 
