@@ -60,7 +60,7 @@ namespace CydaDor
             RectTransform grid = gui.m_playerGrid == null ? null : gui.m_playerGrid.transform as RectTransform;
             if (player == null || grid == null) return;
             // player panel grows for the header and footer, the grid moves under the header
-            Shift(player, Vector2.zero, new Vector2(0f, TitleH + 30f));
+            Shift(player, Vector2.zero, new Vector2(0f, TitleH + FootH));
             Shift(grid, new Vector2(0f, -TitleH), Vector2.zero);
             // The chest panel drops by the full 70 so it keeps clear of the taller player panel.
             if (gui.m_container != null) Shift(gui.m_container, new Vector2(0f, -(TitleH + FootH)), Vector2.zero);
