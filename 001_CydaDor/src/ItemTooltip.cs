@@ -85,7 +85,7 @@ public static class ItemTooltip
         // centered quote added below.
         if (desc.Length > 0) { int at = body.IndexOf(desc, System.StringComparison.Ordinal); if (at >= 0) body = body.Remove(at, desc.Length); }
         string weightKey = Loc("$item_weight"), weight = "";
-        string[] meaningLabels = { Loc("$item_durability"), Loc("$item_quality"), Loc("$item_crafter"), Loc("$item_value") };
+        string[] metaLabels = { Loc("$item_durability"), Loc("$item_quality"), Loc("$item_crafter"), Loc("$item_value") };
         stats.Clear(); notes.Clear(); meta.Clear();
         foreach (string raw0 in body.Split('\n'))
         {
@@ -96,11 +96,11 @@ public static class ItemTooltip
             // The weight line leaves the body and is shown apart, as the footer argument passed to
             // UiTooltip.
             if (clean.StartsWith(weightKey + ":")) { weight = clean.Substring(weightKey.Length + 1).Trim(); continue; }
-            bool candle = false;
+            bool isMeta = false;
             // Empty labels are skipped so a bare ":" prefix never matches. Meta labels go to meta,
             // lines with ": " after the first character go to stats, and the rest go to notes.
-            foreach (string lb in meaningLabels) { if (lb.Length > 0 && clean.StartsWith(lb + ":")) { candle = true; break; } }
-            (candle ? meta : raw.IndexOf(": ", System.StringComparison.Ordinal) > 0 ? stats : notes).Append(raw).Append('\n');
+            foreach (string lb in metaLabels) { if (lb.Length > 0 && clean.StartsWith(lb + ":")) { isMeta = true; break; } }
+            (isMeta ? meta : raw.IndexOf(": ", System.StringComparison.Ordinal) > 0 ? stats : notes).Append(raw).Append('\n');
         }
         // The mod's own section: whatever it appends after the vanilla text.
         string pov = vanilla ?? "";
@@ -131,9 +131,9 @@ public static class ItemTooltip
     /// <summary>
     /// Values of 0.5 or less are dropped, and the rest are rounded, so 0.6 shows as "1 fire".
     /// </summary>
-    static void sk(float v, string n, List<string> p) { if (v > 0.5f) p.Add(string.Format("{0:0} {1}", v, n)); }
+    static void AddDamage(float v, string n, List<string> p) { if (v > 0.5f) p.Add(string.Format("{0:0} {1}", v, n)); }
 
-    static string Row(string label, string value) => "<color=#c9a96e>" + label + "</color>  " + value + "\n";
+    static string Row(string label, string value) => "<color=" + Label + ">" + label + "</color>  " + value + "\n";
 
     static string Summary(ItemDrop.ItemData it, string full)
     {
@@ -147,9 +147,9 @@ public static class ItemTooltip
         {
             var d = it.GetDamage(q, w);
             var parts = new List<string>();
-            sk(d.m_blunt, "blunt", parts); sk(d.m_slash, "slash", parts); sk(d.m_pierce, "pierce", parts);
-            sk(d.m_fire, "fire", parts); sk(d.m_frost, "frost", parts); sk(d.m_lightning, "lightning", parts);
-            sk(d.m_poison, "poison", parts); sk(d.m_spirit, "spirit", parts);
+            AddDamage(d.m_blunt, "blunt", parts); AddDamage(d.m_slash, "slash", parts); AddDamage(d.m_pierce, "pierce", parts);
+            AddDamage(d.m_fire, "fire", parts); AddDamage(d.m_frost, "frost", parts); AddDamage(d.m_lightning, "lightning", parts);
+            AddDamage(d.m_poison, "poison", parts); AddDamage(d.m_spirit, "spirit", parts);
             if (parts.Count > 0) sb.Append(Row("Damage", string.Join(", ", parts)));
             if (s.m_attack != null && s.m_attack.m_attackStamina > 0) sb.Append(Row("Stamina", string.Format("{0:0} per attack", s.m_attack.m_attackStamina)));
         }
