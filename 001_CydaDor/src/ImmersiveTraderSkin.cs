@@ -979,23 +979,23 @@ public class ImmersiveTraderSkin : MonoBehaviour
         img.color = PovTheme.HexColor(PovTheme.SlotFill);
 
         var edge = PovTheme.TileEdge(r.width, r.height);
-        var r2 = img.transform.Find("rhui_edge")?.GetComponent<Image>();
+        var ring = img.transform.Find("rhui_edge")?.GetComponent<Image>();
         // When there is no edge art, a ring left from an earlier dressing is hidden rather than
         // destroyed.
-        if (edge == null) { if (r2 != null) r2.enabled = false; return; }
-        if (r2 == null)
+        if (edge == null) { if (ring != null) ring.enabled = false; return; }
+        if (ring == null)
         {
-            r2 = UiUtil.NewImage("rhui_edge", img.transform, PovTheme.SlotFrame);
+            ring = UiUtil.NewImage("rhui_edge", img.transform, PovTheme.SlotFrame);
             // It draws a ring, so it must not take clicks meant for its centre.
-            r2.raycastTarget = false;   // it draws a ring, so its centre must stay clickable
-            UiUtil.Stretch(r2.rectTransform);
+            ring.raycastTarget = false;   // it draws a ring, so its centre must stay clickable
+            UiUtil.Stretch(ring.rectTransform);
         }
-        r2.enabled = true; r2.sprite = edge;
+        ring.enabled = true; ring.sprite = edge;
         // under a mask the edge draws over the content, anywhere else beneath it
         if (img.GetComponent<Mask>() != null || img.GetComponent<RectMask2D>() != null)
-            r2.transform.SetAsLastSibling();
+            ring.transform.SetAsLastSibling();
         else
-            r2.transform.SetAsFirstSibling();
+            ring.transform.SetAsFirstSibling();
     }
 
     private static void Slot(Image img, Rect r, ThemeUndo undo)
