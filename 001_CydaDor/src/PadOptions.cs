@@ -56,13 +56,13 @@ namespace CydaDor
         var wc = new Vector3[4];
         r.GetWorldCorners(wc);
         root.position = new Vector3(wc[2].x + 8f, wc[2].y, root.position.z);
-        var barC = new Vector3[4];
-        root.GetWorldCorners(barC);
-        float over = barC[2].x - Screen.width;
+        var menuCorners = new Vector3[4];
+        root.GetWorldCorners(menuCorners);
+        float over = menuCorners[2].x - Screen.width;
         // On overflow, it moves left by the overflow, the button width, the menu width and 24,
         // which puts it to the left of the button.
-        if (over > 0f) root.position -= new Vector3(over + (wc[2].x - wc[0].x) + 24f + (barC[2].x - barC[0].x), 0, 0);
-        float under = -barC[0].y;
+        if (over > 0f) root.position -= new Vector3(over + (wc[2].x - wc[0].x) + 24f + (menuCorners[2].x - menuCorners[0].x), 0, 0);
+        float under = -menuCorners[0].y;
         // If it runs off the bottom of the screen, it is raised 8 units above the bottom edge.
         if (under > 0f) root.position += new Vector3(0, under + 8, 0);
       }
