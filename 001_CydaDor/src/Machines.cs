@@ -33,11 +33,11 @@ namespace CydaDor
         private static readonly MethodInfo BhLevel = AccessTools.Method(typeof(Beehive), "GetHoneyLevel");
         private static readonly MethodInfo ScLevel = AccessTools.Method(typeof(SapCollector), "GetLevel");
 
-        [HarmonyPatch(typeof(Smelter), "Awake")] private static class A1 { private static void Postfix(Smelter __instance) { Track(__instance); } }
-        [HarmonyPatch(typeof(Fermenter), "Awake")] private static class A2 { private static void Postfix(Fermenter __instance) { Track(__instance); } }
-        [HarmonyPatch(typeof(CookingStation), "Awake")] private static class A3 { private static void Postfix(CookingStation __instance) { Track(__instance); } }
-        [HarmonyPatch(typeof(Beehive), "Awake")] private static class A4 { private static void Postfix(Beehive __instance) { Track(__instance); } }
-        [HarmonyPatch(typeof(SapCollector), "Awake")] private static class A5 { private static void Postfix(SapCollector __instance) { Track(__instance); } }
+        [HarmonyPatch(typeof(Smelter), "Awake")] private static class SmelterAwake { private static void Postfix(Smelter __instance) { Track(__instance); } }
+        [HarmonyPatch(typeof(Fermenter), "Awake")] private static class FermenterAwake { private static void Postfix(Fermenter __instance) { Track(__instance); } }
+        [HarmonyPatch(typeof(CookingStation), "Awake")] private static class CookingStationAwake { private static void Postfix(CookingStation __instance) { Track(__instance); } }
+        [HarmonyPatch(typeof(Beehive), "Awake")] private static class BeehiveAwake { private static void Postfix(Beehive __instance) { Track(__instance); } }
+        [HarmonyPatch(typeof(SapCollector), "Awake")] private static class SapCollectorAwake { private static void Postfix(SapCollector __instance) { Track(__instance); } }
         private static void Track(MonoBehaviour m) { try { if (m != null) { All.Add(m); } } catch { } }
 
         [HarmonyPatch(typeof(Hud), "UpdateCrosshair")]
