@@ -141,7 +141,7 @@ namespace CydaDor
             m.Dist.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
 
             m.Who = UiUtil.NewText("Name", m.Rt, 13, Theme.Muted, TextAnchor.UpperCenter,
-                new Vector2(200f, Life), true);
+                new Vector2(200f, 20f), true);
             var nr = m.Who.rectTransform;
             nr.pivot = new Vector2(0.5f, 1f);
             nr.anchorMin = nr.anchorMax = new Vector2(0.5f, 0f);
