@@ -195,8 +195,7 @@ namespace CydaDor
                 wa.anchoredPosition = rune ? new Vector2(cx + 15f, -RChipH / 2f) : waPos;
                 if (rune)
                 {
-                    RectTransform rect = cr;
-                    rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
+                    cr.anchorMin = cr.anchorMax = new Vector2(0f, 1f);
                     cr.pivot = new Vector2(0.5f, 0.5f);
                     cr.sizeDelta = new Vector2(RDayChipW - 16f, RChipH);
                     // Anchored to the plate's top-left, the day chip centre is at x = 84 + 8 + 78
@@ -226,7 +225,7 @@ namespace CydaDor
             // Rim band width: 10 for a PoV round rim, 6 for a PoV square rim, otherwise 3. If no
             // PoV sprite comes back, it falls back to 3.
             float band = laidPov ? (round ? 10f : 6f) : 3f;
-            Sprite povRim = laidPov ? (round ? PovTheme.RingRim(d + band) : PovTheme.TileEdge(d + band, d + band)) : (Sprite)null;
+            Sprite povRim = laidPov ? (round ? PovTheme.RingRim(d + band) : PovTheme.TileEdge(d + band, d + band)) : null;
             if (povRim == null) band = 3f;
             bool elden = laidLook == 2;
             ring.sprite = povRim != null ? povRim
@@ -509,7 +508,7 @@ namespace CydaDor
             float stackY = PovLineRect != null && PovLineRect.gameObject.activeInHierarchy ? povCopy.rectTransform.anchoredPosition.y - 24f : biome.rectTransform.anchoredPosition.y - 18f;
             if (Mathf.Abs(wind.anchoredPosition.y - stackY) > 0.5f) wind.anchoredPosition = new Vector2(0f, stackY);
             ShipDial.Place(wind, true);
-            float gyron = EnvMan.instance.GetWindIntensity();
+            float intensity = EnvMan.instance.GetWindIntensity();
             Vector3 dir = EnvMan.instance.GetWindDir();
             float onDeck = 0f;
             Ship ship = Ship.GetLocalShip();
@@ -531,7 +530,7 @@ namespace CydaDor
             // LookRotation needs a non-zero vector, so a flat or zero wind points the arrow north.
             float flow = dir.sqrMagnitude > 1e-6f ? Quaternion.LookRotation(dir).eulerAngles.y : 0f;
             windArrow.rectTransform.localRotation = Quaternion.Euler(0f, 0f, -flow);
-            float f = Mathf.Clamp01(gyron);
+            float f = Mathf.Clamp01(intensity);
             // Alpha runs from 0.55 in calm air to 1 at full intensity, with intensity clamped to
             // 0..1.
             Color at = new Color(1f, 1f, 1f, Mathf.Lerp(0.55f, 1f, f));
@@ -710,7 +709,7 @@ namespace CydaDor
             {
                 if (!changed)
                 {
-                    RectTransform large = (RectTransform)m.m_smallRoot.transform;
+                    RectTransform smallRoot = (RectTransform)m.m_smallRoot.transform;
                     plate = m.m_smallRoot.GetComponent<Image>();
                     // Returns before changed is set, so the capture and the clip are tried again
                     // on a later call.
@@ -724,7 +723,7 @@ namespace CydaDor
                     oldType = plate.type;
                     // The disc is sized from the root width and the map width so the clip matches
                     // the map.
-                    plate.sprite = ShapeArt.MaskDisc(large.rect.width, Map.rect.width);
+                    plate.sprite = ShapeArt.MaskDisc(smallRoot.rect.width, Map.rect.width);
                     plate.material = ShapeArt.ClipMaterial;
                     plate.type = Image.Type.Simple;
                     plate.color = Color.white;
