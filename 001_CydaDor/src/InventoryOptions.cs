@@ -54,26 +54,26 @@ namespace CydaDor
             if (p == null || gui == null || !Chosen(out ItemDrop.ItemData item, out Inventory inv)) return;
             GameObject anchor = Pad.Selected;
             Inventory bag = p.GetInventory();
-            List<(string, Action)> ex = new List<(string, Action)>();
+            List<(string, Action)> options = new List<(string, Action)>();
             // Only the label depends on state. The action is always the game's UseItem.
-            ex.Add((p.IsItemEquiped(item) ? "Unequip" : item.IsEquipable() ? "Equip" : "Use",
+            options.Add((p.IsItemEquiped(item) ? "Unequip" : item.IsEquipable() ? "Equip" : "Use",
                 // the game's own UseItem picks equip/consume
                 () => p.UseItem(inv, item, true)));
-            if (item.m_stack > 1 && Split != null) ex.Add(("Split stack", () => Split.Invoke(gui, new object[] { item, inv })));
+            if (item.m_stack > 1 && Split != null) options.Add(("Split stack", () => Split.Invoke(gui, new object[] { item, inv })));
             Inventory chest = gui.IsContainerOpen() ? ContainerInv(gui) : null;
             if (chest != null)
             {
                 // Equipped items are not offered for moving. The direction follows the inventory
                 // that holds the item.
-                if (inv == bag && !p.IsItemEquiped(item)) ex.Add(("Move to chest", () => chest.MoveItemToThis(bag, item)));
-                else if (inv == chest) ex.Add(("Move to bag", () => bag.MoveItemToThis(chest, item)));
+                if (inv == bag && !p.IsItemEquiped(item)) options.Add(("Move to chest", () => chest.MoveItemToThis(bag, item)));
+                else if (inv == chest) options.Add(("Move to bag", () => bag.MoveItemToThis(chest, item)));
             }
             // Drops the whole stack.
-            if (!p.IsItemEquiped(item)) ex.Add(("Drop", () => p.DropItem(inv, item, item.m_stack)));
+            if (!p.IsItemEquiped(item)) options.Add(("Drop", () => p.DropItem(inv, item, item.m_stack)));
             // Offered only for unequipped bag items, and only when PoV's trash type exists.
             if (inv == bag && !p.IsItemEquiped(item) && PovDelete != null)
-                ex.Add(("Delete", () => DeleteWithPov(item)));
-            PadOptions.Show(anchor, ex);
+                options.Add(("Delete", () => DeleteWithPov(item)));
+            PadOptions.Show(anchor, options);
         }
 
         private static Inventory ContainerInv(InventoryGui gui)
