@@ -34,7 +34,7 @@ namespace CydaDor
         private static readonly FieldInfo fBar = AccessTools.Field(typeof(ManageSavesMenu), "storageBar");
         private static readonly FieldInfo fWait = AccessTools.Field(typeof(ManageSavesMenu), "pleaseWait");
         private static readonly FieldInfo fType = AccessTools.Field(typeof(ManageSavesMenu), "currentListType");
-        private static readonly FieldInfo eAll = AccessTools.Field(typeof(ManageSavesMenuElement), "primaryElement");
+        private static readonly FieldInfo ePrimary = AccessTools.Field(typeof(ManageSavesMenuElement), "primaryElement");
         private static readonly FieldInfo eSel = AccessTools.Field(typeof(ManageSavesMenuElement), "selectedBackground");
         private static readonly FieldInfo eArrow = AccessTools.Field(typeof(ManageSavesMenuElement), "arrow");
         private static readonly FieldInfo eName = AccessTools.Field(typeof(ManageSavesMenuElement), "nameText");
@@ -198,12 +198,12 @@ namespace CydaDor
                 {
                     // Inactive vanilla entries are skipped, so our rows match what vanilla shows.
                     if (e == null || !e.gameObject.activeInHierarchy) continue;
-                    Button all = eAll.GetValue(e) as Button;
+                    Button primary = ePrimary.GetValue(e) as Button;
                     Button arrow = eArrow.GetValue(e) as Button;
                     GameObject sel = eSel.GetValue(e) as GameObject;
                     // Our arrow appears only when the vanilla arrow is active itself. Otherwise
                     // null hides it.
-                    Row(used++).Show(all, arrow != null && arrow.gameObject.activeSelf ? arrow : null,
+                    Row(used++).Show(primary, arrow != null && arrow.gameObject.activeSelf ? arrow : null,
                         e.IsExpanded, 0,
                         T(eName, e), T(eSize, e), T(eCount, e), T(eDate, e),
                         sel != null && sel.activeSelf);
