@@ -216,12 +216,12 @@ namespace CydaDor
     // 10 keys: 10 * 44 - 4 = 436 wide; 4 key rows plus the command row: 5 * 44 - 4 = 216 high.
     float innerW = Rows[0].Length * (K + G) - G;
     float keysH = (Rows.Length + 1) * (K + G) - G;
-    float des = innerW + Pad_ * 2;
+    float dw = innerW + Pad_ * 2;
     float dh = keysH + Pad_ * 2;
 
     root = UiUtil.NewRect("rhui_PadKeyboard", host);
     root.anchorMin = root.anchorMax = root.pivot = new Vector2(0.5f, 0.5f);
-    root.sizeDelta = new Vector2(des, dh);
+    root.sizeDelta = new Vector2(dw, dh);
     var canvas = root.gameObject.AddComponent<Canvas>();
     canvas.overrideSorting = true;
     // Its own canvas with a high sorting order draws it above the game's windows, and the
@@ -239,7 +239,7 @@ namespace CydaDor
         string row = Rows[ri];
         float rw = row.Length * (K + G) - G;
         // Centres the row: "asdfghjkl" gives rw = 392, so x = (464 - 392) / 2 = 36.
-        float x = (des - rw) / 2f;
+        float x = (dw - rw) / 2f;
         for (int ci = 0; ci < row.Length; ci++)
         {
           char ch = row[ci];
@@ -315,13 +315,13 @@ namespace CydaDor
       Vector2 kHigh = RectTransformUtility.WorldToScreenPoint(pcam, kc[2]);
 
       float scale = pr != null ? pr.scaleFactor : 1f;
-      float dh = Mathf.Abs(kHigh.y - kLow.y), des = Mathf.Abs(kHigh.x - kLow.x);
+      float dh = Mathf.Abs(kHigh.y - kLow.y), dw = Mathf.Abs(kHigh.x - kLow.x);
       // 10 units at the canvas scale, e.g. 15 px at scaleFactor 1.5.
       float gap = 10f * scale;
       float y = fLow.y - gap - dh / 2f;                      // below the panel...
       if (y - dh / 2f < 0) y = fHigh.y + gap + dh / 2f;      // ...or above it
       // Clamping the centre keeps the whole keyboard inside the screen.
-      float x = Mathf.Clamp((fLow.x + fHigh.x) / 2f, des / 2f, Screen.width - des / 2f);
+      float x = Mathf.Clamp((fLow.x + fHigh.x) / 2f, dw / 2f, Screen.width - dw / 2f);
       y = Mathf.Clamp(y, dh / 2f, Screen.height - dh / 2f);
       Vector2 local;
       RectTransformUtility.ScreenPointToLocalPointInRectangle(p, new Vector2(x, y), pcam, out local);
