@@ -31,7 +31,7 @@ namespace CydaDor
             new Dictionary<string, (GameObject Holder, List<UiElement> Members)>();
 
         /// Elements that share one box: the box's name and the element titles it gathers.
-        private static readonly (string Title, string[] Translations)[] Categories = {
+        private static readonly (string Title, string[] ElementTitles)[] Categories = {
             ("Health, stamina and eitr",
                 new[] { "Vitals bars" }),
             ("Food",
@@ -66,13 +66,13 @@ namespace CydaDor
             {
                 if (b.Holder != null)
                 {
-                    UnityEngine.GameObject.Destroy((UnityEngine.Object)b.Holder);
+                    UnityEngine.GameObject.Destroy(b.Holder);
                 }
             }
             boxes.Clear();
             if (banner != null)
             {
-                UnityEngine.Object.Destroy((UnityEngine.Object)banner);
+                UnityEngine.Object.Destroy(banner);
             }
             banner = null;
             if (!Editing)
@@ -121,7 +121,7 @@ namespace CydaDor
             foreach (var cat in Categories)
             {
                 List<UiElement> found = live.FindAll(
-                    (UiElement el) => Array.IndexOf(cat.Translations, el.Title) >= 0);
+                    (UiElement el) => Array.IndexOf(cat.ElementTitles, el.Title) >= 0);
                 if (found.Count == 0)
                 {
                     continue;
@@ -140,7 +140,7 @@ namespace CydaDor
             {
                 if (!drawn.Contains(key))
                 {
-                    if (!(boxes[key].Holder == null)) UnityEngine.GameObject.Destroy((UnityEngine.Object)boxes[key].Holder);
+                    if (!(boxes[key].Holder == null)) UnityEngine.GameObject.Destroy(boxes[key].Holder);
                     boxes.Remove(key);
                 }
             }
@@ -160,7 +160,7 @@ namespace CydaDor
             // is destroyed.
             if (!(existing.Holder == null))
             {
-                UnityEngine.Object.Destroy((UnityEngine.Object)existing.Holder);
+                UnityEngine.Object.Destroy(existing.Holder);
             }
             boxes[name] = (Box(name, members), members);
             // A new box is added as the last sibling, so the banner is raised again to stay on
