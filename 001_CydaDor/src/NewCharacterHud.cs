@@ -97,18 +97,18 @@ public class NewCharacterHud : UiElement
         beardLabel.SetParent(beardRow, true);
         y -= BeardH;
 
-        Section(frame, "Hair tone", y, out var tonePos);
+        Section(frame, "Hair tone", y, out var toneLabel);
         // Items below the beard are stored with their base y so Tick can lift them when the beard
         // row is hidden.
-        below.Add((tonePos, y));
+        below.Add((toneLabel, y));
         y -= 30;
         hairTone = KitSlider.Create(frame, () => PC != null ? PC.m_hairTone : null);
         UiParts.Place(hairTone.transform as RectTransform, new Vector2(0, 1), new Vector2(x, y), new Vector2(w, 24));
         below.Add((hairTone.transform as RectTransform, y));
 
         y -= 50;
-        Section(frame, "Blondness", y, out var blondPos);
-        below.Add((blondPos, y));
+        Section(frame, "Blondness", y, out var blondLabel);
+        below.Add((blondLabel, y));
         y -= 30;
         blond = KitSlider.Create(frame, () => PC != null ? PC.m_hairLevel : null);
         UiParts.Place(blond.transform as RectTransform, new Vector2(0, 1), new Vector2(x, y), new Vector2(w, 24));
@@ -161,10 +161,10 @@ public class NewCharacterHud : UiElement
         beardName.text = p.m_selectedBeard != null ? Strip(p.m_selectedBeard.text) : "";
 
         // A null female toggle counts as male, so the beard row stays visible.
-        bool humanoid = p.m_femaleToggle == null || !p.m_femaleToggle.isOn;
-        beardRow.gameObject.SetActive(humanoid);
+        bool showBeard = p.m_femaleToggle == null || !p.m_femaleToggle.isOn;
+        beardRow.gameObject.SetActive(showBeard);
         // For female, off = 94: items below move up by 94 and the panel shrinks from 600 to 506.
-        float off = humanoid ? 0 : BeardH;
+        float off = showBeard ? 0 : BeardH;
         foreach (var (rt, by) in below)
         {
             var a = rt.anchoredPosition;
