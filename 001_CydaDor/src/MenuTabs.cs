@@ -151,12 +151,12 @@ namespace CydaDor {
                 // upgrade and craft buttons, and a pick off that list skipped
                 // the one that had been left showing, so the walk landed two
                 // away from it.
-                int hidden = 0, shown = -1;
+                int shownCount = 0, shownAt = -1;
                 // The vanilla row leaves the button of the window on show non-interactable, so
                 // exactly one such button pins down where the walk stands; with none or several,
                 // the remembered press or the row's own state decides instead.
-                for (int i = 0; i < tabs.Count; i++) if (!tabs[i].interactable) { hidden++; shown = i; }
-                int at = hidden == 1 ? shown : (craftAt >= 0 && craftAt < tabs.Count ? craftAt : OpenCraftTab(tabs));
+                for (int i = 0; i < tabs.Count; i++) if (!tabs[i].interactable) { shownCount++; shownAt = i; }
+                int at = shownCount == 1 ? shownAt : (craftAt >= 0 && craftAt < tabs.Count ? craftAt : OpenCraftTab(tabs));
                 // Adding the count first keeps the index non-negative for a backward step: at 0, d
                 // -1, three buttons gives (0 - 1 + 3) % 3 = 2, and at 2, d +1 gives 0.
                 int next = (at + d + tabs.Count) % tabs.Count;
@@ -585,7 +585,7 @@ namespace CydaDor {
 
             Image under = UiUtil.NewImage("Underline", bar, UiStyle.Hover);
             underline = under.rectTransform;
-            under.GetComponent<Image>().raycastTarget = false;
+            under.raycastTarget = false;
         }
 
         private void Refresh() {
@@ -626,12 +626,12 @@ namespace CydaDor {
             // give 34 + 100 + 40 + 80 + 34 = 288.
             float width = x - Gap + Side;
             bar.sizeDelta = new Vector2(width, BandH);
-            bool shifted = PovTreePad.Open;
+            bool treeOpen = PovTreePad.Open;
             // Sat just above the page it names, lower while the skill tree is up.
             bar.pivot = new Vector2(0.5f, 1f);
             bar.anchorMin = bar.anchorMax = new Vector2(0.5f, 1f);
             // 118 down while the skill tree is open, 6 otherwise.
-            bar.anchoredPosition = new Vector2(0f, shifted ? -118f : -6f);
+            bar.anchoredPosition = new Vector2(0f, treeOpen ? -118f : -TopGap);
 
             Dress(look, width, cur);
         }
