@@ -213,9 +213,9 @@ namespace CydaDor
 				// With the pad active, the icon follows the selected element's centre; otherwise
 				// it follows the mouse. The (18, -18) offset sets it below and right of that
 				// point.
-				GameObject handler = InventoryPad.Active ? Pad.Selected : null;
+				GameObject selected = InventoryPad.Active ? Pad.Selected : null;
 				RectTransform vt = (RectTransform)transform;
-				if (handler != null && handler.transform is RectTransform rr)
+				if (selected != null && selected.transform is RectTransform rr)
 				{
 					Vector3 w = rr.TransformPoint(rr.rect.center);
 					drag.localPosition = (Vector2)vt.InverseTransformPoint(w) + new Vector2(18f, -18f);
@@ -228,7 +228,7 @@ namespace CydaDor
 				// The lookup is a delegate, so the vanilla drag object is read from the GUI only
 				// when the hider needs it.
 				VanillaHider.Hide("Vanilla drag icon",
-					delegate { return fDragGo?.GetValue(gui) as GameObject is GameObject g ? g.transform as RectTransform : null; });
+					delegate { return fDragGo?.GetValue(gui) is GameObject g ? g.transform as RectTransform : null; });
 			}
 			else
 			{
