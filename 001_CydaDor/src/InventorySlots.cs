@@ -76,7 +76,7 @@ namespace CydaDor
         /// Bonus rows start at row 6, after the four storage rows and the two extra rows. With no
         /// bonus this is 6.
         /// </summary>
-        private static int StorageEnd => MainRows + 2 + BonusRows;
+        private static int StorageEnd => MainRows + ExtraRows + BonusRows;
 
         // Rows the grid renders; with PoV live at least 15.
         public static int Height => PovBridge.Active ? Mathf.Max(StorageEnd, 15) : StorageEnd;
@@ -94,7 +94,7 @@ namespace CydaDor
         public static IEnumerable<int> MainRowOrder()
         {
             for (int y = 0; y < MainRows; y++) yield return y;
-            for (int y = MainRows + 2; y < StorageEnd; y++) yield return y;
+            for (int y = MainRows + ExtraRows; y < StorageEnd; y++) yield return y;
         }
 
         // On with the setting; with PoV present only while it is wanted or active.
