@@ -389,14 +389,14 @@ namespace CydaDor
 
             Vector3 forward = (c.position - a.position).normalized;     // the limb as it is now
             Vector3 kneeFwd = (b.position - a.position).normalized;
-            Vector3 ankleFwd = (a.position - b.position).normalized;
+            Vector3 kneeToHip = (a.position - b.position).normalized;
             Vector3 tipFwd = (c.position - b.position).normalized;
             Vector3 goal = (target - a.position).normalized;
 
             float e1 = Mathf.Acos(Mathf.Clamp(Vector3.Dot(forward, kneeFwd), -1f, 1f));     // current angle at the hip and at the knee
             // e2 is the inside angle at the knee, between knee-to-hip and knee-to-foot: the same
             // angle cos2 describes.
-            float e2 = Mathf.Acos(Mathf.Clamp(Vector3.Dot(ankleFwd, tipFwd), -1f, 1f));
+            float e2 = Mathf.Acos(Mathf.Clamp(Vector3.Dot(kneeToHip, tipFwd), -1f, 1f));
             // Angle between the limb as it is now and the direction to the target, used for the
             // swing.
             float have = Mathf.Acos(Mathf.Clamp(Vector3.Dot(forward, goal), -1f, 1f));
@@ -865,7 +865,7 @@ namespace CydaDor
                 }
                 // Example: weights of 0.6 on a live bone and 0.3 on a destroyed one count as 0.6,
                 // so 0.4 goes to the anchor and the vertex sums to 1 again.
-                float worst = 1f - sum;
+                float remainder = 1f - sum;
                 BoneWeight n = new BoneWeight
                 {
                     boneIndex0 = w.boneIndex0, weight0 = w0,
@@ -874,10 +874,10 @@ namespace CydaDor
                     boneIndex3 = w.boneIndex3, weight3 = w3,
                 };
                 // The remainder goes into the first slot that is dead or carries no weight.
-                if (!Ok(n.boneIndex0) || w0 == 0f) { n.boneIndex0 = anchor; n.weight0 = worst; }
-                else if (!Ok(n.boneIndex1) || w1 == 0f) { n.boneIndex1 = anchor; n.weight1 = worst; }
-                else if (!Ok(n.boneIndex2) || w2 == 0f) { n.boneIndex2 = anchor; n.weight2 = worst; }
-                else { n.boneIndex3 = anchor; n.weight3 = worst; }
+                if (!Ok(n.boneIndex0) || w0 == 0f) { n.boneIndex0 = anchor; n.weight0 = remainder; }
+                else if (!Ok(n.boneIndex1) || w1 == 0f) { n.boneIndex1 = anchor; n.weight1 = remainder; }
+                else if (!Ok(n.boneIndex2) || w2 == 0f) { n.boneIndex2 = anchor; n.weight2 = remainder; }
+                else { n.boneIndex3 = anchor; n.weight3 = remainder; }
                 // Any slot still pointing at a missing bone is moved to the anchor with zero
                 // weight, so no slot refers to a missing bone.
                 if (!Ok(n.boneIndex0)) { n.boneIndex0 = anchor; n.weight0 = 0f; }
