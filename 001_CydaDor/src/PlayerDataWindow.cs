@@ -92,11 +92,11 @@ namespace CydaDor
                 {
                     // A fifth element is the progress value. The name then narrows to 104 px so it
                     // ends before the bar at ColBarX (118).
-                    bool control = r.Length >= 5;
+                    bool hasBar = r.Length >= 5;
                     float vw = colW * 0.42f;
                     float vGap = colOf == 1 ? 22f : 6f;     // keep numbers clear of the scrollbar
-                    Set(cells[0], r[1], 14, UiStyle.Rest, colOf * (colW + gap) + 8, top, control ? 104f : colW - vw - 14f, false, 0f);
-                    if (control) ShowBar(n - 1, colOf * (colW + gap), top, r, colW);
+                    Set(cells[0], r[1], 14, UiStyle.Rest, colOf * (colW + gap) + 8, top, hasBar ? 104f : colW - vw - 14f, false, 0f);
+                    if (hasBar) ShowBar(n - 1, colOf * (colW + gap), top, r, colW);
                     else HideBar(n - 1);
                     Set(cells[1], r[2], 14, UiStyle.Hover, colOf * (colW + gap) + colW - vw - vGap, top, vw, false, 0f);
                     cells[1].alignment = TextAlignmentOptions.MidlineRight;
