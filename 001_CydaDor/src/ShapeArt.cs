@@ -437,11 +437,11 @@ public static class ShapeArt
             if (depth < 0) return Color.clear;
             // Row 0 is the bottom of the texture, so ph − y measures down from the top edge. This
             // band runs along the top, 1.9 times the spread deep.
-            float fromBottom = ph - y;
+            float fromTop = ph - y;
             float spread2 = ps * 1.9f;
-            float top = Mathf.Pow(1f - Mathf.Clamp01(depth / ps), 2f) * 0.75f;
-            float bottom = Mathf.Pow(1f - Mathf.Clamp01(fromBottom / spread2), 2f) * 0.6f;
-            float a = Mathf.Clamp01(Mathf.Max(top, bottom)) * Mathf.Clamp01(depth + 0.5f);
+            float rim = Mathf.Pow(1f - Mathf.Clamp01(depth / ps), 2f) * 0.75f;
+            float topBand = Mathf.Pow(1f - Mathf.Clamp01(fromTop / spread2), 2f) * 0.6f;
+            float a = Mathf.Clamp01(Mathf.Max(rim, topBand)) * Mathf.Clamp01(depth + 0.5f);
             return new Color(0, 0, 0, a);
         }, false, Flat(pr + ps), true);
     }
@@ -479,11 +479,11 @@ public static class ShapeArt
         // Floor is keyed in hundredths, so floors within 0.005 of each other share a sprite.
         return Make($"vrule{pw}x{ph}_{Mathf.RoundToInt(floor * 100)}{GoldKey(gt)}", pw, ph, (x, y) =>
         {
-            float useVertPos = Mathf.Abs(y / ph - 0.5f) * 2f;
-            var col = Color.Lerp(gt, gb, Mathf.Clamp01(useVertPos / 0.7f));
-            // Alpha stays 1 while useVertPos < 0.3 (the centre 30% of the height) and eases to
+            float fromCentre = Mathf.Abs(y / ph - 0.5f) * 2f;
+            var col = Color.Lerp(gt, gb, Mathf.Clamp01(fromCentre / 0.7f));
+            // Alpha stays 1 while fromCentre < 0.3 (the centre 30% of the height) and eases to
             // floor at the ends.
-            col.a = Mathf.Lerp(floor, 1f, Mathf.SmoothStep(1f, 0f, Mathf.Clamp01((useVertPos - 0.3f) / 0.7f)));
+            col.a = Mathf.Lerp(floor, 1f, Mathf.SmoothStep(1f, 0f, Mathf.Clamp01((fromCentre - 0.3f) / 0.7f)));
             // Ramps to zero over the last 4 pixels at each end.
             if (floor > 0f) col.a *= Mathf.Clamp01((ph * 0.5f - Mathf.Abs(y - ph * 0.5f)) / 4f);
             return col;
