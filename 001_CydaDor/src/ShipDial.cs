@@ -44,11 +44,11 @@ namespace CydaDor {
             root.GetWorldCorners(c);
             // Corners 0, 1 and 2 are bottom-left, top-left and top-right; 0 and 2 are diagonal, so
             // their midpoint is the centre.
-            Vector2 rD = Screen(root, c[0]), lD = Screen(root, c[1]), rU = Screen(root, c[2]);
-            Vector2 centre = (rD + rU) * 0.5f;
+            Vector2 bottomLeft = Screen(root, c[0]), topLeft = Screen(root, c[1]), topRight = Screen(root, c[2]);
+            Vector2 centre = (bottomLeft + topRight) * 0.5f;
             // Half the longer side on screen, taken above and below the centre, so the span
             // doesn't depend on which side is upright.
-            float half = Mathf.Max((lD - rD).magnitude, (rU - lD).magnitude) * 0.5f;
+            float half = Mathf.Max((topLeft - bottomLeft).magnitude, (topRight - topLeft).magnitude) * 0.5f;
             top = centre.y + half;
             bottom = centre.y - half;
 
