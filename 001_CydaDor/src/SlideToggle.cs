@@ -17,7 +17,7 @@ public class SlideToggle : MonoBehaviour
     static readonly Color PovOffKnob = new Color(0.55f, 0.55f, 0.56f, 1f);
     static readonly Color PovOffKnobHover = new Color(0.82f, 0.80f, 0.74f, 1f);
     static readonly Color PovOnKnob = new Color(1f, 0.97f, 0.88f, 1f);
-    Image track, knob, onArt;
+    Image track, knob, frame;
     bool pov;
 
     public static SlideToggle Create(Transform parent, bool raycast)
@@ -30,10 +30,10 @@ public class SlideToggle : MonoBehaviour
         sw.track.type = Image.Type.Simple;
         // Only the track can catch the pointer, and only when the caller asks for it.
         sw.track.raycastTarget = raycast;
-        sw.onArt = UiUtil.NewImage("On", go, Color.clear);
-        sw.onArt.raycastTarget = false;
-        sw.onArt.enabled = false;
-        UiUtil.Stretch(sw.onArt.rectTransform);
+        sw.frame = UiUtil.NewImage("On", go, Color.clear);
+        sw.frame.raycastTarget = false;
+        sw.frame.enabled = false;
+        UiUtil.Stretch(sw.frame.rectTransform);
         sw.knob = UiUtil.NewImage("Knob", go, Color.white);
         sw.knob.sprite = Pill(Knob, Knob);
         sw.knob.raycastTarget = false;
@@ -83,7 +83,7 @@ public class SlideToggle : MonoBehaviour
             // Hover lifts the frame at least 60% of the way toward gold, even when off.
             Color frameC = Color.Lerp(PovTheme.SlotFrame, PovTheme.Gold, Mathf.Max(tt, hover ? 0.6f : 0f));
             frameC.a = a;
-            onArt.color = frameC;
+            frame.color = frameC;
             Color knobC = Color.Lerp(hover ? PovOffKnobHover : PovOffKnob, PovOnKnob, tt);
             knobC.a = a;
             knob.color = knobC;
@@ -120,8 +120,8 @@ public class SlideToggle : MonoBehaviour
         // Sprites change only when the mode flips, not every frame.
         if (want == pov) return;
         pov = want;
-        onArt.sprite = pov ? ShapeArt.RoundRectLine(W, H, 11f, 1.5f) : null;
-        onArt.enabled = pov;
+        frame.sprite = pov ? ShapeArt.RoundRectLine(W, H, 11f, 1.5f) : null;
+        frame.enabled = pov;
     }
 
     static readonly Dictionary<long, Sprite> pills = new Dictionary<long, Sprite>();
