@@ -406,8 +406,8 @@ namespace CydaDor
             if (spiPage) SpiritPage.Ensure(panel, page, equipArea).Show(true);
             else
             {
-                var base_ = panel.Find("rhui_spirits");
-                if (base_ != null) base_.GetComponent<SpiritPage>().Show(false);
+                var spirits = panel.Find("rhui_spirits");
+                if (spirits != null) spirits.GetComponent<SpiritPage>().Show(false);
             }
             // Bottom buttons: Confirm and Close are kept at fixed spots, and Confirm is kept on.
             foreach (var b in panel.GetComponentsInChildren<Button>(true))
@@ -620,11 +620,11 @@ namespace CydaDor
             float margin = Screen.width * 0.04f;
             var target = new Vector2(rightSide ? Screen.width - margin - width / 2f : Screen.width / 2f, Screen.height / 2f);
             var off = target - (left + right) / 2f;
-            float alpha = width / Mathf.Max(1f, panel.rect.width);
+            float pxPerUnit = width / Mathf.Max(1f, panel.rect.width);
             // The corner distance is in screen pixels, so it is divided by screen pixels per panel
             // unit to get a move in anchored units. For example, a panel 400 units wide drawn 600
             // pixels wide gives 1.5, and a 150 pixel offset moves it 100 units.
-            if (off.sqrMagnitude > 0.25f) panel.anchoredPosition += off / Mathf.Max(0.0001f, alpha);
+            if (off.sqrMagnitude > 0.25f) panel.anchoredPosition += off / Mathf.Max(0.0001f, pxPerUnit);
         }
 
         /// <summary>
@@ -638,7 +638,7 @@ namespace CydaDor
             var words = System.Text.RegularExpressions.Regex.Split(s.Trim(), @"\s{2,}(?:·\s*)?");
             // A single entry is returned unchanged, without colours.
             if (words.Length < 2) return s;
-            var dotted = "#" + ColorUtility.ToHtmlStringRGB(UiStyle.Hover);
+            var valueHex = "#" + ColorUtility.ToHtmlStringRGB(UiStyle.Hover);
             var quiet = "#" + ColorUtility.ToHtmlStringRGBA(UiStyle.Muted);
             var gold = "#" + ColorUtility.ToHtmlStringRGB(ShapeArt.GoldBottom);
             var sb = new System.Text.StringBuilder();
@@ -653,7 +653,7 @@ namespace CydaDor
                 var m = System.Text.RegularExpressions.Regex.Match(part, @"^(.*?)\s*([+\-]?\d[\d.,]*%?)$");
                 if (m.Success && m.Groups[1].Value.Length > 0)
                     sb.Append("<color=").Append(quiet).Append('>').Append(m.Groups[1].Value).Append("</color> <color=")
-                      .Append(dotted).Append('>').Append(m.Groups[2].Value).Append("</color>");
+                      .Append(valueHex).Append('>').Append(m.Groups[2].Value).Append("</color>");
                 else sb.Append(part);
             }
             return sb.ToString();
@@ -799,8 +799,7 @@ namespace CydaDor
                 if (cell == null || border == null) continue;
                 if (remember) { equipWas.Add((cell, cell.sprite, cell.color, cell.type)); equipWas.Add((border, border.sprite, border.color, border.type)); }
 
-                var size = ((RectTransform)kid).rect;
-                float edge = size.width;
+                float edge = ((RectTransform)kid).rect.width;
                 // The art is built at the slot's own width and drawn as a single picture rather
                 // than sliced.
                 cell.type = border.type = Image.Type.Simple;
