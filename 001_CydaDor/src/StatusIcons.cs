@@ -118,8 +118,8 @@ namespace CydaDor
             {
                 // Rows follow the count, five per row: seven effects give ceil(7 / 5) = 2 rows and
                 // a height of 140. No effects still keeps one row.
-                int rows0 = Mathf.Max(1, Mathf.CeilToInt(shown.Count / (float)SockPerRow));
-                Rect.sizeDelta = new Vector2(296f, rows0 * SockRowH);
+                int rows = Mathf.Max(1, Mathf.CeilToInt(shown.Count / (float)SockPerRow));
+                Rect.sizeDelta = new Vector2(296f, rows * SockRowH);
             }
             for (int i = 0; i < sockets.Count; i++)
             {
@@ -142,13 +142,13 @@ namespace CydaDor
                     ? new Color(1f, 0.5f, 0.45f) : Color.white;
                 float ttl = se.m_ttl;
                 float frac = ttl > 0f ? Mathf.Clamp01(se.GetDuration() / ttl) : 0f;
-                float show = 1f - frac;                             // what's left
+                float left = 1f - frac;                             // what's left
                 bool has = ttl > 0f && !StatusRow.NoTimer(se);
                 if (s.Arc.enabled != has) s.Arc.enabled = has;
                 if (has)
                 {
-                    s.Arc.fillAmount = show;
-                    s.Arc.color = RuneHudParts.ArcColor(show);
+                    s.Arc.fillAmount = left;
+                    s.Arc.color = RuneHudParts.ArcColor(left);
                 }
                 string tm = ShowTimeText && !StatusRow.NoTimer(se) ? StatusRow.TimeText(se) : "";
                 if (s.Under.text != tm) s.Under.text = tm;
@@ -309,7 +309,7 @@ namespace CydaDor
             var ic = new Icon();
             ic.Bg = UiUtil.Slot(Rect, "SE" + n, IconSize, out ic.Img);
             UiUtil.Look(ic.Bg, KitDraw.Look.Slot, Theme.SlotSprite);
-            var bg = (RectTransform)ic.Bg.rectTransform;
+            var bg = ic.Bg.rectTransform;
             bg.anchorMin = bg.anchorMax = bg.pivot = RightToLeft ? new Vector2(1f, 1f) : new Vector2(0f, 1f);
             ic.Sweep = UiUtil.NewImage("Sweep", bg, new Color(0f, 0f, 0f, 0.55f));
             UiUtil.Stretch(ic.Sweep.rectTransform, IconSize * 0.08f);
