@@ -70,8 +70,7 @@ public class StatusRow : StatusIcons {
                 // In the Bravilor look with the clean HUD, the strip's right edge lines up with the
                 // compass's right edge.
                 if (UiElement.RuneheimLook && UiStyle.CleanHud) {
-                    var wr = UiUtil.ScreenToLocal(parent, wMax).x - parent.rect.max.x;
-                    lastUnderMap.x = wr;
+                    lastUnderMap.x = UiUtil.ScreenToLocal(parent, wMax).x - parent.rect.max.x;
                 }
             }
             // Keep clear of the PoV line under the map.
