@@ -668,11 +668,11 @@ namespace CydaDor
 
             // r1 is the top of the controls below the rule at 146.
             float r1 = 156f;
-            float bottom = h - r1 - Pad;
+            float paneH = h - r1 - Pad;
             // The detail pane is 36% of the bag, kept to 220..300 and rounded. For w 700: 252,
             // leaving listW = 700 - 28 - 252 - 12 = 408.
-            float filterW = Mathf.Round(Mathf.Clamp(w * 0.36f, 220f, 300f));
-            float listW = w - Pad * 2 - filterW - 12f;
+            float paneW = Mathf.Round(Mathf.Clamp(w * 0.36f, 220f, 300f));
+            float listW = w - Pad * 2 - paneW - 12f;
 
             // ---- Sort and biome, over the list ----
             var sortBox = UiUtil.NewRect("Sort", host);
@@ -733,9 +733,9 @@ namespace CydaDor
 
             // ---- The collection ----
             float columnTop = r1 + SortRow;
-            // bottom = h - 170. The grid, from 216 with height bottom - 60, ends at h - 14, Pad
+            // paneH = h - 170. The grid, from 216 with height paneH - 60, ends at h - 14, Pad
             // above the foot, the same line the pane reaches from 156.
-            float gridH = bottom - 60f;
+            float gridH = paneH - 60f;
             var gridBox = UiUtil.NewRect("Collection", host);
             gridBox.anchorMin = gridBox.anchorMax = new Vector2(0f, 1f);
             gridBox.pivot = new Vector2(0f, 1f);
@@ -789,7 +789,7 @@ namespace CydaDor
             var pane = UiUtil.NewRect("Detail", host);
             pane.anchorMin = pane.anchorMax = new Vector2(1f, 1f);
             pane.pivot = new Vector2(1f, 1f);
-            pane.sizeDelta = new Vector2(filterW, bottom);
+            pane.sizeDelta = new Vector2(paneW, paneH);
             // The top sits at 156, level with the sort row.
             pane.anchoredPosition = new Vector2(-Pad, -(r1 - SortRow));
             var paneBg = pane.gameObject.AddComponent<Image>();
@@ -799,18 +799,18 @@ namespace CydaDor
             UiUtil.Stretch(edge.rectTransform);
             if (look == 2)
             {
-                paneBg.sprite = EldenTheme.Window(filterW, bottom);
+                paneBg.sprite = EldenTheme.Window(paneW, paneH);
                 edge.enabled = false;
             }
-            else if (look == 1 && PovTheme.Window(filterW, bottom) is Sprite paneBg8)
+            else if (look == 1 && PovTheme.Window(paneW, paneH) is Sprite povWindow)
             {
-                paneBg.sprite = paneBg8;
+                paneBg.sprite = povWindow;
                 edge.enabled = false;
             }
             else
             {
-                paneBg.sprite = ShapeArt.RoundRect(filterW, bottom, 8f, new Color(0.13f, 0.105f, 0.07f, 0.72f), new Color(0.05f, 0.045f, 0.035f, 0.72f));
-                edge.sprite = ShapeArt.RoundRectLine(filterW, bottom, 8f, 1f);
+                paneBg.sprite = ShapeArt.RoundRect(paneW, paneH, 8f, new Color(0.13f, 0.105f, 0.07f, 0.72f), new Color(0.05f, 0.045f, 0.035f, 0.72f));
+                edge.sprite = ShapeArt.RoundRectLine(paneW, paneH, 8f, 1f);
             }
 
             // headY is the top of a Big-tall box that the glow, floor, frame and icon all centre
@@ -818,12 +818,12 @@ namespace CydaDor
             float headY = look == 1 ? HeadRow : Pad;
             // The glow, tinted by the shown talisman's rarity.
             detailGlow = UiUtil.NewImage("Glow", pane, Color.clear);
-            detailGlow.sprite = GlowArt(look, rimPx);
+            detailGlow.sprite = GlowArt(look, glowPx);
             detailGlow.raycastTarget = false;
             detailGlow.rectTransform.pivot = detailGlow.rectTransform.anchorMax = detailGlow.rectTransform.anchorMin = new Vector2(0.5f, 1f);
-            detailGlow.rectTransform.sizeDelta = new Vector2(rimPx, rimPx);
-            // rimPx 163.2 centred on the 96 box: (163.2 - 96) / 2 = 33.6 above its top.
-            detailGlow.rectTransform.anchoredPosition = new Vector2(0f, -headY + (rimPx - Big) / 2f);
+            detailGlow.rectTransform.sizeDelta = new Vector2(glowPx, glowPx);
+            // glowPx 163.2 centred on the 96 box: (163.2 - 96) / 2 = 33.6 above its top.
+            detailGlow.rectTransform.anchoredPosition = new Vector2(0f, -headY + (glowPx - Big) / 2f);
             var floor = UiUtil.NewImage("Floor", pane, Color.white);
             floor.sprite = FloorArt(look, art);
             floor.raycastTarget = false;
@@ -890,10 +890,10 @@ namespace CydaDor
 
             // ---- The effect text, scrollable ----
             var detailRule = UiUtil.NewImage("Rule", pane, Color.white);
-            detailRule.sprite = ShapeArt.HRule(filterW - 40f, 1f);
+            detailRule.sprite = ShapeArt.HRule(paneW - 40f, 1f);
             detailRule.raycastTarget = false;
             detailRule.rectTransform.pivot = detailRule.rectTransform.anchorMax = detailRule.rectTransform.anchorMin = new Vector2(0.5f, 1f);
-            detailRule.rectTransform.sizeDelta = new Vector2(filterW - 40f, 1f);
+            detailRule.rectTransform.sizeDelta = new Vector2(paneW - 40f, 1f);
             detailRule.rectTransform.anchoredPosition = new Vector2(0f, -(textY + 70f));
             var textPane = UiUtil.NewRect("EffectView", pane);
             textPane.anchorMin = Vector2.zero;
@@ -930,9 +930,9 @@ namespace CydaDor
             detailText.raycastTarget = false;
             weaponGrid = UiUtil.NewRect("Weapons", textContent);
             // Two across, each cell an icon and a name.
-            weaponCellW = Mathf.Floor((filterW - 16f - 12f - 4f - 6f) / 2f);
+            weaponCellW = Mathf.Floor((paneW - 16f - 12f - 4f - 6f) / 2f);
             var wg = weaponGrid.gameObject.AddComponent<GridLayoutGroup>();
-            // (filterW - 38) / 2, floored, with 6 between the two columns. filterW 252 gives 107.
+            // (paneW - 38) / 2, floored, with 6 between the two columns. paneW 252 gives 107.
             wg.cellSize = new Vector2(weaponCellW, SortRow);
             wg.spacing = new Vector2(6f, 4f);
             wg.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
@@ -1293,14 +1293,14 @@ namespace CydaDor
             icon.raycastTarget = false;
             icon.rectTransform.pivot = icon.rectTransform.anchorMax = icon.rectTransform.anchorMin = new Vector2(0.5f, 0.5f);
             var center = host.rect.center;
-            var go = icon.gameObject.AddComponent<SlideIn>();
+            var slide = icon.gameObject.AddComponent<SlideIn>();
             // SlideIn sets anchoredPosition against a centre anchor, so host-local points are
             // shifted by the rect centre.
-            go.From = (Vector2)from - center;
-            go.To = (Vector2)to - center;
+            slide.From = (Vector2)from - center;
+            slide.To = (Vector2)to - center;
             // Shrinks from the slot icon's size to the 54-pixel cell icon.
-            go.FromSize = Sock - 16f;
-            go.ToSize = 54f;
+            slide.FromSize = Sock - 16f;
+            slide.ToSize = 54f;
             // The new emblem's own icon stays hidden until the flying copy lands.
             emblem.HoldUntil = Time.unscaledTime + SlideTime;
         }
@@ -1543,10 +1543,10 @@ namespace CydaDor
 
         private void Detail(int open)
         {
-            string show = hoverSlot < open && hoverSlot >= 0 ? Id(hoverSlot) : null;
+            string slotId = hoverSlot < open && hoverSlot >= 0 ? Id(hoverSlot) : null;
             // What the pane shows, first match wins: the hovered emblem, then the id in a hovered
             // open slot, then the pinned id.
-            string heldId = hoverId ?? (string.IsNullOrEmpty(show) ? null : show) ?? (string.IsNullOrEmpty(pinnedId) ? null : pinnedId);
+            string heldId = hoverId ?? (string.IsNullOrEmpty(slotId) ? null : slotId) ?? (string.IsNullOrEmpty(pinnedId) ? null : pinnedId);
             // With nothing held, a hovered sealed slot gets the sealed note and anything else gets
             // the worn summary. A socket index of -1 never counts as sealed.
             var key = heldId ?? (hoverSlot >= open ? "#sealed" : "#worn");
@@ -1577,9 +1577,9 @@ namespace CydaDor
                 var tier = Field(d, "Tier");
                 var works = Field(d, "Works");
                 var tierColor = TierColor(tier);
-                var sprite2 = IconOf(heldId);
-                detailIcon.sprite = sprite2;
-                detailIcon.enabled = sprite2 != null;
+                var sprite = IconOf(heldId);
+                detailIcon.sprite = sprite;
+                detailIcon.enabled = sprite != null;
                 detailIcon.color = Color.white;
                 detailFrame.color = tierColor;
                 // Legendary glows at 0.4, every other tier at 0.2.
@@ -1598,8 +1598,8 @@ namespace CydaDor
                 int slot = SlotOf(heldId);
                 var weapons = Weapons(heldId, muted);
                 // The extra Detail text shows only when there is no weapon heading.
-                var effect = weapons == "" ? Field(d, "Detail") : "";
-                detailText.text = Field(d, "Effect") + (effect != "" ? "\n\n" + effect : "")
+                var detail = weapons == "" ? Field(d, "Detail") : "";
+                detailText.text = Field(d, "Effect") + (detail != "" ? "\n\n" + detail : "")
                     + (slot >= 0 ? string.Format("\n\n<color={0}>Worn in slot {1}.</color>", muted, slot + 1) : "")
                     + weapons + (heldId == pinnedId ? "\n\n<color=" + muted + ">Click again to unpin. Drag onto a slot to wear it.</color>" : "");
                 return;
@@ -1769,7 +1769,7 @@ namespace CydaDor
         // ---- Sizes ---------------------------------------------------------
 
         private const float DetailIconPx = 88f;
-        private const float art = 104f, rimPx = Big * 1.7f;
+        private const float art = 104f, glowPx = Big * 1.7f;
         private void Slide(string id, Vector3 start, Socket to)
         {
             var sprite = IconOf(id);
@@ -1786,12 +1786,12 @@ namespace CydaDor
             // centre-relative space.
             var end = host.InverseTransformPoint(((RectTransform)to.transform).TransformPoint(((RectTransform)to.transform).rect.center));
             var center = host.rect.center;
-            var go = icon.gameObject.AddComponent<SlideIn>();
-            go.From = (Vector2)start - center;
-            go.To = (Vector2)end - center;
+            var slide = icon.gameObject.AddComponent<SlideIn>();
+            slide.From = (Vector2)start - center;
+            slide.To = (Vector2)end - center;
             // Grows from the 54-pixel cell icon to Sock - 16, the slot icon's size.
-            go.FromSize = 54f;
-            go.ToSize = Sock - 16f;
+            slide.FromSize = 54f;
+            slide.ToSize = Sock - 16f;
             // The socket keeps drawing what it had until the flying icon lands.
             to.HoldUntil = Time.unscaledTime + SlideTime;
         }
