@@ -67,8 +67,8 @@ namespace CydaDor {
             Color c = o.Color;
             // gold retint to the hover colour; the current alpha stays
             if (c.r > 0.85f && c.g > 0.4f && c.g < 0.9f && c.b < 0.5f) {
-              Color f9 = UiStyle.Hover; f9.a = t.color.a;
-              t.color = f9;
+              Color hover = UiStyle.Hover; hover.a = t.color.a;
+              t.color = hover;
             }
           }
         }
