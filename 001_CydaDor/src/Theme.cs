@@ -281,8 +281,8 @@ namespace CydaDor
                 float g = Mathf.Lerp(0.72f, 1f, Mathf.Clamp01(t * 1.6f)) * (t > 0.85f ? 0.9f : 1f);
                 for (int x = 0; x < W; x++) px[y * W + x] = new Color(g, g, g, 1f);
             }
-            var t2 = NewTex(W, H, px); t2.wrapMode = TextureWrapMode.Repeat;
-            return Sprite.Create(t2, new Rect(0, 0, W, H), new Vector2(0.5f, 0.5f), 100, 0, SpriteMeshType.FullRect, Vector4.zero);
+            var tex = NewTex(W, H, px); tex.wrapMode = TextureWrapMode.Repeat;
+            return Sprite.Create(tex, new Rect(0, 0, W, H), new Vector2(0.5f, 0.5f), 100, 0, SpriteMeshType.FullRect, Vector4.zero);
         }
 
         static Sprite BuildBarBack()
@@ -337,16 +337,16 @@ namespace CydaDor
                 Color art3d = Color.clear;
                 if (art != null && d < R - rim + 1f)
                 {
-                    float axx = 0, axy = 0, axz = 0;
+                    float sumR = 0, sumG = 0, sumB = 0;
                     for (int sy = 0; sy < 4; sy++)
                     for (int sx = 0; sx < 4; sx++)
                     {
                         float nx = ((x + (sx + 0.5f) / 4f) - c) / (R - rim);
                         float ny = ((y + (sy + 0.5f) / 4f) - c) / (R - rim);
                         var cl = art.GetPixelBilinear(0.498f + nx * 0.385f, 0.480f + ny * 0.385f);
-                        axx += cl.r; axy += cl.g; axz += cl.b;
+                        sumR += cl.r; sumG += cl.g; sumB += cl.b;
                     }
-                    art3d = new Color(axx / 16f, axy / 16f, axz / 16f, Mathf.Clamp01((R - rim) - d + 0.5f));
+                    art3d = new Color(sumR / 16f, sumG / 16f, sumB / 16f, Mathf.Clamp01((R - rim) - d + 0.5f));
                 }
                 Color disc = d > R - rim ? (d > R - 2f ? Hex("#0b0c0d") : Color.Lerp(Edge, EdgeHi, 0.4f)) : Panel2;
                 disc.a = 1f;
@@ -498,7 +498,7 @@ namespace CydaDor
         {
             const int S = 96;
             const float SIZE = S / FrameSS;
-            float ow = 6f;                 // panelin ulkoreunan yli
+            float ow = FrameOverhang;                // panelin ulkoreunan yli
             var px = new Color[S * S];
             var rim = Edge;
             var edgeHi = new Color(Edge.r, Edge.g, Edge.b, 0.6f);
@@ -506,10 +506,10 @@ namespace CydaDor
             for (int x = 0; x < S; x++)
             {
                 float px2 = (x + 0.5f) / 2f, py = (y + 0.5f) / 2f;
-                float dL = Mathf.Min(px2 - ow, SIZE - ow - px2), dR = Mathf.Min(py - ow, SIZE - ow - py);
-                float d = Mathf.Min(dL, dR);
+                float dx = Mathf.Min(px2 - ow, SIZE - ow - px2), dy = Mathf.Min(py - ow, SIZE - ow - py);
+                float d = Mathf.Min(dx, dy);
                 Color c = Color.clear;
-                if (dL >= 0 && dR >= 0)
+                if (dx >= 0 && dy >= 0)
                 {
                     if (d < 1f) c = rim;
                     else if (d >= ow && d < ow + 1f) c = edgeHi;
@@ -611,7 +611,7 @@ namespace CydaDor
             var ft = (RectTransform)fo.transform;
             ft.SetParent(panel, false); ft.SetAsFirstSibling();
             ft.anchorMin = Vector2.zero; ft.anchorMax = Vector2.one;
-            ft.offsetMin = new Vector2(-6, -6); ft.offsetMax = new Vector2(6, 6);
+            ft.offsetMin = new Vector2(-FrameOverhang, -FrameOverhang); ft.offsetMax = new Vector2(FrameOverhang, FrameOverhang);
             var img = fo.GetComponent<Image>();
             img.sprite = KnotFrameSprite; img.type = Image.Type.Sliced; img.raycastTarget = false;
             if (!runeBand) return;
