@@ -188,7 +188,7 @@ namespace CydaDor
                 undo?.Keep(u);
                 u.transition = Selectable.Transition.ColorTint;
                 u.spriteState = default;
-                Animator anim = ((Component)u).GetComponent<Animator>();
+                Animator anim = u.GetComponent<Animator>();
                 if (anim != null) { undo?.Keep(anim); anim.enabled = false; }
             }
         }
@@ -216,8 +216,8 @@ namespace CydaDor
                 if (!Changed(b, hr.size)) continue;
                 undo?.Keep(b);
                 // An animator on the button would keep overwriting its colours.
-                Animator d = b.GetComponent<Animator>();
-                if (d != null) { undo?.Keep(d); d.enabled = false; }
+                Animator anim = b.GetComponent<Animator>();
+                if (anim != null) { undo?.Keep(anim); anim.enabled = false; }
                 Image mi = b.targetGraphic as Image;
                 if (mi != null && !(b.targetGraphic is RawImage)) Chip(mi, b, mi.rectTransform.rect, undo);
                 b.transition = Selectable.Transition.ColorTint;
@@ -276,9 +276,9 @@ namespace CydaDor
                 // Legacy text counts as a heading from size 22, while TMP text below only does so
                 // from 40.
                 bool head = t.fontSize >= 22 || t.name.Contains("Title") || t.name.Contains("Header");
-                Font repaired = head ? Fonts.LegacyHeading : Fonts.LegacyBody;
+                Font font = head ? Fonts.LegacyHeading : Fonts.LegacyBody;
                 // With no themed font loaded, the stock font stays.
-                if (repaired != null) t.font = repaired;
+                if (font != null) t.font = font;
                 if (Orange(t.color)) t.color = UiStyle.Hover;
                 foreach (Shadow s in t.GetComponents<Shadow>()) s.enabled = false;
                 return true;
