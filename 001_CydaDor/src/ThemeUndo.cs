@@ -83,13 +83,13 @@ public class ThemeUndo {
         // Cleared so a second Restore replays nothing and the record can be reused.
         back.Clear(); kept.Clear();
         if (Root == null) return;
-        var add = new List<GameObject>();
+        var inserted = new List<GameObject>();
         // Inactive nodes are included.
         foreach (var t in Root.GetComponentsInChildren<Transform>(true)) {
             // Root itself is never destroyed, even if its name starts with rhui_.
-            if (t != Root && t.name.StartsWith("rhui_")) add.Add(t.gameObject);
+            if (t != Root && t.name.StartsWith("rhui_")) inserted.Add(t.gameObject);
         }
-        foreach (var g in add) if (g != null) UnityEngine.Object.Destroy(g);
+        foreach (var g in inserted) if (g != null) UnityEngine.Object.Destroy(g);
     }
 
     HashSet<Component> kept = new HashSet<Component>();
