@@ -100,8 +100,8 @@ internal static class ToolPicker {
         for (int i = 0; i < list.Count; i++) {
             var it = list[i];
             // `it` is declared inside the loop, so each cell's callback captures its own item.
-            var cellGo = ToolCell.Create(root, it, cell, () => Take(it));
-            UiParts.Place((RectTransform)cellGo.transform, new Vector2(0, 1), new Vector2(x0 + i * (cell + gap), -46), new Vector2(cell, cell));
+            var toolCell = ToolCell.Create(root, it, cell, () => Take(it));
+            UiParts.Place((RectTransform)toolCell.transform, new Vector2(0, 1), new Vector2(x0 + i * (cell + gap), -46), new Vector2(cell, cell));
             // Name under the icon: the thumbstick pick has no hover to show it on.
             UiParts.Place(UiParts.Label(root,
                     Localization.instance != null ? Localization.instance.Localize(it.m_shared.m_name) : it.m_shared.m_name,
