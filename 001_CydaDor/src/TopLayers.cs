@@ -35,10 +35,10 @@ namespace CydaDor
             // that canvas must not be mistaken for the one it draws in.
             var sharing = go.transform.parent != null
                 ? go.transform.parent.GetComponentInParent<Canvas>() : null;
-            var above = sharing != null ? sharing.rootCanvas : null;
+            var rootCanvas = sharing != null ? sharing.rootCanvas : null;
             // Without an enclosing canvas there is no layer to copy, and a root that already sorts
             // at or above the order has nothing to be lifted over.
-            if (above == null || above.sortingOrder >= order) return;
+            if (rootCanvas == null || rootCanvas.sortingOrder >= order) return;
 
             var canvas = go.GetComponent<Canvas>();
             if (canvas == null)
@@ -54,7 +54,7 @@ namespace CydaDor
             canvas.overrideSorting = true;
             // The layer is copied from the root so the order is compared within the same sorting
             // layer.
-            canvas.sortingLayerID = above.sortingLayerID;
+            canvas.sortingLayerID = rootCanvas.sortingLayerID;
             canvas.sortingOrder = order;
         }
 
