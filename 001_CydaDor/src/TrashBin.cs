@@ -261,13 +261,13 @@ namespace CydaDor
                     }
                     if (InventorySlots.IsEquipKind(InventorySlots.KindAt(item.m_gridPos.x, item.m_gridPos.y)))
                     {
-                        Vector2i p2 = InventorySlots.FreeMainCell(p.GetInventory(), false);
+                        Vector2i freeCell = InventorySlots.FreeMainCell(p.GetInventory(), false);
                         // x below zero means the main grid has no free cell. The item stays in its
                         // slot.
-                        if (p2.x < 0)
+                        if (freeCell.x < 0)
                         { p.Message(MessageHud.MessageType.Center, "$inventory_full"); return false; }
                         p.RemoveEquipAction(item); p.UnequipItem(item);
-                        InventorySlots.MoveWithin(p.GetInventory(), item, p2);
+                        InventorySlots.MoveWithin(p.GetInventory(), item, freeCell);
                         __instance.m_moveItemEffects.Create(__instance.transform.position, Quaternion.identity);
                         return false;
                     }
