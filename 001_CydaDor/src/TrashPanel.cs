@@ -93,8 +93,8 @@ namespace CydaDor
                         // lower, and made relative to the holder's top-left. The window's applied
                         // slide is then subtracted.
                         Rect r = pw.Rect.rect;
-                        Vector2 tl = holder.InverseTransformPoint(pw.Rect.TransformPoint(new Vector2(r.xMin, r.yMin)));
-                        return new Vector2(tl.x, tl.y - 16f) - new Vector2(holder.rect.xMin, holder.rect.yMax) - pw.AppliedSlide;
+                        Vector2 bl = holder.InverseTransformPoint(pw.Rect.TransformPoint(new Vector2(r.xMin, r.yMin)));
+                        return new Vector2(bl.x, bl.y - 16f) - new Vector2(holder.rect.xMin, holder.rect.yMax) - pw.AppliedSlide;
                     }
                 // With no active player window the saved position is used without MenuRoom.
                 return Position.Value;
