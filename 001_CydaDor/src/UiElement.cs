@@ -84,9 +84,9 @@ namespace CydaDor
                     Position.Value = bakedPos;
                 // A size left at 1, or the vitals bars' older 0.75, is replaced by the baked
                 // size; any other number is what the user chose.
-                bool housed = Title == "Vitals bars" && Mathf.Abs(Scale.Value - 0.75f) < 1e-3f;
+                bool oldVitalsSize = Title == "Vitals bars" && Mathf.Abs(Scale.Value - 0.75f) < 1e-3f;
                 // Sizes are compared within 1e-3, so a stored 0.7500001 still counts as 0.75.
-                if (Mathf.Abs(Scale.Value - 1.0f) < 1e-3f || housed) Scale.Value = bakedScale;
+                if (Mathf.Abs(Scale.Value - 1.0f) < 1e-3f || oldVitalsSize) Scale.Value = bakedScale;
                 applied.Value = true;
             }
         }
@@ -419,7 +419,7 @@ namespace CydaDor
             built = true;
             builtClean = UiStyle.CleanHud;
             appearanceVersion = Appearance.VersionOf(Part);
-            using (var look = Appearance.Use(Part))
+            using (Appearance.Use(Part))
             {
                 try { using (Perf.Time("prebuild " + Title)) Build(); }
                 catch (System.Exception e) { Plugin.Log.LogWarning(Title + ": could not pre-build: " + e.Message); }
