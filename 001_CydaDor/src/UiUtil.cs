@@ -221,8 +221,8 @@ namespace CydaDor
             if (UiStyle.Clean)
             {
                 // The kit component is switched off so it cannot put art back on the image.
-                var clean = img.GetComponent<KitImage>();
-                if (clean != null) clean.enabled = false;
+                var kit = img.GetComponent<KitImage>();
+                if (kit != null) kit.enabled = false;
                 img.sprite = null;
                 // The image stays in place and is only drawn transparent.
                 img.color = Color.clear;
