@@ -220,9 +220,9 @@ namespace CydaDor {
             }
             // Inside a TabHandler a non-interactable button is the active tab, so it draws
             // "pressed" rather than "disabled".
-            bool mode = img.GetComponentInParent<TabHandler>() != null;
+            bool inTabs = img.GetComponentInParent<TabHandler>() != null;
             bool bordered = o.Sprite != null && o.Sprite.border != Vector4.zero;
-            if (!mode && !bordered) return false;
+            if (!inTabs && !bordered) return false;
             // a list row's plate: the row itself carries the frame, a button here would box it again
             if (img.GetComponentInParent<ScrollRect>() != null) return false;
             Rect r = img.rectTransform.rect;
@@ -230,7 +230,7 @@ namespace CydaDor {
             if (r.width < 40f || r.height < 16f) return false;
             bool hover = b.interactable && UiUtil.Hovered(img.rectTransform);
             Sprite sprite = PovTheme.Button(r.width, r.height,
-                !b.interactable ? (mode ? "pressed" : "disabled") : hover ? "hover" : "normal");
+                !b.interactable ? (inTabs ? "pressed" : "disabled") : hover ? "hover" : "normal");
             if (sprite == null) return false;
             TakeOverTransition(b);
             img.overrideSprite = null;
@@ -504,14 +504,14 @@ namespace CydaDor {
                 const float CONTROL = 24f;
                 // Example: a toggle row 18 px high still gets a 24 px switch.
                 float h = Mathf.Max(CONTROL, ((RectTransform)t.transform).rect.height);
-                SwordsToggle through = SwordsToggle.Create(t.transform, h);
-                through.Source = t;
-                RectTransform stp = (RectTransform)through.transform;
+                SwordsToggle swords = SwordsToggle.Create(t.transform, h);
+                swords.Source = t;
+                RectTransform stp = (RectTransform)swords.transform;
                 stp.pivot = new Vector2(0.5f, 0.5f);
                 stp.anchorMax = stp.anchorMin = new Vector2(0.5f, 0.5f);
                 stp.anchoredPosition = Vector2.zero;
                 MenuArt.AddGlow(stp, infoPanel);
-                onOff[k] = through;
+                onOff[k] = swords;
                 return;
             }
             SlideToggle gt = SlideToggle.Create(t.transform, true);
