@@ -477,12 +477,12 @@ namespace CydaDor
             b.Rune.preserveAspect = true;
             ThemeSwap.AddLook(b.Rune.gameObject, look =>
             {
-                var frame = IconSkin.ThemeArt(runeArt);
-                b.Rune.sprite = frame ?? ownRune;
+                var themeArt = IconSkin.ThemeArt(runeArt);
+                b.Rune.sprite = themeArt ?? ownRune;
                 // Theme art carries its own colour; the drawn rune wants the tint.
-                b.Rune.color = frame != null ? Color.white : bright;
+                b.Rune.color = themeArt != null ? Color.white : bright;
                 // Theme art gets a square slot. The drawn rune keeps its narrow 10×14 slot.
-                rr.sizeDelta = frame != null ? new Vector2(RuneW - 1f, RuneW - 1f) : new Vector2(Gap, 14f);
+                rr.sizeDelta = themeArt != null ? new Vector2(RuneW - 1f, RuneW - 1f) : new Vector2(Gap, 14f);
             });
             var bg = NewImage("RuneGlow", b.Rune.rectTransform, new Color(bright.r, bright.g, bright.b, 0.25f));
             bg.sprite = ShapeArt.Disc(RuneW);
@@ -604,9 +604,9 @@ namespace CydaDor
         void MeasureReach(float maxHp, float maxSt, float maxEitr)
         {
             bool before = HudFormats.Place != null && HudFormats.Place.Value == HudFormats.VitalsPlace.LeftOfIcons;
-            bool stuck = HudFormats.Place != null && HudFormats.Place.Value == HudFormats.VitalsPlace.AfterLongest;
+            bool afterLongest = HudFormats.Place != null && HudFormats.Place.Value == HudFormats.VitalsPlace.AfterLongest;
             if (!PovTheme.Active || !PovLook.On || hp == null || hp.FillBar == null || hp.Label == null
-                || (!before && !stuck))
+                || (!before && !afterLongest))
             {
                 NumberReach = RightReach = 0f;
                 // Reset so the reach is measured again as soon as these places apply.
