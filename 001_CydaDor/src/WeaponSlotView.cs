@@ -378,7 +378,7 @@ public class WeaponSlotView : MonoBehaviour, IPointerDownHandler, IPointerClickH
         {
             if (InventoryGui.instance != null)
             {
-                SetupDragItem?.Invoke(InventoryGui.instance, new object[] { null, (Inventory)null, 1 });
+                SetupDragItem?.Invoke(InventoryGui.instance, new object[] { null, null, 1 });
             }
         }
         catch (Exception e)
