@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 namespace CydaDor {
-	/// <summary>window b of doc 1.4: uniform plate, thin gold ring, gem flush on the top edge,
+	/// <summary>The standard window: uniform plate, thin gold ring, gem flush on the top edge,
 	/// nothing else. @AD<123> @AD<164> @QD<37></summary>
 	public static class WindowB {
 		// @AD<124>
