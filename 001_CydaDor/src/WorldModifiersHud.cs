@@ -52,11 +52,11 @@ namespace CydaDor
 
             // This fingerprint changes whenever the count of KeyUI or KeyButton children changes.
             // For example, 10 KeyUI and 4 KeyButton give 314.
-            int size = o.GetComponentsInChildren<KeyUI>(true).Length * 31
+            int fingerprint = o.GetComponentsInChildren<KeyUI>(true).Length * 31
                      + o.GetComponentsInChildren<KeyButton>(true).Length;
             // Rebuild before touching the rows or the tip, because the tip label only exists after
             // the first build.
-            if (size != builtFor) { BuildRows(o); builtFor = size; }
+            if (fingerprint != builtFor) { BuildRows(o); builtFor = fingerprint; }
 
             foreach (var (key, value) in sliderRows)
             {
