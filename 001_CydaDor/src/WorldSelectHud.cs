@@ -303,13 +303,13 @@ namespace CydaDor
         /// <summary>A real input over a kit well; what is typed is written through to vanilla's password field.</summary>
         private TMP_InputField MakePassword(RectTransform parent)
         {
-            var go = UiUtil.NewRect("Password", parent);
-            var img = go.gameObject.AddComponent<Image>();
+            var field = UiUtil.NewRect("Password", parent);
+            var img = field.gameObject.AddComponent<Image>();
             UiUtil.Look(img, KitDraw.Look.Slot, Theme.FieldSprite);
             img.raycastTarget = true;
-            CleanUnderline(go);
+            CleanUnderline(field);
 
-            var area = UiUtil.NewRect("Text Area", go);
+            var area = UiUtil.NewRect("Text Area", field);
             UiUtil.Stretch(area, 0f);
             area.offsetMin = new Vector2(12f, 4f); area.offsetMax = new Vector2(-12f, -4f);
             area.gameObject.AddComponent<RectMask2D>();
@@ -321,7 +321,7 @@ namespace CydaDor
             UiUtil.Stretch(ph.rectTransform, 0f);
             ph.text = "Server password"; ph.fontStyle = FontStyles.Italic;
 
-            var f = go.gameObject.AddComponent<TMP_InputField>();
+            var f = field.gameObject.AddComponent<TMP_InputField>();
             f.textViewport = area; f.textComponent = text; f.placeholder = ph; f.targetGraphic = img;
             if (Fonts.Ready) f.fontAsset = Fonts.Body;
             f.pointSize = 15f; f.caretColor = Theme.Accent;
