@@ -52,15 +52,15 @@ namespace CydaDor
     // label colour follow Cancel's.
     private static void MatchDone()
     {
-      Button source = FejdStartup.instance.m_newWorldDone;
-      if (source == null || !(source.targetGraphic is Image doneImage)) return;
-      Button cancelButton = source.transform.parent != null ? source.transform.parent.Find("Cancel")?.GetComponent<Button>() : null;
+      Button doneButton = FejdStartup.instance.m_newWorldDone;
+      if (doneButton == null || !(doneButton.targetGraphic is Image doneImage)) return;
+      Button cancelButton = doneButton.transform.parent != null ? doneButton.transform.parent.Find("Cancel")?.GetComponent<Button>() : null;
       if (cancelButton == null || !(cancelButton.targetGraphic is Image cancelImage)) return;
-      Vector2 sourceSize = ((RectTransform)source.transform).rect.size, cancelSize = ((RectTransform)cancelButton.transform).rect.size;
+      Vector2 doneSize = ((RectTransform)doneButton.transform).rect.size, cancelSize = ((RectTransform)cancelButton.transform).rect.size;
 
       // Up to 2 px of difference still counts as the same size. For example, 160×40 and 161.5×40
       // match.
-      if (Mathf.Abs(sourceSize.x - cancelSize.x) <= 2f && Mathf.Abs(sourceSize.y - cancelSize.y) <= 2f)
+      if (Mathf.Abs(doneSize.x - cancelSize.x) <= 2f && Mathf.Abs(doneSize.y - cancelSize.y) <= 2f)
       {
         // Each value is written only when it differs, because this runs on every tick while the
         // panel is open.
@@ -72,37 +72,37 @@ namespace CydaDor
         }
         if (doneImage.color != cancelImage.color) doneImage.color = cancelImage.color;
       }
-      else if (sourceSize != chipSize)
+      else if (doneSize != chipSize)
       {
         // chipSize is recorded even when the chip is skipped below, so that size is not tried
         // again until it changes or the panel closes.
-        chipSize = sourceSize;
+        chipSize = doneSize;
 
         // An overrideSprite is shown before any sprite, so it has to go before the chipped sprite does any good.
         doneImage.overrideSprite = null;
 
         // Sizes of 10 px or less, such as a rect not yet laid out, get no chipped sprite.
-        if (sourceSize.x > 10f && sourceSize.y > 10f) ThemeRules.Chip(doneImage, source, new Rect(Vector2.zero, sourceSize), null);
+        if (doneSize.x > 10f && doneSize.y > 10f) ThemeRules.Chip(doneImage, doneButton, new Rect(Vector2.zero, doneSize), null);
       }
 
       // Cancel's colour tint, with a greyed disabled colour.
-      if (source.transition != Selectable.Transition.ColorTint)
+      if (doneButton.transition != Selectable.Transition.ColorTint)
       {
         // Once the transition is ColorTint, this block never runs again. Later changes to Cancel's
         // colours are therefore not copied.
         ColorBlock mirrored = cancelButton.colors;
         mirrored.disabledColor = new Color(0.55f, 0.55f, 0.55f, 0.6f);
-        source.colors = mirrored;
-        source.transition = Selectable.Transition.ColorTint;
+        doneButton.colors = mirrored;
+        doneButton.transition = Selectable.Transition.ColorTint;
       }
 
-      TMP_Text source_text = source.GetComponentInChildren<TMP_Text>(), cancel_text = cancelButton.GetComponentInChildren<TMP_Text>();
-      if (source_text != null && cancel_text != null && source_text.color != cancel_text.color)
+      TMP_Text doneText = doneButton.GetComponentInChildren<TMP_Text>(), cancelText = cancelButton.GetComponentInChildren<TMP_Text>();
+      if (doneText != null && cancelText != null && doneText.color != cancelText.color)
       {
         // The game's own label colouring would undo this, so it is switched off before the label takes Cancel's colour.
-        Behaviour tick = source.GetComponent("ButtonTextColor") as Behaviour;
-        if (tick != null && tick.enabled) tick.enabled = false;
-        source_text.color = cancel_text.color;
+        Behaviour textColour = doneButton.GetComponent("ButtonTextColor") as Behaviour;
+        if (textColour != null && textColour.enabled) textColour.enabled = false;
+        doneText.color = cancelText.color;
       }
     }
 
