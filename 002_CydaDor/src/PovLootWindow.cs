@@ -247,7 +247,7 @@ namespace CydaDor
             return t;
         }
 
-        private readonly List<(SlideToggle w, Func<bool> get)> switches = new List<(SlideToggle, Func<bool>)>();
+        private readonly List<(SlideToggle toggle, Func<bool> get)> switches = new List<(SlideToggle, Func<bool>)>();
 
         /// A toggle with a click added. Tick sets its state and hover
         /// every frame from get.
@@ -310,7 +310,7 @@ namespace CydaDor
             // Destroy only takes effect at the end of the frame, so the toggles under groups are
             // not null yet. Drop them here by parentage so Tick stops driving toggles that are
             // about to be destroyed.
-            switches.RemoveAll(s => s.w == null || s.w.transform.IsChildOf(groups));
+            switches.RemoveAll(s => s.toggle == null || s.toggle.transform.IsChildOf(groups));
             // Everything in here goes; the scroll catcher behind it stays.
             for (int i = groups.childCount - 1; i >= 0; i--)
             {
@@ -343,8 +343,8 @@ namespace CydaDor
                 if (selectable && g != LootFilter.Group.Take)
                     items.AddRange(pending.Where(p => p.Value == g && !items.Contains(p.Key)).Select(p => p.Key).OrderBy(p => p, StringComparer.Ordinal).ToList());
                 // The one extra cell is the add tile. Groups that cannot be edited get no cells.
-                int n2 = selectable ? items.Count + 1 : 0;
-                int rows = (n2 + perRow - 1) / perRow;
+                int cellCount = selectable ? items.Count + 1 : 0;
+                int rows = (cellCount + perRow - 1) / perRow;
                 // For example, with 12 per row and 13 cells there are 2 rows: 62 + 2*46 - 6 + 12 =
                 // 160. A group with no cells is 62 - 6 + 12 = 68.
                 float height = HeadH + (rows > 0 ? rows * 46f - 6f : -6f) + 12f;
@@ -366,7 +366,7 @@ namespace CydaDor
                     .characterSpacing = 4f;
                 Label(section, NoteOf(g), 14f, 32f, cw - rightCut - 28f, 13, UiStyle.Muted);
 
-                for (int i = 0; i < n2; i++)
+                for (int i = 0; i < cellCount; i++)
                 {
                     float x = 14f + (i % perRow) * 46f;
                     float ry = HeadH + (i / perRow) * 46f;
