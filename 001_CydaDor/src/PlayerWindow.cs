@@ -204,15 +204,15 @@ namespace CydaDor
             {
                 // Screen rows 0 to 3 are grid rows 0 to 3, but bonus rows start at grid row 6. So
                 // screen row 4 shows grid row 6, and this loop skips grid rows 4 and 5.
-                int col = r < 4 ? r : 6 + (r - 4);
+                int gridRow = r < 4 ? r : 6 + (r - 4);
                 for (int c = 0; c < 8; c++)
                 {
                     // In bonus rows only the cells IsMain accepts get a slot; the first four rows
                     // are drawn in full.
-                    if (r >= 4 && !InventorySlots.IsMain(c, col)) continue;
+                    if (r >= 4 && !InventorySlots.IsMain(c, gridRow)) continue;
                     // Row end codes: -1 starts a row, 1 ends it, 0 sits between, 2 stands alone.
                     // Only the first row carries the 1 to 8 labels.
-                    Place(RuneSlot.Create(Frame, playerGrid, new Vector2i(c, col), c == 0 ? -1 : (c == 7 ? 1 : 0),
+                    Place(RuneSlot.Create(Frame, playerGrid, new Vector2i(c, gridRow), c == 0 ? -1 : (c == 7 ? 1 : 0),
                         r == 0 ? (c + 1).ToString() : null, null), P + c * (S + G), Top + r * (S + RG));
                 }
             }
@@ -476,8 +476,7 @@ namespace CydaDor
         void Resize()
         {
             Vector2 size = grid.Size;
-            const float s = 52f;
-            float bottom = s;
+            float bottom = S;
 
             // The grid plus 36 on each side, 74 above where it is placed, and a slot's height plus
             // 6 below.
