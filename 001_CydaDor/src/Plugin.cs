@@ -55,13 +55,13 @@ namespace CydaDor
         {
             try
             {
-                BepInEx.PluginInfo by;
+                BepInEx.PluginInfo beyond;
                 // Beyond absent or not yet instantiated means no clash.
-                if (!Chainloader.PluginInfos.TryGetValue("brom8.beyond", out by) || by.Instance == null) return false;
+                if (!Chainloader.PluginInfos.TryGetValue("brom8.beyond", out beyond) || beyond.Instance == null) return false;
                 ConfigEntry<KeyboardShortcut> key;
                 // Looked up by section and key name; if Beyond has no such entry, no clash is
                 // assumed.
-                if (!by.Instance.Config.TryGetEntry(new ConfigDefinition("00 - Interface", "MenuShortcut"), out key)) return false;
+                if (!beyond.Instance.Config.TryGetEntry(new ConfigDefinition("00 - Interface", "MenuShortcut"), out key)) return false;
                 var theirs = key.Value; var ours = SettingsKey.Value;
                 // A Beyond key of None never counts as a clash, even if ours is also None.
                 // Modifiers must match as a set in the same order.
@@ -120,10 +120,10 @@ namespace CydaDor
                     {
                         // Any failure while reading hides the button rather than showing it.
                         povLooked = true;
-                        BepInEx.PluginInfo by;
-                        if (Chainloader.PluginInfos.TryGetValue("treextr.pathofvalheiman", out by) && by.Instance != null)
-                            foreach (var d in by.Instance.Config.Keys)
-                                if (d.Key == "Disable vanilla progression") { povFrozen = by.Instance.Config[d]; break; }
+                        BepInEx.PluginInfo povInfo;
+                        if (Chainloader.PluginInfos.TryGetValue("treextr.pathofvalheiman", out povInfo) && povInfo.Instance != null)
+                            foreach (var d in povInfo.Instance.Config.Keys)
+                                if (d.Key == "Disable vanilla progression") { povFrozen = povInfo.Instance.Config[d]; break; }
                     }
                     // "Disable vanilla progression" false means skills ARE usable.
                     povSkillsOn = povFrozen != null && povFrozen.BoxedValue is bool b && !b;
