@@ -95,22 +95,21 @@ RhSafe.FieldRef<UnifiedPopup, GameObject>("popupUIParent", "CydaDor\\Controls\\P
 
  // Behind the type and the buttons, above the dim and the box: the plate is
  // placed after the leading children that fill the whole dialog.
- var b2 = pr;
  int below = 0;
  // Leading children covering over 95% of both dimensions count as backdrop. The first smaller or
  // non-graphic child ends the run.
- for (int i = 0; i < b2.childCount; i++) {
- var ch = b2.GetChild(i);
+ for (int i = 0; i < pr.childCount; i++) {
+ var ch = pr.GetChild(i);
  if (ch == plate) continue;
  var g = ch.GetComponent<Graphic>();
  if (g == null) break;
- if (g.rectTransform.rect.width <= b2.rect.width * .95f) break;
- if (g.rectTransform.rect.height <= b2.rect.height * .95f) break;
+ if (g.rectTransform.rect.width <= pr.rect.width * .95f) break;
+ if (g.rectTransform.rect.height <= pr.rect.height * .95f) break;
  below = i + 1;
  }
  // Clamped so the index stays in range. Only set on change.
- if (plate.GetSiblingIndex() != Mathf.Min(below, b2.childCount - 1))
- plate.SetSiblingIndex(Mathf.Min(below, b2.childCount - 1));
+ if (plate.GetSiblingIndex() != Mathf.Min(below, pr.childCount - 1))
+ plate.SetSiblingIndex(Mathf.Min(below, pr.childCount - 1));
  }
 
  /// <summary>Blank the dialog's own decorative art, keeping the full-size box and
