@@ -113,7 +113,7 @@ public class PopupSkins : MonoBehaviour
 	}
 
 
-	// --- clean2 popups: vanilla frame + our plate ---------------------------
+	// --- popups: vanilla frame + our plate ---------------------------
 
 	private static readonly FieldInfo fAnim = AccessTools.Field(typeof(TextViewer), "m_animator");
 	private static readonly FieldInfo fRaven = AccessTools.Field(typeof(TextViewer), "m_animatorRaven");
