@@ -430,11 +430,11 @@ namespace CydaDor {
         ((RectTransform)cell.transform).anchoredPosition = new Vector2(col * (Cell + CellGap) + 2f, -(rowI * (Cell + CellGap) + 2f));
         bool none = ReferenceEquals(l, Api.Looks.HiddenLook);
         // Hidden and unlocked looks can be picked; a locked cell gets no click action.
-        bool lockable = none || Api.Looks.IsOpen(l);
-        cell.Locked = !lockable;
+        bool pickable = none || Api.Looks.IsOpen(l);
+        cell.Locked = !pickable;
         cell.Show(none ? null : l.GetIcon(), none ? "Hidden" : null,
-          Api.Looks.SameLook(shown, l), false, lockable ? new Action(() => Pick(l)) : null, Name(l),
-          none ? "Don't show this piece on your character." : lockable ? "" : "Locked: not unlocked yet.");
+          Api.Looks.SameLook(shown, l), false, pickable ? new Action(() => Pick(l)) : null, Name(l),
+          none ? "Don't show this piece on your character." : pickable ? "" : "Locked: not unlocked yet.");
       }
       for (int i = candidates.Count; i < cells.Count; i++) cells[i].gameObject.SetActive(false);
       // Tall enough for every row, so the grid scrolls down to the last one.
