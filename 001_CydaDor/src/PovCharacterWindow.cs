@@ -247,12 +247,12 @@ namespace CydaDor
             BoardState st = GemPlayer.State;
             Scheme sc = GemPlayer.Scheme;
 
-            string over = sc.OverCapacity ? "#d9564a" : "#e8c06a";
+            string capacityColour = sc.OverCapacity ? "#d9564a" : "#e8c06a";
             // Used capacity is rounded up and capacity rounded down. So 9.2 of 10.8 reads "10 /
             // 10" while still under the limit. A surcharge of 0.15 reads "+15%".
             budget.text =
                 string.Format("Capacity: <color={0}>{1} / {2}</color>    Reserved eitr: <color=#7fb8ff>{3}</color>\n",
-                    over, Mathf.CeilToInt(sc.CapacityUsed), Mathf.FloorToInt(sc.Capacity), Mathf.CeilToInt(sc.Reserved)) +
+                    capacityColour, Mathf.CeilToInt(sc.CapacityUsed), Mathf.FloorToInt(sc.Capacity), Mathf.CeilToInt(sc.Reserved)) +
                 string.Format("Attack stamina: <color=#e8c06a>+{0}%</color>    Block stamina: <color=#e8c06a>+{1}%</color>",
                     Mathf.RoundToInt(sc.AttackSurcharge * 100f), Mathf.RoundToInt(sc.BlockSurcharge * 100f));
 
