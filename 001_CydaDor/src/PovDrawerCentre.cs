@@ -116,7 +116,7 @@ namespace CydaDor
                         // The label moves with its cell.
                         if (label != null) label.anchoredPosition += new Vector2(push, 0);
                         // The quiver cell is matched by its GameObject name.
-                        if (cell.name == QuiverRowOf) shiftsKey = true;
+                        if (cell.name == QuiverCellName) shiftsKey = true;
                     }
                     // The arrows key follows the line that holds the quiver.
                     if (shiftsKey && key != null)
@@ -126,7 +126,7 @@ namespace CydaDor
             catch (Exception e) { Plugin.Log.LogDebug("PoV drawer centering: " + e.Message); }
         }
 
-        const string QuiverRowOf = "Quiver";
+        const string QuiverCellName = "Quiver";
 
         /// <summary>
         /// These are set once in Patch. The postfix is only installed when cells, extra and Root
