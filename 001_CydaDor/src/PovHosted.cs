@@ -199,17 +199,16 @@ namespace CydaDor
             var have = UiUtil.ScreenToLocal(parent, new Vector2(size.center.x, size.yMax));
             win.localPosition += (Vector3)(goal - have);
 
-            var held2 = h;
             // Frames counts Host calls. The first two are never judged, while the layout may still
             // be settling.
-            if (++held2.Frames < 3) return true;
+            if (++h.Frames < 3) return true;
             // After a few frames, a window far off its size or covering or leaving
             // the screen is given back to its mod.
             float ended = want / Mathf.Max(1e-4f, h.Scale.x);
-            string full = ended < 0.25f || ended > 4f ? $"it would be {ended:0.##}x its size"
+            string reason = ended < 0.25f || ended > 4f ? $"it would be {ended:0.##}x its size"
                 : OffOrFull(Px(body)) ? "it would cover or leave the screen" : null;
-            if (full == null) return true;
-            Plugin.Log.LogWarning($"Hosting {win.name}: {full} (window {Px(body)}, area {Px(area)}, screen {Screen.width}x{Screen.height}, scale {want:0.###})"
+            if (reason == null) return true;
+            Plugin.Log.LogWarning($"Hosting {win.name}: {reason} (window {Px(body)}, area {Px(area)}, screen {Screen.width}x{Screen.height}, scale {want:0.###})"
                 + " - left as its mod draws it");
             Unhost(win, h);
             held.Remove(win);
@@ -226,12 +225,12 @@ namespace CydaDor
             return c.x < 0f || c.y < 0f || c.x > Screen.width || c.y > Screen.height;
         }
 
-        private static readonly Vector3[] q = new Vector3[4];
+        private static readonly Vector3[] corners = new Vector3[4];
         private static Rect Px(RectTransform r)
         {
-            r.GetWorldCorners(q);
-            var low = UiUtil.WorldToScreen(r, q[0]);
-            var high = UiUtil.WorldToScreen(r, q[2]);
+            r.GetWorldCorners(corners);
+            var low = UiUtil.WorldToScreen(r, corners[0]);
+            var high = UiUtil.WorldToScreen(r, corners[2]);
             // Corners 0 and 2 are bottom-left and top-right. Min and max keep the rect positive if
             // the mapping flips an axis.
             return Rect.MinMaxRect(Mathf.Min(low.x, high.x), Mathf.Min(low.y, high.y), Mathf.Max(low.x, high.x), Mathf.Max(low.y, high.y));
