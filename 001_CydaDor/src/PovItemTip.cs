@@ -167,14 +167,14 @@ namespace CydaDor
         /// <summary>The tooltip instance's layer, raised above every window while it stands.</summary>
         static void OnTop()
         {
-            var game = TipObject();
-            if (game == null) return;
-            var seal = game.GetComponent<Canvas>();
+            var tipGo = TipObject();
+            if (tipGo == null) return;
+            var canvas = tipGo.GetComponent<Canvas>();
             // A nested Canvas with override sorting lifts the tooltip above other windows. The
             // raycaster lets its graphics still receive pointer events under that canvas.
-            if (seal == null) { seal = game.AddComponent<Canvas>(); game.AddComponent<GraphicRaycaster>(); }
+            if (canvas == null) { canvas = tipGo.AddComponent<Canvas>(); tipGo.AddComponent<GraphicRaycaster>(); }
             // It writes only on a change, so the canvas is not re-sorted every frame.
-            if (!seal.overrideSorting || seal.sortingOrder != TipLayer) { seal.overrideSorting = true; seal.sortingOrder = TipLayer; }
+            if (!canvas.overrideSorting || canvas.sortingOrder != TipLayer) { canvas.overrideSorting = true; canvas.sortingOrder = TipLayer; }
         }
 
         /// <summary>
