@@ -457,29 +457,29 @@ namespace CydaDor {
             if(p == null) return list;
             var inv = p.GetInventory();
             // same order as the table, only the cells that are open
-            for(int i = 0; i < 10; i++) Vq("ring." + i, "Ring");
-            Vq("trinket.1", "Trinket"); Vq("trinket.2", "Trinket"); Vq("trinket.hand", "Hand");
-            Vq("utility", "Utility"); Vq("utility.tome", "Tome"); Vq("utility.earring", "Earring");
-            Vq("belt.lantern", "Lantern");
-            for(int i = 0; i < 3; i++) Vq("potion." + i, "Potion", keyLabel: true);
-            for(int i = 0; i < 3; i++) Vq("arrow." + i, "Arrows", keyLabel: true);
-            for(int i = 0; i < 8; i++) Vq("tool." + i, toolNames[i], keyLabel: true);
+            for(int i = 0; i < 10; i++) AddIfOpen("ring." + i, "Ring");
+            AddIfOpen("trinket.1", "Trinket"); AddIfOpen("trinket.2", "Trinket"); AddIfOpen("trinket.hand", "Hand");
+            AddIfOpen("utility", "Utility"); AddIfOpen("utility.tome", "Tome"); AddIfOpen("utility.earring", "Earring");
+            AddIfOpen("belt.lantern", "Lantern");
+            for(int i = 0; i < 3; i++) AddIfOpen("potion." + i, "Potion", keyLabel: true);
+            for(int i = 0; i < 3; i++) AddIfOpen("arrow." + i, "Arrows", keyLabel: true);
+            for(int i = 0; i < 8; i++) AddIfOpen("tool." + i, toolNames[i], keyLabel: true);
             // A key cell after key.0 is listed only while it or the one before it holds a key. Two
             // empty cells in a row end the list.
             for(int i = 1; i < 8; i++) {
                 if(Find(inv, "key." + (i - 1)) == null && Find(inv, "key." + i) == null) break;
-                Vq("key." + i, "Key");
+                AddIfOpen("key." + i, "Key");
             }
             return list;
 
-            void Vq(string id, string name, bool keyLabel = false) {
+            void AddIfOpen(string id, string name, bool keyLabel = false) {
                 if(!Equipment.IsOpen(p, id)) return;
                 // The Worn flag marks ring, trinket, utility, lantern and arrow cells.
-                bool ring = id.StartsWith("ring.") || id.StartsWith("trinket") || id.StartsWith("utility")
+                bool isWorn = id.StartsWith("ring.") || id.StartsWith("trinket") || id.StartsWith("utility")
                     || id == "belt.lantern" || id.StartsWith("arrow.");
                 list.Add(new PovBridge.Shown { Id = id, Name = name,
                     Key = keyLabel ? NullIfEmpty(Equipment.KeyLabel(id)) : null,
-                    Pos = at[id], Worn = ring });
+                    Pos = at[id], Worn = isWorn });
             }
         }
 
