@@ -45,26 +45,26 @@ namespace CydaDor {
       icon.preserveAspect = true;
 
       // A wide cell puts the icon on the left with the name beside it; a square one centres both.
-      bool pictured = w > h * 1.5f;
-      float side = pictured ? h - 10f : h - 16f;
+      bool wide = w > h * 1.5f;
+      float side = wide ? h - 10f : h - 16f;
       c.icon = icon;
       var rt = icon.rectTransform;
-      rt.anchorMin = rt.anchorMax = new Vector2(pictured ? 0 : 0.5f, 0.5f);
-      rt.pivot = new Vector2(pictured ? 0 : 0.5f, 0.5f);
+      rt.anchorMin = rt.anchorMax = new Vector2(wide ? 0 : 0.5f, 0.5f);
+      rt.pivot = new Vector2(wide ? 0 : 0.5f, 0.5f);
       rt.sizeDelta = new Vector2(side, side);
-      rt.anchoredPosition = new Vector2(pictured ? 6 : 0, 0f);
+      rt.anchoredPosition = new Vector2(wide ? 6 : 0, 0f);
 
-      var label = UiUtil.NewText("Name", root, pictured ? 13 : 11, UiStyle.Rest, TextAnchor.MiddleLeft, Vector2.zero);
+      var label = UiUtil.NewText("Name", root, wide ? 13 : 11, UiStyle.Rest, TextAnchor.MiddleLeft, Vector2.zero);
       label.raycastTarget = false;
       label.textWrappingMode = TextWrappingModes.NoWrap;
       label.overflowMode = TextOverflowModes.Ellipsis;
-      label.alignment = pictured ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.Center;
+      label.alignment = wide ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.Center;
       var lr = label.rectTransform;
       lr.anchorMin = Vector2.zero;
       lr.anchorMax = Vector2.one;
       // The name starts past the icon: 32 + 12 = 44 pixels in on a list row.
-      lr.offsetMin = new Vector2(pictured ? side + 12f : 2f, 0f);
-      lr.offsetMax = new Vector2(pictured ? -8f : -2f, 0f);
+      lr.offsetMin = new Vector2(wide ? side + 12f : 2f, 0f);
+      lr.offsetMax = new Vector2(wide ? -8f : -2f, 0f);
       c.label = label;
       return c;
     }
