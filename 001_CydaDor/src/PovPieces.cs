@@ -79,7 +79,7 @@ namespace CydaDor
             // keysAt starts at 0, so the first Tick reads the key labels.
             bool keys = Time.unscaledTime >= keysAt;
             if (keys) keysAt = Time.unscaledTime + 1f;
-            var tool = player.GetAmmoItem();
+            var ammo = player.GetAmmoItem();
             // PoV's cell art while its theme is on, our own otherwise.
             bool pov = PovTheme.Active;
             // Sprites are swapped only when the theme turns on or off, not every frame.
@@ -124,7 +124,7 @@ namespace CydaDor
                 var marks = PovBridge.MarksOf(item);
                 // Equipped items and the current ammo item stand out first, then PoV's frame mark,
                 // then the theme frame. Otherwise the frame is faint, at 0.22 alpha.
-                cell.Edge.color = item != null && (item == tool || player.IsItemEquiped(item)) ? UiStyle.Hover
+                cell.Edge.color = item != null && (item == ammo || player.IsItemEquiped(item)) ? UiStyle.Hover
                     : marks != null && marks.Frame ? marks.FrameColor : pov ? PovTheme.CellFrame : new Color(UiStyle.Rest.r, UiStyle.Rest.g, UiStyle.Rest.b, 0.22f);
             }
             // The trailing gap is dropped. With no cell shown, the bar keeps width 1.
@@ -280,9 +280,9 @@ namespace CydaDor
                 || !UiUtil.ScreenCorners(piece, out var theirTl, out _)) return;
             var pparent = piece.parent as RectTransform;
             if (pparent == null) return;
-            var want2 = UiUtil.ScreenToLocal(pparent, ourTl) - UiUtil.ScreenToLocal(pparent, theirTl);
+            var offset = UiUtil.ScreenToLocal(pparent, ourTl) - UiUtil.ScreenToLocal(pparent, theirTl);
             // Offsets under 0.1 units are left, so rounding does not keep nudging the piece.
-            if (want2.sqrMagnitude > 0.01f) piece.localPosition += (Vector3)want2;
+            if (offset.sqrMagnitude > 0.01f) piece.localPosition += (Vector3)offset;
         }
     }
 
