@@ -35,7 +35,7 @@ namespace CydaDor
                 d.Remove(Raised);
 
                 // Without a recorded equipment row start, the bag size is left alone.
-                if (!d.TryGetValue(RowStart, out var s) || !int.TryParse(s, out int e)) return;
+                if (!d.TryGetValue(RowStart, out var s) || !int.TryParse(s, out int rowStart)) return;
                 // No saved size counts as the game's 4 rows.
                 int cur = __instance.TryGetUniqueKeyValue("invrows", out var it) && int.TryParse(it, out int iv) ? iv : GameRows;
 
@@ -55,13 +55,13 @@ namespace CydaDor
 
                 // Here cur can only equal baseRows. Equipment rows within base plus talent rows
                 // need no cleanup: base 4, talent 2, row start 6 stays.
-                if (cur <= baseRows && e <= baseRows + talentMove) return;
+                if (cur <= baseRows && rowStart <= baseRows + talentMove) return;
 
-                // Any item at row e + 8 or further down, or between the bought rows and the
+                // Any item at row rowStart + 8 or further down, or between the bought rows and the
                 // equipment rows when the bag would shrink, stops the cleanup, and the talent
                 // marker stays too.
                 foreach (var item in __instance.GetInventory().GetAllItems())
-                    if (item.m_gridPos.y >= e + 8 || (cur > baseRows && item.m_gridPos.y >= baseRows && item.m_gridPos.y < e))
+                    if (item.m_gridPos.y >= rowStart + 8 || (cur > baseRows && item.m_gridPos.y >= baseRows && item.m_gridPos.y < rowStart))
                     {
                         Plugin.Log.LogWarning($"Path of Valheiman layout: bag left at {cur} rows: an item ({item.m_shared.m_name}) lies below the equipment rows, shrinking could drop it");
                         return;
@@ -72,7 +72,7 @@ namespace CydaDor
                 if (cur > baseRows)
                     __instance.AddUniqueKeyValue("invrows", baseRows.ToString());
                 d.Remove(TalentRows);
-                Plugin.Log.LogInfo($"Path of Valheiman layout: bag was {cur} rows with equipment rows at {e} (talent rows {talentMove}); reset to the game's {baseRows} + its skill tree's rows");
+                Plugin.Log.LogInfo($"Path of Valheiman layout: bag was {cur} rows with equipment rows at {rowStart} (talent rows {talentMove}); reset to the game's {baseRows} + its skill tree's rows");
             }
             catch (Exception ex) { Plugin.Log.LogWarning("Bag size check: " + ex.Message); }
         }
