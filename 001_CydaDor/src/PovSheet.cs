@@ -166,7 +166,7 @@ namespace CydaDor
             {
                 return;
             }
-            void v(string name, PassiveTree.AffixSource now, PassiveTree.AffixSource max)
+            void AddResource(string name, PassiveTree.AffixSource now, PassiveTree.AffixSource max)
             {
                 float m = PassiveTree.AffixSources.Read(max, PassiveTree.Stat.MaxValue, r);
                 float c = PassiveTree.AffixSources.Read(now, PassiveTree.Stat.MaxValue, r);
@@ -175,9 +175,9 @@ namespace CydaDor
                 if (m <= 0f) { return; }
                 res.Rows.Add(new PovRow { Label = name, Value = Mathf.FloorToInt(c) + " / " + Mathf.CeilToInt(m), Fill = c / m });
             }
-            v("Adrenaline", PassiveTree.AffixSource.ResourceValue, PassiveTree.AffixSource.ResourceMax);
-            v("Rage", PassiveTree.AffixSource.ResourceValue2, PassiveTree.AffixSource.ResourceMax2);
-            v("Fortification", PassiveTree.AffixSource.ResourceValue3, PassiveTree.AffixSource.ResourceMax3);
+            AddResource("Adrenaline", PassiveTree.AffixSource.ResourceValue, PassiveTree.AffixSource.ResourceMax);
+            AddResource("Rage", PassiveTree.AffixSource.ResourceValue2, PassiveTree.AffixSource.ResourceMax2);
+            AddResource("Fortification", PassiveTree.AffixSource.ResourceValue3, PassiveTree.AffixSource.ResourceMax3);
 
         }
 
