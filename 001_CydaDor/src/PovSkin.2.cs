@@ -86,8 +86,8 @@ namespace CydaDor
 						&& (rect.width >= 80f) && (rect.height >= AmountH) && (img.color.a > 0.5f)) {
 					// Weighted brightness of the tint; a tint of (0.1, 0.2, 0.1) gives 0.03 +
 					// 0.118 + 0.011 = 0.159, under 0.25, so it counts as a dark well.
-					float go2 = (img.color.r * 0.30f) + (img.color.g * 0.59f) + (img.color.b * 0.11f);
-					if (go2 < 0.25f) {
+					float brightness = (img.color.r * 0.30f) + (img.color.g * 0.59f) + (img.color.b * 0.11f);
+					if (brightness < 0.25f) {
 						return Kind.Well;
 					}
 				}
@@ -105,11 +105,11 @@ namespace CydaDor
 			}
 
 			bool inset = part == GamePart.SunkenSlot;
-			bool gold = part == GamePart.Darken;
+			bool darken = part == GamePart.Darken;
 			bool masked = img.GetComponent<Mask>() != null;
 
 			// darkening graphics and masks stay as they are
-			if (gold || masked) {
+			if (darken || masked) {
 				return Kind.AsIs;
 			}
 
@@ -577,22 +577,22 @@ namespace CydaDor
 			this.tints.TryGetValue(id, out var rec);
 			// After more than three write-backs the text is left to the game for good; a later
 			// match of colors does not reset the count.
-			if (rec.n > 3) {
+			if (rec.WriteBacks > 3) {
 				return;   // written again and again against itself from here on
 			}
 			if (t.color == c) {
 				return;   // what it should be: nothing to fight over
 			}
 			// A color other than the one we last wrote counts the loop.
-			if ((rec.w != t.color) && (rec.w.a > 0f)) {
-				rec.n++;
-				if (rec.n > 3) {
+			if ((rec.Written != t.color) && (rec.Written.a > 0f)) {
+				rec.WriteBacks++;
+				if (rec.WriteBacks > 3) {
 					this.tints[id] = rec;
 					return;
 				}
 			}
 			t.color = c;
-			rec.w = c;
+			rec.Written = c;
 			this.tints[id] = rec;
 		}
 	}
