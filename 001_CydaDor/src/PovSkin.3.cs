@@ -327,7 +327,7 @@ namespace CydaDor
             InventoryGui g = InventoryGui.instance;
             float scale = g != null && g.m_crafting != null ? g.m_crafting.lossyScale.y : panel.lossyScale.y;
             // The band height in panel-local units plus SortRoom for the actions strip. With BandH
-            // 40 at equal scales and SortRoom 20 the card drops 60.
+            // 52 at equal scales and SortRoom 34 the card drops 86.
             return BandH * scale / Mathf.Max(0.0001f, panel.lossyScale.y) + SortRoom;
         }
 
@@ -469,11 +469,11 @@ namespace CydaDor
             // The world-space midpoint of the two button centres; the sort button keeps its own z.
             Vector3 mid = new Vector3(((a[0].x + a[2].x) / 2f + (b[0].x + b[2].x) / 2f) / 2f,
                 ((a[0].y + a[2].y) / 2f + (b[0].y + b[2].y) / 2f) / 2f,
-                ((RectTransform)chestSort).position.z);
+                chestSort.position.z);
             // A squared distance of 0.01 is 0.1 world units, so tiny drift does not cause a write
             // every call.
-            if ((((RectTransform)chestSort).position - mid).sqrMagnitude > 0.01f)
-                ((RectTransform)chestSort).position = mid;
+            if ((chestSort.position - mid).sqrMagnitude > 0.01f)
+                chestSort.position = mid;
         }
     }
 }
