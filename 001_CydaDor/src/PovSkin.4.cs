@@ -28,7 +28,7 @@ namespace CydaDor
                 bagActions.anchorMin = bagActions.anchorMax = new Vector2(0.5f, 1f);
                 bagActions.pivot = new Vector2(0.5f, 0.5f);
                 // This is room for three 96-unit slots and two 10-unit gaps: 308 by 26.
-                bagActions.sizeDelta = new Vector2(96f * 3f + 20f, 26f);
+                bagActions.sizeDelta = new Vector2(ActionW * 3f + ActionGap * 2f, ActionH);
 
                 var defs = new[]
                 {
@@ -49,7 +49,7 @@ namespace CydaDor
                     var b = PlateButton.Create(
                         bagActions,
                         d.label,
-                        new Vector2(ActionW, 26f),
+                        new Vector2(ActionW, ActionH),
                         d.act,
                         12f,
                         d.icon,
@@ -60,7 +60,7 @@ namespace CydaDor
                     rt.anchorMin = rt.anchorMax = new Vector2(0f, 0.5f);
                     // Buttons run left to right from the container's left edge, each one button
                     // width plus 10 units after the last.
-                    rt.anchoredPosition = new Vector2(i * (ActionW + 10f), 0f);
+                    rt.anchoredPosition = new Vector2(i * (ActionW + ActionGap), 0f);
                     b.Tip = d.label;
                     b.TipBody = d.tip;
                     // The theme key is picked by loop index, so it depends on the order of defs: 0
@@ -101,7 +101,7 @@ namespace CydaDor
             bkg.GetWorldCorners(corners);
             // World corners run bottom-left, top-left, top-right, bottom-right, so corners[1].y is
             // the window's top edge. The strip reaches 34 scaled units above it.
-            var stripTop = corners[1].y + 34f * bkg.lossyScale.y;
+            var stripTop = corners[1].y + SortRoom * bkg.lossyScale.y;
             var stripBottom = corners[1].y;
             if (gridRt != null)
             {
@@ -135,14 +135,14 @@ namespace CydaDor
             panel.GetWorldCorners(pw);
             var tw = new Vector3[4];
             rt.GetWorldCorners(tw);
-            var ph = Mathf.Max(0.0001f, rt.lossyScale.y);
+            var titleScale = Mathf.Max(0.0001f, rt.lossyScale.y);
             // This is the band's centre, not its top. With h 30 and lift 0, the title's middle
             // lands 15 units below the panel's top edge.
-            var targetTop = pw[1].y + (lift - h / 2f) * panel.lossyScale.y;
+            var bandMid = pw[1].y + (lift - h / 2f) * panel.lossyScale.y;
             var mid = (tw[0].y + tw[1].y) / 2f;
             // The world offset is divided by the title's world scale to get anchoredPosition
             // units.
-            var undo = (targetTop - mid) / ph;
+            var shift = (bandMid - mid) / titleScale;
             // Only the first position is recorded, so later calls never mistake a nudged position
             // for the original.
             if (!nudged.ContainsKey(rt))
@@ -152,9 +152,9 @@ namespace CydaDor
 
             // Shifts of 0.05 units or less are skipped, so repeated calls settle without touching
             // the rect again.
-            if (Mathf.Abs(undo) > 0.05f)
+            if (Mathf.Abs(shift) > 0.05f)
             {
-                rt.anchoredPosition += new Vector2(0f, undo);
+                rt.anchoredPosition += new Vector2(0f, shift);
             }
 
             if (!titleAlign.ContainsKey(t))
@@ -245,10 +245,10 @@ namespace CydaDor
             // end. With h = 104 that margin is 113 units.
             var arrow = h * 113f / 104f * panel.lossyScale.x;
             // This is the panel's full height plus lift, and it is used for the 60% size limit.
-            var bandH = top - pw[0].y;
+            var panelH = top - pw[0].y;
 
             // Only controls no taller than 60% of the panel take part.
-            var lets = new List<RectTransform>();
+            var controls = new List<RectTransform>();
             foreach (var c in root.GetComponentsInChildren<Selectable>(false))
             {
                 // Inactive controls and our own rhui_ controls never take part.
@@ -261,14 +261,14 @@ namespace CydaDor
                 var rc = new Vector3[4];
                 r.GetWorldCorners(rc);
                 // Taller controls are left out of both the moves and the overlap checks in Free.
-                if (rc[1].y - rc[0].y <= bandH * 0.6f)
+                if (rc[1].y - rc[0].y <= panelH * 0.6f)
                 {
-                    lets.Add(r);
+                    controls.Add(r);
                 }
             }
 
             var over = new List<RectTransform>();
-            foreach (var r in lets)
+            foreach (var r in controls)
             {
                 var c = new Vector3[4];
                 r.GetWorldCorners(c);
@@ -306,7 +306,7 @@ namespace CydaDor
             }
 
             // Passing the panel's bottom means a drop past that edge is rejected.
-            if (Free(lets, moves, pw[0].y))
+            if (Free(controls, moves, pw[0].y))
             {
                 Apply(moves);
                 return true;
@@ -314,8 +314,8 @@ namespace CydaDor
 
             // Else sideways: those centred left of the band's middle go right past its left end, the rest
             // go left past its right end.
-            var left2 = 0f;
-            var right2 = 0f;
+            var leftShift = 0f;
+            var rightShift = 0f;
             var mid = (left + right) / 2f;
             foreach (var r in over)
             {
@@ -326,28 +326,28 @@ namespace CydaDor
                     // Worked example: with the band's left end at x 100, arrow 113, s 1 and a
                     // control's left edge at 150, the shift is 100 + 113 + 4 - 150 = 67 to the
                     // right.
-                    left2 = Mathf.Max(left2, left + arrow + 4f * s - c[0].x);
+                    leftShift = Mathf.Max(leftShift, left + arrow + 4f * s - c[0].x);
                 }
                 else
                 {
-                    right2 = Mathf.Min(right2, right - arrow - 4f * s - c[2].x);
+                    rightShift = Mathf.Min(rightShift, right - arrow - 4f * s - c[2].x);
                 }
             }
 
-            var moves2 = new Dictionary<RectTransform, Vector2>();
+            var sideMoves = new Dictionary<RectTransform, Vector2>();
             foreach (var r in over)
             {
                 var c = new Vector3[4];
                 r.GetWorldCorners(c);
-                var dx = (c[0].x + c[2].x) / 2f < mid ? left2 : right2;
+                var dx = (c[0].x + c[2].x) / 2f < mid ? leftShift : rightShift;
                 // The world shift is divided by the control's world scale to get anchoredPosition
                 // units.
-                moves2[r] = new Vector2(dx / Mathf.Max(0.0001f, r.lossyScale.x), 0f);
+                sideMoves[r] = new Vector2(dx / Mathf.Max(0.0001f, r.lossyScale.x), 0f);
             }
 
-            if (Free(lets, moves2, pw[0].y))
+            if (Free(controls, sideMoves, pw[0].y))
             {
-                Apply(moves2);
+                Apply(sideMoves);
                 return true;
             }
 
@@ -496,10 +496,10 @@ namespace CydaDor
             var right = hw[2].x;
             if (frame != null)
             {
-                var frameW = new Vector3[4];
-                frame.GetWorldCorners(frameW);
-                left = frameW[0].x;
-                right = frameW[2].x;
+                var frameCorners = new Vector3[4];
+                frame.GetWorldCorners(frameCorners);
+                left = frameCorners[0].x;
+                right = frameCorners[2].x;
             }
 
             var gui = InventoryGui.instance;
@@ -573,34 +573,34 @@ namespace CydaDor
                     continue;
                 }
 
-                var pov = r.GetComponent<Image>();
-                var rect = pov != null ? Content(pov.sprite) : new Rect(0f, 0f, 1f, 1f);
-                if (pov != null)
+                var icon = r.GetComponent<Image>();
+                var rect = icon != null ? Content(icon.sprite) : new Rect(0f, 0f, 1f, 1f);
+                if (icon != null)
                 {
-                    if (!tabAspect.ContainsKey(pov))
+                    if (!tabAspect.ContainsKey(icon))
                     {
-                        tabAspect[pov] = pov.preserveAspect;
+                        tabAspect[icon] = icon.preserveAspect;
                     }
 
                     // The size set below already follows the sprite's aspect.
-                    pov.preserveAspect = false;
+                    icon.preserveAspect = false;
                 }
 
-                var aspect = pov != null && pov.sprite != null && pov.sprite.rect.height > 0f
-                    ? pov.sprite.rect.width / pov.sprite.rect.height
+                var aspect = icon != null && icon.sprite != null && icon.sprite.rect.height > 0f
+                    ? icon.sprite.rect.width / icon.sprite.rect.height
                     : 1f;
                 // The larger of the drawn width (in height units) and the drawn height becomes 26
                 // units. For a 64x32 sprite (aspect 2) drawn over 0.5 x 0.8, the larger is 1.0, so
                 // baseH is 26, w is 52 and the ink is 26 by 20.8. The 0.05 floor caps an almost
                 // empty sprite at 520 units.
-                var baseH = 26f / Mathf.Max(0.05f, Mathf.Max(rect.width * aspect, rect.height));
+                var baseH = TabIcon / Mathf.Max(0.05f, Mathf.Max(rect.width * aspect, rect.height));
                 var w = baseH * aspect;
                 // This is how far the drawn part's centre lies from the sprite's centre, in icon
                 // units.
                 var off = new Vector2((rect.center.x - 0.5f) * w, (rect.center.y - 0.5f) * baseH);
                 r.sizeDelta = new Vector2(w, baseH);
                 // Offset so the drawn content, not the whole sprite, sits on the tab's centreline.
-                r.anchoredPosition = new Vector2(shift, -21f) - off;
+                r.anchoredPosition = new Vector2(shift, -TabIconTop) - off;
                 tabs.Icon = r;
                 tabs.IconH = rect.height * baseH;
                 tabs.IconOffY = off.y;
@@ -664,7 +664,7 @@ namespace CydaDor
                 // centred rather than the label's rect.
                 var textOff = has ? (top + bottom) / 2f : 0f;
                 var playH = t.Host.rect.height;
-                var contentH = t.IconH + 3f + textH;
+                var contentH = t.IconH + TabGap + textH;
                 // Worked example: with playH 70, IconH 26 and textH 12, content is 41 and topPad
                 // 14.5. The icon's centre sits 27.5 below the top and the label's ink centre 49.5
                 // below it.
@@ -672,7 +672,7 @@ namespace CydaDor
                 t.Icon.anchoredPosition =
                     new Vector2(t.Icon.anchoredPosition.x, -(topPad + t.IconH / 2f) - t.IconOffY);
                 t.Label.rectTransform.anchoredPosition =
-                    new Vector2(t.Dx, -(topPad + t.IconH + 3f + textH / 2f) - textOff);
+                    new Vector2(t.Dx, -(topPad + t.IconH + TabGap + textH / 2f) - textOff);
                 tabsToCenter.RemoveAt(ix);
             }
         }
@@ -808,11 +808,11 @@ namespace CydaDor
                 return 0f;
             }
 
-            var cav = panel.rectTransform;
+            var panelRt = panel.rectTransform;
             var cw = new Vector3[4];
-            cav.GetWorldCorners(cw);
-            var s = Mathf.Max(0.0001f, cav.lossyScale.y);
-            var spineBottom = cw[1].y;
+            panelRt.GetWorldCorners(cw);
+            var s = Mathf.Max(0.0001f, panelRt.lossyScale.y);
+            var panelTop = cw[1].y;
             var deepest = 0f;
             foreach (var im in root.GetComponentsInChildren<Image>(false))
             {
@@ -827,7 +827,7 @@ namespace CydaDor
                 im.rectTransform.GetWorldCorners(rw);
                 // Only tops above the edge count, because deepest starts at 0. An image reaching
                 // 10 units above gives 16.
-                deepest = Mathf.Max(deepest, (rw[1].y - spineBottom) / s);
+                deepest = Mathf.Max(deepest, (rw[1].y - panelTop) / s);
             }
 
             return deepest > 1f ? deepest + 6f : 0f;
