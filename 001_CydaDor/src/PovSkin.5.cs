@@ -307,11 +307,11 @@ namespace CydaDor
                 cx += w[i] + gap;
                 // A control already at its target size and within 0.1 of its target centre is
                 // skipped, which avoids re-layout every frame.
-                bool sampled = Mathf.Abs(kid.rect.width - w[i]) < 0.05f && Mathf.Abs(kid.rect.height - AmountH) < 0.05f;
+                bool sized = Mathf.Abs(kid.rect.width - w[i]) < 0.05f && Mathf.Abs(kid.rect.height - AmountH) < 0.05f;
                 Vector3[] wc = new Vector3[4];
                 kid.GetWorldCorners(wc);
                 Vector3 curCenter = root.InverseTransformPoint((wc[0] + wc[2]) / 2f);
-                if (sampled && (curCenter - wantCenter).sqrMagnitude < 0.01f) continue;
+                if (sized && (curCenter - wantCenter).sqrMagnitude < 0.01f) continue;
                 // The control is resized first and then re-measured. Resizing with its own anchors
                 // and pivot can move its centre, so the remaining offset is applied afterwards in
                 // world space.
@@ -343,7 +343,7 @@ namespace CydaDor
 
         private void RecipeResult(InventoryGui gui)
         {
-            UI.Image revealed = gui.m_minStationLevelIcon;
+            UI.Image levelIcon = gui.m_minStationLevelIcon;
             RectTransform parent = gui.m_crafting != null ? gui.m_crafting.Find("Decription/requirements/level") as RectTransform : null;
             if (parent == null) return;
 
@@ -371,9 +371,9 @@ namespace CydaDor
             if (resultIcon.sprite != icon) resultIcon.sprite = icon;
             if (resultIcon.enabled != shown) resultIcon.enabled = shown;
 
-            if (revealed != null && revealed.transform != parent)
+            if (levelIcon != null && levelIcon.transform != parent)
             {
-                RectTransform rr = revealed.rectTransform;
+                RectTransform rr = levelIcon.rectTransform;
                 if (stationHome == null) stationHome = (rr.anchorMin, rr.anchorMax, rr.pivot, rr.anchoredPosition, rr.sizeDelta);
                 Vector2 size = new Vector2(26f, 26f);
                 // The level icon is pinned 26×26 to the top-right corner, inset 3. Once it is in
@@ -393,7 +393,7 @@ namespace CydaDor
                     }
                 }
                 // Whichever of the two icons is active is placed last so it draws on top.
-                revealed.transform.SetAsLastSibling();
+                levelIcon.transform.SetAsLastSibling();
             }
             else resultIcon.transform.SetAsLastSibling();
         }
