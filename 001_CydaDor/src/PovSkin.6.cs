@@ -63,30 +63,30 @@ namespace CydaDor
             // Starting at MinValue lets the first qualifying button always win the first
             // comparison.
             float right = float.MinValue;
-            Vector3[] zz = new Vector3[4];
+            Vector3[] corners = new Vector3[4];
             foreach (Transform t in tabRow)
             {
                 // Hidden children and anything without a Button are skipped.
                 if (!t.gameObject.activeInHierarchy || t.GetComponent<Button>() == null) continue;
-                ((RectTransform)t).GetWorldCorners(zz);
-                // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right, so zz[2].x
+                ((RectTransform)t).GetWorldCorners(corners);
+                // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right, so corners[2].x
                 // is the right edge in world space.
-                if (zz[2].x > right) { right = zz[2].x; bar = (RectTransform)t; }
+                if (corners[2].x > right) { right = corners[2].x; bar = (RectTransform)t; }
             }
             // With no active button on the row, the Repair button stays where it is.
             if (bar == null) return;
-            bar.GetWorldCorners(zz);
+            bar.GetWorldCorners(corners);
             // A zero scale would divide by zero below, so it falls back to 1.
             float barScale = bar.lossyScale.y > 0f ? bar.lossyScale.y : 1f;
             // The bar's world height divided by its scale gives its height in local units.
             // Example: a world height of 60 at scale 1.5 gives 40.
-            float barSize = (zz[1].y - zz[0].y) / barScale;
+            float barSize = (corners[1].y - corners[0].y) / barScale;
             // The button's left edge sits 8 local units right of the bar's right edge, and its
             // centre is on the bar's middle line. Example: a barSize of 40 at scale 1.5 puts the
             // centre (8 + 20) * 1.5 = 42 world units right of the bar. z keeps the button's own
             // depth.
-            Vector3 world = new Vector3(zz[2].x + (8f + barSize / 2f) * barScale,
-                (zz[0].y + zz[1].y) / 2f, repair.position.z);
+            Vector3 world = new Vector3(corners[2].x + (8f + barSize / 2f) * barScale,
+                (corners[0].y + corners[1].y) / 2f, repair.position.z);
             RepairInRow(gui, repair, null, Vector2.zero, barSize, world);
         }
 
@@ -276,7 +276,7 @@ namespace CydaDor
                 {
                     text.alignment = home.Alignment;
                     text.enableAutoSizing = home.Auto;
-                    text.fontSize = home.Size1;
+                    text.fontSize = home.FontSize;
                 }
             }
             qualityHome.Clear();
@@ -521,15 +521,15 @@ namespace CydaDor
         private readonly List<Transform> treeWindows = new List<Transform>(); // windows that paint their own wood
         private readonly List<RectTransform> rtBuf = new List<RectTransform>(); // cell rects for the board
         private int listCount = -1;
-        private readonly Dictionary<(int, bool), (bool Skip, float Y, Transform Root)> skipCache = new Dictionary<(int, bool), (bool, float, Transform)>();
-        private readonly Dictionary<long, (bool Active, int Appearance, Component Keep)> leave = new Dictionary<long, (bool, int, Component)>();
-        private readonly Dictionary<int, (Color w, int n)> tints = new Dictionary<int, (Color, int)>();
+        private readonly Dictionary<(int, bool), (bool Skip, float Until, Transform Root)> skipCache = new Dictionary<(int, bool), (bool, float, Transform)>();
+        private readonly Dictionary<long, (bool Skip, int ParentId, Component Comp)> leave = new Dictionary<long, (bool, int, Component)>();
+        private readonly Dictionary<int, (Color Written, int WriteBacks)> tints = new Dictionary<int, (Color, int)>();
         private readonly Dictionary<RectTransform, Vector2> stripHome = new Dictionary<RectTransform, Vector2>();
         private readonly List<Graphic> stripHidden = new List<Graphic>();
         private readonly List<GameObject> stripOurs = new List<GameObject>(); // self-cloned hover overlays
         private readonly List<(Image Hover, RectTransform Btn)> stripHover = new List<(Image, RectTransform)>(); // hover overlay sizing
         private readonly Dictionary<Selectable, Selectable.Transition> stripTransition = new Dictionary<Selectable, Selectable.Transition>();
-        private readonly Dictionary<RectTransform, (Vector2 Min, Vector2 Max, Vector3 Scale)> boardHome = new Dictionary<RectTransform, (Vector2, Vector2, Vector3)>();
+        private readonly Dictionary<RectTransform, (Vector2 Pos, Vector2 Size, Vector3 Scale)> boardHome = new Dictionary<RectTransform, (Vector2, Vector2, Vector3)>();
         private readonly Dictionary<Transform, (string Item, bool Fired)> cellState = new Dictionary<Transform, (string, bool)>();
         private readonly List<Transform> cellBuf = new List<Transform>();
         /// <summary>
@@ -551,7 +551,7 @@ namespace CydaDor
         private readonly Dictionary<RectTransform, (Vector2 Pos, Vector2 Size)> amountHome = new Dictionary<RectTransform, (Vector2, Vector2)>();
         private readonly Dictionary<RectTransform, (Vector2 Min, Vector2 Max, Vector2 Pivot, Vector2 Pos, Vector2 Size, TextAlignmentOptions Alignment)> bindingHome = new Dictionary<RectTransform, (Vector2, Vector2, Vector2, Vector2, Vector2, TextAlignmentOptions)>();
         private readonly HashSet<Transform> qualityMoved = new HashSet<Transform>();
-        private readonly Dictionary<RectTransform, (Vector2 Min, Vector2 Max, Vector2 Pivot, Vector2 Pos, Vector2 Size, TextAlignmentOptions Alignment, bool Auto, float Size1)> qualityHome = new Dictionary<RectTransform, (Vector2, Vector2, Vector2, Vector2, Vector2, TextAlignmentOptions, bool, float)>();
+        private readonly Dictionary<RectTransform, (Vector2 Min, Vector2 Max, Vector2 Pivot, Vector2 Pos, Vector2 Size, TextAlignmentOptions Alignment, bool Auto, float FontSize)> qualityHome = new Dictionary<RectTransform, (Vector2, Vector2, Vector2, Vector2, Vector2, TextAlignmentOptions, bool, float)>();
         /// <summary>The tab labels' style as found, restored on unskin.</summary>
         private readonly Dictionary<TMP_Text, (FontStyles Style, bool Auto, float Size)> tabTextHome = new Dictionary<TMP_Text, (FontStyles, bool, float)>();
     }
