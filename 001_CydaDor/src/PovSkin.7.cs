@@ -248,18 +248,18 @@ namespace CydaDor
     private void Build()
     {
       var frame = HexArt.Get(StoneSide, false);
-      var plum = HexArt.GoldRim(StoneSide);
+      var rim = HexArt.GoldRim(StoneSide);
       var glow = HexArt.Glow(StoneSide, 9f);
       // one column stack each side: posts either outer corner's height, the middle row its own
-      float[] xs = { -171f, -57f, 57f, 171f };
-      float[] ys = { 234f, 275f, 275f, 234f };
+      float[] ys = { -171f, -57f, 57f, 171f };
+      float[] xs = { 234f, 275f, 275f, 234f };
       for (int i = 0; i < Areas.Length; i++)
       {
         bool left = i < 4; int j = left ? i : i - 4;
-        // x is taken from ys and y from xs. Each side gets a column of four stones stacked
+        // Each side gets a column of four stones stacked
         // vertically, with the outer pair 234 out and the middle pair 275 out. For example, stone
         // 0 lands at centre + (-234, -171), which is up and to the left.
-        var end = centre + new Vector2(left ? -ys[j] : ys[j], xs[j]);
+        var end = centre + new Vector2(left ? -xs[j] : xs[j], ys[j]);
         var spoke = UiUtil.NewImage("Spoke", hostRect, new Color(
           ShapeArt.GoldBottom.r, ShapeArt.GoldBottom.g, ShapeArt.GoldBottom.b, 0.45f));
         spoke.raycastTarget = false;
@@ -274,7 +274,7 @@ namespace CydaDor
         At(host, end.x, end.y, StoneSide, StoneSide);
         var area = Areas[i];
         var stone = host.gameObject.AddComponent<PovStone>();
-        stone.Init(frame, plum, glow, ShapeArt.SlotIcon(AreaIcons[i], 30f, 0.62f),
+        stone.Init(frame, rim, glow, ShapeArt.SlotIcon(AreaIcons[i], 30f, 0.62f),
           area.ToUpperInvariant(), () => Toggle(area), "slot_" + AreaIcons[i]);
         stones[area] = stone;
       }
