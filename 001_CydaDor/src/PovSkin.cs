@@ -46,7 +46,7 @@ namespace CydaDor
         private float nextPrune;
         private HotkeyBar hotbar;
         private float nextCanvasScan;
-        private int listFirst;
+        private int listLast;
 
         private static bool freshOn;
         private bool quick;
@@ -145,10 +145,10 @@ namespace CydaDor
             int count = root.childCount;
             // Along with the count, the id of the last child is tracked, so a rebuild that keeps
             // the same number of rows but replaces them still counts as a change.
-            int first = count > 0 ? root.GetChild(count - 1).GetInstanceID() : 0;
-            bool changed = count != listCount || first != listFirst;
+            int last = count > 0 ? root.GetChild(count - 1).GetInstanceID() : 0;
+            bool changed = count != listCount || last != listLast;
             listCount = count;
-            listFirst = first;
+            listLast = last;
             return changed;
         }
 
