@@ -347,11 +347,11 @@ namespace CydaDor
                 sig.Append(ItQuests.StepLine(quest, ItQuests.Step(quest)));
             var rep = ItQuests.Reputation(trader);
             sig.Append(rep.current);
-            var now = sig.ToString();
+            var fingerprint = sig.ToString();
             // Unchanged, so leave the rows alone; anything that must force a redraw clears drawn
             // first.
-            if (now == drawn) return;
-            drawn = now;
+            if (fingerprint == drawn) return;
+            drawn = fingerprint;
 
             DrawTraders(traders);
             DrawQuests(quests);
