@@ -47,12 +47,12 @@ namespace CydaDor
             var rootCanvas = counter.GetComponentInParent<Canvas>();
             var cam = rootCanvas != null && rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay
                 ? rootCanvas.worldCamera : null;
-            var top = RectTransformUtility.WorldToScreenPoint(cam, c[1]);
-            var left = RectTransformUtility.WorldToScreenPoint(cam, c[0]);
+            var topLeft = RectTransformUtility.WorldToScreenPoint(cam, c[1]);
+            var bottomLeft = RectTransformUtility.WorldToScreenPoint(cam, c[0]);
             // Converts Gap from counter units to screen pixels. A rect 50 units tall drawn 100 px
             // tall gives 28 px. Max(1) guards a zero height.
-            top.y += Gap * Mathf.Abs(top.y - left.y) / Mathf.Max(1f, counter.rect.height);
-            return top;
+            topLeft.y += Gap * Mathf.Abs(topLeft.y - bottomLeft.y) / Mathf.Max(1f, counter.rect.height);
+            return topLeft;
         }
 
         /// Shows or hides the TMP copy of the tracker text, with the tracker's colours swapped to ours.
@@ -90,15 +90,15 @@ namespace CydaDor
             // Reshapes only when the source text changes.
             if (from == twinFrom) return;
             twinFrom = from;
-            var ours = "#" + ColorUtility.ToHtmlStringRGB(UiStyle.Selected);
-            var theirs = "#" + ColorUtility.ToHtmlStringRGB(UiStyle.Muted);
+            var selectedHex = "#" + ColorUtility.ToHtmlStringRGB(UiStyle.Selected);
+            var mutedHex = "#" + ColorUtility.ToHtmlStringRGB(UiStyle.Muted);
             // Removes bold, shrinks the two sizes and swaps the three tracker colours. Replace is
             // case-sensitive, so only the exact uppercase hex that ToHtmlStringRGB gives is
             // matched.
             var shaped = from.Replace("<b>", "").Replace("</b>", "")
                 .Replace("<size=23>", "<size=19>").Replace("<size=15>", "<size=14>")
-                .Replace("#" + ItGold, ours).Replace("#" + ItGreen, "#82ad63")
-                .Replace("#" + ItGrey, theirs);
+                .Replace("#" + ItGold, selectedHex).Replace("#" + ItGreen, "#82ad63")
+                .Replace("#" + ItGrey, mutedHex);
             twin.color = UiStyle.Rest;
             if (Fonts.Ready && Fonts.Body != null && twin.font != Fonts.Body) twin.font = Fonts.Body;
             twin.text = shaped;
