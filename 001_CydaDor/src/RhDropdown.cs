@@ -179,11 +179,10 @@ public class RhDropdown : MonoBehaviour
         float height = Mathf.Min(choices.Length, MaxRows) * RowH + 8f;
 
         list = UiUtil.NewRect("rhui_dropdown_list", Overlay);
-        var me = this;
-        // This local shadows the field so the predicate is tied to this particular list. After
-        // Close destroys it, Unity's null check makes it compare equal to null.
-        var shown = list;
-        Pad.Add(list, () => open == me && shown != null && shown.gameObject.activeInHierarchy,
+        // This local ties the predicate to this particular list. After Close destroys it, Unity's
+        // null check makes it compare equal to null.
+        var thisList = list;
+        Pad.Add(list, () => open == this && thisList != null && thisList.gameObject.activeInHierarchy,
             Close);
         list.anchorMin = list.anchorMax = new Vector2(0.5f, 0.5f);
         list.pivot = new Vector2(0f, 1f);
@@ -198,17 +197,17 @@ public class RhDropdown : MonoBehaviour
         row.GetWorldCorners(corners);
         // GetWorldCorners fills the array starting at bottom-left, so corners[0] is the
         // bottom-left and corners[1] the top-left of the field.
-        Vector2 left = Overlay.InverseTransformPoint(corners[0]);
-        Vector2 right = Overlay.InverseTransformPoint(corners[1]);
+        Vector2 bottomLeft = Overlay.InverseTransformPoint(corners[0]);
+        Vector2 topLeft = Overlay.InverseTransformPoint(corners[1]);
         Vector2 ocenter = Overlay.rect.center;
-        float below = left.y - 4f * scale;
-        float above = right.y + (4f + height) * scale;
+        float below = bottomLeft.y - 4f * scale;
+        float above = topLeft.y + (4f + height) * scale;
         // The list flips above the field when its bottom edge would come within 8 units of the
         // overlay's bottom.
         float y = below - height * scale < Overlay.rect.yMin + 8f ? above : below;
         // The anchors sit at the overlay's centre, so the position is taken relative to
         // rect.center.
-        list.anchoredPosition = new Vector2(left.x - ocenter.x, y - ocenter.y);
+        list.anchoredPosition = new Vector2(bottomLeft.x - ocenter.x, y - ocenter.y);
 
         var plate = UiUtil.NewImage("Plate", list, new Color(0.04f, 0.04f, 0.047f, 1f));
         UiUtil.Stretch(plate.rectTransform, 0f);
