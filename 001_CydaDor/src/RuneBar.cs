@@ -98,24 +98,24 @@ namespace CydaDor
             Image[] ticks = rt.GetComponentsInChildren<Image>();
             ThemeSwap.AddLook(rt.gameObject, look =>
             {
-                bool round = look == UiLook.Pov;
+                bool pov = look == UiLook.Pov;
                 bool elden = look == UiLook.Elden;
-                Sprite trackNew = round ? PovTheme.BarFill(width, ThemeH)
+                Sprite themedFill = pov ? PovTheme.BarFill(width, ThemeH)
                                   : elden ? EldenTheme.BarFill(width, ChannelH, Color.white) : null;
-                bool themed = trackNew != null;
+                bool themed = themedFill != null;
                 // Round Table draws the rail at 10 px high; every other look keeps the 4 px
                 // channel.
-                float h = round ? ThemeH : ChannelH;
-                track.sprite = round ? PovTheme.BarTrack(width, ThemeH)
+                float h = pov ? ThemeH : ChannelH;
+                track.sprite = pov ? PovTheme.BarTrack(width, ThemeH)
                                : elden ? EldenTheme.BarTrack(width, ChannelH) : ownTrack;
                 // Theme art is drawn untinted, and the default look gets back its translucent
                 // black.
                 track.color = themed ? Color.white : ownColor;
-                bar.fill.sprite = themed ? trackNew : ownFill;
+                bar.fill.sprite = themed ? themedFill : ownFill;
                 Centre(track.rectTransform, 0f, width, h);
                 Centre(bar.fill.rectTransform, 0f, width, h);
-                frame.sprite = round ? PovTheme.BarFrame(width, ThemeH) : null;
-                frame.enabled = round;
+                frame.sprite = pov ? PovTheme.BarFrame(width, ThemeH) : null;
+                frame.enabled = pov;
                 foreach (Image t in ticks)
                 {
                     if (t.name == "Quarter") t.enabled = !themed;
