@@ -162,11 +162,11 @@ namespace CydaDor
             s.emptyName = emptyName;
             // A hotkey cell shrinks the glyph from 30 to 24 px and drops it 7 px, which keeps it
             // clear of the number in the corner.
-            Sprite arch = ShapeArt.SlotIcon(emptyName, hotkey != null ? 24f : 30f, 0.5f);
-            if (arch != null)
+            Sprite glyph = ShapeArt.SlotIcon(emptyName, hotkey != null ? 24f : 30f, 0.5f);
+            if (glyph != null)
             {
                 s.emptyIcon = UiUtil.NewImage("EmptyIcon", rt, new Color(0.27f, 0.205f, 0.115f, 1f));
-                s.emptyIcon.sprite = arch;
+                s.emptyIcon.sprite = glyph;
                 s.emptyIcon.raycastTarget = false;
                 var ar = s.emptyIcon.rectTransform;
                 ar.anchorMin = ar.anchorMax = ar.pivot = new Vector2(0.5f, 0.5f);
@@ -437,11 +437,11 @@ namespace CydaDor
             var sh = item.m_shared;
             var kind = InventorySlots.KindAt(Pos.x, Pos.y);
             // A quiver holds arrows and bolts together to 300; an ordinary cell keeps the game's limit.
-            int grouped = kind == InventorySlots.Kind.Quiver && InventorySlots.IsAmmo(item) ? 300 : sh.m_maxStackSize;
+            int maxStack = kind == InventorySlots.Kind.Quiver && InventorySlots.IsAmmo(item) ? 300 : sh.m_maxStackSize;
             // The wallet is a pile of coin, not a bag of stacks to split.
             count.text = sh.m_maxStackSize > 1 || item.m_stack > 1
                 ? (Plugin.StackMax.Value && sh.m_maxStackSize > 1 && kind != InventorySlots.Kind.Wallet
-                    ? $"{item.m_stack}/{grouped}" : item.m_stack.ToString())
+                    ? $"{item.m_stack}/{maxStack}" : item.m_stack.ToString())
                 : "";
 
             bool showDur = sh.m_useDurability && item.GetMaxDurability() > 0f;
@@ -502,14 +502,14 @@ namespace CydaDor
                 || InventorySlots.KindAt(pos.x, pos.y) != InventorySlots.Kind.Charm
                 || !InventorySlots.IsCharm(drag)) return pos;
 
-            // ring is the other charm cell: index 1 when pos is cell 0, otherwise cell 0.
+            // otherCell is the other charm cell: index 1 when pos is cell 0, otherwise cell 0.
             var first = InventorySlots.CellOf(InventorySlots.Kind.Charm, 0);
-            var ring = first.x == pos.x && first.y == pos.y
+            var otherCell = first.x == pos.x && first.y == pos.y
                 ? InventorySlots.CellOf(InventorySlots.Kind.Charm, 1) : first;
             var occ = inv.GetItemAt(pos.x, pos.y);
             // The drop is redirected only when another item holds the target and the other charm
             // cell is free. Dropping onto the charm's own cell stays put.
-            return occ != null && occ != drag && inv.GetItemAt(ring.x, ring.y) == null ? ring : pos;
+            return occ != null && occ != drag && inv.GetItemAt(otherCell.x, otherCell.y) == null ? otherCell : pos;
         }
 
         /// <summary>
