@@ -36,12 +36,12 @@ namespace CydaDor
         /// </summary>
         private void MakeRoom(RectTransform want)
         {
-            bool boxed = PovTheme.Active;
+            bool pov = PovTheme.Active;
 
             // The saved size and position must be put back before new ones are captured. Otherwise
             // a row that is already shrunk would be saved and shrunk again. A theme change since
             // the room was made also forces this restore and re-apply.
-            if (row != null && (row != want || rowPov != boxed))
+            if (row != null && (row != want || rowPov != pov))
             {
                 row.sizeDelta = rowSize;
                 row.anchoredPosition = rowPos;
@@ -57,21 +57,21 @@ namespace CydaDor
             row = want;
             rowSize = want.sizeDelta;
             rowPos = want.anchoredPosition;
-            rowPov = boxed;
+            rowPov = pov;
             want.sizeDelta = rowSize - new Vector2(Room, 0f);
             // Moving left by Room times pivot.x keeps the row's left edge still while its right
             // edge comes in. With pivot 0.5 and Room 176, the width drops by 176, the row moves 88
             // left, and the freed 176 is on the right.
-            want.anchoredPosition = rowPos + new Vector2(-Room * want.pivot.x, boxed ? ThemeTabLift : 0f);
+            want.anchoredPosition = rowPos + new Vector2(-Room * want.pivot.x, pov ? ThemeTabLift : 0f);
 
             rowLayout = want.GetComponent<HorizontalOrVerticalLayoutGroup>();
             if (rowLayout != null)
             {
                 rowSpacing = rowLayout.spacing;
                 // Max keeps a spacing that is already wider than the theme's gap.
-                if (boxed) rowLayout.spacing = Mathf.Max(rowSpacing, ThemeTabGap);
+                if (pov) rowLayout.spacing = Mathf.Max(rowSpacing, ThemeTabGap);
             }
-            else if (boxed)
+            else if (pov)
             {
                 Plugin.Log.LogWarning("Settings tabs: no layout group on " + want.name
                     + ", the gaps between them can't be widened");
@@ -85,7 +85,7 @@ namespace CydaDor
                 // Auto-sizing only shrinks: a size of 20 ranges from 12 to 20.
                 t.fontSizeMax = t.fontSize;
                 t.fontSizeMin = t.fontSize * 0.6f;
-                t.margin = boxed ? new Vector4(ThemeTabMargin, 0, ThemeTabMargin, 0) : Vector4.zero;
+                t.margin = pov ? new Vector4(ThemeTabMargin, 0, ThemeTabMargin, 0) : Vector4.zero;
                 RectTransform l = t.rectTransform;
                 Button btn = t.GetComponentInParent<Button>();
                 // Only labels that are direct children of a button are stretched; deeper labels
@@ -99,7 +99,7 @@ namespace CydaDor
             }
 
             // The title: the row's sibling with the largest text.
-            if (boxed && want.parent != null) foreach (Transform ch in want.parent)
+            if (pov && want.parent != null) foreach (Transform ch in want.parent)
             {
                 TMP_Text tt = ch.GetComponent<TMP_Text>();
                 // The && binds tighter than ||, so an untitled start takes the first text sibling.
@@ -123,11 +123,11 @@ namespace CydaDor
         private void LateUpdate()
         {
             Settings s = Settings.instance;
-            bool us = Plugin.Enabled.Value && s != null && s.gameObject.activeInHierarchy;
-            bool ours = us && SettingsWindow.IsOpen;
+            bool settingsShown = Plugin.Enabled.Value && s != null && s.gameObject.activeInHierarchy;
+            bool ours = settingsShown && SettingsWindow.IsOpen;
             // An embedded panel is closed once the mod is off or the settings are no longer
             // showing.
-            if (!us && SettingsWindow.EmbeddedOpen) SettingsWindow.CloseEmbedded();
+            if (!settingsShown && SettingsWindow.EmbeddedOpen) SettingsWindow.CloseEmbedded();
             // No start-scene instance is taken to mean the game is running.
             bool inGame = FejdStartup.instance == null;
 
@@ -162,7 +162,7 @@ namespace CydaDor
 
             if (PovBridge.Present) PovHudPiece.StepAside(Plugin.Enabled.Value && (UiStyle.InGameSettings || UiStyle.MapCovers));
 
-            TabHandler th = us ? s.GetComponentInChildren<TabHandler>() : null;
+            TabHandler th = settingsShown ? s.GetComponentInChildren<TabHandler>() : null;
             ControllerTab(s, th);
 
             // The last visible tab, which ours sits beside.
@@ -171,7 +171,7 @@ namespace CydaDor
                 foreach (TabHandler.Tab t in th.m_tabs)
                     if (t.m_button != null && t.m_button.gameObject.activeInHierarchy) last = t.m_button;
 
-            bool wanted = us && !ours && last != null && last.gameObject.activeInHierarchy;
+            bool wanted = settingsShown && !ours && last != null && last.gameObject.activeInHierarchy;
             // Room is only made under CleanHud; a null gives any taken room back.
             MakeRoom(wanted && UiStyle.CleanHud ? last.transform.parent as RectTransform : null);
             // In game the tab sits in the settings' Panel, or the settings itself; elsewhere it
