@@ -243,9 +243,9 @@ namespace CydaDor
             // Everything the later calls need is copied into fields here.
             ThemeSwap.AddLook(root.gameObject, new Action<int>(look =>
             {
-                bool ornate = look == 1;  // The Pov look
+                bool ornate = look == UiLook.Pov;  // The Pov look
                 // Food in the rune look: the plate above the art, unless the Pov theme is active
-                bool plate = rune != null && look == 0 && !PovTheme.Active;
+                bool plate = rune != null && look == UiLook.Runeheim && !PovTheme.Active;
                 row.runeLook = plate;
                 if (rune != null && rune.gameObject.activeSelf != plate) rune.gameObject.SetActive(plate);
                 if (row.Run != null && kind == Kind.Food)

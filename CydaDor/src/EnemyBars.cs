@@ -345,7 +345,7 @@ namespace CydaDor
                 var h = Mathf.Max(4f, box.rect.height);
                 flash = UiUtil.NewImage(FlashName, box, Color.clear);
                 flash.raycastTarget = false;
-                flash.sprite = UiLook.Current == 2 ? EldenTheme.BarFill(w, h, Color.white) : ShapeArt.Pill(w, h);
+                flash.sprite = UiLook.Current == UiLook.Elden ? EldenTheme.BarFill(w, h, Color.white) : ShapeArt.Pill(w, h);
                 var rt = flash.rectTransform;
                 rt.pivot = rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
                 rt.anchoredPosition = Vector2.zero;

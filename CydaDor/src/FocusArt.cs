@@ -77,7 +77,7 @@ namespace CydaDor
             img.rectTransform.anchorMin = Vector2.zero;
             img.rectTransform.anchorMax = Vector2.one;
             img.rectTransform.offsetMin = img.rectTransform.offsetMax = Vector2.zero;
-            float strength = look == 2 ? 0.42f : 0.55f; // the hard look glows a little less
+            float strength = look == UiLook.Elden ? 0.42f : 0.55f; // the hard look glows a little less
 
             switch (shape)
             {
@@ -128,7 +128,7 @@ namespace CydaDor
             // Without a RectTransform, a 30 by 30 size is assumed.
             float h = rt != null ? rt.rect.height : 30f;
             float w = rt != null ? rt.rect.width : 30f;
-            bool hard = look == 2, pov = look == 1;
+            bool hard = look == UiLook.Elden, pov = look == UiLook.Pov;
             // Default radii: look 2 (hard) gives 0, look 1 (pov) gives 2, any other gives 7.
             // The first matching rule below wins, so their order matters.
             rad = hard ? 0f : pov ? 2f : 7f;

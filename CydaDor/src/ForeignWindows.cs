@@ -90,7 +90,7 @@ public class ForeignWindows : MonoBehaviour
         publishedFont = Fonts.Heading;
         // The look follows the art stamp just stored: 2 gives Vaulted, unless UiLook.Current is 1,
         // which gives Spirit first.
-        var look = UiLook.Current == 1 ? RhTheme.Look.Spirit : published == 2 ? RhTheme.Look.Vaulted : RhTheme.Look.Standard;
+        var look = UiLook.Current == UiLook.Pov ? RhTheme.Look.Spirit : published == 2 ? RhTheme.Look.Vaulted : RhTheme.Look.Standard;
         if (PovTheme.Active)
             try { PublishColors(); }
             catch (Exception e) { Plugin.Log.LogDebug("Theme colors for other mods: " + e.Message); }

@@ -454,22 +454,22 @@ namespace CydaDor
             Image floor = UiUtil.NewImage("Floor", socket, Color.white);
             floor.raycastTarget = false;
             UiUtil.Stretch(floor.rectTransform);
-            floor.sprite = look == 2
+            floor.sprite = look == UiLook.Elden
                 ? EldenTheme.SlotFloor(SpiritSock)
                 : ShapeArt.RadialDisc(SpiritSock,
-                    look == 1 ? new Color(0.10f, 0.12f, 0.13f) : new Color(0.10f, 0.09f, 0.075f),
+                    look == UiLook.Pov ? new Color(0.10f, 0.12f, 0.13f) : new Color(0.10f, 0.09f, 0.075f),
                     new Color(0.020f, 0.020f, 0.022f));
 
             spiritRing = UiUtil.NewImage("Ring", socket, Color.white);
             spiritRing.raycastTarget = false;
             UiUtil.Stretch(spiritRing.rectTransform);
-            spiritRing.sprite = look == 2 ? EldenTheme.SlotEdge(SpiritSock)
-                : (look == 1 ? (PovTheme.RingRim(SpiritSock) ?? ShapeArt.Ring(SpiritSock, 2f, false))
+            spiritRing.sprite = look == UiLook.Elden ? EldenTheme.SlotEdge(SpiritSock)
+                : (look == UiLook.Pov ? (PovTheme.RingRim(SpiritSock) ?? ShapeArt.Ring(SpiritSock, 2f, false))
                     : ShapeArt.Ring(SpiritSock, 2f, false));
             spiritIcon = UiUtil.NewImage("Icon", socket, Color.white);
             spiritIcon.raycastTarget = false;
             spiritIcon.preserveAspect = true;
-            UiUtil.Stretch(spiritIcon.rectTransform, look == 1 ? 11f : 8f);
+            UiUtil.Stretch(spiritIcon.rectTransform, look == UiLook.Pov ? 11f : 8f);
 
             // -76 - 36 - 8 = -120: 8 px below the socket's bottom edge.
             float nameTop = headTop - SpiritSock / 2f - 8f;
@@ -574,7 +574,7 @@ namespace CydaDor
             catch (Exception ex) { RhSafe.Swallowed(ex, "CydaDor\\Inventory\\InventoryTabs.cs", 214, "TickSpirit"); }
             spiritIcon.sprite = sp;
             spiritIcon.enabled = sp != null;
-            Color tc = UiLook.Current == 1 ? PovTheme.SlotFrame : ShapeArt.GoldBottom;
+            Color tc = UiLook.Current == UiLook.Pov ? PovTheme.SlotFrame : ShapeArt.GoldBottom;
             // With nothing worn, the ring keeps the look's colour at half alpha.
             spiritRing.color = def != null ? tc
                 : new Color(tc.r, tc.g, tc.b, 0.5f);
@@ -762,10 +762,10 @@ namespace CydaDor
                 Image floor = UiUtil.NewImage("Floor", r, Color.white);
                 floor.raycastTarget = false;
                 UiUtil.Stretch(floor.rectTransform);
-                floor.sprite = look == 2
+                floor.sprite = look == UiLook.Elden
                     ? EldenTheme.SlotFloor(size)
                     : ShapeArt.RadialDisc(size,
-                        look == 1 ? new Color(0.10f, 0.12f, 0.13f) : new Color(0.10f, 0.09f, 0.075f),
+                        look == UiLook.Pov ? new Color(0.10f, 0.12f, 0.13f) : new Color(0.10f, 0.09f, 0.075f),
                         new Color(0.020f, 0.020f, 0.022f));
 
                 // The ring holds the talisman's tier, so it and the name are
@@ -773,8 +773,8 @@ namespace CydaDor
                 c.ring = UiUtil.NewImage("Ring", r, Color.white);
                 c.ring.raycastTarget = false;
                 UiUtil.Stretch(c.ring.rectTransform);
-                c.ring.sprite = look == 2 ? EldenTheme.SlotEdge(size)
-                    : (look == 1 ? (PovTheme.RingRim(size) ?? ShapeArt.Ring(size, 2f, false))
+                c.ring.sprite = look == UiLook.Elden ? EldenTheme.SlotEdge(size)
+                    : (look == UiLook.Pov ? (PovTheme.RingRim(size) ?? ShapeArt.Ring(size, 2f, false))
                         : ShapeArt.Ring(size, 2f, false));
 
                 c.seal = UiUtil.NewImage("Seal", r, new Color(ShapeArt.GoldBottom.r, ShapeArt.GoldBottom.g,
@@ -783,7 +783,7 @@ namespace CydaDor
                 // 42 px inside a talisman socket (62 - 20) and 34 px inside a keepsake socket (54
                 // - 20).
                 float sealD = size - 20f;
-                c.seal.sprite = look == 2 ? EldenTheme.Outline(sealD, sealD, 1f)
+                c.seal.sprite = look == UiLook.Elden ? EldenTheme.Outline(sealD, sealD, 1f)
                     : ShapeArt.Ring(sealD, 1f, false, true);
                 RectTransform sr = c.seal.rectTransform;
                 sr.pivot = new Vector2(0.5f, 0.5f);
@@ -795,7 +795,7 @@ namespace CydaDor
                 c.icon = UiUtil.NewImage("Icon", r, Color.white);
                 c.icon.raycastTarget = false;
                 c.icon.preserveAspect = true;
-                UiUtil.Stretch(c.icon.rectTransform, look == 1 ? 10f : 7f);
+                UiUtil.Stretch(c.icon.rectTransform, look == UiLook.Pov ? 10f : 7f);
 
                 // The name, beneath the socket.
                 c.name = UiUtil.NewText("Name", r, 11, UiStyle.Muted, TextAnchor.UpperCenter,
@@ -843,7 +843,7 @@ namespace CydaDor
                     icon.color = new Color(1f, 1f, 1f, off ? 0.35f : 1f);
                     seal.enabled = locked;
                     Color tc = d != null ? InventoryTabs.TierColor(InventoryTabs.Field(d, "Tier"))
-                        : (look == 1 ? PovTheme.SlotFrame : ShapeArt.GoldBottom);
+                        : (look == UiLook.Pov ? PovTheme.SlotFrame : ShapeArt.GoldBottom);
                     // Ring alpha: sealed 0.18, worn but off 0.45, worn 1, empty 0.5.
                     ring.color = locked ? new Color(tc.r, tc.g, tc.b, 0.18f)
                         : (d != null ? new Color(tc.r, tc.g, tc.b, off ? 0.45f : 1f)

@@ -271,13 +271,13 @@ namespace CydaDor
                 if (window == null) return;
                 var img = UiUtil.NewImage("rhui_map_surround", window, Color.white);
                 img.raycastTarget = false;
-                if (look == 1)
+                if (look == UiLook.Pov)
                 {
                     img.sprite = PovTheme.SlateTile();
                     img.type = Image.Type.Tiled;
                     img.pixelsPerUnitMultiplier = 2f;
                 }
-                else img.color = look == 2 ? new Color(0.03f, 0.027f, 0.023f, 1f)
+                else img.color = look == UiLook.Elden ? new Color(0.03f, 0.027f, 0.023f, 1f)
                     : new Color(0.05f, 0.052f, 0.06f, 1f);
                 surroundLook = look;
                 surround = img.rectTransform;

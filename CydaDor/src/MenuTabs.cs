@@ -671,7 +671,7 @@ namespace CydaDor {
             foreach (var l in labels) if (l.tab == cur) chosenL = l;
             Image ul = underline.GetComponent<Image>();
 
-            if (look == 1) {
+            if (look == UiLook.Pov) {
                 // The backpacking look wears its own window art where the
                 // theme carries one.
                 Sprite screen = PovTheme.Window(w, BandH);
@@ -691,7 +691,7 @@ namespace CydaDor {
                     return;
                 }
             }
-            if (look == 2) {
+            if (look == UiLook.Elden) {
                 // Elden Ring's banner: the game's own title bar with a soft
                 // brightness falloff behind the focused tab.
                 band.sprite = EldenTheme.Band(w, BandH);

@@ -56,7 +56,7 @@ public class SwordsToggle : MonoBehaviour
 			var s = themed ?? art;
 			img.sprite = s ?? drawn;
 			r.pivot = new Vector2(0.5f,
-				look == 1 && themed != null ? ThemeCross : 0.6f);
+				look == UiLook.Pov && themed != null ? ThemeCross : 0.6f);
 			// Keeps the art's aspect at the sword height. With no sprite it uses 10:14. Example:
 			// height 38 gives a width of about 27.1.
 			r.sizeDelta = s != null ? new Vector2(swordH * s.rect.width / s.rect.height, swordH) : new Vector2(swordH * 10f / 14f, swordH);
@@ -318,7 +318,7 @@ public class ThemedBar : MonoBehaviour
 			look = currentLook;
 			size = bs;
 			seen = Appearance.Version;
-			var themed = look == 1 ? PovTheme.BarFrame(bs.x, bs.y) : null;
+			var themed = look == UiLook.Pov ? PovTheme.BarFrame(bs.x, bs.y) : null;
 			frame.sprite = themed;
 			frame.enabled = themed != null;
 			Center(frame.rectTransform, bs.x, bs.y);
@@ -327,7 +327,7 @@ public class ThemedBar : MonoBehaviour
 			{
 				// Look 1 with frame art uses the Pov track, look 2 uses the Elden track, and
 				// anything else falls back to the original pill.
-				var th = themed == null ? look == 2 ? EldenTheme.BarTrack(bs.x, bs.y) : null : PovTheme.BarTrack(bs.x, bs.y);
+				var th = themed == null ? look == UiLook.Elden ? EldenTheme.BarTrack(bs.x, bs.y) : null : PovTheme.BarTrack(bs.x, bs.y);
 				track.sprite = th != null ? th : ownTrack;
 				track.color = Appearance.Fade(th != null ? Color.white : ownTrackColor, "OpTrack");
 			}
@@ -335,7 +335,7 @@ public class ThemedBar : MonoBehaviour
 			// The round outline shows only when no theme art draws its own edge.
 			if (border != null)
 			{
-				border.enabled = themed == null && look != 2;
+				border.enabled = themed == null && look != UiLook.Elden;
 			}
 		}
 	}

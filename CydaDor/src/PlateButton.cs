@@ -163,7 +163,7 @@ namespace CydaDor {
  if (Dim != null && Dim()) word = new Color(word.r, word.g, word.b, word.a * 0.3f);
 
  // The theme's sigil where one exists, else the button's own icon.
- Sprite swap = povIcon != null ? IconSkin.ThemeArt(povIcon) ?? (ownTheme && UiLook.Current == 0 ? IconSkin.Get(povIcon) : null) : null;
+ Sprite swap = povIcon != null ? IconSkin.ThemeArt(povIcon) ?? (ownTheme && UiLook.Current == UiLook.Runeheim ? IconSkin.Get(povIcon) : null) : null;
  // The sprite is swapped only when the theme art appears or disappears, and povIcon is only ever
  // set through ThemeIcon.
  if ((swap != null) != iconArt) {

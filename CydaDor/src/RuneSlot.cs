@@ -258,8 +258,8 @@ namespace CydaDor
                 if (emptyIcon != null) { ownEmpty = emptyIcon.sprite; ownEmptyColor = emptyIcon.color; }
             }
             skin = u;
-            bool pov = u == 1;      // Path of Valheim
-            bool elden = u == 2;    // Elden Ring
+            bool pov = u == UiLook.Pov;      // Path of Valheim
+            bool elden = u == UiLook.Elden;    // Elden Ring
 
             bg.sprite = pov ? PovTheme.Fit("rarity-slot.background", Size, Size)
                 : elden ? EldenTheme.SlotFloor(Size) : ownBg;
@@ -348,7 +348,7 @@ namespace CydaDor
         {
             // A null m fails this pattern. Every mark then switches off below.
             bool onFrame = m is { Frame: true };
-            bool artPresent = skin == 1;
+            bool artPresent = skin == UiLook.Pov;
             if (artPresent)      // the frame art itself carries the rarity color
             {
                 // The rarity tint is drawn at 0.9 alpha. The wash below moves the fill 20% toward

@@ -115,8 +115,8 @@ namespace CydaDor
             if (key == popupSkinned) return;
             popupSkinned = key;
 
-            var window = look == 2 ? EldenTheme.Window(size.x, size.y)
-                       : look == 1 ? PovTheme.Window(size.x, size.y)
+            var window = look == UiLook.Elden ? EldenTheme.Window(size.x, size.y)
+                       : look == UiLook.Pov ? PovTheme.Window(size.x, size.y)
                        : null;
             // The backing keeps its current transparency whichever art it takes.
             float a = backing.color.a;
@@ -773,8 +773,8 @@ namespace CydaDor
 
         void SkinEquip()
         {
-            bool elden = EldenTheme.Active, pov = !elden && UiLook.Current == 1;
-            int look = elden ? 2 : pov ? 1 : 0;
+            bool elden = EldenTheme.Active, pov = !elden && UiLook.Current == UiLook.Pov;
+            int look = elden ? UiLook.Elden : pov ? UiLook.Pov : UiLook.Runeheim;
             if (equipAnim == null)
                 equipAnim = HarmonyLib.AccessTools.TypeByName("RuneheimSouls.EquipHud")?.GetField("RollTime");
             // With UI animation off, Souls' slot roll takes no time.
@@ -803,7 +803,7 @@ namespace CydaDor
                 // The art is built at the slot's own width and drawn as a single picture rather
                 // than sliced.
                 cell.type = border.type = Image.Type.Simple;
-                if (look == 2) { cell.sprite = EldenTheme.SlotFloor(edge); cell.color = Color.white;
+                if (look == UiLook.Elden) { cell.sprite = EldenTheme.SlotFloor(edge); cell.color = Color.white;
                     border.sprite = EldenTheme.SlotEdge(edge); border.color = Color.white; }
                 else if (pov) { cell.sprite = PovTheme.Fit("rarity-slot.background", edge, edge); cell.color = PovTheme.SlotFill;
                     border.sprite = PovTheme.Fit("rarity-slot.frame", edge, edge); border.color = PovTheme.CellFrame; }
@@ -811,7 +811,7 @@ namespace CydaDor
                     cell.color = Appearance.FillColor(new Color(0.024f, 0.024f, 0.028f, 0.62f), "OpBack");
                     border.sprite = ShapeArt.RoundRectLine(edge, edge, 7f, 1f);
                     var fr = Appearance.Frame ?? UiStyle.Selected; border.color = new Color(fr.r, fr.g, fr.b, 0.6f); }
-                if (look == 2) { var fr = Appearance.Frame; if (fr.HasValue) border.color = new Color(fr.Value.r, fr.Value.g, fr.Value.b, 1f); }    // full weight over gold art
+                if (look == UiLook.Elden) { var fr = Appearance.Frame; if (fr.HasValue) border.color = new Color(fr.Value.r, fr.Value.g, fr.Value.b, 1f); }    // full weight over gold art
             }
         }
 

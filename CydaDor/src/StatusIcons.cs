@@ -244,7 +244,7 @@ namespace CydaDor
             }
             bool any = n > 0;
             if (cmpPlate.gameObject.activeSelf != any) cmpPlate.gameObject.SetActive(any);
-            int look = PovTheme.Active ? 1 : 0;                   // swap the plate when the theme changes
+            int look = PovTheme.Active ? UiLook.Pov : UiLook.Runeheim;                   // swap the plate when the theme changes
             // Sprites are rebuilt only when the size or theme changes. cmpLook starts at -1, so
             // the first call with effects always draws.
             if (any && (size != cmpDrawn || look != cmpLook))
@@ -253,7 +253,7 @@ namespace CydaDor
                 cmpRim.rectTransform.sizeDelta = cmpPlate.rectTransform.sizeDelta = size;
                 // When no themed sprite comes back, the drawn rounded plate and rim are used
                 // instead.
-                var tall = look == 1 ? PovTheme.TallButton(size.x, size.y, 54f) : null;
+                var tall = look == UiLook.Pov ? PovTheme.TallButton(size.x, size.y, 54f) : null;
                 if (tall != null)
                 {                                          // the themed plate
                     cmpPlate.sprite = tall;

@@ -224,21 +224,21 @@ namespace CydaDor
         // The slot's metalwork, per look.
         internal static Sprite FloorArt(int look, float size)
         {
-            if (look == 2) return EldenTheme.SlotFloor(size);
-            if (look == 1) { return ShapeArt.RadialDisc(size, new Color(0.10f, 0.12f, 0.13f, 1f), new Color(0.03f, 0.04f, 0.045f, 1f)); }
+            if (look == UiLook.Elden) return EldenTheme.SlotFloor(size);
+            if (look == UiLook.Pov) { return ShapeArt.RadialDisc(size, new Color(0.10f, 0.12f, 0.13f, 1f), new Color(0.03f, 0.04f, 0.045f, 1f)); }
             return ShapeArt.RadialDisc(size, new Color(0.10f, 0.09f, 0.075f, 1f), new Color(0.02f, 0.02f, 0.022f, 1f));
         }
         internal static Sprite FrameArt(int look, float size)
         {
-            if (look == 2) return EldenTheme.SlotEdge(size);
-            if (look == 1) { return PovTheme.RingRim(size) ?? ShapeArt.Ring(size, 2f, false, false); }
+            if (look == UiLook.Elden) return EldenTheme.SlotEdge(size);
+            if (look == UiLook.Pov) { return PovTheme.RingRim(size) ?? ShapeArt.Ring(size, 2f, false, false); }
             return ShapeArt.Ring(size, 2f, false, false);
         }
         // The soft glow behind a slot or emblem: square for look 2, round
         // for the others.
         internal static Sprite GlowArt(int look, float size)
         {
-            if (look == 2) return ShapeArt.Custom("tal_glow_sq", size, size, (x, y, pw, ph) =>
+            if (look == UiLook.Elden) return ShapeArt.Custom("tal_glow_sq", size, size, (x, y, pw, ph) =>
             {
                 // Square falloff for look 2. Each axis maps the pixel centre to -1..1 and fades by
                 // smoothstep from 0.35 to 1, and the two multiply. An axis at 0.35 or less gives
@@ -620,7 +620,7 @@ namespace CydaDor
             glow.rectTransform.pivot = glow.rectTransform.anchorMax = glow.rectTransform.anchorMin = new Vector2(0.5f, 1f);
             glow.rectTransform.sizeDelta = new Vector2(Mathf.Min(w - 40f, 560f), 176f);
             glow.rectTransform.anchoredPosition = new Vector2(0f, 8f);
-            glow.enabled = look != 2;
+            glow.enabled = look != UiLook.Elden;
 
             var title = UiUtil.NewText("Title", host, 12, ShapeArt.GoldBottom, TextAnchor.UpperLeft, Vector2.zero, true);
             var titleRt = title.rectTransform;
@@ -661,9 +661,9 @@ namespace CydaDor
             // ---- The rule under the slots ----
             var rule = UiUtil.NewImage("PouchRule", host, Color.white);
             rule.raycastTarget = false;
-            rule.sprite = look == 2 ? ShapeArt.HRule(w - Pad * 2, 1f) : look == 1 ? PovTheme.Rule(w - Pad * 2, 2f) ?? ShapeArt.HRule(w - Pad * 2, 1f) : ShapeArt.HRule(w - Pad * 2, 1f);
+            rule.sprite = look == UiLook.Elden ? ShapeArt.HRule(w - Pad * 2, 1f) : look == UiLook.Pov ? PovTheme.Rule(w - Pad * 2, 2f) ?? ShapeArt.HRule(w - Pad * 2, 1f) : ShapeArt.HRule(w - Pad * 2, 1f);
             rule.rectTransform.pivot = rule.rectTransform.anchorMax = rule.rectTransform.anchorMin = new Vector2(0.5f, 1f);
-            rule.rectTransform.sizeDelta = new Vector2(w - Pad * 2, look == 1 ? 2f : 1f);
+            rule.rectTransform.sizeDelta = new Vector2(w - Pad * 2, look == UiLook.Pov ? 2f : 1f);
             rule.rectTransform.anchoredPosition = new Vector2(0f, -PouchH);
 
             // r1 is the top of the controls below the rule at 146.
@@ -748,12 +748,12 @@ namespace CydaDor
             var gridRim = UiUtil.NewImage("Inset", gridBox, Color.white);
             gridRim.raycastTarget = false;
             UiUtil.Stretch(gridRim.rectTransform);
-            if (look == 2)
+            if (look == UiLook.Elden)
             {
                 gridTile.sprite = EldenTheme.Well(listW, gridH);
                 gridRim.enabled = false;
             }
-            else if (look == 1 && PovTheme.TileFill(listW, gridH) is Sprite gridBg)
+            else if (look == UiLook.Pov && PovTheme.TileFill(listW, gridH) is Sprite gridBg)
             {
                 gridTile.sprite = gridBg;
                 gridTile.color = PovTheme.HexColor(new Color(0.07f, 0.09f, 0.10f, 0.9f));
@@ -766,7 +766,7 @@ namespace CydaDor
                 gridRim.sprite = ShapeArt.InsetShadow(listW, gridH, 8f, CellGap);
             }
             var gridView = UiUtil.NewRect("View", gridBox);
-            UiUtil.Stretch(gridView, look == 1 ? CellGap : 6f);
+            UiUtil.Stretch(gridView, look == UiLook.Pov ? CellGap : 6f);
             gridView.gameObject.AddComponent<RectMask2D>();
             gridContent = UiUtil.NewRect("Content", gridView);
             gridContent.anchorMin = new Vector2(0f, 1f);
@@ -783,7 +783,7 @@ namespace CydaDor
             SmoothScroll.On(gridScroll);
             // 20 or 12 is the view's inset on both sides. FillGrid keeps this width for later
             // refills.
-            FillGrid(listW - (look == 1 ? 20f : 12f) - CellGap);
+            FillGrid(listW - (look == UiLook.Pov ? 20f : 12f) - CellGap);
 
             // ---- The detail pane ----
             var pane = UiUtil.NewRect("Detail", host);
@@ -797,12 +797,12 @@ namespace CydaDor
             var edge = UiUtil.NewImage("Edge", pane, A(ShapeArt.GoldBottom, 0.30f));
             edge.raycastTarget = false;
             UiUtil.Stretch(edge.rectTransform);
-            if (look == 2)
+            if (look == UiLook.Elden)
             {
                 paneBg.sprite = EldenTheme.Window(paneW, paneH);
                 edge.enabled = false;
             }
-            else if (look == 1 && PovTheme.Window(paneW, paneH) is Sprite povWindow)
+            else if (look == UiLook.Pov && PovTheme.Window(paneW, paneH) is Sprite povWindow)
             {
                 paneBg.sprite = povWindow;
                 edge.enabled = false;
@@ -815,7 +815,7 @@ namespace CydaDor
 
             // headY is the top of a Big-tall box that the glow, floor, frame and icon all centre
             // on.
-            float headY = look == 1 ? HeadRow : Pad;
+            float headY = look == UiLook.Pov ? HeadRow : Pad;
             // The glow, tinted by the shown talisman's rarity.
             detailGlow = UiUtil.NewImage("Glow", pane, Color.clear);
             detailGlow.sprite = GlowArt(look, glowPx);
@@ -877,7 +877,7 @@ namespace CydaDor
             // A tag for talismans that matter in Elden Ring combat.
             erTagEdge = UiUtil.NewImage("ErTag", pane, A(UiStyle.Muted, 0.8f));
             erTagEdge.raycastTarget = false;
-            erTagEdge.sprite = look == 2 ? EldenTheme.Outline(150f, 18f, 0.6f) : ShapeArt.RoundRectLine(150f, 18f, 9f, 1f);
+            erTagEdge.sprite = look == UiLook.Elden ? EldenTheme.Outline(150f, 18f, 0.6f) : ShapeArt.RoundRectLine(150f, 18f, 9f, 1f);
             var erTagBox = erTagEdge.rectTransform;
             erTagBox.pivot = erTagBox.anchorMax = erTagBox.anchorMin = new Vector2(0.5f, 1f);
             erTagBox.sizeDelta = new Vector2(150f, 18f);
@@ -898,7 +898,7 @@ namespace CydaDor
             var textPane = UiUtil.NewRect("EffectView", pane);
             textPane.anchorMin = Vector2.zero;
             textPane.anchorMax = Vector2.one;
-            textPane.offsetMin = new Vector2(Pad + 2f, look == 1 ? 18 : 10);
+            textPane.offsetMin = new Vector2(Pad + 2f, look == UiLook.Pov ? 18 : 10);
             textPane.offsetMax = new Vector2(-Pad + 2f, -(textY + 78f));
             // A clear tile, so the whole pane catches the mouse wheel.
             var textTile = textPane.gameObject.AddComponent<Image>();
@@ -1891,7 +1891,7 @@ namespace CydaDor
                 float sealSize = size - HeadRow;
                 s.seal = UiUtil.NewImage("Seal", r, A(ShapeArt.GoldBottom, 0.35f));
                 s.seal.raycastTarget = false;
-                s.seal.sprite = look == 2 ? EldenTheme.Outline(sealSize, sealSize, 1f) : ShapeArt.Ring(sealSize, 1f, false, true);
+                s.seal.sprite = look == UiLook.Elden ? EldenTheme.Outline(sealSize, sealSize, 1f) : ShapeArt.Ring(sealSize, 1f, false, true);
                 var sealRt = s.seal.rectTransform;
                 sealRt.pivot = sealRt.anchorMax = sealRt.anchorMin = new Vector2(0.5f, 0.5f);
                 sealRt.sizeDelta = new Vector2(sealSize, sealSize);
@@ -1899,11 +1899,11 @@ namespace CydaDor
                 s.icon = UiUtil.NewImage("Icon", r, Color.white);
                 s.icon.preserveAspect = true;
                 s.icon.raycastTarget = false;
-                UiUtil.Stretch(s.icon.rectTransform, look == 1 ? 11f : 8f);
+                UiUtil.Stretch(s.icon.rectTransform, look == UiLook.Pov ? 11f : 8f);
 
                 s.flash = UiUtil.NewImage("Flash", r, Color.clear);
                 s.flash.raycastTarget = false;
-                s.flash.sprite = look == 2 ? EldenTheme.SlotEdge(size) : ShapeArt.Ring(size, 2f, false, false);
+                s.flash.sprite = look == UiLook.Elden ? EldenTheme.SlotEdge(size) : ShapeArt.Ring(size, 2f, false, false);
                 var flashRt = s.flash.rectTransform;
                 flashRt.pivot = flashRt.anchorMax = flashRt.anchorMin = new Vector2(0.5f, 0.5f);
                 flashRt.sizeDelta = new Vector2(size, size);
@@ -1927,8 +1927,8 @@ namespace CydaDor
             {
                 get
                 {
-                    if (look == 1) return PovTheme.CellFrame;
-                    if (look == 2) return new Color(0.78f, 0.74f, 0.64f, 1f);
+                    if (look == UiLook.Pov) return PovTheme.CellFrame;
+                    if (look == UiLook.Elden) return new Color(0.78f, 0.74f, 0.64f, 1f);
                     return ShapeArt.GoldBottom;
                 }
             }
@@ -2131,7 +2131,7 @@ namespace CydaDor
                 m.icon = UiUtil.NewImage("Icon", r, new Color(1f, 1f, 1f, owned ? 1f : 0.35f));
                 m.icon.preserveAspect = true;
                 m.icon.raycastTarget = false;
-                UiUtil.Stretch(m.icon.rectTransform, look == 1 ? 9f : 6f);
+                UiUtil.Stretch(m.icon.rectTransform, look == UiLook.Pov ? 9f : 6f);
                 m.icon.sprite = owner.IconOf(id);
                 m.icon.enabled = m.icon.sprite != null;
 

@@ -157,7 +157,7 @@ public class ToolCell : MonoBehaviour, IPointerClickHandler {
         var bg = rt.gameObject.AddComponent<Image>();
         bg.raycastTarget = true;
         int look = UiLook.Current;
-        if (look == 2) {
+        if (look == UiLook.Elden) {
             // Slot floor with an edge laid over it.
             bg.sprite = EldenTheme.SlotFloor(size);
             bg.color = Color.white;
@@ -165,7 +165,7 @@ public class ToolCell : MonoBehaviour, IPointerClickHandler {
             hi.raycastTarget = false;
             hi.sprite = EldenTheme.SlotEdge(size);
             UiUtil.Stretch(hi.rectTransform, 0);
-        } else if (look == 1 && PovTheme.TileFill(size, size) is var fill && fill != null) {
+        } else if (look == UiLook.Pov && PovTheme.TileFill(size, size) is var fill && fill != null) {
             // PoV tile fill with its slot frame.
             bg.sprite = fill;
             bg.color = PovTheme.HexColor(PovTheme.SlotFill);

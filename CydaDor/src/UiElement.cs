@@ -99,7 +99,7 @@ namespace CydaDor
 
         /// <summary>True when the mod's own look is showing and no other theme is active.</summary>
         protected static bool RuneheimLook =>
-            UiLook.Current == 0 && !PovTheme.Active;
+            UiLook.Current == UiLook.Runeheim && !PovTheme.Active;
 
         /// <summary>The position an element is drawn at: its set place, moved by
         /// <see cref="MenuRoom"/>. The placement itself is never written.</summary>

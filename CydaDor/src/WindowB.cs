@@ -38,9 +38,9 @@ namespace CydaDor {
 				// Look 1 picks the tooltip skin when tip is set and the window skin otherwise.
 				// Look 2 uses the other theme. Any other value gives null and keeps the plain
 				// plate.
-				Sprite s = look == 1 ? (tip ? PovTheme.Tooltip(size.x, size.y, head)
+				Sprite s = look == UiLook.Pov ? (tip ? PovTheme.Tooltip(size.x, size.y, head)
 					: PovTheme.Window(size.x, size.y))
-					: look == 2 ? EldenTheme.Window(size.x, size.y) : null;
+					: look == UiLook.Elden ? EldenTheme.Window(size.x, size.y) : null;
 				plate.sprite = s != null ? s : own;
 				line.enabled = s == null; // per-panel skin or dark theme already give the ring
 				back.gameObject.SetActive(s == null);
