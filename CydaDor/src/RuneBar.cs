@@ -81,11 +81,11 @@ namespace CydaDor
             UiUtil.Stretch(gemMark.rectTransform, 1.4f);
 
             // -- Theme look (UiLook) -------------------------------------------------------------
-            // Under a pack theme the channel and fill take the theme's sprites (Round Table adds
+            // Under a pack theme the channel and fill take the theme's sprites (the Path of Valheiman look adds
             // a frame), and the quarter notches and gem are hidden.
             Image frame = UiUtil.NewImage("Theme frame", rt, Color.white);
             frame.raycastTarget = false;
-            // Only the Round Table look enables the frame.
+            // Only the Path of Valheiman look enables the frame.
             frame.enabled = false;
             Centre(frame.rectTransform, 0f, width, ThemeH);
 
@@ -103,7 +103,7 @@ namespace CydaDor
                 Sprite themedFill = pov ? PovTheme.BarFill(width, ThemeH)
                                   : elden ? EldenTheme.BarFill(width, ChannelH, Color.white) : null;
                 bool themed = themedFill != null;
-                // Round Table draws the rail at 10 px high; every other look keeps the 4 px
+                // The Path of Valheiman look draws the rail at 10 px high; every other look keeps the 4 px
                 // channel.
                 float h = pov ? ThemeH : ChannelH;
                 track.sprite = pov ? PovTheme.BarTrack(width, ThemeH)

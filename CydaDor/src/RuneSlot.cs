@@ -241,7 +241,7 @@ namespace CydaDor
             }
         }
 
-        /// Re-colours the cell art for the active ui_theme. Stock restores the placeholder art;
+        /// Re-colours the cell art for the active theme. Stock restores the placeholder art;
         /// Path of Valheim fits its [rarity-slot.*] frame onto every cell, bare and socketed alike.
         internal void Skin()
         {
