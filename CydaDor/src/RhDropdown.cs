@@ -76,11 +76,11 @@ public class RhDropdown : MonoBehaviour
 
         var caret = UiUtil.NewImage("Caret", row, UiStyle.Hover);
         caret.raycastTarget = false;
-        caret.sprite = ShapeArt.Arrow(MaxRows);
+        caret.sprite = ShapeArt.Arrow(10f);
         caret.preserveAspect = true;
         var crt = caret.rectTransform;
         crt.anchorMax = crt.anchorMin = new Vector2(1f, 0.5f);
-        crt.sizeDelta = new Vector2((float)MaxRows, (float)MaxRows);
+        crt.sizeDelta = new Vector2(10f, 10f);
         crt.anchoredPosition = new Vector2(-14f, 0f);
         crt.localRotation = Quaternion.Euler(0f, 0f, 180f);
 
@@ -260,7 +260,7 @@ public class RhDropdown : MonoBehaviour
 
             // A colour choice leads with its own swatch dot, so the table reads as swatches.
             Color? chip = Swatch != null ? Swatch(n) : null;
-            float textLeft = (float)MaxRows;
+            float textLeft = 10f;
             if (chip.HasValue)
             {
                 var dot = UiUtil.NewImage("Swatch", r, chip.Value);
@@ -270,7 +270,7 @@ public class RhDropdown : MonoBehaviour
                 drt.anchorMax = drt.anchorMin = new Vector2(0f, 0.5f);
                 drt.pivot = new Vector2(0f, 0.5f);
                 drt.sizeDelta = new Vector2(14f, 14f);
-                drt.anchoredPosition = new Vector2((float)MaxRows, 0f);
+                drt.anchoredPosition = new Vector2(10f, 0f);
                 textLeft = 31f;
             }
 
