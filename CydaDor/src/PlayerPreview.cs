@@ -411,16 +411,15 @@ namespace CydaDor
 
             Vector3 axis = Vector3.Cross(forward, kneeFwd);     // bends through the plane of the current limb
             Vector3 lift = Vector3.Cross(forward, goal);        // swings the limb onto the goal
-            const float toDeg = 57.29578f;
             if (axis.sqrMagnitude < 1e-8f) return; // straight limb: nothing to bend in
 
             axis.Normalize();
             // Each bone turns about the common axis, carried into the bone's own space
-            Quaternion fix1 = Quaternion.AngleAxis((want1 - e1) * toDeg, Quaternion.Inverse(a.rotation) * axis);
-            Quaternion fix2 = Quaternion.AngleAxis((want2 - e2) * toDeg, Quaternion.Inverse(b.rotation) * axis);
+            Quaternion fix1 = Quaternion.AngleAxis((want1 - e1) * Mathf.Rad2Deg, Quaternion.Inverse(a.rotation) * axis);
+            Quaternion fix2 = Quaternion.AngleAxis((want2 - e2) * Mathf.Rad2Deg, Quaternion.Inverse(b.rotation) * axis);
 
             Quaternion swing = lift.sqrMagnitude > 1e-8f
-                ? Quaternion.AngleAxis(have * toDeg, Quaternion.Inverse(a.rotation) * lift.normalized)
+                ? Quaternion.AngleAxis(have * Mathf.Rad2Deg, Quaternion.Inverse(a.rotation) * lift.normalized)
                 : Quaternion.identity;
             // Both turns act in the hip's local frame, the bend first and then the swing. The knee
             // only bends.
