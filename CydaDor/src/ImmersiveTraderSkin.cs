@@ -1004,7 +1004,7 @@ public class ImmersiveTraderSkin : MonoBehaviour
         if (s == null) { Tile(img, r, undo); return; }  // no slot art: the plain tile still applies
         undo.Keep(img);
         img.sprite = s; img.type = Image.Type.Simple; img.preserveAspect = false;
-        img.color = new Color(PovTheme.SlotFill.r, PovTheme.SlotFill.g, PovTheme.SlotFill.b, PovTheme.SlotFill.a);
+        img.color = PovTheme.SlotFill;
         var frame = PovTheme.Fit("rarity-slot.frame", r.width, r.height);
         var extra = img.transform.Find("rhui_inset")?.GetComponent<Image>();
         if (frame == null) { if (extra != null) extra.enabled = false; return; }
