@@ -244,8 +244,9 @@ namespace CydaDor
 				VanillaHider.Hide("Vanilla split dialog",
 					delegate { return sd.transform as RectTransform; });
 				Slider ss = sd.m_splitSlider;
-				// Assign max only when it differs.
-				if (slider.maxValue != ss.maxValue) slider.maxValue = ss.maxValue;
+				// Assign max only when it differs. The value is lowered first without notifying, so a
+				// smaller maximum never clamps it and fires the listener into the dialog.
+				if (slider.maxValue != ss.maxValue) { slider.SetValueWithoutNotify(Mathf.Min(slider.value, ss.maxValue)); slider.maxValue = ss.maxValue; }
 				// Values are whole numbers, so this resyncs only when they differ by a full step.
 				// For example, ours at 3 and the dialog's at 5 becomes 5 without firing the
 				// listener.
