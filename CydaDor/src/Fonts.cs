@@ -154,8 +154,9 @@ namespace CydaDor
                 return null;
             }
             path = AsciiPath(path, file);
-            // Face index 0, sampled at 90 points with 9px padding, into a 1024×1024 SDF atlas.
-            TMP_FontAsset font = TMP_FontAsset.CreateFontAsset(path, 0, 90, 9, UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA, 1024, 1024);
+            // Sampled at 90 points with 9px padding, into a 1024×1024 SDF atlas. Made from a legacy font,
+            // which stays the asset's source file for LegacyHeading and LegacyBody.
+            TMP_FontAsset font = TMP_FontAsset.CreateFontAsset(new Font(path), 90, 9, UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA, 1024, 1024);
             // The rhui_ prefix is how ForText and For recognise this mod's faces and leave them
             // unchanged.
             if (font != null) font.name = "rhui_" + Path.GetFileNameWithoutExtension(file);

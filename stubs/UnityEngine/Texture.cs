@@ -217,6 +217,8 @@ namespace UnityEngine
     }
     public sealed class Font : Object
     {
+        // A font read from a file is named by its path.
+        public Font(string name) { this.name = name; }
     }
     public sealed class Mesh : Object
     {

@@ -69,7 +69,13 @@ namespace CydaDor.Tests
             var panel = Jotunn.Managers.GUIManager.Instance.CreateWoodpanel(Jotunn.Managers.GUIManager.CustomGUIFront.transform,
                 new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, 400f, 300f);
             panel.name = "OtherMod_Window";
-            foreach (var l in new[] { "frames 90", "dump OtherMod_Window 1", "set General/Enabled=false", "frames 5", "echo off", "dump OtherMod_Window 1" }) r.Exec(l);
+            var notes = Jotunn.Managers.GUIManager.Instance.CreateWoodpanel(Jotunn.Managers.GUIManager.CustomGUIFront.transform,
+                new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, 300f, 200f);
+            var note = new GameObject("Note", typeof(RectTransform)).AddComponent<UnityEngine.UI.Text>();
+            note.transform.SetParent(notes.transform, false);
+            r.Exec("frames 90");
+            Assert.EndsWith("EBGaramond.ttf", note.font.name);   // a legacy text takes our body face
+            foreach (var l in new[] { "dump OtherMod_Window 1", "set General/Enabled=false", "frames 5", "echo off", "dump OtherMod_Window 1" }) r.Exec(l);
             var parts = r.Output.Split("off\n");
             Assert.Contains("OtherMod_Window sprite=woodpanel #00000000\n  rhui_plate", parts[0]);   // our plate over the hidden wood
             Assert.Equal("OtherMod_Window sprite=woodpanel #FFFFFFFF", parts[1].Trim());

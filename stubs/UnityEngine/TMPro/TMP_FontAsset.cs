@@ -14,8 +14,8 @@ namespace TMPro
         public Font sourceFontFile { get; internal set; }
         public Texture2D atlasTexture { get; internal set; }
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; }
-        public static TMP_FontAsset CreateFontAsset(string fontFilePath, int faceIndex, int samplingPointSize, int atlasPadding, UnityEngine.TextCore.LowLevel.GlyphRenderMode renderMode, int atlasWidth, int atlasHeight)
-            => File.Exists(fontFilePath) ? Make(Path.GetFileNameWithoutExtension(fontFilePath), null, samplingPointSize, atlasPadding, atlasWidth, atlasHeight) : null;
+        public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, UnityEngine.TextCore.LowLevel.GlyphRenderMode renderMode, int atlasWidth, int atlasHeight)
+            => File.Exists(font.name) ? Make(Path.GetFileNameWithoutExtension(font.name), font, samplingPointSize, atlasPadding, atlasWidth, atlasHeight) : null;
         internal static TMP_FontAsset Make(string name, Font font, int size, int padding, int w, int h)
         {
             var f = CreateInstance<TMP_FontAsset>();
