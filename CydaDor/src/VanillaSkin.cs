@@ -555,7 +555,7 @@ namespace CydaDor {
                 if (t.horizontalAlignment == HorizontalAlignmentOptions.Center) UiStyle.Grow(t.transform, hover);
                 else if (InCompendiumList(t)) {
                     int k = t.GetInstanceID();
-                    // The base size is recorded once per text, capped at 17. It is kept in a
+                    // The base size is recorded once per text until RestoreAll, capped at 17. It is kept in a
                     // static shared by every instance.
                     if (!baseSize.TryGetValue(k, out float baseFs)) {
                         baseFs = Mathf.Min(t.enableAutoSizing ? t.fontSizeMax : t.fontSize, 17f);
@@ -588,12 +588,7 @@ namespace CydaDor {
         void StyleText(TMP_Text t) {
             // our own labels stay as we laid them out
             if (IsOurs(t.transform) || ForeignUi.Skip(t.transform)) return;
-            int id = t.GetInstanceID();
-            if (!txts.TryGetValue(id, out TxtOrig o)) {
-                // Font and material are recorded once, as first seen, for RestoreAll.
-                o = new TxtOrig { Txt = t, Font = t.font, Mat = t.fontSharedMaterial };
-                txts[id] = o;
-            }
+            TxtOrig o = Keep(t);
             TMP_FontAsset font = Fonts.ForText(t, o.Font);
             if (font != null && t.font != font) t.font = font;
             // the settings screens measure their rows with the game's font, before the swap above: run the refit for them
@@ -610,8 +605,20 @@ namespace CydaDor {
             // above never sees: only texts carrying the tag change
             string s = t.text;
             // Yellow tags are swapped only in texts that also carry an orange tag.
-            if (s != null && s.IndexOf("<color=orange>", StringComparison.OrdinalIgnoreCase) >= 0)
-                t.text = s.Replace("<color=orange>", "<color=#b8946a>").Replace("<color=yellow>", "<color=#b8946a>");
+            if (s != null && s.IndexOf("<color=orange>", StringComparison.OrdinalIgnoreCase) >= 0) {
+                o.Text = s;
+                t.text = o.Tagged = s.Replace("<color=orange>", "<color=#b8946a>").Replace("<color=yellow>", "<color=#b8946a>");
+            }
+        }
+        TxtOrig Keep(TMP_Text t) {
+            int id = t.GetInstanceID();
+            if (!txts.TryGetValue(id, out TxtOrig o)) {
+                // Font, material, colour, size and alignment are recorded once, as first seen, for RestoreAll.
+                o = new TxtOrig { Txt = t, Font = t.font, Mat = t.fontSharedMaterial, Color = t.color, Size = t.fontSize, SizeMax = t.fontSizeMax,
+                    Auto = t.enableAutoSizing, Align = t.alignment, Wrap = t.textWrappingMode, Overflow = t.overflowMode };
+                txts[id] = o;
+            }
+            return o;
         }
         void TakeOverTransition(Selectable sel) {
             int id = sel.GetInstanceID();
@@ -622,9 +629,10 @@ namespace CydaDor {
             sel.transition = Selectable.Transition.None;
         }
         /// <summary>Tints a button's label and caps its size at 22.</summary>
-        static void LabelColour(Transform button, Color c) {
+        void LabelColour(Transform button, Color c) {
             TMP_Text label = button.GetComponentInChildren<TMP_Text>();
             if (label == null) return;
+            Keep(label);
             // A label at alpha 0 stays at 0. Any other label takes the full alpha of c.
             c.a *= label.color.a > 0 ? 1f : 0f; // a hidden label stays hidden
             label.color = c;
@@ -743,6 +751,13 @@ namespace CydaDor {
                 if (o.Txt == null) continue;
                 o.Txt.font = o.Font;
                 if (o.Mat != null) o.Txt.fontSharedMaterial = o.Mat;
+                o.Txt.color = o.Color;
+                o.Txt.alignment = o.Align;
+                o.Txt.enableAutoSizing = o.Auto; o.Txt.fontSizeMax = o.SizeMax; o.Txt.fontSize = o.Size;
+                o.Txt.textWrappingMode = o.Wrap; o.Txt.overflowMode = o.Overflow;
+                baseSize.Remove(o.Txt.GetInstanceID());
+                // Tags are put back only while the text still holds our rewrite.
+                if (o.Tagged != null && o.Txt.text == o.Tagged) o.Txt.text = o.Text;
             }
             foreach (SelOrig o in sels.Values) {
                 if (o.Sel != null) o.Sel.transition = o.Transition;
@@ -765,7 +780,8 @@ namespace CydaDor {
         /// back.
         /// </summary>
         class ImgOrig { public Image Img; public Sprite Sprite; public Sprite KindFor; public Image.Type Type; public Color Color; public bool Enabled, Aspect, Cleaned; public float Ppu; public Material Mat; public Kind Kind; }
-        class TxtOrig { public TMP_Text Txt; public TMP_FontAsset Font; public Material Mat; }
+        class TxtOrig { public TMP_Text Txt; public TMP_FontAsset Font; public Material Mat; public Color Color; public float Size, SizeMax; public bool Auto;
+            public TextAlignmentOptions Align; public TextWrappingModes Wrap; public TextOverflowModes Overflow; public string Text, Tagged; }
         class SelOrig { public Selectable Sel; public Selectable.Transition Transition; }
     }
 }

@@ -60,6 +60,8 @@ namespace CydaDor.Tests
             r.Exec("dump CydaDor_Root/MainMenuHud/Buttons 1");
             Assert.DoesNotContain("Button_Credits", r.Output);
             Assert.Contains("  Button_Exit", r.Output);
+            r.Exec("set General/Enabled=false"); r.Exec("frames 3");   // the menu skin gives the game's text colour back
+            Assert.Equal(Color.white, Host.Runner.Find("GUI/FejdStartup/Menu/MenuList/StartGame/Text").GetComponent<TMPro.TMP_Text>().color);
         }
 
         [Fact]
